@@ -1,0 +1,762 @@
+using TelsaBex.Helpers;
+using TelsaBex.Models;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace TelsaBex.Services
+{
+    public partial class ReceiptService
+    {
+        private const int W = 42; // characters per line for 80mm
+
+        private string GetItemTaxCode(TransactionItem item)
+        {
+            try
+            {
+                var product = Program.Database.GetProductById(item.ProductId);
+                if (product != null && !string.IsNullOrEmpty(product.EtimsTaxCode))
+                    return product.EtimsTaxCode;
+            }
+            catch { }
+            return GetItemTaxCode(item);
+        }
+
+        private string GetItemTaxCode(CartItem item)
+        {
+            try
+            {
+                var product = Program.Database.GetProductById(item.ProductId);
+                if (product != null && !string.IsNullOrEmpty(product.EtimsTaxCode))
+                    return product.EtimsTaxCode;
+            }
+            catch { }
+            return GetItemTaxCode(item);
+        }
+
+        // QR image builder for GDI print job
+        private Bitmap? BuildQrBitmap(string qrData, int size = 200)
+        {
+            if (string.IsNullOrEmpty(qrData)) return null;
+            try
+            {
+                var encoded = Uri.EscapeDataString(qrData);
+                var url = "https://api.qrserver.com/v1/create-qr-code/?size=" + size + "x" + size
+                        + "&data=" + encoded
+                        + "&format=png&ecc=H&margin=4&qzone=2";
+                using var client = new System.Net.Http.HttpClient();
+                client.Timeout = TimeSpan.FromSeconds(10);
+                client.DefaultRequestHeaders.Add("User-Agent", "SolroVia/1.0");
+                var bytes = client.GetByteArrayAsync(url).GetAwaiter().GetResult();
+                using var ms = new MemoryStream(bytes);
+                using var decoded = new Bitmap(ms);
+                return new Bitmap(decoded);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine($"[eTIMS] QR build error: {ex.Message}");
+                return null;
+            }
+        }
+
+        private Bitmap? BuildOfflineQrBitmap(string businessName, string businessPin,
+            string receiptNo, string txDate, decimal taxTotal, string buyerPin, int size = 200)
+        {
+            var sb = new System.Text.StringBuilder();
+            sb.AppendLine($"Business: {businessName}");
+            sb.AppendLine($"PIN: {businessPin}");
+            sb.AppendLine($"Receipt: {receiptNo}");
+            sb.AppendLine($"Date: {txDate}");
+            if (!string.IsNullOrEmpty(buyerPin)) sb.AppendLine($"Buyer PIN: {buyerPin}");
+            sb.AppendLine($"Tax Total: KES {taxTotal:N2}");
+            sb.AppendLine();
+            sb.AppendLine("Sorry, the system is currently in offline mode but your tax info has been captured and will automatically be transmitted to KRA once back online.");
+
+            string qrText = sb.ToString().Trim();
+
+            try
+            {
+                using var generator = new QRCoder.QRCodeGenerator();
+                var qrData = generator.CreateQrCode(qrText, QRCoder.QRCodeGenerator.ECCLevel.M);
+                using var qrCode = new QRCoder.QRCode(qrData);
+                int pixelsPerModule = Math.Max(2, size / 35);
+                return qrCode.GetGraphic(pixelsPerModule, Color.Black, Color.White, drawQuietZones: true);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine($"[eTIMS] Offline QR generation error: {ex.Message}");
+                return DrawOfflinePlaceholder(qrText, size);
+            }
+        }
+
+        private static Bitmap DrawOfflinePlaceholder(string message, int size)
+        {
+            var bmp = new Bitmap(size, size);
+            using var g = Graphics.FromImage(bmp);
+            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            g.Clear(Color.White);
+            using var pen = new Pen(Color.FromArgb(180, 180, 180), 1.5f);
+            g.DrawRectangle(pen, 1, 1, size - 3, size - 3);
+            using var hdrBrush = new SolidBrush(Color.FromArgb(255, 240, 200));
+            g.FillRectangle(hdrBrush, 2, 2, size - 4, 24);
+            using var hdrFont = new Font("Arial", 7f, FontStyle.Bold);
+            using var redBrush = new SolidBrush(Color.FromArgb(120, 60, 0));
+            g.DrawString("⚠ OFFLINE MODE", hdrFont, redBrush,
+                new RectangleF(4, 5, size - 8, 20));
+            using var font = new Font("Arial", 6.5f);
+            using var brush = new SolidBrush(Color.FromArgb(40, 40, 40));
+            var rect = new RectangleF(6, 30, size - 12, size - 36);
+            StringFormat sf = new StringFormat { Alignment = StringAlignment.Near };
+            g.DrawString(message, font, brush, rect, sf);
+            return bmp;
+        }
+
+        public void PrintReceipt(Transaction tx, AppSettings settings, User cashier, Customer? customer)
+        {
+            BuildReceipt(tx, settings, cashier, customer);
+
+            // Determine printer
+            string printerName = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
+                ? settings.PrinterName : GetThermalPrinterName();
+            if (string.IsNullOrEmpty(printerName))
+                printerName = new PrinterSettings().PrinterName;
+
+            bool found = false;
+            foreach (string p in PrinterSettings.InstalledPrinters)
+                if (string.Equals(p, printerName, StringComparison.OrdinalIgnoreCase)) { found = true; break; }
+            if (!found)
+                throw new Exception("Printer '" + printerName + "' is not installed.\r\n\r\nInstalled:\r\n" + string.Join("\r\n", PrinterSettings.InstalledPrinters.Cast<string>()));
+
+            // Detect printer type
+            string lower = printerName.ToLowerInvariant();
+            bool isVirtual = lower.Contains("pdf") || lower.Contains("xps") || lower.Contains("onenote")
+                          || lower.Contains("fax") || lower.Contains("microsoft") || lower.Contains("adobe")
+                          || lower.Contains("nitro") || lower.Contains("bullzip") || lower.Contains("cutepdf")
+                          || lower.Contains("laser") || lower.Contains("hp") || lower.Contains("canon")
+                          || lower.Contains("epson lx") || lower.Contains("brother hl");
+
+            bool sent = false;
+
+            if (!isVirtual)
+            {
+                try
+                {
+                    var bytes = new List<byte>();
+                    {
+                        byte[] init = { 0x1B, 0x40 }, center = { 0x1B, 0x61, 0x01 },
+                               left = { 0x1B, 0x61, 0x00 }, bold = { 0x1B, 0x45, 0x01 },
+                               unBold = { 0x1B, 0x45, 0x00 }, large = { 0x1D, 0x21, 0x11 },
+                               medium = { 0x1D, 0x21, 0x10 }, small = { 0x1D, 0x21, 0x00 };
+                        string sep = new string('-', W);
+
+                        bytes.AddRange(init);
+                        bytes.AddRange(center);
+                        bytes.AddRange(large);
+                        AsciiLine(!string.IsNullOrEmpty(settings.BusinessName) ? settings.BusinessName : "RMS Plus", ref bytes);
+                        bytes.AddRange(small);
+
+                        // Word-wrap business address
+                        if (!string.IsNullOrEmpty(settings.BusinessAddress))
+                        {
+                            foreach (var rawLine in settings.BusinessAddress.Replace("\r\n", "\n")
+                                                             .Replace("\r", "\n")
+                                                             .Split('\n'))
+                            {
+                                var words = rawLine.Trim().Split(' ');
+                                var sb2 = new StringBuilder();
+                                foreach (var word in words)
+                                {
+                                    if (string.IsNullOrEmpty(word)) continue;
+                                    string candidate = sb2.Length > 0 ? sb2 + " " + word : word;
+                                    if (candidate.Length > W && sb2.Length > 0)
+                                    { AsciiLine(sb2.ToString().Trim(), ref bytes); sb2.Clear(); }
+                                    if (sb2.Length > 0) sb2.Append(' ');
+                                    sb2.Append(word);
+                                }
+                                if (sb2.Length > 0) AsciiLine(sb2.ToString().Trim(), ref bytes);
+                            }
+                        }
+                        if (!string.IsNullOrEmpty(settings.BusinessKraPin))
+                            AsciiLine("PIN: " + settings.BusinessKraPin, ref bytes);
+
+                        bytes.AddRange(left);
+                        AsciiLine(sep, ref bytes);
+                        bytes.AddRange(center);
+                        bytes.AddRange(bold);
+                        AsciiLine("TAX INVOICE", ref bytes);
+                        bytes.AddRange(unBold);
+                        bytes.AddRange(left);
+                        AsciiLine(sep, ref bytes);
+
+                        string buyerKraPin = (customer != null && !string.IsNullOrEmpty(customer.KraPin))
+                            ? customer.KraPin : tx.CustomerKraPin;
+                        if (!string.IsNullOrEmpty(buyerKraPin))
+                            AsciiLine("Buyer PIN: " + buyerKraPin, ref bytes);
+                        AsciiLine("Date:    " + tx.TransactionDate.ToString("dd-MM-yyyy  HH:mm:ss"), ref bytes);
+                        AsciiLine("Cashier: " + cashier.FullName, ref bytes);
+                        bytes.AddRange(bold);
+                        AsciiLine("Receipt: " + tx.TransactionNumber, ref bytes);
+                        bytes.AddRange(unBold);
+                        if (customer != null)
+                        {
+                            if (!string.IsNullOrEmpty(customer.FullName))
+                                AsciiLine("Cust:    " + customer.FullName, ref bytes);
+                        }
+                        AsciiLine(sep, ref bytes);
+
+                        foreach (var item in tx.Items)
+                        {
+                            string taxCode = GetItemTaxCode(item);
+                            string name = item.ProductName.Length > W ? item.ProductName[..W] : item.ProductName;
+                            bytes.AddRange(bold);
+                            AsciiLine(name, ref bytes);
+                            bytes.AddRange(unBold);
+                            string qtyStr = item.Quantity.ToString("0.##") + "x";
+                            string priceStr = item.UnitPrice.ToString("N2");
+                            string amtStr = item.LineTotal.ToString("N2") + taxCode;
+                            string left2 = qtyStr + "  " + priceStr;
+                            int midPad = Math.Max(1, W - left2.Length - amtStr.Length);
+                            AsciiLine(left2 + new string(' ', midPad) + amtStr, ref bytes);
+                            if (item.DiscountAmount > 0)
+                                AsciiLine("  Discount: (" + item.DiscountAmount.ToString("N2") + ")", ref bytes);
+                        }
+
+                        AsciiLine(sep, ref bytes);
+                        decimal subTotal = tx.TotalAmount - tx.TaxTotal;
+                        decimal grandTotal = tx.TotalAmount;
+                        RightAlignLine("SUB TOTAL", subTotal.ToString("N2"), ref bytes);
+                        RightAlignLine("VAT", tx.TaxTotal.ToString("N2"), ref bytes);
+                        bytes.AddRange(bold);
+                        bytes.AddRange(medium);
+                        RightAlignLine("TOTAL", grandTotal.ToString("N2"), ref bytes);
+                        bytes.AddRange(small);
+                        bytes.AddRange(unBold);
+                        AsciiLine(sep, ref bytes);
+
+                        bytes.AddRange(bold);
+                        RightAlignLine(tx.TenderType ?? "CASH", tx.AmountTendered.ToString("N2"), ref bytes);
+                        bytes.AddRange(unBold);
+                        if (tx.ChangeDue > 0)
+                            RightAlignLine("Change:", tx.ChangeDue.ToString("N2"), ref bytes);
+                        if (!string.IsNullOrEmpty(tx.MpesaReceiptNumber))
+                            AsciiLine("M-Pesa: " + tx.MpesaReceiptNumber, ref bytes);
+
+                        RightAlignLine("ITEMS NUMBER", tx.Items.Count.ToString(), ref bytes);
+                        AsciiLine(sep, ref bytes);
+
+                        // VAT analysis
+                        var taxGroups = tx.Items.GroupBy(i => GetItemTaxCode(i))
+                            .ToDictionary(g => g.Key,
+                                g => new { Taxable = g.Sum(i => i.LineTotal - i.TaxAmount),
+                                           Tax = g.Sum(i => i.TaxAmount) });
+                        bytes.AddRange(bold);
+                        int c1 = 9, c3 = 9, mid2 = W - c1 - c3;
+                        AsciiLine("Rate".PadRight(c1) + "Taxable Amt".PadRight(mid2) + "VAT".PadLeft(c3), ref bytes);
+                        bytes.AddRange(unBold);
+                        AsciiLine(sep, ref bytes);
+                        foreach (string tc in new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" })
+                        {
+                            if (taxGroups.TryGetValue(tc, out var tg))
+                                AsciiLine(tc.PadRight(c1) + tg.Taxable.ToString("N2").PadRight(mid2) + tg.Tax.ToString("N2").PadLeft(c3), ref bytes);
+                            else
+                                AsciiLine(tc.PadRight(c1) + "0.00".PadRight(mid2) + "0.00".PadLeft(c3), ref bytes);
+                        }
+                        AsciiLine(sep, ref bytes);
+
+                        bytes.AddRange(center);
+                        bytes.AddRange(bold);
+                        AsciiLine("*** Thank You ***", ref bytes);
+                        bytes.AddRange(unBold);
+                        AsciiLine(sep, ref bytes);
+                        bytes.AddRange(left);
+
+                        // Loyalty
+                        if (tx.LoyaltyPointsEarned > 0 || tx.LoyaltyPointsRedeemed > 0)
+                        {
+                            bytes.Add(0x0A); bytes.AddRange(center);
+                            bytes.AddRange(bold);
+                            AsciiLine("** LOYALTY POINTS **", ref bytes);
+                            bytes.AddRange(unBold); bytes.AddRange(left);
+                            if (!string.IsNullOrEmpty(tx.CustomerName))
+                                RightAlignLine("Customer:", tx.CustomerName, ref bytes);
+                            if (tx.LoyaltyPointsRedeemed > 0)
+                            {
+                                RightAlignLine("Points redeemed:", "-" + tx.LoyaltyPointsRedeemed + " pts", ref bytes);
+                                RightAlignLine("Discount applied:", "KES " + tx.LoyaltyDiscountApplied.ToString("N2"), ref bytes);
+                            }
+                            if (tx.LoyaltyPointsEarned > 0)
+                                RightAlignLine("Points earned:", "+" + tx.LoyaltyPointsEarned + " pts", ref bytes);
+                            RightAlignLine("New balance:", tx.LoyaltyPointsAfter + " pts", ref bytes);
+                            AsciiLine(sep, ref bytes);
+                        }
+
+                        // SCU section (eTIMS or Offline)
+                        if (!string.IsNullOrEmpty(tx.EtimsInvoiceNo))
+                        {
+                            bytes.AddRange(center); bytes.AddRange(bold);
+                            AsciiLine("SCU INFORMATION", ref bytes);
+                            bytes.AddRange(unBold); bytes.AddRange(left);
+                            AsciiLine("", ref bytes);
+                            AsciiLine($"Date: {tx.TransactionDate:dd/MM/yyyy}    Time: {tx.TransactionDate:HH:mm:ss}", ref bytes);
+                            string scuId = !string.IsNullOrEmpty(tx.EtimsScuId) ? tx.EtimsScuId
+                                         : !string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId
+                                         : "KRACU" + tx.EtimsCuNo;
+                            AsciiLine("SCU ID: " + scuId, ref bytes);
+                            bytes.AddRange(bold);
+                            AsciiLine("CU INVOICE NO: " + scuId + "/" + tx.EtimsInvoiceNo, ref bytes);
+                            bytes.AddRange(unBold);
+                            if (!string.IsNullOrEmpty(tx.EtimsQrCode))
+                            {
+                                // ── Internal Data & Receipt Signature ─────────────────────────────────
+                                string signature = !string.IsNullOrEmpty(tx.EtimsIntrlData) ? tx.EtimsIntrlData : "";
+                                if (signature.Length > 8)
+                                {
+                                    AsciiLine("Internal Data:", ref bytes);
+                                    var sb = new StringBuilder();
+                                    for (int i = 0; i < Math.Min(signature.Length, 32); i += 4)
+                                    { if (i > 0) sb.Append("-"); sb.Append(signature.Substring(i, Math.Min(4, signature.Length - i))); }
+                                    AsciiLine(sb.ToString(), ref bytes);
+                                }
+                                if (signature.Length >= 16)
+                                {
+                                    string last16sig = "";
+                                    if (!string.IsNullOrEmpty(tx.EtimsQrCode) && tx.EtimsQrCode.Contains("Data="))
+                                    {
+                                        last16sig = tx.EtimsQrCode.Substring(tx.EtimsQrCode.IndexOf("Data=") + 5);
+                                        if (last16sig.Contains("&"))
+                                            last16sig = last16sig.Substring(0, last16sig.IndexOf("&"));
+                                        last16sig = last16sig.Length >= 16 ? last16sig.Substring(last16sig.Length - 16) : "";
+                                    }
+                                    if (!string.IsNullOrEmpty(last16sig))
+                                    {
+                                        var rs2 = new StringBuilder();
+                                        for (int i = 0; i < last16sig.Length; i += 4)
+                                        { if (i > 0) rs2.Append("-"); rs2.Append(last16sig.Substring(i, Math.Min(4, last16sig.Length - i))); }
+                                        AsciiLine("Receipt Signature:", ref bytes);
+                                        AsciiLine(rs2.ToString(), ref bytes);
+                                    }
+                                }
+                                // ── End Internal Data & Receipt Signature ─────────────────────────────
+
+                                bytes.AddRange(center);
+                                byte[] qrData = Encoding.UTF8.GetBytes(tx.EtimsQrCode);
+                                int qrLen = qrData.Length + 3;
+                                byte pL = (byte)(qrLen & 0xFF), pH = (byte)((qrLen >> 8) & 0xFF);
+                                bytes.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 4, 0, 49, 65, 50, 0 });
+                                bytes.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 3, 0, 49, 67, 8 });
+                                bytes.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 3, 0, 49, 69, 49 });
+                                bytes.AddRange(new byte[] { 0x1D, 0x28, 0x6B, pL, pH, 49, 80, 48 });
+                                bytes.AddRange(qrData);
+                                bytes.AddRange(new byte[] { 0x1D, 0x28, 0x6B, 3, 0, 49, 81, 48 });
+                                bytes.AddRange(left);
+                                bytes.Add(0x0A);
+                            }
+                            else
+                            {
+                                // eTIMS SUBMISSION FAILED - Print Offline QR with tax data
+                                try
+                                {
+                                    string buyerPin = tx.CustomerKraPin ?? "";
+                                    string pName = settings.BusinessName?.Trim() ?? settings.ReceiptHeader?.Trim() ?? "Business";
+                                    Bitmap? offlineQr = BuildOfflineQrBitmap(
+                                        pName,
+                                        settings.BusinessKraPin ?? "",
+                                        tx.TransactionNumber,
+                                        tx.TransactionDate.ToString("dd MMM yyyy HH:mm:ss"),
+                                        tx.TaxTotal,
+                                        buyerPin,
+                                        200);
+                                    if (offlineQr != null)
+                                    {
+                                        bytes.AddRange(center);
+                                        int bw = offlineQr.Width, bh = offlineQr.Height;
+                                        int bytesPerRow = (bw + 7) / 8;
+                                        byte xL = (byte)(bytesPerRow & 0xFF), xH = (byte)((bytesPerRow >> 8) & 0xFF);
+                                        byte yL = (byte)(bh & 0xFF), yH = (byte)((bh >> 8) & 0xFF);
+                                        bytes.AddRange(new byte[] { 0x1D, 0x76, 0x30, 0x00, xL, xH, yL, yH });
+                                        for (int y2 = 0; y2 < bh; y2++)
+                                            for (int xb = 0; xb < bytesPerRow; xb++)
+                                            {
+                                                byte b2 = 0;
+                                                for (int bit = 0; bit < 8; bit++)
+                                                {
+                                                    int px = xb * 8 + bit;
+                                                    if (px < bw)
+                                                    {
+                                                        var pixel = offlineQr.GetPixel(px, y2);
+                                                        if (pixel.GetBrightness() < 0.5f) b2 |= (byte)(0x80 >> bit);
+                                                    }
+                                                }
+                                                bytes.Add(b2);
+                                            }
+                                        bytes.AddRange(left);
+                                        bytes.Add(0x0A);
+                                        offlineQr.Dispose();
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    Debug.WriteLine($"[eTIMS] Offline QR print error: {ex.Message}");
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // eTIMS not attempted (offline / ETIMS disabled)
+                            bytes.AddRange(center);
+                            AsciiLine("eTIMS: Offline Mode", ref bytes);
+                            AsciiLine("Receipt No: " + tx.TransactionNumber, ref bytes);
+                            AsciiLine("Tax captured - will sync to KRA", ref bytes);
+                            AsciiLine("when back online", ref bytes);
+                            bytes.AddRange(left);
+                        }
+
+                        bytes.Add(0x0A);
+                        // Final separator so the last ***Thank You*** block terminates before the cut
+                        try { bytes.AddRange(Encoding.GetEncoding(437).GetBytes(new string('-', W))); }
+                        catch { }
+                        // Extra feed so the last block sits above the cutter, not across it
+                        bytes.Add(0x0A); bytes.Add(0x0A); bytes.Add(0x0A);
+                        // Full cut via ESC/POS GS V
+                        byte[] full = { 0x1D, 0x56, 0x41, 0x03 };
+                        bytes.AddRange(full);
+
+                        sent = RawPrinterHelper.SendBytesToPrinter(printerName, bytes.ToArray());
+                    }
+                }
+                catch (Exception rawEx) { Debug.WriteLine($"[Print] RAW failed: {rawEx.Message}"); }
+            }
+
+            if (!sent)
+            {
+                System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
+                pd.PrinterSettings.PrinterName = printerName;
+
+                float pw = 302f; // 80mm = 302pt
+                pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt80mm", (int)pw, 2200);
+                pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(4, 4, 4, 4);
+
+                Bitmap? qrBmpB = null;
+                if (!string.IsNullOrEmpty(tx.EtimsQrCode))
+                {
+                    qrBmpB = BuildQrBitmap(tx.EtimsQrCode, 180);
+                }
+                else
+                {
+                    try
+                    {
+                        string buyerPinB = customer?.KraPin ?? tx.CustomerKraPin ?? "";
+                        string pName = settings.BusinessName?.Trim() ?? settings.ReceiptHeader?.Trim() ?? "Business";
+                        qrBmpB = BuildOfflineQrBitmap(
+                            pName,
+                            settings.BusinessKraPin ?? "",
+                            tx.TransactionNumber,
+                            tx.TransactionDate.ToString("dd MMM yyyy HH:mm:ss"),
+                            tx.TaxTotal,
+                            buyerPinB,
+                            180);
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.WriteLine($"[eTIMS] GDI offline QR error: {ex.Message}");
+                        qrBmpB = DrawOfflinePlaceholder("OFFLINE MODE\nTax captured - will sync to KRA\n" + tx.TransactionNumber, 180);
+                    }
+                }
+
+                Font fBiz = new Font("Arial", 10f, FontStyle.Bold);
+                Font fSub = new Font("Arial", 7f);
+                Font fTitle = new Font("Arial", 8f, FontStyle.Bold);
+                Font fBold = new Font("Arial", 7.5f, FontStyle.Bold);
+                Font fNorm = new Font("Arial", 7.5f);
+                Font fSmall = new Font("Arial", 6.5f);
+                Font fMono = new Font("Courier New", 6.5f);
+                Font fTotal = new Font("Arial", 10f, FontStyle.Bold);
+                StringFormat sfC = new StringFormat { Alignment = StringAlignment.Center };
+                StringFormat sfR = new StringFormat { Alignment = StringAlignment.Far };
+                StringFormat sfL = new StringFormat { Alignment = StringAlignment.Near };
+                float xLeft = 8;
+                float xRight = pw - 8;
+                float cW = xRight - xLeft;
+                Color cBlack = Color.FromArgb(20, 20, 20);
+                Color cGray = Color.FromArgb(90, 90, 90);
+                Pen pThin = new Pen(Color.FromArgb(180, 180, 180), 0.5f);
+                Pen pThick = new Pen(cBlack, 1f);
+
+                // Direct-print the receipt (no preview window)
+                pd.PrintPage += new PrintPageEventHandler((sender, e) =>
+                {
+                    Graphics g = e.Graphics!;
+                    float yPos = 8;
+                    float xMid = (xLeft + xRight) / 2;
+                    using var bBlack = new SolidBrush(cBlack);
+                    using var bGray = new SolidBrush(cGray);
+
+                    // Business name
+                    g.DrawString(settings.BusinessName, fBiz, bBlack, xLeft, yPos);
+                    yPos += fBiz.GetHeight(g) + 2;
+                    if (!string.IsNullOrEmpty(settings.BusinessAddress))
+                    {
+                        g.DrawString(settings.BusinessAddress, fSub, bBlack, xLeft, yPos);
+                        yPos += fSub.GetHeight(g) + 1;
+                    }
+                    if (!string.IsNullOrEmpty(settings.BusinessKraPin))
+                    {
+                        g.DrawString("PIN: " + settings.BusinessKraPin, fSub, bBlack, xLeft, yPos);
+                        yPos += fSub.GetHeight(g) + 1;
+                    }
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+
+                    string bKra = (customer != null && !string.IsNullOrEmpty(customer.KraPin))
+                        ? customer.KraPin : tx.CustomerKraPin;
+                    g.DrawString("Date:    " + tx.TransactionDate.ToString("dd-MM-yyyy HH:mm:ss"), fNorm, bBlack, xLeft, yPos);
+                    yPos += fNorm.GetHeight(g) + 1;
+                    g.DrawString("Cashier: " + cashier.FullName, fNorm, bBlack, xLeft, yPos);
+                    yPos += fNorm.GetHeight(g) + 1;
+                    g.DrawString("Receipt: " + tx.TransactionNumber, fBold, bBlack, xLeft, yPos);
+                    yPos += fBold.GetHeight(g) + 1;
+                    if (!string.IsNullOrEmpty(bKra))
+                    {
+                        g.DrawString("Buyer PIN: " + bKra, fNorm, bBlack, xLeft, yPos);
+                        yPos += fNorm.GetHeight(g) + 1;
+                    }
+                    if (customer != null)
+                    {
+                        string cName = customer.FullName;
+                        if (!string.IsNullOrEmpty(cName)) { g.DrawString("Cust:    " + cName, fNorm, bBlack, xLeft, yPos); yPos += fNorm.GetHeight(g) + 1; }
+                    }
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+
+                    // Column widths — total must not exceed printable width
+                    float colDesc = cW - 100; // description column
+                    float xDesc = xLeft;
+                    float xTax = xLeft + colDesc;
+
+                    // Draw items — clip descriptions at computable column width
+                    foreach (var item in tx.Items)
+                    {
+                        string taxCode = GetItemTaxCode(item);
+                        string desc = item.ProductName;
+                        // Clip text to fit within the description column using GDI metrics
+                        while (g.MeasureString(desc, fNorm).Width > colDesc - 4f && desc.Length > 1)
+                            desc = desc.Substring(0, desc.Length - 1);
+                        g.DrawString(desc, fNorm, bBlack, xDesc, yPos);
+                        yPos += fNorm.GetHeight(g) + 1;
+                        g.DrawString(item.Quantity.ToString("0.##") + "x @ " + item.UnitPrice.ToString("N2"),
+                            fSmall, bGray, xDesc + 4, yPos);
+                        yPos += 11f;
+                        g.DrawString(taxCode, fSmall, bGray, xTax, yPos - 11f);
+                        g.DrawString(item.LineTotal.ToString("N2"), fNorm, bBlack, xRight, yPos, sfR);
+                        if (item.DiscountAmount > 0)
+                        {
+                            g.DrawString("  Discount: (" + item.DiscountAmount.ToString("N2") + ")", fSmall, bGray, xLeft, yPos);
+                            yPos += 11f;
+                        }
+                    }
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+
+                    decimal subTotal = tx.TotalAmount - tx.TaxTotal;
+                    decimal grandTotal = tx.TotalAmount;
+                    g.DrawString("SUB TOTAL", fNorm, bGray, xLeft, yPos);
+                    g.DrawString(subTotal.ToString("N2"), fNorm, bGray, xRight, yPos, sfR);
+                    yPos += fNorm.GetHeight(g) + 2;
+                    g.DrawString("VAT", fNorm, bGray, xLeft, yPos);
+                    g.DrawString(tx.TaxTotal.ToString("N2"), fNorm, bGray, xRight, yPos, sfR);
+                    yPos += fNorm.GetHeight(g) + 2;
+                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
+                    g.DrawString("TOTAL", fTitle, bBlack, xLeft, yPos);
+                    g.DrawString(grandTotal.ToString("N2"), fTotal, bBlack, xRight, yPos, sfR);
+                    yPos += fTotal.GetHeight(g) + 2;
+                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
+                    g.DrawString(tx.TenderType ?? "CASH", fBold, bBlack, xLeft, yPos);
+                    g.DrawString(tx.AmountTendered.ToString("N2"), fBold, bBlack, xRight, yPos, sfR);
+                    yPos += fBold.GetHeight(g) + 2;
+                    if (tx.ChangeDue > 0) { g.DrawString("Change:", fNorm, bBlack, xLeft, yPos); g.DrawString(tx.ChangeDue.ToString("N2"), fNorm, bBlack, xRight, yPos, sfR); yPos += fNorm.GetHeight(g) + 2; }
+                    if (!string.IsNullOrEmpty(tx.MpesaReceiptNumber)) { g.DrawString("M-Pesa: " + tx.MpesaReceiptNumber, fNorm, bBlack, xLeft, yPos); yPos += fNorm.GetHeight(g) + 2; }
+                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
+                    g.DrawString("ITEMS NUMBER", fNorm, bBlack, xLeft, yPos);
+                    g.DrawString(tx.Items.Count.ToString(), fBold, bBlack, xRight, yPos, sfR);
+                    yPos += fNorm.GetHeight(g) + 2;
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+
+                    // VAT analysis table
+                    var taxGroupsB = tx.Items.GroupBy(i => GetItemTaxCode(i))
+                        .ToDictionary(grp2 => grp2.Key,
+                            grp2 => new { Taxable = grp2.Sum(i => i.LineTotal - i.TaxAmount),
+                                         Tax = grp2.Sum(i => i.TaxAmount) });
+                    // Header row
+                    float c1 = 55, c2 = 72; // column widths
+                    float cx1 = xLeft, cx2 = xLeft + c1, cx3 = xRight;
+                    g.DrawString("Rate", fBold, bBlack, cx1, yPos);
+                    g.DrawString("Taxable Amt", fBold, bBlack, cx2, yPos);
+                    g.DrawString("VAT", fBold, bBlack, cx3, yPos, sfR);
+                    yPos += fBold.GetHeight(g) + 1;
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 3;
+                    // Rate rows
+                    var rateRows = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
+                    foreach (string tc in rateRows)
+                    {
+                        if (taxGroupsB.TryGetValue(tc, out var tg))
+                        {
+                            g.DrawString(tc, fSmall, bBlack, cx1, yPos);
+                            g.DrawString(tg.Taxable.ToString("N2"), fSmall, bBlack, cx2, yPos);
+                            g.DrawString(tg.Tax.ToString("N2"), fSmall, bBlack, cx3, yPos, sfR);
+                        }
+                        else
+                        {
+                            g.DrawString(tc, fSmall, bBlack, cx1, yPos);
+                            g.DrawString("0.00", fSmall, bBlack, cx2, yPos);
+                            g.DrawString("0.00", fSmall, bBlack, cx3, yPos, sfR);
+                        }
+                        yPos += fSmall.GetHeight(g);
+                    }
+                    yPos += 3;
+                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
+                    g.DrawString("*** Thank You ***", fBold, bBlack, xMid, yPos, sfC);
+                    yPos += fBold.GetHeight(g) + 2;
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+
+                    // Loyalty section
+                    if (tx.LoyaltyPointsEarned > 0 || tx.LoyaltyPointsRedeemed > 0)
+                    {
+                        yPos += 8;
+                        g.DrawString("** LOYALTY POINTS **", fBold, bBlack, xMid, yPos, sfC);
+                        yPos += fBold.GetHeight(g) + 4;
+                        if (!string.IsNullOrEmpty(tx.CustomerName))
+                        {
+                            g.DrawString("Customer:", fNorm, bGray, xLeft, yPos);
+                            g.DrawString(tx.CustomerName, fNorm, bBlack, xRight, yPos, sfR);
+                            yPos += fNorm.GetHeight(g) + 2;
+                        }
+                        if (tx.LoyaltyPointsRedeemed > 0)
+                        {
+                            g.DrawString("Points redeemed:", fNorm, bGray, xLeft, yPos);
+                            g.DrawString($"-{tx.LoyaltyPointsRedeemed} pts", fNorm, bBlack, xRight, yPos, sfR);
+                            yPos += fNorm.GetHeight(g) + 1;
+                            g.DrawString("Discount applied:", fNorm, bGray, xLeft, yPos);
+                            g.DrawString($"KES {tx.LoyaltyDiscountApplied:N2}", fNorm, bBlack, xRight, yPos, sfR);
+                            yPos += fNorm.GetHeight(g) + 1;
+                        }
+                        if (tx.LoyaltyPointsEarned > 0)
+                        {
+                            g.DrawString("Points earned:", fNorm, bGray, xLeft, yPos);
+                            g.DrawString($"+{tx.LoyaltyPointsEarned} pts", fNorm, bBlack, xRight, yPos, sfR);
+                            yPos += fNorm.GetHeight(g) + 1;
+                        }
+                        g.DrawString("New balance:", fNorm, bGray, xLeft, yPos);
+                        g.DrawString($"{tx.LoyaltyPointsAfter} pts", fNorm, bBlack, xRight, yPos, sfR);
+                        yPos += fNorm.GetHeight(g) + 2;
+                        g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
+                    }
+
+                    // SCU section
+                    g.DrawString("SCU INFORMATION", fBold, bBlack, xMid, yPos, sfC);
+                    yPos += fBold.GetHeight(g) + 4;
+                    if (!string.IsNullOrEmpty(tx.EtimsQrCode))
+                    {
+                        if (!string.IsNullOrEmpty(tx.EtimsInvoiceNo))
+                        {
+                            g.DrawString($"Invoice No: {tx.EtimsInvoiceNo}", fMono, bGray, xLeft, yPos);
+                            yPos += 11;
+                        }
+                        if (!string.IsNullOrEmpty(tx.EtimsIntrlData))
+                        {
+                            var sig = tx.EtimsIntrlData;
+                            if (sig.Length > 8)
+                            {
+                                var sb2 = new StringBuilder();
+                                for (int i = 0; i < sig.Length; i += 4) { if (i > 0) sb2.Append("-"); sb2.Append(sig.AsSpan(i, Math.Min(4, sig.Length - i))); }
+                                g.DrawString("Internal Data:", fMono, bGray, xLeft, yPos);
+                                yPos += 11f;
+                                g.DrawString(sb2.ToString(), fMono, bBlack, xLeft, yPos);
+                                yPos += 11f;
+                            }
+                        }
+                        g.DrawString("Scan to verify at", fSmall, bGray, xMid, yPos, sfC);
+                        yPos += fSmall.GetHeight(g) + 1;
+                        g.DrawString("etims.kra.go.ke", fSmall, bGray, xMid, yPos, sfC);
+                        yPos += fSmall.GetHeight(g) + 4;
+                    }
+                    else
+                    {
+                        // Offline placeholder with tax data
+                        g.DrawString("⚠ Offline Mode", fSmall, bGray, xLeft, yPos);
+                        yPos += 11;
+                        g.DrawString("Receipt No:", fMono, bGray, xLeft, yPos);
+                        g.DrawString(tx.TransactionNumber, fMono, bBlack, xRight, yPos, sfR);
+                        yPos += 11;
+                        g.DrawString("Tax captured - will sync to KRA", fSmall, bGray, xLeft, yPos);
+                        yPos += 11;
+                    }
+
+                    // QR image
+                    if (qrBmpB != null)
+                    {
+                        float qrPx = Math.Min(180f, xRight - xLeft);
+                        float qrX = xLeft + (xRight - xLeft - qrPx) / 2f;
+                        g.DrawImage(qrBmpB, qrX, yPos, qrPx, qrPx);
+                        yPos += qrPx + 5;
+                    }
+                    else if (!string.IsNullOrEmpty(tx.EtimsQrCode))
+                    {
+                        g.DrawString("[Verify at etims.kra.go.ke]", fSmall, bBlack, xLeft, yPos);
+                        yPos += fSmall.GetHeight(g) + 5;
+                    }
+                    else
+                    {
+                        g.DrawString("N/I: Offline Sales", fSmall, bBlack, xLeft, yPos);
+                        yPos += fSmall.GetHeight(g) + 5;
+                    }
+
+                    yPos += 5;
+                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos);
+                });
+
+                // Print directly - no preview window
+                try { pd.Print(); }
+                catch (Exception pex) { Debug.WriteLine($"[Print] GDI print failed: {pex.Message}"); }
+
+                fBiz.Dispose(); fSub.Dispose(); fTitle.Dispose(); fBold.Dispose();
+                fNorm.Dispose(); fSmall.Dispose(); fMono.Dispose(); fTotal.Dispose();
+                pThin.Dispose(); pThick.Dispose();
+            }
+        }
+
+        // ---- QR-only print from an image file ----
+        private void PrintQrBitmapOnly(string qrPath, AppSettings settings)
+        {
+            try
+            {
+                string pn = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
+                    ? settings.PrinterName : GetThermalPrinterName();
+                if (string.IsNullOrEmpty(pn))
+                    pn = new System.Drawing.Printing.PrinterSettings().PrinterName;
+
+                var bmp = new System.Drawing.Bitmap(qrPath);
+                var pd = new System.Drawing.Printing.PrintDocument()
+                {
+                    PrinterSettings = { PrinterName = pn },
+                    DefaultPageSettings = { PaperSize = new System.Drawing.Printing.PaperSize("QR", 283, 320),
+                                           Margins = new System.Drawing.Printing.Margins(10, 10, 5, 5) }
+                };
+                pd.PrintPage += (s, e) =>
+                {
+                    var g = e.Graphics!;
+                    float pw = 263f; int sz = 200;
+                    float qx = 10 + (pw - sz) / 2f;
+                    g.DrawImage(bmp, qx, 10, sz, sz);
+                    g.DrawString("Scan to verify at etims.kra.go.ke", new Font("Arial", 7f), Brushes.Black,
+                        new RectangleF(10, 215, pw, 20), new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center });
+                    e.HasMorePages = false;
+                    bmp.Dispose();
+                };
+                pd.Print();
+            }
+            catch (Exception ex) { Debug.WriteLine($"[QR Print Error] {ex.Message}"); }
+        }
+    }
+}
