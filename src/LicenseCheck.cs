@@ -15,7 +15,7 @@ namespace TelsaBex
 
             switch (lic.Status)
             {
-                case LicenseStatus.Full:
+                case LicenseStatus.Valid:
                     return (true, lic);
 
                 case LicenseStatus.NotFound:

@@ -27,6 +27,14 @@ namespace TelsaBex
             var (licensed, licInfo) = LicenseCheck.RunCheck();
             if (!licensed) { Application.Exit(); return; }
 
+            InitializeServices();
+
+            using (var splash = new SplashForm(2500)) splash.ShowDialog();
+            Application.Run(new LoginForm(licInfo));
+        }
+
+        internal static void InitializeServices()
+        {
             // Initialize services
             Database = new DatabaseService();
             Database.SeedDefaultAdmin();
@@ -36,7 +44,7 @@ namespace TelsaBex
             const string demoCloud = "http://203.0.113.10:5000";
             if (Database.IsFirstRun())
             {
-                Database.SetSetting("cloud_url",         demoCloud);
+                Database.SetSetting("cloud_url",         Environment.GetEnvironmentVariable("TELSABEX_CLOUD_URL") ?? demoCloud);
                 Database.SetSetting("branch_id",         "10");
                 Database.SetSetting("branch_name",       "SolroVia ERP DEMO HQ");
                 Database.SetSetting("register_id",       "25");
@@ -52,9 +60,6 @@ namespace TelsaBex
             Auth         = new AuthService(Database, Api);
             Sync         = new SyncService(Database, Api);
             Receipt      = new ReceiptService();
-
-            using (var splash = new SplashForm(2500)) splash.ShowDialog();
-            Application.Run(new LoginForm(licInfo));
         }
     }
 

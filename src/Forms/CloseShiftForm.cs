@@ -85,7 +85,7 @@ public class CloseShiftForm : Form
         btnXReport.Click += (_, _) => {
             var authDlg = new ManagerAuthForm("print X-Report");
             if (authDlg.ShowDialog() != DialogResult.OK || !authDlg.Authenticated) return;
-            var (byMethod, txCount, sales, taxTotal, discounts, refunds, refCount, dnTotal, crTotal, openTime) = Program.Database.GetShiftFullDetail();
+            var (byMethod, txCount, sales, taxTotal, discounts, refunds, refCount, (dnTotal, crTotal, openTime)) = Program.Database.GetShiftFullDetail();
             var xCashier = Program.Auth.CurrentUser?.FullName ?? "";
             try {
                 Program.Receipt.PrintXReport(settings, xCashier, byMethod, txCount, sales, taxTotal, discounts, refunds, refCount, dnTotal, crTotal, openTime);

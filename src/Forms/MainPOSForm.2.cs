@@ -1,8 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Net.Http;
 using TelsaBex.Models;
-using TelsaBex.Printing;
-using TelsaBex.Utils;
 using TelsaBex.Services;
 
 namespace TelsaBex.Forms
@@ -31,6 +29,20 @@ namespace TelsaBex.Forms
                 ApplyShiftState(false);
             }
         }
+
+        // Holding Shift relabels the F10/F11 keypad tiles to their shifted actions
+        private void ApplyShiftState(bool shifted)
+        {
+            foreach (var (p, fn) in fkPanels)
+            {
+                bool active = shifted && shiftFkeyDefs.ContainsKey(fn);
+                p.BackColor = active ? Color.FromArgb(13, 148, 136) : Color.White;
+                p.Tag = (fn, active ? shiftFkeyDefs[fn] : fkeyDefs.First(d => d.Item3 == fn).Item2, active);
+                p.Invalidate();
+            }
+        }
+
+        private void ReportShiftState() => ApplyShiftState(true);
 
         // ══════════════════════════════════════════════════════════════
         // STATUS BAR
@@ -72,6 +84,45 @@ namespace TelsaBex.Forms
                 ? Color.FromArgb(243, 156, 18)
                 : Color.FromArgb(60, 70, 80);
             new UnsyncedTransactionsForm().ShowDialog();
+        }
+
+        private void ReportPosVolume()
+        {
+            if (Controls.Find("btnUnsynced", true).FirstOrDefault() is not Button btnUnsynced) return;
+            var pending = Program.Database.GetPendingCount();
+            btnUnsynced.Text = pending > 0 ? $"↺ {pending} pending" : "↺  Sync";
+            btnUnsynced.ForeColor = pending > 0
+                ? Color.FromArgb(243, 156, 18)
+                : Color.FromArgb(127, 140, 141);
+            btnUnsynced.FlatAppearance.BorderColor = pending > 0
+                ? Color.FromArgb(243, 156, 18)
+                : Color.FromArgb(60, 70, 80);
+        }
+
+        private void RefreshCustBar()
+        {
+            if (Controls.Find("lblCustInfo", true).FirstOrDefault() is not Label lblInfo) return;
+            lblInfo.Text = _selectedCustomer != null
+                ? $"👤 {_selectedCustomer.FullName}  |  {_selectedCustomer.Phone}"
+                : "No customer selected";
+            lblInfo.ForeColor = _selectedCustomer != null
+                ? Color.FromArgb(39, 174, 96)
+                : Color.FromArgb(127, 140, 141);
+        }
+
+        private void RouteFocus() => txtSearch.Focus();
+
+        // Sales saved without any line can never be pushed: take them out of the pending queue
+        private void AutoReconcileEmptyTxns()
+        {
+            foreach (var t in Program.Database.GetPendingTransactions().Where(t => t.Items.Count == 0))
+            {
+                t.Status = "VOID";
+                t.SyncStatus = "VOID";
+                Program.Database.SaveTransaction(t);
+            }
+            RefreshCart();
+            ReportPosVolume();
         }
 
         private void OnSettingsClick(object? sender, EventArgs e)

@@ -188,9 +188,7 @@ namespace TelsaBex.Forms
 
                                         // Prefer exact matches on both code and phone to avoid wrong customer
                                         // (e.g. first name "John" matching the wrong "John" in results)
-                                        var matched = custResults.FirstOrDefault(c =>
-                                            string.Equals(c.CustomerCode, cardQ, StringComparison.OrdinalIgnoreCase) ||
-                                            string.Equals(c.Phone, cardQ, StringComparison.OrdinalIgnoreCase))
+                                        var matched = custResults.FirstOrDefault(c => MatchesCardOrPhone(c, cardQ))
                                             ?? (custResults.Count == 1 ? custResults[0] : null);
 
                                         if (matched != null)
@@ -284,7 +282,7 @@ namespace TelsaBex.Forms
                 {
                     try
                     {
-                        var (ok, syncRef, etimsNo, qrCode, invoiceNo, cuNo, scuId, intrlData) =
+                        var (ok, syncRef, invoiceNo, cuNo, qrCode, scuId, intrlData) =
                             await Program.Api.SyncTransactionAsync(txn, customerKraPin);
 
                         if (ok)
@@ -382,7 +380,7 @@ namespace TelsaBex.Forms
                 var (defLocId, defLocName) = Program.Database.GetDefaultLocation();
                 if (defLocId > 0)
                 {
-                    var locBtn = _locationButtons.FirstOrDefault(b => b.Tag?.ToString() == defLocId.ToString());
+                    var locBtn = _locationButtons.FirstOrDefault(b => IsLocationButton(b, defLocId));
                     if (locBtn != null) LocationTile_Click(locBtn, EventArgs.Empty);
                 }
                 RefreshCart();

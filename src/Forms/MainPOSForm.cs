@@ -209,7 +209,7 @@ namespace TelsaBex.Forms
             toast.BringToFront();
 
             _toastTimer?.Stop();
-            _toastTimer = new Timer { Interval = 3000 };
+            _toastTimer = new System.Windows.Forms.Timer { Interval = 3000 };
             _toastTimer.Tick += (s, e) =>
             {
                 _toastTimer.Stop();

@@ -10,6 +10,9 @@ namespace TelsaBex.Forms
         private Label lblCash, lblMpesa, lblCredit, lblTotal2;
         private DataGridView dgv;
 
+        /// <summary>True when the list holds unsynced sales without any line.</summary>
+        public bool ReconcileNeeded { get; private set; }
+
         public ReportsForm()
         {
             Text = "Daily Reports";
@@ -106,6 +109,8 @@ namespace TelsaBex.Forms
             lblMpesa.Text = $"KES {mpesa:N2}";
             lblCredit.Text= $"KES {credit:N2}";
             lblTotal2.Text= $"KES {total:N2}\n({count} txns)";
+
+            ReconcileNeeded = txns.Any(t => t.SyncStatus != "SYNCED" && t.Items.Count == 0);
 
             dgv.Rows.Clear();
             foreach (var t in txns)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using TelsaBex.Data;
 using TelsaBex.Models;
 
 namespace TelsaBex.Forms

@@ -88,3 +88,51 @@ public class PromotionItem
     public int? ProductId  { get; set; }
     public int? CategoryId { get; set; }
 }
+
+public class LayawayLineItem
+{
+    public string  ProductName { get; set; } = "";
+    public string  Sku         { get; set; } = "";
+    public decimal Quantity    { get; set; }
+    public decimal UnitPrice   { get; set; }
+    public decimal LineTotal   { get; set; }
+}
+
+public class QuoteRecord
+{
+    public int      Id            { get; set; }
+    public string   QuoteNumber   { get; set; } = "";
+    public string   CustomerName  { get; set; } = "";
+    public string   CustomerPhone { get; set; } = "";
+    public string   CustomerEmail { get; set; } = "";
+    public decimal  Subtotal      { get; set; }
+    public decimal  TaxTotal      { get; set; }
+    public decimal  DiscountTotal { get; set; }
+    public decimal  TotalAmount   { get; set; }
+    public string   Status        { get; set; } = "OPEN";
+    public string   Notes         { get; set; } = "";
+    public string   CashierName   { get; set; } = "";
+    public int      BranchId      { get; set; }
+    public string   BranchName    { get; set; } = "";
+    public int      CloudId       { get; set; }
+    public string   SyncStatus    { get; set; } = "PENDING";
+    public DateTime CreatedAt     { get; set; }
+    public DateTime ValidUntil    { get; set; }
+    public bool     IsExpired     => ValidUntil.Date < DateTime.Today;
+    public string   StatusDisplay => Status == "OPEN" && IsExpired ? "EXPIRED" : Status;
+    public List<QuoteLineItem> Items { get; set; } = new();
+}
+
+public class QuoteLineItem
+{
+    public int     ProductId      { get; set; }
+    public string  ProductName    { get; set; } = "";
+    public string  Sku            { get; set; } = "";
+    public decimal Quantity       { get; set; }
+    public decimal UnitPrice      { get; set; }
+    public decimal DiscountAmount { get; set; }
+    public decimal TaxRate        { get; set; }
+    public string  TaxMethod      { get; set; } = "inclusive";
+    public decimal TaxAmount      { get; set; }
+    public decimal LineTotal      { get; set; }
+}

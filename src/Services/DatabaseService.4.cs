@@ -77,6 +77,33 @@ namespace TelsaBex.Services
             conn.Execute("UPDATE transactions SET sync_status = 'FAILED' WHERE offline_id = @offlineId", new { offlineId });
         }
 
+        // On FAILED the callers pass the error text in the qrCode slot: it goes to etims_error, never to the QR
+        public void UpdateEtimsStatus(string offlineId, string status, string invoiceNo, string cuNo, string qrCode, string scuId, string intrlData)
+        {
+            using var conn = GetConnection();
+            bool failed = status == "FAILED";
+            conn.Execute(@"UPDATE transactions SET
+                etims_status = @status,
+                etims_invoice_no = @invoiceNo,
+                etims_cu_no = @cuNo,
+                etims_qr_code = @qr,
+                etims_scu_id = @scuId,
+                etims_intrl_data = @intrlData,
+                etims_error = @error
+                WHERE offline_id = @offlineId",
+                new { offlineId, status, invoiceNo, cuNo, qr = failed ? "" : qrCode, scuId, intrlData, error = failed ? qrCode : "" });
+        }
+
+        public List<Transaction> GetSyncedUnfiscalizedTransactions()
+        {
+            using var conn = GetConnection();
+            return MapTransactions(conn.Query(@"SELECT * FROM transactions
+                WHERE sync_status = 'SYNCED'
+                AND COALESCE(etims_status, '') <> 'FISCALIZED'
+                AND (is_return IS NULL OR is_return = 0)
+                ORDER BY created_at LIMIT 50"));
+        }
+
         public int GetPendingCount()
         {
             using var conn = GetConnection();

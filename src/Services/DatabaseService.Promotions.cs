@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using TelsaBex.Data;
 using TelsaBex.Models;
 
 namespace TelsaBex.Services

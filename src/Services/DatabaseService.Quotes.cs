@@ -5,7 +5,6 @@ using System.Data;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Dapper;
-using TelsaBex.Data;
 using TelsaBex.Models;
 using Newtonsoft.Json;
 

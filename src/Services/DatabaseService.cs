@@ -32,13 +32,13 @@ namespace TelsaBex.Services
             }
             return new User 
             { 
-                Id = result.id, 
+                Id = (int)result.id, 
                 Username = result.username ?? "", 
                 Email = result.email ?? "", 
                 FirstName = result.first_name ?? "", 
                 LastName = result.last_name ?? "", 
                 Role = result.role ?? "", 
-                BranchId = result.branch_id ?? branchId, 
+                BranchId = (int)(result.branch_id ?? branchId), 
                 PasswordHash = result.password_hash ?? "", 
                 IsActive = (result.is_active ?? 1) == 1
             };
@@ -48,6 +48,54 @@ namespace TelsaBex.Services
         {
             using var conn = GetConnection();
             return conn.ExecuteScalar<int>("SELECT COUNT(*) FROM users");
+        }
+
+        public List<string> GetManagerPasswordHashes()
+        {
+            using var conn = GetConnection();
+            return conn.Query<string>(@"SELECT password_hash FROM users
+                  WHERE role IN ('MANAGER', 'HQ', 'SUPER_ADMIN')
+                  AND (is_active = 1 OR is_active IS NULL)
+                  AND COALESCE(password_hash, '') <> ''").ToList();
+        }
+
+        // Insert or replace by id/username; an empty incoming hash keeps the stored one (offline login needs it)
+        public void UpsertUser(User user)
+        {
+            using var conn = GetConnection();
+            var hash = !string.IsNullOrEmpty(user.PasswordHash) ? user.PasswordHash
+                : conn.ExecuteScalar<string>("SELECT password_hash FROM users WHERE username = @Username", new { user.Username }) ?? "";
+            conn.Execute(@"INSERT OR REPLACE INTO users
+                (id, username, email, first_name, last_name, role, branch_id, password_hash, is_active, last_updated)
+                VALUES (@Id, @Username, @Email, @FirstName, @LastName, @Role, @BranchId, @PasswordHash, @IsActive, @LastUpdated)",
+                new
+                {
+                    user.Id,
+                    user.Username,
+                    user.Email,
+                    user.FirstName,
+                    user.LastName,
+                    user.Role,
+                    user.BranchId,
+                    PasswordHash = hash,
+                    IsActive = user.IsActive ? 1 : 0,
+                    LastUpdated = DateTime.UtcNow.ToString("O")
+                });
+        }
+
+        public void ClearUsers()
+        {
+            using var conn = GetConnection();
+            conn.Execute("DELETE FROM users");
+        }
+
+        // First start: admin/admin (plain SHA-256 hex, as AuthService.VerifyWerkzeugPassword accepts) in the demo branch
+        public void SeedDefaultAdmin()
+        {
+            if (GetUserCount() > 0) return;
+            using var sha = SHA256.Create();
+            var hash = string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("admin")).Select(b => b.ToString("x2")));
+            UpsertUser(new User { Id = 1, Username = "admin", FirstName = "Admin", Role = "SUPER_ADMIN", BranchId = 10, PasswordHash = hash, IsActive = true });
         }
 
         public List<string> GetCachedUsernames()

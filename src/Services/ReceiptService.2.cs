@@ -10,8 +10,6 @@ namespace TelsaBex.Services
 {
     public partial class ReceiptService
     {
-        private List<string> _lines;
-
         public void PrintA4Invoice(Transaction tx, AppSettings settings, User cashier, Customer customer, string customerPin = null)
         {
             string printer = !string.IsNullOrEmpty(settings.A4PrinterName) ? settings.A4PrinterName : new PrinterSettings().PrinterName;
@@ -393,6 +391,22 @@ namespace TelsaBex.Services
                 g.FillRectangle(bRed, x - 40, y, w + 80, 4);
             };
             pd.Print();
+        }
+
+        // Centred paragraph across the width; advances y
+        private static void PA(string t, Font f, Brush br, ref float x, ref float y, float w, Graphics g, StringFormat sf)
+        {
+            var sz = g.MeasureString(t, f, (int)w, sf);
+            g.DrawString(t, f, br, new RectangleF(x, y, w, sz.Height + 2), sf);
+            y += sz.Height + 2;
+        }
+
+        // Totals row: label at tL, value right-aligned at tV; advances y
+        private static void ATR(string lbl, string val, Font f, Brush br, ref float x, ref float y, float w, Graphics g, float tL, float tV, StringFormat sfR)
+        {
+            g.DrawString(lbl, f, br, tL, y);
+            g.DrawString(val, f, br, new RectangleF(tL, y, tV - tL - 2, 15), sfR);
+            y += 15;
         }
 
         public string GetReceiptText(Transaction tx, AppSettings settings, User cashier, Customer customer)

@@ -104,7 +104,7 @@ namespace TelsaBex.Services
             Add(line);
 
             // ── Tender ────────────────────────────────────────────────────
-            Add(ColRight("CASH", tx.AmountTendered.ToString("N2")));
+            Add(ColRight(tx.TenderType ?? "CASH", tx.AmountTendered.ToString("N2")));
             if (tx.ChangeDue > 0)
                 Add(ColRight("Change:", tx.ChangeDue.ToString("N2")));
             if (!string.IsNullOrEmpty(tx.MpesaReceiptNumber))
@@ -553,6 +553,17 @@ namespace TelsaBex.Services
             g.DrawLine(pen, x, y, x + w, y);
             if (dbl) { y += 2; g.DrawLine(pen, x, y, x + w, y); }
             return dbl ? 10 : 6;
+        }
+        private static void DrawCentered(Graphics g, string text, Font f, ref float y, float x, float w)
+        {
+            var sfCenter = new StringFormat { Alignment = StringAlignment.Center };
+            var size = g.MeasureString(text, f, (int)w, sfCenter);
+            g.DrawString(text, f, Brushes.Black, new RectangleF(x, y, w, size.Height + 2), sfCenter);
+            y += size.Height + 2;
+        }
+        private static void DrawRule(Graphics g, Pen pen, ref float y, float x, float w)
+        {
+            y += GdiRule(g, pen, x, y, w);
         }
     }
 }

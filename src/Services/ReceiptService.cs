@@ -24,7 +24,7 @@ namespace TelsaBex.Services
                     return product.EtimsTaxCode;
             }
             catch { }
-            return GetItemTaxCode(item);
+            return item.EffectiveTaxCode;
         }
 
         private string GetItemTaxCode(CartItem item)
@@ -36,7 +36,7 @@ namespace TelsaBex.Services
                     return product.EtimsTaxCode;
             }
             catch { }
-            return GetItemTaxCode(item);
+            return item.EffectiveTaxCode;
         }
 
         // QR image builder for GDI print job
@@ -119,6 +119,8 @@ namespace TelsaBex.Services
         public void PrintReceipt(Transaction tx, AppSettings settings, User cashier, Customer? customer)
         {
             BuildReceipt(tx, settings, cashier, customer);
+            var fctx = new FiscalReceiptContext { service = this, settings = settings, customer = customer, tx = tx, cashier = cashier };
+            fctx.taxLabelSelector = fctx.TaxLabel;
 
             // Determine printer
             string printerName = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
@@ -212,7 +214,7 @@ namespace TelsaBex.Services
                         foreach (var item in tx.Items)
                         {
                             string taxCode = GetItemTaxCode(item);
-                            string name = item.ProductName.Length > W ? item.ProductName[..W] : item.ProductName;
+                            string name = item.ProductName.Length > W ? item.ProductName.Substring(0, W) : item.ProductName;
                             bytes.AddRange(bold);
                             AsciiLine(name, ref bytes);
                             bytes.AddRange(unBold);
@@ -250,7 +252,7 @@ namespace TelsaBex.Services
                         AsciiLine(sep, ref bytes);
 
                         // VAT analysis
-                        var taxGroups = tx.Items.GroupBy(i => GetItemTaxCode(i))
+                        var taxGroups = tx.Items.GroupBy(i => fctx.SummaryTaxLabel(i))
                             .ToDictionary(g => g.Key,
                                 g => new { Taxable = g.Sum(i => i.LineTotal - i.TaxAmount),
                                            Tax = g.Sum(i => i.TaxAmount) });
@@ -488,233 +490,12 @@ namespace TelsaBex.Services
                 Pen pThick = new Pen(cBlack, 1f);
 
                 // Direct-print the receipt (no preview window)
-                pd.PrintPage += new PrintPageEventHandler((sender, e) =>
+                var page = new FiscalReceiptPage
                 {
-                    Graphics g = e.Graphics!;
-                    float yPos = 8;
-                    float xMid = (xLeft + xRight) / 2;
-                    using var bBlack = new SolidBrush(cBlack);
-                    using var bGray = new SolidBrush(cGray);
-
-                    // Business name
-                    g.DrawString(settings.BusinessName, fBiz, bBlack, xLeft, yPos);
-                    yPos += fBiz.GetHeight(g) + 2;
-                    if (!string.IsNullOrEmpty(settings.BusinessAddress))
-                    {
-                        g.DrawString(settings.BusinessAddress, fSub, bBlack, xLeft, yPos);
-                        yPos += fSub.GetHeight(g) + 1;
-                    }
-                    if (!string.IsNullOrEmpty(settings.BusinessKraPin))
-                    {
-                        g.DrawString("PIN: " + settings.BusinessKraPin, fSub, bBlack, xLeft, yPos);
-                        yPos += fSub.GetHeight(g) + 1;
-                    }
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-
-                    string bKra = (customer != null && !string.IsNullOrEmpty(customer.KraPin))
-                        ? customer.KraPin : tx.CustomerKraPin;
-                    g.DrawString("Date:    " + tx.TransactionDate.ToString("dd-MM-yyyy HH:mm:ss"), fNorm, bBlack, xLeft, yPos);
-                    yPos += fNorm.GetHeight(g) + 1;
-                    g.DrawString("Cashier: " + cashier.FullName, fNorm, bBlack, xLeft, yPos);
-                    yPos += fNorm.GetHeight(g) + 1;
-                    g.DrawString("Receipt: " + tx.TransactionNumber, fBold, bBlack, xLeft, yPos);
-                    yPos += fBold.GetHeight(g) + 1;
-                    if (!string.IsNullOrEmpty(bKra))
-                    {
-                        g.DrawString("Buyer PIN: " + bKra, fNorm, bBlack, xLeft, yPos);
-                        yPos += fNorm.GetHeight(g) + 1;
-                    }
-                    if (customer != null)
-                    {
-                        string cName = customer.FullName;
-                        if (!string.IsNullOrEmpty(cName)) { g.DrawString("Cust:    " + cName, fNorm, bBlack, xLeft, yPos); yPos += fNorm.GetHeight(g) + 1; }
-                    }
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-
-                    // Column widths — total must not exceed printable width
-                    float colDesc = cW - 100; // description column
-                    float xDesc = xLeft;
-                    float xTax = xLeft + colDesc;
-
-                    // Draw items — clip descriptions at computable column width
-                    foreach (var item in tx.Items)
-                    {
-                        string taxCode = GetItemTaxCode(item);
-                        string desc = item.ProductName;
-                        // Clip text to fit within the description column using GDI metrics
-                        while (g.MeasureString(desc, fNorm).Width > colDesc - 4f && desc.Length > 1)
-                            desc = desc.Substring(0, desc.Length - 1);
-                        g.DrawString(desc, fNorm, bBlack, xDesc, yPos);
-                        yPos += fNorm.GetHeight(g) + 1;
-                        g.DrawString(item.Quantity.ToString("0.##") + "x @ " + item.UnitPrice.ToString("N2"),
-                            fSmall, bGray, xDesc + 4, yPos);
-                        yPos += 11f;
-                        g.DrawString(taxCode, fSmall, bGray, xTax, yPos - 11f);
-                        g.DrawString(item.LineTotal.ToString("N2"), fNorm, bBlack, xRight, yPos, sfR);
-                        if (item.DiscountAmount > 0)
-                        {
-                            g.DrawString("  Discount: (" + item.DiscountAmount.ToString("N2") + ")", fSmall, bGray, xLeft, yPos);
-                            yPos += 11f;
-                        }
-                    }
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-
-                    decimal subTotal = tx.TotalAmount - tx.TaxTotal;
-                    decimal grandTotal = tx.TotalAmount;
-                    g.DrawString("SUB TOTAL", fNorm, bGray, xLeft, yPos);
-                    g.DrawString(subTotal.ToString("N2"), fNorm, bGray, xRight, yPos, sfR);
-                    yPos += fNorm.GetHeight(g) + 2;
-                    g.DrawString("VAT", fNorm, bGray, xLeft, yPos);
-                    g.DrawString(tx.TaxTotal.ToString("N2"), fNorm, bGray, xRight, yPos, sfR);
-                    yPos += fNorm.GetHeight(g) + 2;
-                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
-                    g.DrawString("TOTAL", fTitle, bBlack, xLeft, yPos);
-                    g.DrawString(grandTotal.ToString("N2"), fTotal, bBlack, xRight, yPos, sfR);
-                    yPos += fTotal.GetHeight(g) + 2;
-                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
-                    g.DrawString(tx.TenderType ?? "CASH", fBold, bBlack, xLeft, yPos);
-                    g.DrawString(tx.AmountTendered.ToString("N2"), fBold, bBlack, xRight, yPos, sfR);
-                    yPos += fBold.GetHeight(g) + 2;
-                    if (tx.ChangeDue > 0) { g.DrawString("Change:", fNorm, bBlack, xLeft, yPos); g.DrawString(tx.ChangeDue.ToString("N2"), fNorm, bBlack, xRight, yPos, sfR); yPos += fNorm.GetHeight(g) + 2; }
-                    if (!string.IsNullOrEmpty(tx.MpesaReceiptNumber)) { g.DrawString("M-Pesa: " + tx.MpesaReceiptNumber, fNorm, bBlack, xLeft, yPos); yPos += fNorm.GetHeight(g) + 2; }
-                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
-                    g.DrawString("ITEMS NUMBER", fNorm, bBlack, xLeft, yPos);
-                    g.DrawString(tx.Items.Count.ToString(), fBold, bBlack, xRight, yPos, sfR);
-                    yPos += fNorm.GetHeight(g) + 2;
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-
-                    // VAT analysis table
-                    var taxGroupsB = tx.Items.GroupBy(i => GetItemTaxCode(i))
-                        .ToDictionary(grp2 => grp2.Key,
-                            grp2 => new { Taxable = grp2.Sum(i => i.LineTotal - i.TaxAmount),
-                                         Tax = grp2.Sum(i => i.TaxAmount) });
-                    // Header row
-                    float c1 = 55, c2 = 72; // column widths
-                    float cx1 = xLeft, cx2 = xLeft + c1, cx3 = xRight;
-                    g.DrawString("Rate", fBold, bBlack, cx1, yPos);
-                    g.DrawString("Taxable Amt", fBold, bBlack, cx2, yPos);
-                    g.DrawString("VAT", fBold, bBlack, cx3, yPos, sfR);
-                    yPos += fBold.GetHeight(g) + 1;
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 3;
-                    // Rate rows
-                    var rateRows = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
-                    foreach (string tc in rateRows)
-                    {
-                        if (taxGroupsB.TryGetValue(tc, out var tg))
-                        {
-                            g.DrawString(tc, fSmall, bBlack, cx1, yPos);
-                            g.DrawString(tg.Taxable.ToString("N2"), fSmall, bBlack, cx2, yPos);
-                            g.DrawString(tg.Tax.ToString("N2"), fSmall, bBlack, cx3, yPos, sfR);
-                        }
-                        else
-                        {
-                            g.DrawString(tc, fSmall, bBlack, cx1, yPos);
-                            g.DrawString("0.00", fSmall, bBlack, cx2, yPos);
-                            g.DrawString("0.00", fSmall, bBlack, cx3, yPos, sfR);
-                        }
-                        yPos += fSmall.GetHeight(g);
-                    }
-                    yPos += 3;
-                    g.DrawLine(pThick, xLeft, yPos, xRight, yPos); yPos += 5;
-                    g.DrawString("*** Thank You ***", fBold, bBlack, xMid, yPos, sfC);
-                    yPos += fBold.GetHeight(g) + 2;
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-
-                    // Loyalty section
-                    if (tx.LoyaltyPointsEarned > 0 || tx.LoyaltyPointsRedeemed > 0)
-                    {
-                        yPos += 8;
-                        g.DrawString("** LOYALTY POINTS **", fBold, bBlack, xMid, yPos, sfC);
-                        yPos += fBold.GetHeight(g) + 4;
-                        if (!string.IsNullOrEmpty(tx.CustomerName))
-                        {
-                            g.DrawString("Customer:", fNorm, bGray, xLeft, yPos);
-                            g.DrawString(tx.CustomerName, fNorm, bBlack, xRight, yPos, sfR);
-                            yPos += fNorm.GetHeight(g) + 2;
-                        }
-                        if (tx.LoyaltyPointsRedeemed > 0)
-                        {
-                            g.DrawString("Points redeemed:", fNorm, bGray, xLeft, yPos);
-                            g.DrawString($"-{tx.LoyaltyPointsRedeemed} pts", fNorm, bBlack, xRight, yPos, sfR);
-                            yPos += fNorm.GetHeight(g) + 1;
-                            g.DrawString("Discount applied:", fNorm, bGray, xLeft, yPos);
-                            g.DrawString($"KES {tx.LoyaltyDiscountApplied:N2}", fNorm, bBlack, xRight, yPos, sfR);
-                            yPos += fNorm.GetHeight(g) + 1;
-                        }
-                        if (tx.LoyaltyPointsEarned > 0)
-                        {
-                            g.DrawString("Points earned:", fNorm, bGray, xLeft, yPos);
-                            g.DrawString($"+{tx.LoyaltyPointsEarned} pts", fNorm, bBlack, xRight, yPos, sfR);
-                            yPos += fNorm.GetHeight(g) + 1;
-                        }
-                        g.DrawString("New balance:", fNorm, bGray, xLeft, yPos);
-                        g.DrawString($"{tx.LoyaltyPointsAfter} pts", fNorm, bBlack, xRight, yPos, sfR);
-                        yPos += fNorm.GetHeight(g) + 2;
-                        g.DrawLine(pThin, xLeft, yPos, xRight, yPos); yPos += 5;
-                    }
-
-                    // SCU section
-                    g.DrawString("SCU INFORMATION", fBold, bBlack, xMid, yPos, sfC);
-                    yPos += fBold.GetHeight(g) + 4;
-                    if (!string.IsNullOrEmpty(tx.EtimsQrCode))
-                    {
-                        if (!string.IsNullOrEmpty(tx.EtimsInvoiceNo))
-                        {
-                            g.DrawString($"Invoice No: {tx.EtimsInvoiceNo}", fMono, bGray, xLeft, yPos);
-                            yPos += 11;
-                        }
-                        if (!string.IsNullOrEmpty(tx.EtimsIntrlData))
-                        {
-                            var sig = tx.EtimsIntrlData;
-                            if (sig.Length > 8)
-                            {
-                                var sb2 = new StringBuilder();
-                                for (int i = 0; i < sig.Length; i += 4) { if (i > 0) sb2.Append("-"); sb2.Append(sig.AsSpan(i, Math.Min(4, sig.Length - i))); }
-                                g.DrawString("Internal Data:", fMono, bGray, xLeft, yPos);
-                                yPos += 11f;
-                                g.DrawString(sb2.ToString(), fMono, bBlack, xLeft, yPos);
-                                yPos += 11f;
-                            }
-                        }
-                        g.DrawString("Scan to verify at", fSmall, bGray, xMid, yPos, sfC);
-                        yPos += fSmall.GetHeight(g) + 1;
-                        g.DrawString("etims.kra.go.ke", fSmall, bGray, xMid, yPos, sfC);
-                        yPos += fSmall.GetHeight(g) + 4;
-                    }
-                    else
-                    {
-                        // Offline placeholder with tax data
-                        g.DrawString("⚠ Offline Mode", fSmall, bGray, xLeft, yPos);
-                        yPos += 11;
-                        g.DrawString("Receipt No:", fMono, bGray, xLeft, yPos);
-                        g.DrawString(tx.TransactionNumber, fMono, bBlack, xRight, yPos, sfR);
-                        yPos += 11;
-                        g.DrawString("Tax captured - will sync to KRA", fSmall, bGray, xLeft, yPos);
-                        yPos += 11;
-                    }
-
-                    // QR image
-                    if (qrBmpB != null)
-                    {
-                        float qrPx = Math.Min(180f, xRight - xLeft);
-                        float qrX = xLeft + (xRight - xLeft - qrPx) / 2f;
-                        g.DrawImage(qrBmpB, qrX, yPos, qrPx, qrPx);
-                        yPos += qrPx + 5;
-                    }
-                    else if (!string.IsNullOrEmpty(tx.EtimsQrCode))
-                    {
-                        g.DrawString("[Verify at etims.kra.go.ke]", fSmall, bBlack, xLeft, yPos);
-                        yPos += fSmall.GetHeight(g) + 5;
-                    }
-                    else
-                    {
-                        g.DrawString("N/I: Offline Sales", fSmall, bBlack, xLeft, yPos);
-                        yPos += fSmall.GetHeight(g) + 5;
-                    }
-
-                    yPos += 5;
-                    g.DrawLine(pThin, xLeft, yPos, xRight, yPos);
-                });
+                    context = fctx, fBiz = fBiz, fSub = fSub, fTitle = fTitle, fBold = fBold, fNorm = fNorm, fSmall = fSmall, fMono = fMono, fTotal = fTotal,
+                    sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmpB = qrBmpB
+                };
+                pd.PrintPage += page.OnPrintPage;
 
                 // Print directly - no preview window
                 try { pd.Print(); }
@@ -724,6 +505,17 @@ namespace TelsaBex.Services
                 fNorm.Dispose(); fSmall.Dispose(); fMono.Dispose(); fTotal.Dispose();
                 pThin.Dispose(); pThick.Dispose();
             }
+        }
+
+        // ---- ESC/POS text lines ----
+        private static void AsciiLine(string text, ref List<byte> bytes)
+        {
+            bytes.AddRange(Encoding.ASCII.GetBytes(text + "\n"));
+        }
+
+        private void RightAlignLine(string left, string right, ref List<byte> bytes)
+        {
+            AsciiLine(ColRight(left, right), ref bytes);
         }
 
         // ---- QR-only print from an image file ----

@@ -88,7 +88,7 @@ public class SyncService
 
             foreach (var tx in pending)
             {
-                var (success, cloudId, invoiceNo, cuNo, qrCode, internalData, error) =
+                var (success, cloudId, invoiceNo, cuNo, qrCode, scuId, intrlData) =
                     await _api.SyncTransactionAsync(tx);
 
                 if (success)
@@ -99,7 +99,7 @@ public class SyncService
 
                     if (!string.IsNullOrEmpty(invoiceNo))
                     {
-                        _db.UpdateEtimsStatus(tx.OfflineId, "FISCALIZED", invoiceNo, cuNo, qrCode, internalData, "");
+                        _db.UpdateEtimsStatus(tx.OfflineId, "FISCALIZED", invoiceNo, cuNo, qrCode, scuId, intrlData);
                         fiscalizedCount++;
                         OnEtimsUpdate?.Invoke(tx.OfflineId, invoiceNo, cuNo, qrCode);
                         progress?.Report($"  ✅ Fiscalized: Invoice #{invoiceNo}");
@@ -191,7 +191,7 @@ public class SyncService
             var pending = _db.GetPendingTransactions();
             foreach (var tx in pending)
             {
-                var (success, cloudId, invoiceNo, cuNo, qrCode, internalData, error) = await _api.SyncTransactionAsync(tx);
+                var (success, cloudId, invoiceNo, cuNo, qrCode, scuId, intrlData) = await _api.SyncTransactionAsync(tx);
 
                 if (success)
                 {
@@ -200,7 +200,7 @@ public class SyncService
 
                     if (!string.IsNullOrEmpty(invoiceNo))
                     {
-                        _db.UpdateEtimsStatus(tx.OfflineId, "FISCALIZED", invoiceNo, cuNo, qrCode, internalData, "");
+                        _db.UpdateEtimsStatus(tx.OfflineId, "FISCALIZED", invoiceNo, cuNo, qrCode, scuId, intrlData);
                         OnEtimsUpdate?.Invoke(tx.OfflineId, invoiceNo, cuNo, qrCode);
                     }
                 }

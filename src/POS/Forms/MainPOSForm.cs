@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using TelsaBex.Models;
 using TelsaBex.Helpers;
-using TelsaBex.Database;
 using TelsaBex.Services;
 using System.Timers;
 using Microsoft.Data.Sqlite;
@@ -25,6 +24,10 @@ namespace TelsaBex.Forms
         // ── State ─────────────────────────────────────────────────
         private List<CartItem> _cart = new();
         private List<Button>   _locationButtons = new();
+        private List<(Panel,int)> fkPanels = new();
+        private (string,string,int)[] fkeyDefs = new (string,string,int)[0];
+        private Dictionary<int,string> shiftFkeyDefs = new();
+        private string? _currentTxnId => _cart.Count > 0 ? "cart" : null; // a sale is in progress
 
         // ── Controls ──────────────────────────────────────────────
         private Panel          pnlLocations  = new();
@@ -57,7 +60,9 @@ namespace TelsaBex.Forms
             MinimumSize = new System.Drawing.Size(1024, 600);
             ScreenScale.Initialize(this);
             FormClosing += MainPOSForm_FormClosing;
-            Shown += async (s, e) => await CheckAbandonedCartAsync();
+            Shown += async (s, e) => await RestoreUnsavedSaleAsync();
+            KeyDown += OnShiftKeyDown;
+            KeyUp += OnShiftKeyUp;
 
             // Trial banner
             if (licenseInfo?.Type == SolroVia.Licensing.LicenseType.Trial && licenseInfo.IsValid)

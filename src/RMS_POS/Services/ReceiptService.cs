@@ -11,9 +11,9 @@ namespace TelsaBex.Services;
 public partial class ReceiptService
 {
     // Page renderer for the graphics receipt.
-    private sealed partial class hc
+    private sealed partial class FiscalReceiptPage
     {
-        internal void buu(object s, PrintPageEventArgs e)
+        internal void OnPrintPage(object s, PrintPageEventArgs e)
         {
             hd a = default;
             a.g = e.Graphics!;
@@ -22,34 +22,34 @@ public partial class ReceiptService
             a.y = 10f;
 
             // ── Header ─────────────────────────────────────────────────────
-            DrawCentered(but.settings.BusinessName ?? "RMS Plus", fBiz, null, ref a);
-            if (!string.IsNullOrEmpty(but.settings.BusinessAddress))
-                DrawCentered(but.settings.BusinessAddress, fSub, new SolidBrush(cGray), ref a);
-            if (!string.IsNullOrEmpty(but.settings.BusinessKraPin))
-                DrawCentered("PIN: " + but.settings.BusinessKraPin, fSmall, new SolidBrush(cGray), ref a);
+            DrawCentered(context.settings.BusinessName ?? "RMS Plus", fBiz, null, ref a);
+            if (!string.IsNullOrEmpty(context.settings.BusinessAddress))
+                DrawCentered(context.settings.BusinessAddress, fSub, new SolidBrush(cGray), ref a);
+            if (!string.IsNullOrEmpty(context.settings.BusinessKraPin))
+                DrawCentered("PIN: " + context.settings.BusinessKraPin, fSmall, new SolidBrush(cGray), ref a);
             aam(3f, ref a);
             DrawRule(pThick, ref a);
             DrawCentered("TAX INVOICE", fTitle, null, ref a);
             DrawRule(pThick, ref a);
             aam(2f, ref a);
 
-            var buyerPin = but.customer != null && !string.IsNullOrEmpty(but.customer.KraPin)
-                ? but.customer.KraPin
-                : but.tx.CustomerKraPin ?? "";
+            var buyerPin = context.customer != null && !string.IsNullOrEmpty(context.customer.KraPin)
+                ? context.customer.KraPin
+                : context.tx.CustomerKraPin ?? "";
             if (!string.IsNullOrEmpty(buyerPin))
                 DrawRow("Buyer PIN:", buyerPin, fSmall, fNorm, ref a);
-            DrawRow("Date:", but.tx.TransactionDate.ToString("dd MMM yyyy  HH:mm:ss"), fSmall, fNorm, ref a);
-            DrawRow("Cashier:", but.cashier?.FullName ?? but.cashier?.Username ?? "", fSmall, fNorm, ref a);
-            DrawRow("Receipt:", but.tx.TransactionNumber, fSmall, fBold, ref a);
-            if (but.customer != null && !string.IsNullOrEmpty(but.customer.FullName))
-                DrawRow("Customer:", but.customer.FullName, fSmall, fNorm, ref a);
+            DrawRow("Date:", context.tx.TransactionDate.ToString("dd MMM yyyy  HH:mm:ss"), fSmall, fNorm, ref a);
+            DrawRow("Cashier:", context.cashier?.FullName ?? context.cashier?.Username ?? "", fSmall, fNorm, ref a);
+            DrawRow("Receipt:", context.tx.TransactionNumber, fSmall, fBold, ref a);
+            if (context.customer != null && !string.IsNullOrEmpty(context.customer.FullName))
+                DrawRow("Customer:", context.customer.FullName, fSmall, fNorm, ref a);
             aam(2f, ref a);
             DrawRule(pThin, ref a);
 
             // ── Items ──────────────────────────────────────────────────────
-            foreach (TransactionItem item in but.tx.Items)
+            foreach (TransactionItem item in context.tx.Items)
             {
-                string taxCode = but.bup.GetItemTaxCode(item);
+                string taxCode = context.service.GetItemTaxCode(item);
                 var name = item.ProductName.Length > 24 ? item.ProductName.Substring(0, 24) : item.ProductName;
                 aal(name, fBold, new SolidBrush(cBlack), sfL, xL, a.y, w * 0.75f, ref a);
                 aal(taxCode, fSmall, new SolidBrush(cGray), sfR, xL, a.y, w, ref a);
@@ -69,25 +69,25 @@ public partial class ReceiptService
             DrawRule(pThin, ref a);
 
             // ── Totals ─────────────────────────────────────────────────────
-            decimal subTotal = but.tx.TotalAmount - but.tx.TaxTotal;
+            decimal subTotal = context.tx.TotalAmount - context.tx.TaxTotal;
             DrawRow("Sub Total:", $"{subTotal:N2}", fNorm, fNorm, ref a);
-            DrawRow("VAT:", $"{but.tx.TaxTotal:N2}", fNorm, fNorm, ref a);
+            DrawRow("VAT:", $"{context.tx.TaxTotal:N2}", fNorm, fNorm, ref a);
             aam(2f, ref a);
             a.g.FillRectangle(new SolidBrush(Color.FromArgb(230, 230, 230)), xL - 2f, a.y - 1f, w + 4f, fTotal.GetHeight(a.g) + 6f);
             aal("TOTAL", fTotal, new SolidBrush(cBlack), sfL, xL, a.y, w, ref a);
-            aal(but.tx.TotalAmount.ToString("N2"), fTotal, new SolidBrush(cBlack), sfR, xL, a.y, w, ref a);
+            aal(context.tx.TotalAmount.ToString("N2"), fTotal, new SolidBrush(cBlack), sfR, xL, a.y, w, ref a);
             a.y += fTotal.GetHeight(a.g) + 6f;
             aam(3f, ref a);
             DrawRule(pThin, ref a);
 
             // ── Payment ────────────────────────────────────────────────────
-            if (!string.IsNullOrEmpty(but.tx.TenderType))
-                DrawRow(but.tx.TenderType + ":", $"{but.tx.AmountTendered:N2}", fBold, fBold, ref a);
-            if (but.tx.ChangeDue > 0m)
-                DrawRow("Change:", $"{but.tx.ChangeDue:N2}", fNorm, fNorm, ref a);
-            if (!string.IsNullOrEmpty(but.tx.MpesaReceiptNumber))
-                DrawRow("M-Pesa Ref:", but.tx.MpesaReceiptNumber, fSmall, fSmall, ref a);
-            DrawRow("Items:", but.tx.Items.Count.ToString(), fSmall, fSmall, ref a);
+            if (!string.IsNullOrEmpty(context.tx.TenderType))
+                DrawRow(context.tx.TenderType + ":", $"{context.tx.AmountTendered:N2}", fBold, fBold, ref a);
+            if (context.tx.ChangeDue > 0m)
+                DrawRow("Change:", $"{context.tx.ChangeDue:N2}", fNorm, fNorm, ref a);
+            if (!string.IsNullOrEmpty(context.tx.MpesaReceiptNumber))
+                DrawRow("M-Pesa Ref:", context.tx.MpesaReceiptNumber, fSmall, fSmall, ref a);
+            DrawRow("Items:", context.tx.Items.Count.ToString(), fSmall, fSmall, ref a);
             aam(2f, ref a);
 
             // ── VAT summary table ──────────────────────────────────────────
@@ -104,8 +104,8 @@ public partial class ReceiptService
             a.g.DrawString("VAT", fSmall, Brushes.White, new RectangleF(colVat, a.y + 2f, xR - colVat, rowH), sfR);
             a.y += rowH;
 
-            var byCode = but.tx.Items
-                .GroupBy<TransactionItem, string>(but.bus)
+            var byCode = context.tx.Items
+                .GroupBy<TransactionItem, string>(context.taxLabelSelector)
                 .ToDictionary(gg => gg.Key,
                     gg => (gg.Sum(i => i.LineTotal - i.TaxAmount), gg.Sum(i => i.TaxAmount)));
 
@@ -143,47 +143,47 @@ public partial class ReceiptService
             DrawRule(pThick, ref a);
 
             // ── Loyalty ────────────────────────────────────────────────────
-            if (but.tx.LoyaltyPointsEarned > 0 || but.tx.LoyaltyPointsRedeemed > 0)
+            if (context.tx.LoyaltyPointsEarned > 0 || context.tx.LoyaltyPointsRedeemed > 0)
             {
                 aam(4f, ref a);
                 DrawCentered("** LOYALTY POINTS **", fBold, null, ref a);
                 DrawRule(pThin, ref a);
-                if (!string.IsNullOrEmpty(but.tx.CustomerName))
-                    DrawRow("Customer:", but.tx.CustomerName, fSmall, fSmall, ref a);
-                if (but.tx.LoyaltyPointsRedeemed > 0)
+                if (!string.IsNullOrEmpty(context.tx.CustomerName))
+                    DrawRow("Customer:", context.tx.CustomerName, fSmall, fSmall, ref a);
+                if (context.tx.LoyaltyPointsRedeemed > 0)
                 {
-                    DrawRow("Points redeemed:", $"-{but.tx.LoyaltyPointsRedeemed} pts", fSmall, fSmall, ref a);
-                    DrawRow("Discount applied:", $"KES {but.tx.LoyaltyDiscountApplied:N2}", fSmall, fSmall, ref a);
+                    DrawRow("Points redeemed:", $"-{context.tx.LoyaltyPointsRedeemed} pts", fSmall, fSmall, ref a);
+                    DrawRow("Discount applied:", $"KES {context.tx.LoyaltyDiscountApplied:N2}", fSmall, fSmall, ref a);
                 }
-                if (but.tx.LoyaltyPointsEarned > 0)
-                    DrawRow("Points earned:", $"+{but.tx.LoyaltyPointsEarned} pts", fSmall, fBold, ref a);
-                DrawRow("New balance:", $"{but.tx.LoyaltyPointsAfter} pts", fSmall, fBold, ref a);
+                if (context.tx.LoyaltyPointsEarned > 0)
+                    DrawRow("Points earned:", $"+{context.tx.LoyaltyPointsEarned} pts", fSmall, fBold, ref a);
+                DrawRow("New balance:", $"{context.tx.LoyaltyPointsAfter} pts", fSmall, fBold, ref a);
                 DrawRule(pThin, ref a);
                 aam(4f, ref a);
             }
 
             // ── Fiscal (SCU) information ───────────────────────────────────
-            if (!string.IsNullOrEmpty(but.tx.EtimsInvoiceNo))
+            if (!string.IsNullOrEmpty(context.tx.EtimsInvoiceNo))
             {
                 aam(4f, ref a);
                 DrawCentered("SCU INFORMATION", fBold, null, ref a);
                 DrawRule(pThin, ref a);
                 aam(2f, ref a);
-                DrawRow("Date:", but.tx.TransactionDate.ToString("dd/MM/yyyy"), fSmall, fSmall, ref a);
-                DrawRow("Time:", but.tx.TransactionDate.ToString("HH:mm:ss"), fSmall, fSmall, ref a);
+                DrawRow("Date:", context.tx.TransactionDate.ToString("dd/MM/yyyy"), fSmall, fSmall, ref a);
+                DrawRow("Time:", context.tx.TransactionDate.ToString("HH:mm:ss"), fSmall, fSmall, ref a);
 
-                string scuId = !string.IsNullOrEmpty(but.tx.EtimsScuId) ? but.tx.EtimsScuId
-                    : !string.IsNullOrEmpty(but.settings.EtimsScuId) ? but.settings.EtimsScuId
-                    : "KRACU" + but.tx.EtimsCuNo;
+                string scuId = !string.IsNullOrEmpty(context.tx.EtimsScuId) ? context.tx.EtimsScuId
+                    : !string.IsNullOrEmpty(context.settings.EtimsScuId) ? context.settings.EtimsScuId
+                    : "KRACU" + context.tx.EtimsCuNo;
                 DrawRow("SCU ID:", scuId, fSmall, fSmall, ref a);
                 aal("CU INVOICE NO:", fSmall, new SolidBrush(cGray), sfL, xL, a.y, w, ref a);
                 a.y += fSmall.GetHeight(a.g) + 1f;
-                DrawLeft(scuId + "/" + but.tx.EtimsInvoiceNo, fBold, null, ref a);
+                DrawLeft(scuId + "/" + context.tx.EtimsInvoiceNo, fBold, null, ref a);
                 aam(2f, ref a);
 
-                if (!string.IsNullOrEmpty(but.tx.EtimsQrCode))
+                if (!string.IsNullOrEmpty(context.tx.EtimsQrCode))
                 {
-                    string intrlData = !string.IsNullOrEmpty(but.tx.EtimsIntrlData) ? but.tx.EtimsIntrlData : "";
+                    string intrlData = !string.IsNullOrEmpty(context.tx.EtimsIntrlData) ? context.tx.EtimsIntrlData : "";
                     if (intrlData.Length > 8)
                     {
                         var grouped = new StringBuilder();
@@ -198,9 +198,9 @@ public partial class ReceiptService
                     if (intrlData.Length >= 16)
                     {
                         string signature = "";
-                        if (!string.IsNullOrEmpty(but.tx.EtimsQrCode) && but.tx.EtimsQrCode.Contains("Data="))
+                        if (!string.IsNullOrEmpty(context.tx.EtimsQrCode) && context.tx.EtimsQrCode.Contains("Data="))
                         {
-                            signature = but.tx.EtimsQrCode.Substring(but.tx.EtimsQrCode.IndexOf("Data=") + 5);
+                            signature = context.tx.EtimsQrCode.Substring(context.tx.EtimsQrCode.IndexOf("Data=") + 5);
                             if (signature.Contains("&"))
                                 signature = signature.Substring(0, signature.IndexOf("&"));
                             signature = signature.Length >= 16 ? signature.Substring(signature.Length - 16) : "";
@@ -224,7 +224,7 @@ public partial class ReceiptService
                 if (qrBmpB != null)
                 {
                     aam(6f, ref a);
-                    if (!string.IsNullOrEmpty(but.tx.EtimsQrCode))
+                    if (!string.IsNullOrEmpty(context.tx.EtimsQrCode))
                         DrawCentered("Scan to verify at etims.kra.go.ke", fSmall, new SolidBrush(cGray), ref a);
                     else
                         DrawCentered("Scan for offline tax receipt", fSmall, new SolidBrush(Color.FromArgb(180, 90, 0)), ref a);
@@ -255,12 +255,24 @@ public partial class ReceiptService
                 }
                 aam(2f, ref a);
                 DrawCentered("eTIMS: Pending Fiscalization", fSmall, new SolidBrush(Color.FromArgb(180, 60, 0)), ref a);
-                DrawCentered(but.tx.TransactionNumber, fNorm, null, ref a);
+                DrawCentered(context.tx.TransactionNumber, fNorm, null, ref a);
             }
 
             aam(8f, ref a);
             DrawRule(pThick, ref a);
             a.y += 16f;
+        }
+
+        // Vertical gap.
+        internal void aam(float h, ref hd a)
+        {
+            a.y += h;
+        }
+
+        // Text in a box at (x, y); y is left unchanged.
+        internal void aal(string t, Font f, Brush br, StringFormat sf, float x, float y, float width, ref hd a)
+        {
+            a.g.DrawString(t, f, br, new RectangleF(x, y, width, f.GetHeight(a.g) + 2f), sf);
         }
 
         // Centered text across the printable width.

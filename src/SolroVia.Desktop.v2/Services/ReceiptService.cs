@@ -295,6 +295,8 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
             pd.Print();
         }
 
+        private static string PadRight(string s, int n) => n > s.Length ? s.PadRight(n) : s;
+
         /// <summary>
         /// Detect the thermal receipt printer name (POS, thermal etc.)
         /// </summary>

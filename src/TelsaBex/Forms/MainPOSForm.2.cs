@@ -462,107 +462,12 @@ namespace TelsaBex.Forms
             RefreshCart();
         }
 
-        private async void CompleteTransactionSplit(List<SplitPayment> payments, decimal changeDue,
+        private void CompleteTransactionSplit(List<SplitPayment> payments, decimal changeDue,
             int loyaltyPtsRedeemed = 0, decimal loyaltyDiscApplied = 0m, int loyaltyCustId = 0,
             string loyaltyCustName = "", bool includedPotential = false, int potentialPtsEarned = 0)
         {
-            try
-            {
-                var tx = new Models.Transaction
-                {
-                    OfflineId = $"TX-{DateTime.Now:yyyyMMddHHmmssfff}-{_settings.RegisterId}",
-                    BranchId = _settings.BranchId,
-                    LocationId = _selectedLocation?.Id ?? 0,
-                    RegisterId = _settings.RegisterId,
-                    CashierId = Program.Auth.CurrentUser?.Id ?? 0,
-                    TransactionDate = DateTime.Now,
-                    TotalAmount = _cart.Sum(c => c.IsReturn ? -c.LineTotal : c.LineTotal),
-                    TotalTax = _cart.Sum(c => c.IsReturn ? -c.TaxAmount : c.TaxAmount),
-                    TotalDiscount = _cart.Sum(c => c.IsReturn ? -c.DiscountAmount : c.DiscountAmount),
-                    TenderType = payments.Select(p => p.TenderType).Aggregate((a, b) => a + "+" + b),
-                    PaidAmount = payments.Sum(p => p.Amount),
-                    ChangeAmount = changeDue,
-                    CustomerId = _selectedCustomer?.Id ?? 0,
-                    CustomerName = _selectedCustomer?.Name ?? "",
-                    CustomerKraPin = _selectedCustomer?.KraPin ?? "",
-                    IsReturn = _cart.Any(c => c.IsReturn),
-                    OriginalTransactionNumber = _returnOriginalTxNumber ?? "",
-                    Status = "COMPLETED",
-                    SyncStatus = "PENDING",
-                    CreatedOffline = !Program.Api.IsOnline,
-                    LoyaltyCustomerId = loyaltyCustId,
-                    LoyaltyCustomerName = loyaltyCustName,
-                    LoyaltyPointsRedeemed = loyaltyPtsRedeemed,
-                    LoyaltyDiscountAmount = loyaltyDiscApplied,
-                    LoyaltyPointsEarned = 0,
-                    LoyaltyPointsPotential = includedPotential ? potentialPtsEarned : 0,
-                    Items = _cart.Select(c => new TransactionItem
-                    {
-                        ProductId = c.ProductId,
-                        ProductName = c.Name,
-                        Sku = c.Sku,
-                        Quantity = c.IsReturn ? -c.Quantity : c.Quantity,
-                        UnitPrice = c.UnitPrice,
-                        TaxRate = c.TaxRate,
-                        EtimsTaxCode = c.EtimsTaxCode,
-                        LineTotal = c.IsReturn ? -c.LineTotal : c.LineTotal,
-                        DiscountAmount = c.IsReturn ? -c.DiscountAmount : c.DiscountAmount
-                    }).ToList()
-                };
-
-                // Save offline first
-                Program.Database.SaveTransaction(tx);
-
-                // Generate transaction number
-                tx.TransactionNumber = tx.IsReturn 
-                    ? $"RTN-{DateTime.Now:yyyyMMddHHmmss}" 
-                    : $"REC-{DateTime.Now:yyyyMMddHHmmss}";
-
-                // Try API — no fallback to offline if it fails
-                if (Program.Api.IsOnline)
-                {
-                    try
-                    {
-                        var (success, txNo, invoiceNo, cuNo, qr, rcptNo, rcptQr) = await Program.Api.SyncTransactionAsync(tx);
-                        if (success && !string.IsNullOrEmpty(txNo) && txNo != "Synced")
-                        {
-                            Program.Database.MarkTransactionSynced(tx.OfflineId, txNo);
-                            tx.TransactionNumber = txNo;
-                            tx.EtimsInvoiceNo = invoiceNo;
-                            tx.EtimsCuNo = cuNo;
-                            tx.EtimsQrCode = qr;
-                            tx.EtimsReceiptNo = rcptNo;
-                            tx.EtimsReceiptQrCode = rcptQr;
-
-                            // Print our own formatted receipt (KRA compilation rule on tax invoices)
-                            tx.CashierName = Program.Auth.CurrentUser?.DisplayName ?? "";
-                            PrintReceipt(tx);
-                        }
-                        else
-                        {
-                            var msg = string.IsNullOrEmpty(txNo) ? "Cloud is syncing. Please try again in a few seconds." : "Sync already in progress.";
-                            MessageBox.Show(msg, "Sync Busy", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBox.Show($"Sync failed: {ex.Message}\n\nTransaction saved but not synced.", "Sync Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    }
-                }
-                else
-                {
-                    MessageBox.Show("No internet connection.\nTransaction saved locally.", "Offline", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
-
-                _cart.Clear();
-                _selectedCustomer = null;
-                _returnOriginalTxNumber = null;
-                RefreshCart();
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show($"Transaction error: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
+            ProcessPaymentAsync(payments, loyaltyDiscApplied, loyaltyCustName, loyaltyCustId,
+                loyaltyPtsRedeemed, changeDue, potentialPtsEarned);
         }
 
         private void MainForm_KeyDown(object? sender, KeyEventArgs e)

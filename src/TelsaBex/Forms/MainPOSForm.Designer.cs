@@ -25,8 +25,8 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         menuTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,190));
         var menuLeft=Mp("Sales",ContentAlignment.MiddleCenter,true);
         var menuAdmin=Mp("Admin",ContentAlignment.MiddleCenter,true);
-        menuAdmin.Click+=(s,e)=>ShowAdmin();
-        foreach (Control ctl in menuAdmin.Controls) ctl.Click+=(s,e)=>ShowAdmin();
+        menuAdmin.Click+=(s,e)=>ShowAdminMenu();
+        foreach (Control ctl in menuAdmin.Controls) ctl.Click+=(s,e)=>ShowAdminMenu();
         var locInfo=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=barGray,Margin=new System.Windows.Forms.Padding(0)};
 
         lblDiscInfo=(Label)Mp("Discount: 0.00%",ContentAlignment.MiddleLeft,false).Controls[0];
@@ -46,6 +46,21 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wQ));
         rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wP));rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wE));
         Label RcpH(string t,ContentAlignment a)=>new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=Color.White,Font=new Font("Segoe UI",11,System.Drawing.FontStyle.Bold),TextAlign=a,Padding=new System.Windows.Forms.Padding(10,0,12,0)};
+        Control Mp(string t,ContentAlignment a,bool bold)
+        {
+            var p=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=barGray,Margin=new System.Windows.Forms.Padding(0),Padding=new System.Windows.Forms.Padding(1)};
+            p.Paint+=(s,pe)=>{using var pen=new Pen(barBorder);pe.Graphics.DrawRectangle(pen,0,0,p.Width-1,p.Height-1);};
+            p.Controls.Add(new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Fill,TextAlign=a,ForeColor=Color.FromArgb(40,40,40),Font=new Font("Segoe UI",9,bold?FontStyle.Bold:FontStyle.Regular),Padding=new System.Windows.Forms.Padding(6,0,6,0)});
+            return p;
+        }
+        Control Sc(string cap,out Label v)
+        {
+            var p=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=blueTotal,Margin=new System.Windows.Forms.Padding(2)};
+            v=new Label{Text="Ksh0.00",Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=blueText,Font=new Font("Segoe UI",22,FontStyle.Bold),TextAlign=ContentAlignment.MiddleRight,Padding=new System.Windows.Forms.Padding(0,0,12,0)};
+            p.Controls.Add(v);
+            p.Controls.Add(new Label{Text=cap,Dock=System.Windows.Forms.DockStyle.Top,Height=24,ForeColor=blueText,Font=new Font("Segoe UI",10,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft,Padding=new System.Windows.Forms.Padding(10,0,0,0)});
+            return p;
+        }
         rhr.Controls.Add(RcpH("Description",ContentAlignment.MiddleLeft),0,0);
         rhr.Controls.Add(RcpH("Quantity",ContentAlignment.MiddleRight),1,0);
         rhr.Controls.Add(RcpH("Price",ContentAlignment.MiddleRight),2,0);
@@ -83,7 +98,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Color.FromArgb(52,152,219),ForeColor=Color.White,FlatStyle=FlatStyle.Flat,
             Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(0)};
         btnReceiptList.FlatAppearance.BorderSize=0;
-        btnReceiptList.Click+=(s,e)=>{var f=new Forms.ReceiptsListForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();RouteFocus();};
+        btnReceiptList.Click+=(s,e)=>{var f=new Forms.ReportsForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();RouteFocus();};
         searchRow.Controls.Add(txtSearch,0,0);searchRow.Controls.Add(btnReceiptList,1,0);
         searchPanel.Controls.Add(searchRow);
 
@@ -111,6 +126,12 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         pnlTotals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,55));
         pnlTotals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,45));
         pnlTotals.RowStyles.Add(new RowStyle(SizeType.Percent,100));
+        void CRow(int row,string cap,ref Label v,Color c)
+        {
+            pnlTotals.Controls.Add(new Label{Text=cap,Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=c,Font=new Font("Segoe UI",9),TextAlign=ContentAlignment.MiddleLeft},0,row);
+            v=new Label{Text="KES 0.00",Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=c,Font=new Font("Segoe UI",9,FontStyle.Bold),TextAlign=ContentAlignment.MiddleRight};
+            pnlTotals.Controls.Add(v,1,row);
+        }
 
         lblSubtotalVal=new Label();lblVatVal=new Label();
         CRow(0,"Discount:",ref lblDiscountVal,Color.FromArgb(84,110,145));
@@ -138,7 +159,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             Text="+ Customer",Dock=System.Windows.Forms.DockStyle.Fill,Font=new Font("Segoe UI",8),
             BackColor=Color.FromArgb(84,110,145),ForeColor=Color.White,FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand};
         btnAddCust.FlatAppearance.BorderSize=0;
-        btnAddCust.Click+=(s,e)=>{ var f=new Forms.CustomersForm();f.ShowDialog();if(f.SelectedCustomer!=null) SelectCustomer(); };
+        btnAddCust.Click+=(s,e)=>{ SelectCustomer(); };
         custRow.Controls.Add(lblCustInfo,0,0);custRow.Controls.Add(btnAddCust,1,0);
         var custRegBar=new Panel{Dock=System.Windows.Forms.DockStyle.Bottom,Height=26,BackColor=Color.FromArgb(26,35,47)};
         lblRegInfo=new Label{Text=(_settings.RegisterName.Length>0?_settings.RegisterName:"Register 1")+"  •  "+_settings.BranchName,Dock=System.Windows.Forms.DockStyle.Left,AutoSize=true,ForeColor=Color.FromArgb(200,200,200),Font=new Font("Segoe UI",8),Padding=new System.Windows.Forms.Padding(8,5,0,0)};
@@ -177,7 +198,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         dgvCart.ColumnHeadersHeight=30;dgvCart.EnableHeadersVisualStyles=false;dgvCart.RowTemplate.Height=30;
         dgvCart.AlternatingRowsDefaultCellStyle.BackColor=Color.FromArgb(245,248,251);
         dgvCart.CellEndEdit+=DgvCart_CellEndEdit; dgvCart.CellClick+=DgvCart_CellClick;
-        dgvCart.KeyDown+=(s,e)=>{ if(e.KeyCode==System.Windows.Forms.Keys.F2){e.Handled=true;e.SuppressKeyPress=true;var f=new Forms.ProductsForm();if(f.ShowDialog()==System.Windows.Forms.DialogResult.OK&&f.SelectedProduct!=null)AddToCart(f.SelectedProduct);} };
+        dgvCart.KeyDown+=(s,e)=>{ if(e.KeyCode==System.Windows.Forms.Keys.F2){e.Handled=true;e.SuppressKeyPress=true;ShowProductBrowser(null);} };
         var pnlEmpty=new Panel{Name="pnlEmpty",Dock=System.Windows.Forms.DockStyle.Fill,BackColor=Color.White};
         var lblEmpty=new Label{Text="🛒\r\n\r\nTransaction is empty.\r\nSelect a location and press F2 to browse products.",Font=new Font("Segoe UI",11),ForeColor=Color.FromArgb(189,195,199),Dock=System.Windows.Forms.DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter};
         pnlEmpty.Controls.Add(lblEmpty);
@@ -199,12 +220,12 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         for(int c=0;c<6;c++)fkeyTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,16.666666f));
         for(int r=0;r<2;r++)fkeyTable.RowStyles.Add(new RowStyle(SizeType.Percent,50f));
         // Base F1-F12, and shift extensions F10/F11
-        var fkeyDefs=new[]{("F1","Help",1),("F2","Products",2),("F3","Hold",3),("F4","Recall",4),
+        fkeyDefs=new[]{("F1","Help",1),("F2","Products",2),("F3","Hold",3),("F4","Recall",4),
             ("F5","Close Shift",5),("F6","Disc",6),("F7","Cust",7),("F8","Return",8),
             ("F9","Logout",9),("F10","Drawer",10),("F11","Suspend",11),("F12","Total",12)};
-        var shiftFkeyDefs=new Dictionary<int,string>{{10,"Quote"},{11,"Layaway"}};
+        shiftFkeyDefs=new Dictionary<int,string>{{10,"Quote"},{11,"Layaway"}};
         bool shiftActive=false;
-        var fkPanels=new List<(Panel,int)>();
+        fkPanels=new List<(Panel,int)>();
         foreach(var (_,desc,fnum)  in fkeyDefs)
         {
             var fText=desc;var fNum=fnum;
@@ -258,10 +279,10 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         var userStLbl=new Label{Text="👤 "+Program.Auth.CurrentUser?.Username,Font=new Font("Segoe UI",8),ForeColor=Color.FromArgb(127,140,141),Dock=System.Windows.Forms.DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter};
         var btnUnsynced=new Button{Name="btnUnsynced",Text="↺  Sync",Font=new Font("Segoe UI",8,FontStyle.Bold),ForeColor=Color.FromArgb(243,156,18),BackColor=Color.FromArgb(40,50,60),FlatStyle=FlatStyle.Flat,Dock=System.Windows.Forms.DockStyle.Fill,Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(2,3,2,3)};
         btnUnsynced.FlatAppearance.BorderColor=Color.FromArgb(243,156,18);btnUnsynced.FlatAppearance.BorderSize=1;
-        btnUnsynced.Click+=delegate{ try{new Forms.PendingPosForm().ShowDialog();ReportPosVolume();}catch{} };
+        btnUnsynced.Click+=async delegate{ try{await SyncAndShowUnsyncedAsync(btnUnsynced);ReportPosVolume();}catch{} };
         var btnConfig=new Button{Text="⚙",Font=new Font("Segoe UI",11),ForeColor=Color.FromArgb(127,140,141),BackColor=Color.Transparent,FlatStyle=FlatStyle.Flat,Dock=System.Windows.Forms.DockStyle.Fill,Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(2,2,2,2)};
         btnConfig.FlatAppearance.BorderSize=0;
-        btnConfig.Click+=BtnConfig_Click;
+        btnConfig.Click+=OnSettingsClick;
 
         stLayout.Controls.Add(lblStatusTx,0,0);
         stLayout.Controls.Add(lblStatusOnline,1,0);
@@ -281,6 +302,6 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         Controls.Add(menuBar);
 
         tmrClock=new System.Windows.Forms.Timer{Interval=1000}; tmrClock.Tick+=(s,e)=>lblStatusTime.Text=DateTime.Now.ToString("dd-MMM-yy  HH:mm:ss"); tmrClock.Start();
-        tmrStatus=new System.Windows.Forms.Timer{Interval=20000};tmrStatus.Tick+=(s,e)=>{UpdateStatusBar();RefreshCustBar();}; tmrStatus.Tick+=(s,e)=> ReportPosVolume(); tmrStatus.Start();
+        tmrStatus=new System.Windows.Forms.Timer{Interval=20000};tmrStatus.Tick+=(s,e)=>{_=UpdateOnlineStatus();RefreshCustBar();}; tmrStatus.Tick+=(s,e)=> ReportPosVolume(); tmrStatus.Start();
     }
 }

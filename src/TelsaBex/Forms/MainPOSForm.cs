@@ -108,7 +108,7 @@ namespace TelsaBex.Forms
                     g.FillEllipse(new SolidBrush(dot), 7, 10, 8, 8);
                     // Location name
                     string displayName = loc_.LocationName.Length > 14
-                        ? loc_.LocationName[..14] + "…" : loc_.LocationName;
+                        ? loc_.LocationName.Substring(0, 14) + "…" : loc_.LocationName;
                     g.DrawString(displayName, new Font("Segoe UI", 8F, FontStyle.Bold), new SolidBrush(bg),
                         new RectangleF(20, 6, b.Width - 24, 22),
                         new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center });

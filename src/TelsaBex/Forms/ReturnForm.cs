@@ -182,7 +182,7 @@ public class ReturnForm : Form
                 .OrderByDescending(t => t.TransactionDate)
                 .ToList();
             if (!string.IsNullOrWhiteSpace(filter))
-                txns = txns.Where(t => t.TransactionNumber.Contains(filter, StringComparison.OrdinalIgnoreCase)
+                txns = txns.Where(t => t.TransactionNumber.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0
                                     || t.TotalAmount.ToString("N2").Contains(filter)).ToList();
 
             var returnsByOriginal = Program.Database.GetAllTransactions(500)
@@ -198,8 +198,8 @@ public class ReturnForm : Form
                     var creditedQty = new Dictionary<int, decimal>();
                     foreach (var rtn in returns)
                         foreach (var ri in rtn.Items)
-                            creditedQty[ri.ProductId] = creditedQty.GetValueOrDefault(ri.ProductId) + ri.Quantity;
-                    cnStatus = trx.Items.Any(oi => oi.Quantity - creditedQty.GetValueOrDefault(oi.ProductId) > 0)
+                            creditedQty[ri.ProductId] = (creditedQty.TryGetValue(ri.ProductId, out var cq) ? cq : 0) + ri.Quantity;
+                    cnStatus = trx.Items.Any(oi => oi.Quantity - (creditedQty.TryGetValue(oi.ProductId, out var oq) ? oq : 0) > 0)
                         ? "PARTIAL" : "FULL";
                 }
 

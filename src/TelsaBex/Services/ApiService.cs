@@ -10,7 +10,7 @@ namespace TelsaBex.Services
     public class ApiService
     {
         private readonly HttpClient _http;
-        private const string MpesaGatewayUrl = "https://payments-gateway.example";
+        private static readonly string MpesaGatewayUrl = Environment.GetEnvironmentVariable("TELSABEX_MPESA_URL") ?? "https://payments-gateway.example";
         private string _baseUrl = "http://203.0.113.10:5000";
         private string _token = "";
         private string _cachedUsername = "";
@@ -495,7 +495,7 @@ namespace TelsaBex.Services
             }
         }
 
-        public async Task<(bool Queued, bool Fiscalized, string InvoiceNo, string CuNo, string QrCode)> GetTransactionFiscalStatus(string transactionNumber)
+        public async Task<(bool queued, bool fiscalized, string invoiceNo, string cuNo, string qrCode)> GetTransactionFiscalStatus(string transactionNumber)
         {
             try
             {
@@ -607,7 +607,7 @@ namespace TelsaBex.Services
         }
 
         // ===== eTIMS CREDIT NOTE (full result) =====
-        public async Task<(bool Success, string CreditNoteNo, string InvoiceNo, string CuNo, string QrCode, string ScuId, string IntrlData, string Error)>
+        public async Task<(bool success, string creditNoteNo, string invoiceNo, string cuNo, string qrCode, string scuId, string intrlData, string error)>
             CreateCreditNoteAsync(string originalTxNumber, string returnTxNumber,
             List<(string SupplierCode, decimal Qty, decimal Amount, string ReasonCode)> items,
             string paymentMode = "01")
@@ -1328,7 +1328,7 @@ namespace TelsaBex.Services
                 MediaTypeHeaderValue? contentType = null;
                 if (request.Content != null)
                 {
-                    bodyBytes   = await request.Content.ReadAsByteArrayAsync(cancellationToken);
+                    bodyBytes   = await request.Content.ReadAsByteArrayAsync();
                     contentType = request.Content.Headers.ContentType;
                 }
 

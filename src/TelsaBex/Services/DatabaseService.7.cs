@@ -43,6 +43,7 @@ namespace TelsaBex.Services
                 EtimsStatus = r.etims_status ?? "",
                 EtimsInvoiceNo = r.etims_invoice_no ?? "",
                 EtimsCuNo = r.etims_cu_no ?? "",
+                EtimsScuId = r.etims_scu_id ?? "",
                 EtimsQrCode = r.etims_qr_code ?? "",
                 EtimsIntrlData = r.etims_intrl_data ?? "",
                 Items = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<TransactionItem>>(r.items_json ?? "[]") ?? new System.Collections.Generic.List<TransactionItem>()

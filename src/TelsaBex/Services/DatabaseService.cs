@@ -6,10 +6,11 @@ using Microsoft.Data.Sqlite;
 
 namespace TelsaBex.Services
 {
-    public class DatabaseService
+    public partial class DatabaseService
     {
         private readonly string _dbPath;
         private readonly string _connectionString;
+        private readonly bool _isFirstRun;
 
         public DatabaseService()
         {
@@ -17,6 +18,7 @@ namespace TelsaBex.Services
             Directory.CreateDirectory(appData);
             _dbPath = Path.Combine(appData, "solrovia_local.db");
             _connectionString = $"Data Source={_dbPath}";
+            _isFirstRun = !File.Exists(_dbPath);
             InitializeDatabase();
 
             // ── Always-run migrations: add any columns added after a DB was first created ──
@@ -99,6 +101,9 @@ namespace TelsaBex.Services
             }
         }
 
+        // True for the whole process that created the database file
+        public bool IsFirstRun() => _isFirstRun;
+
         private SqliteConnection GetConnection()
         {
             var conn = new SqliteConnection(_connectionString);
@@ -124,9 +129,6 @@ namespace TelsaBex.Services
                     is_active INTEGER DEFAULT 1,
                     last_updated TEXT
                 )");
-
-            // Run migrations immediately after users table creation
-            RunMigrations(conn);
 
             // Products Table
             conn.Execute(@"
@@ -305,6 +307,9 @@ namespace TelsaBex.Services
                     cloud_id         INTEGER NOT NULL DEFAULT 0,
                     sync_status      TEXT NOT NULL DEFAULT 'PENDING'
                 )");
+
+            // Run migrations once every table exists
+            RunMigrations(conn);
         }
 
         // Inventory quantities are managed locally; the POS deducts per sale.
@@ -316,6 +321,12 @@ namespace TelsaBex.Services
                 INSERT OR REPLACE INTO inventory (product_id, location_id, branch_id, quantity_on_hand, last_updated)
                 VALUES (@productId, @locationId, @branchId, @qty, @updated)",
                 new { productId, locationId, branchId, qty, updated = DateTime.Now.ToString("O") });
+        }
+
+        public void ClearInventory()
+        {
+            using var conn = GetConnection();
+            conn.Execute("DELETE FROM inventory");
         }
 
         /// <summary>Deduct sold quantity from local inventory (no network call).</summary>

@@ -11,6 +11,14 @@ public partial class ReceiptService
     // ─── A4 QUOTATION PAGE ───────────────────────────────────────────────────
     private sealed partial class QuotationPage
     {
+        public QuoteRecord quote;
+        public AppSettings settings;
+        public string cashierName;
+        public Font fBizName, fBizSub, fDocTitle, fSection, fNorm, fBold, fSmall, fTotLbl, fGrandTot;
+        public SolidBrush brNavy, brNavySub, brGold, brWhite, brAlt, brLabel, brDark, brRed;
+        public Pen pNavy, pBorder, pGold;
+        public StringFormat sfL, sfR, sfC;
+
         internal void OnPrintPage(object sender, PrintPageEventArgs e)
         {
             var g = e.Graphics!;
