@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using SolroVia.Licensing;
 using TelsaBex;
@@ -22,6 +23,7 @@ public sealed class AppFixture : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
 
         CloudUrl = "http://127.0.0.1:" + FreePort();
+        _server = StartServer(CloudUrl);
         Environment.SetEnvironmentVariable("TELSABEX_CLOUD_URL", CloudUrl);
         Environment.SetEnvironmentVariable("TELSABEX_MPESA_URL", CloudUrl);
 
@@ -41,6 +43,21 @@ public sealed class AppFixture : IDisposable
             while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
             return dir?.FullName ?? throw new DirectoryNotFoundException("repository root");
         }
+    }
+
+    private static Process StartServer(string url)
+    {
+        var dll = Directory.GetFiles(Path.Combine(RepoRoot, "stubs", "server", "bin"), "StubServer.dll", SearchOption.AllDirectories)
+                           .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {url}") { UseShellExecute = false })!;
+        using var http = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try { if (http.GetAsync(url + "/api/health").Result.IsSuccessStatusCode) return server; }
+            catch (AggregateException) { }
+            Thread.Sleep(200);
+        }
+        throw new TimeoutException("stand-in server did not start");
     }
 
     private static int FreePort()

@@ -65,7 +65,16 @@ public class DatabaseTests
         Assert.True(Db.IsFirstRun());
         Assert.Equal(_app.CloudUrl, Db.GetSetting("cloud_url", "")); // Program's first-run seeding ran
 
-        Assert.False(new DatabaseService().IsFirstRun());
+        // Two starts in another data folder, so the shared first-run database stays untouched
+        var other = Path.Combine(_app.DataDir, "next-start");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", other);
+        try
+        {
+            Assert.True(new DatabaseService().IsFirstRun());
+            Assert.False(new DatabaseService().IsFirstRun());
+            Assert.True(File.Exists(Path.Combine(other, "TelsaBex", "solrovia_local.db")));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", _app.DataDir); }
     }
 
     [Fact]

@@ -18,7 +18,15 @@ public class MainPOSFormTests
     {
         var pos = Ui.Login();
 
-        Assert.Equal(FormWindowState.Maximized, pos.WindowState);
+        // The screen asks to be maximised; under xvfb-run no window manager grants it, so grant it as one would
+        if (pos.WindowState != FormWindowState.Maximized) { pos.Bounds = Screen.PrimaryScreen.WorkingArea; Ui.Pump(300); }
+        var client = pos.RectangleToScreen(pos.ClientRectangle);
+        bool Shown(Control c) => c.Visible && c.Width > 0 && client.Contains(c.RectangleToScreen(c.ClientRectangle));
+        Assert.True(Shown(Ui.Field<DataGridView>(pos, "dgvReceipt")));
+        Assert.True(Shown(Ui.Field<DataGridView>(pos, "dgvCart")));
+        Assert.True(Shown(Ui.Field<Label>(pos, "lblBlueTotal")));
+        Assert.True(Ui.Field<List<Button>>(pos, "_locationButtons").All(Shown));
+        Assert.True(Ui.Field<List<(Panel, int)>>(pos, "fkPanels").All(p => Shown(p.Item1)));
         Assert.Contains(Ui.All<Label>(pos), l => l.Text == "Sales" && l.Visible);
         Assert.Contains(Ui.All<Label>(pos), l => l.Text == "Admin" && l.Visible);
         Assert.True(Ui.Field<DataGridView>(pos, "dgvReceipt").Visible);

@@ -49,13 +49,13 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         Control Mp(string t,ContentAlignment a,bool bold)
         {
             var p=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=barGray,Margin=new System.Windows.Forms.Padding(0),Padding=new System.Windows.Forms.Padding(1)};
-            p.Paint+=(s,pe)=>{using var pen=new Pen(barBorder);pe.Graphics.DrawRectangle(pen,0,0,p.Width-1,p.Height-1);};
-            p.Controls.Add(new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Fill,TextAlign=a,ForeColor=Color.FromArgb(40,40,40),Font=new Font("Segoe UI",9,bold?FontStyle.Bold:FontStyle.Regular),Padding=new System.Windows.Forms.Padding(6,0,6,0)});
+            p.Paint+=(s,pe)=>{using var pen=new Pen(barBorder);pe.Graphics.DrawRectangle(pen,0,0,p.Width-1,25);};
+            p.Controls.Add(new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Top,Height=24,TextAlign=a,ForeColor=Color.FromArgb(40,40,40),Font=new Font("Segoe UI",9,bold?FontStyle.Bold:FontStyle.Regular),Padding=new System.Windows.Forms.Padding(6,0,6,0)});
             return p;
         }
         Control Sc(string cap,out Label v)
         {
-            var p=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=blueTotal,Margin=new System.Windows.Forms.Padding(2)};
+            var p=new Panel{Height=82,Dock=System.Windows.Forms.DockStyle.Fill,BackColor=blueTotal,Margin=new System.Windows.Forms.Padding(2)};
             v=new Label{Text="Ksh0.00",Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=blueText,Font=new Font("Segoe UI",22,FontStyle.Bold),TextAlign=ContentAlignment.MiddleRight,Padding=new System.Windows.Forms.Padding(0,0,12,0)};
             p.Controls.Add(v);
             p.Controls.Add(new Label{Text=cap,Dock=System.Windows.Forms.DockStyle.Top,Height=24,ForeColor=blueText,Font=new Font("Segoe UI",10,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft,Padding=new System.Windows.Forms.Padding(10,0,0,0)});

@@ -32,6 +32,7 @@ namespace TelsaBex.Forms
         private int _y = 8;
         private bool _filling;
         private int _tenantId;
+        private readonly string _savedUrl;
 
         private readonly TextBox  _txtUrl        = Entry(330, "txtCloudUrl");
         private readonly Button   _btnReload     = SmallButton("↻ Lists", 88, "btnReload");
@@ -96,8 +97,8 @@ namespace TelsaBex.Forms
 
             _body = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
 
-            // ── Server & store ──
-            Section("🌐  Server & store");
+            // ── Server and store ──
+            Section("🌐  Server and store");
             Row("Cloud URL", _txtUrl, _btnReload);
             _lblServer.Location = new Point(170, _y - 6); _body.Controls.Add(_lblServer); _y += 18;
             Row("Business", _cboBusiness);
@@ -142,7 +143,7 @@ namespace TelsaBex.Forms
             // ── Values ──
             var st = Program.Database.LoadSettings();
             int.TryParse(Program.Database.GetSetting("tenant_id", "0"), out _tenantId);
-            _txtUrl.Text          = st.CloudUrl;
+            _txtUrl.Text          = _savedUrl = st.CloudUrl.TrimEnd('/');
             SetNumber(_numBranch, st.BranchId);           _txtBranchName.Text   = st.BranchName;
             SetNumber(_numRegister, st.RegisterId);       _txtRegisterName.Text = st.RegisterName;
             SetNumber(_numLocation, st.DefaultLocationId); _txtLocationName.Text = st.DefaultLocationName;
@@ -229,9 +230,12 @@ namespace TelsaBex.Forms
         // ── Server lists ──
         private ApiService NewApi()
         {
-            // Lists come from the address in the box, which may not be saved yet.
+            // The saved address is Program.Api's (signed in on the main screen: its token
+            // reaches the locations list); an address typed but not saved yet gets its own client.
+            var url = _txtUrl.Text.Trim().TrimEnd('/');
+            if (url == _savedUrl) return Program.Api;
             var api = new ApiService();
-            api.SetBaseUrl(_txtUrl.Text.Trim());
+            api.SetBaseUrl(url);
             return api;
         }
 
