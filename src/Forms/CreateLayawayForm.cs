@@ -114,7 +114,7 @@ public class CreateLayawayForm : Form
         { tb.BorderStyle = BorderStyle.FixedSingle; tb.Location = new Point(x, y); tb.Width = w; }
 
         // ── Customer and deposit ───────────────────────────────────────────
-        var form = new Panel { Dock = DockStyle.Top, Height = 160, BackColor = Bg };
+        var form = new Panel { Dock = DockStyle.Top, Height = 136, BackColor = Bg };
         form.Controls.Add(new Label { Text = "CUSTOMER", AutoSize = true, Font = new Font("Segoe UI",7.5f,FontStyle.Bold),
             ForeColor = Slate, Location = new Point(0,0) });
         form.Controls.Add(Lbl("Name *", 0, 18));          Box(txtName, 0, 34, 260);

@@ -309,7 +309,7 @@ public class LayawayForm : Form
     //  DATA
     // ══════════════════════════════════════════════════════════
 
-    private async Task LoadAsync(string? selectNumber = null)
+    private async Task LoadAsync()
     {
         lblCount.Text = "Loading…";
         if (!await Program.Api.CheckOnlineAsync())
@@ -322,7 +322,7 @@ public class LayawayForm : Form
         }
         _all = await Program.Api.GetLayawaysAsync("ACTIVE");
         lblNone.Text = "← Select a layaway from the list";
-        BindGrid(selectNumber);
+        BindGrid();
     }
 
     private void BindGrid(string? selectNumber = null)

@@ -270,7 +270,7 @@ namespace TelsaBex.Forms
                 // Cash sales go into the physical till — record the take in the register balance.
                 decimal cashIn = payments
                     .Where(p => p.TenderType == "CASH")
-                    .Sum(p => p.Amount);
+                    .Sum(p => p.Amount) - changeDue;   // the change goes back out of the till
                 if (cashIn > 0)
                 {
                     var addTill = Program.Database.GetRegisterState();

@@ -23,6 +23,15 @@ public class DatabaseTests
 
     private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
+    // An online login's preload (another test class may have run one) replaces the seeded admin with the server's
+    // users, as it does in the field; give the users table back its fresh-install state (the next preload refills it).
+    private void UsersAsOnAFreshInstall()
+    {
+        if (Db.GetUserByUsername("admin") != null) return;
+        Db.ClearUsers();
+        Db.SeedDefaultAdmin();
+    }
+
     private Transaction SaveTx(string sync = "SYNCED", bool isReturn = false)
     {
         var tx = new Transaction
@@ -39,6 +48,7 @@ public class DatabaseTests
     [Fact]
     public async Task FirstStart_SeedsAdmin_WhoLogsInOfflineWithAdminPassword()
     {
+        UsersAsOnAFreshInstall();
         var admin = Db.GetUserByUsername("admin");
         Assert.NotNull(admin);
         Assert.Equal("SUPER_ADMIN", admin!.Role);
@@ -80,6 +90,7 @@ public class DatabaseTests
     [Fact]
     public void GetManagerUser_AdminPassesTheUsernameAndPasswordDialog()
     {
+        UsersAsOnAFreshInstall();
         using var form = new ManagerAuthForm("a discount");
         form.Show();
         var boxes = All(form).OfType<TextBox>().ToList();
@@ -93,6 +104,7 @@ public class DatabaseTests
     [Fact]
     public void GetManagerPasswordHashes_AdminPassesThePasswordOnlyDialog()
     {
+        UsersAsOnAFreshInstall();
         using var form = new ManagerPasswordForm("Settings");
         form.Show();
         All(form).OfType<TextBox>().Single().Text = "admin";
@@ -182,12 +194,12 @@ public class DatabaseTests
     [Fact]
     public void ClearInventory_DropsAllStock()
     {
-        Db.UpsertProduct(new Product { Id = 9101, Sku = "UNGA-2KG", Name = "Unga 2kg", Price = 210 });
+        Db.UpsertProduct(new Product { Id = 9101, Sku = "DBT-9101", Name = "Unga 2kg", Price = 210 });
         Db.UpsertInventory(9101, 1, 10, 12);
-        Assert.Equal(12m, Db.SearchProducts("UNGA-2KG").Single().StockQty);
+        Assert.Equal(12m, Db.SearchProducts("DBT-9101").Single().StockQty);
 
         Db.ClearInventory();
-        Assert.Equal(0m, Db.SearchProducts("UNGA-2KG").Single().StockQty);
+        Assert.Equal(0m, Db.SearchProducts("DBT-9101").Single().StockQty);
     }
 
     [Fact]
@@ -198,11 +210,11 @@ public class DatabaseTests
         {
             QuoteNumber = number, CustomerName = "Baraka Hardware", TotalAmount = 580, CreatedAt = DateTime.Now.AddDays(-20),
             ValidUntil = DateTime.Today.AddDays(-5),
-            Items = { new QuoteLineItem { ProductId = 9101, ProductName = "Unga 2kg", Sku = "UNGA-2KG", Quantity = 2, UnitPrice = 290, LineTotal = 580 } }
+            Items = { new QuoteLineItem { ProductId = 9101, ProductName = "Unga 2kg", Sku = "DBT-9101", Quantity = 2, UnitPrice = 290, LineTotal = 580 } }
         });
 
         var quote = Db.GetQuotes(search: number).Single();
         Assert.Equal("EXPIRED", quote.StatusDisplay);
-        Assert.Equal("UNGA-2KG", quote.Items.Single().Sku);
+        Assert.Equal("DBT-9101", quote.Items.Single().Sku);
     }
 }

@@ -3,105 +3,141 @@ using TelsaBex.Models;
 
 namespace TelsaBex.Tests;
 
-// Layaway (⇧F11): the calls CreateLayawayForm and LayawayForm make, through Program's services,
-// against the stand-in server. One test per step: create with a deposit, list, pay, collect.
+// Layaway (⇧F11, issue 10): CreateLayawayForm and LayawayForm worked through their buttons, as Program creates
+// them, against the stand-in server. One test per step: create with a deposit, list, pay, collect.
+// A print failure would show a "Print Warning" box, which Ui.Run fails on.
 [Collection("App")]
-public class LayawayTests : IAsyncLifetime
+public class LayawayTests
 {
     public LayawayTests(AppFixture app) { }
 
-    public async Task InitializeAsync()
+    // Logged in online as the login screen does (Ui.Run logs out when it ends), then the call.
+    private static T Online<T>(Func<Task<T>> call) => Task.Run(async () =>
     {
         Assert.True(await Program.Api.CheckOnlineAsync(), "stand-in server not reachable");
-        if (Program.Auth.CurrentUser == null)
-            Assert.True((await Program.Auth.LoginAsync("cashier", "Demo123")).Success);
-    }
+        Assert.True((await Program.Auth.LoginAsync("cashier", "Demo123")).Success);
+        return await call();
+    }).Result;
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    private static void Login() => Online(() => Task.FromResult(true));
 
-    private static readonly List<CartItem> Cart = new()
+    private static List<CartItem> Cart() => new()
     {
         new CartItem { ProductId = 104, Sku = "OIL-1L",   Name = "Cooking Oil 1L",  Quantity = 2, UnitPrice = 350, TaxRate = 16 },
         new CartItem { ProductId = 103, Sku = "UNGA-2KG", Name = "Maize Flour 2kg", Quantity = 1, UnitPrice = 210 },
     }; // total 910
 
-    // The body CreateLayawayForm.SaveAsync sends.
-    private static async Task<LayawayRecord> CreateAsync(decimal deposit)
+    // Through the create form as MainPOSForm.OpenLayawayForm opens it.
+    private static LayawayRecord Create(decimal deposit)
     {
-        var settings = Program.Database.LoadSettings();
-        var (ok, number, error) = await Program.Api.CreateLayawayAsync(new
+        string name = "Wanjiru " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Login();
+        DialogResult result = DialogResult.None;
+        Ui.Run(() =>
         {
-            customer_name = "Wanjiru Kamau", customer_phone = "0712345678",
-            total_amount = Cart.Sum(i => i.LineTotal), deposit_amount = deposit, tender_type = "CASH", reference = "",
-            due_date = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd"), notes = "test",
-            branch_id = settings.BranchId, register_id = settings.RegisterId,
-            cashier_id = Program.Auth.CurrentUser!.Id, cashier_name = Program.Auth.CurrentUser.FullName,
-            items = Cart.Select(i => new { product_id = i.ProductId, product_name = i.Name, sku = i.Sku,
-                quantity = i.Quantity, unit_price = i.UnitPrice, line_total = i.LineTotal }).ToList()
+            Ui.On<CreateLayawayForm>(f =>
+            {
+                Ui.Field<TextBox>(f, "txtName").Text    = name;
+                Ui.Field<TextBox>(f, "txtPhone").Text   = "0712345678";
+                Ui.Field<TextBox>(f, "txtDeposit").Text = deposit.ToString();
+                Ui.Click(f, "Create Layaway");
+            });
+            using var form = new CreateLayawayForm(Cart());
+            result = form.ShowDialog();
         });
-        Assert.True(ok, error);
-        return (await Program.Api.GetLayawayAsync(number))!;
+        Assert.Equal(DialogResult.OK, result);
+        return Online(() => Program.Api.GetLayawaysAsync("ACTIVE")).Single(l => l.CustomerName == name);
     }
 
-    private static void Print(LayawayRecord lw) =>
-        Program.Receipt.PrintLayawayReceipt(lw, Program.Database.LoadSettings(), Program.Auth.CurrentUser!.FullName);
+    // Opens the list and works the given layaway's detail.
+    private static void OnListed(string number, Action<LayawayForm, Func<DataGridViewRow?>> act)
+    {
+        Login();
+        Ui.Run(() =>
+        {
+            var form = new LayawayForm();
+            form.Show();
+            var grid = Ui.Field<DataGridView>(form, "dgv");
+            DataGridViewRow? Row() => grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.Tag as LayawayRecord)?.LayawayNumber == number);
+            Ui.Until(() => Row() != null, "the layaway in the list");
+            Ui.Select(grid, Row()!.Index);
+            act(form, Row);
+        });
+    }
+
+    private static LayawayRecord Get(string number) => Online(() => Program.Api.GetLayawayAsync(number))!;
 
     [Fact]
-    public async Task Cart_becomes_a_layaway_with_a_deposit_and_prints()
+    public void CartBecomesALayawayWithADepositAndPrints()
     {
-        using (var form = new CreateLayawayForm(Cart)) form.CreateControl();
+        var lw = Create(300);
 
-        var lw = await CreateAsync(300);
-
-        Assert.NotEqual("", lw.LayawayNumber);
-        Assert.Equal("ACTIVE", lw.Status);
         Assert.Equal(910m, lw.TotalAmount);
         Assert.Equal(300m, lw.AmountPaid);
         Assert.Equal(610m, lw.Balance);
-        Assert.Equal(2, lw.Items.Count);
-        Print(lw);
+        Assert.Equal(new[] { "Cooking Oil 1L", "Maize Flour 2kg" }, lw.Items.Select(i => i.ProductName));
     }
 
     [Fact]
-    public async Task Active_list_shows_it_with_its_balance()
+    public void ListShowsItWithItsBalance()
     {
-        using (var form = new LayawayForm()) form.CreateControl();
-        var lw = await CreateAsync(100);
-
-        var listed = (await Program.Api.GetLayawaysAsync("ACTIVE")).Single(l => l.LayawayNumber == lw.LayawayNumber);
-
-        Assert.Equal(810m, listed.Balance);
-        Assert.Equal("Wanjiru Kamau", listed.CustomerName);
+        var lw = Create(100);
+        OnListed(lw.LayawayNumber, (form, row) =>
+        {
+            Assert.Equal(810m.ToString("N2"), row()!.Cells[2].Value);
+            Assert.Contains("Balance " + 810m.ToString("N2"), Ui.Field<Label>(form, "lblAmounts").Text);
+        });
     }
 
     [Fact]
-    public async Task Payment_lowers_the_balance_and_prints()
+    public void PaymentLowersTheBalanceAndPrints()
     {
-        var lw = await CreateAsync(100);
-
-        var (ok, error, updated) = await Program.Api.AddLayawayPaymentAsync(lw.Id, 500, "MPESA", "QK12AB34CD");
-
-        Assert.True(ok, error);
-        Assert.Equal(310m, updated.Balance);
-        Assert.Equal(600m, updated.AmountPaid);
-        Assert.Contains(updated.Payments, p => p.Amount == 500 && p.TenderType == "MPESA");
-        Print(updated);
+        var lw = Create(100);
+        OnListed(lw.LayawayNumber, (form, row) =>
+        {
+            Ui.Field<TextBox>(form, "txtAmount").Text = "500";
+            Ui.Click(form, "Take Payment");
+            Ui.Until(() => Ui.Field<Label>(form, "lblAmounts").Text.Contains("Balance " + 310m.ToString("N2")), "the lower balance");
+        });
+        Assert.Equal(310m, Get(lw.LayawayNumber).Balance);
     }
 
     [Fact]
-    public async Task Collected_at_zero_balance()
+    public void CollectedAtZeroBalance()
     {
-        var lw = await CreateAsync(100);
-        var (paid, error, updated) = await Program.Api.AddLayawayPaymentAsync(lw.Id, lw.Balance, "CASH", "");
-        Assert.True(paid, error);
-        Assert.Equal(0m, updated.Balance);
-        Assert.Contains(await Program.Api.GetLayawaysAsync("ACTIVE"), l => l.LayawayNumber == lw.LayawayNumber);
+        var lw = Create(100);
+        OnListed(lw.LayawayNumber, (form, row) =>
+        {
+            Assert.False(Ui.Field<Button>(form, "btnCollect").Enabled);
+            Ui.Click(form, "Take Payment");   // the amount box holds the balance
+            Ui.Until(() => Ui.Field<Button>(form, "btnCollect").Enabled, "Collect to be enabled at zero balance");
+            Assert.False(Ui.Field<Button>(form, "btnPay").Enabled);
 
-        var (ok, err) = await Program.Api.MarkLayawayCollectedAsync(lw.Id);
+            Ui.OnMessage("Collect Layaway", "Yes");
+            Ui.Click(form, "Collect");
+            Ui.Until(() => row() == null, "the layaway to leave the list");
+        });
+        Assert.Equal("COLLECTED", Get(lw.LayawayNumber).Status);
+    }
 
-        Assert.True(ok, err);
-        Assert.DoesNotContain(await Program.Api.GetLayawaysAsync("ACTIVE"), l => l.LayawayNumber == lw.LayawayNumber);
-        Assert.Equal("COLLECTED", (await Program.Api.GetLayawayAsync(lw.LayawayNumber))!.Status);
-        Print(updated);
+    [Fact]
+    public void OfflineTheFormsSaySo()
+    {
+        Program.Api.SetBaseUrl("http://127.0.0.1:9");   // nothing listens there
+        try
+        {
+            Ui.Run(() =>
+            {
+                var create = new CreateLayawayForm(Cart());
+                create.Show();
+                Ui.Until(() => !Ui.Field<Button>(create, "btnSave").Enabled, "Create to be disabled");
+                Assert.True(Ui.Field<Label>(create, "lblOffline").Visible);
+
+                var list = new LayawayForm();
+                list.Show();
+                Ui.Until(() => Ui.Field<Label>(list, "lblNone").Text.Contains("Offline"), "the list to say offline");
+            });
+        }
+        finally { Program.Api.SetBaseUrl(Program.Database.LoadSettings().CloudUrl); }
     }
 }

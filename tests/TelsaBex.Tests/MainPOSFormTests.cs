@@ -328,16 +328,18 @@ internal static class Ui
 
     public const string Manager = "manager", ManagerPassword = "Manager123";
 
-    /// <summary>Runs a test body on its own UI thread; fails on an unanswered dialog or an answer never asked for.</summary>
+    private static Control? _ui;
+
+    /// <summary>Runs a test body on the UI thread (one for the whole run, pumping messages as the program's main
+    /// thread does); fails on a dialog nobody answered or an answer whose dialog never opened.</summary>
     public static void Run(Action body)
     {
+        StartUiThread();
         Exception? error = null;
-        var thread = new Thread(() =>
+        var done = new ManualResetEventSlim();
+        _ui!.BeginInvoke(new Action(() =>
         {
             Answers.Clear(); Unexpected.Clear(); Waiting.Clear(); Answered.Clear();
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => Tick();
-            timer.Start();
             try
             {
                 body();
@@ -349,14 +351,35 @@ internal static class Ui
             catch (Exception ex) { error = Unexpected.Count > 0 ? new Exception("unexpected dialogs: " + string.Join(" | ", Unexpected), ex) : ex; }
             finally
             {
-                timer.Stop();
                 CloseAll();
+                done.Set();
             }
-        });
+        }));
+        if (!done.Wait(TimeSpan.FromMinutes(4))) throw new TimeoutException("the test did not finish on the UI thread");
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    private static void StartUiThread()
+    {
+        if (_ui != null) return;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            _ui = new Control();
+            _ui.CreateControl();
+            // Mono posts every await continuation to one static control, made on whichever thread touched
+            // WindowsFormsSynchronizationContext first; make it this thread's, as on the program's main thread.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, _ui);
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) => Tick();
+            timer.Start();
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true, Name = "UI" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromMinutes(4))) throw new TimeoutException("the test's UI thread did not finish");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        ready.Wait();
     }
 
     private static void Tick()
@@ -371,7 +394,11 @@ internal static class Ui
             {
                 a.Done = true;
                 Answered.Add(f);
-                f.BeginInvoke(new Action(() => a.Act(f)));
+                f.BeginInvoke(new Action(() =>
+                {
+                    try { a.Act(f); }
+                    catch (Exception ex) { Unexpected.Add($"answering {a.What}: {ex.Message}"); f.DialogResult = DialogResult.Cancel; }
+                }));
                 continue;
             }
             if (!f.Modal) continue;
@@ -497,7 +524,8 @@ internal static class Ui
         On<OpenRegisterForm>(f => { All<TextBox>(f).Single().Text = openingFloat.ToString("0.00"); Click(f, "Open Register"); }, optional: true);
         optional.Add(Answers[Answers.Count - 1]);
         Field<Button>(login, "btnLogin").PerformClick();
-        Until(() => Open<MainPOSForm>().Any(f => f.Visible && !before.Contains(f)), "the sale screen after login", 90);
+        Until(() => Open<MainPOSForm>().Any(f => f.Visible && !before.Contains(f)), "the sale screen after login (login says '"
+              + Field<Label>(login, "lblStatus").Text + "'; open: " + string.Join(", ", Open<Form>().Select(f => f.GetType().Name + (f.Visible ? "" : "(hidden)"))) + ")", 90);
         foreach (var a in optional) Answers.Remove(a);
         var pos = Open<MainPOSForm>().First(f => !before.Contains(f));
         Pump(800);                                   // Shown: crash recovery, cart, register balance

@@ -197,6 +197,7 @@ namespace TelsaBex.Forms
             // Enter — search by barcode exact or add first result
             if (e.KeyCode == Keys.Enter)
             {
+                _searchTimer?.Stop(); // Enter supersedes the pending type-ahead search
                 var code = txtSearch.Text.Trim();
                 if (string.IsNullOrEmpty(code))
                 {

@@ -38,6 +38,13 @@ namespace TelsaBex.Services
             }
         }
 
+        // An offline login keeps the credentials, so the retry handler can log in once the server is back
+        public void SetCredentials(string username, string password)
+        {
+            _cachedUsername = username;
+            _cachedPassword = password;
+        }
+
         public void ClearToken()
         {
             SetToken("");

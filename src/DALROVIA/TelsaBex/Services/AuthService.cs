@@ -50,6 +50,7 @@ namespace TelsaBex.Services
                 return new LoginResult { Success = false, Message = "Account is inactive.", IsOffline = true };
 
             CurrentUser = user;
+            _api.SetCredentials(username, password);
             return new LoginResult { Success = true, Message = "Logged in offline.", User = user, IsOffline = true };
         }
 
