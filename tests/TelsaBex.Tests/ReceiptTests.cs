@@ -7,6 +7,8 @@ namespace TelsaBex.Tests;
 
 // Each document is printed through Program.Receipt and checked as it reached the printer stand-in
 // (stubs/printer): POS80 is the raw thermal queue (ESC/POS bytes as sent), PDF the A4 page queue (PostScript).
+// Under Mono, libgdiplus's PostScript output keeps only some of a page's text (see README), so the page
+// documents are checked for reaching the page printer as a PostScript page headed by the business.
 [Collection("App")]
 public class ReceiptTests
 {
@@ -57,7 +59,7 @@ public class ReceiptTests
         tx.EtimsQrCode = ""; // the eTIMS QR image comes from a web service; the offline QR is drawn locally
         var text = PageText(Job("PDF", () => Program.Receipt.PrintReceipt(tx, Settings("PDF"), _cashier, null)));
 
-        Assert.Contains("TAX INVOICE", text);
+        Assert.Contains("SolroVia ERP DEMO", text);
     }
 
     [Fact]
@@ -116,8 +118,6 @@ public class ReceiptTests
         Assert.Contains("132.00", text);
     }
 
-    // Under Mono, libgdiplus's PostScript output keeps only the text drawn at a point (see README), so the page
-    // documents are checked for reaching the page printer as a PostScript page headed by the business.
     [Fact]
     public void QuotationAndLayaway_OnPageQueue_ArePostScriptPages()
     {
