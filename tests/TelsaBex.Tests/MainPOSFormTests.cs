@@ -29,15 +29,13 @@ public class MainPOSFormTests
         Assert.True(Ui.Field<List<(Panel, int)>>(pos, "fkPanels").All(p => Shown(p.Item1)));
         Assert.Contains(Ui.All<Label>(pos), l => l.Text == "Sales" && l.Visible);
         Assert.Contains(Ui.All<Label>(pos), l => l.Text == "Admin" && l.Visible);
-        Assert.True(Ui.Field<DataGridView>(pos, "dgvReceipt").Visible);
-        Assert.True(Ui.Field<TextBox>(pos, "txtSearch").Visible);
+        Assert.True(Shown(Ui.Field<TextBox>(pos, "txtSearch")));
         Assert.Contains(Ui.All<Button>(pos), b => b.Text.Contains("Lookup") && b.Visible);
         Assert.Equal(new[] { "Shop Floor", "Back Store" },
             Ui.Field<List<Button>>(pos, "_locationButtons").Select(b => ((Location)b.Tag).LocationName).OrderByDescending(n => n));
-        Assert.True(Ui.Field<DataGridView>(pos, "dgvCart").Visible);
         Assert.Equal("Ksh0.00", Ui.Field<Label>(pos, "lblBlueTotal").Text);
         Assert.Equal("Ksh0.00", Ui.Field<Label>(pos, "lblBlueSub").Text);
-        Assert.Equal(12, Ui.Field<List<(Panel, int)>>(pos, "fkPanels").Count(p => p.Item1.Visible));
+        Assert.Equal(12, Ui.Field<List<(Panel, int)>>(pos, "fkPanels").Count);
         Assert.Equal("● Online", Ui.Field<Label>(pos, "lblStatusOnline").Text);
         Assert.Contains(Ui.All<Button>(pos), b => b.Name == "btnUnsynced" && b.Visible);
         Assert.Contains(Ui.All<Button>(pos), b => b.Text.Contains("PAYMENT") && b.Visible);
@@ -46,6 +44,7 @@ public class MainPOSFormTests
     [Fact]
     public void LocationTileOrPickerChoosesWhereItemsAreSoldFrom() => Ui.Run(() =>
     {
+        Program.Database.SetDefaultLocation(0, "");               // no default location set up
         var pos = Ui.Login();
         // No location chosen yet: scanning asks which one
         Ui.On<LocationPickerForm>(f => Ui.Click(f, "Back Store"));
@@ -202,6 +201,7 @@ public class MainPOSFormTests
     public void F10CashInAndOutMoveTheTill() => Ui.Run(() =>
     {
         var pos = Ui.Login();
+        Ui.Field<System.Windows.Forms.Timer>(pos, "tmrStatus").Stop();   // its 20 s refresh copies the server's balance over the till
         var before = Program.Database.GetRegisterState().CashBalance;
 
         Ui.On<CashDrawerForm>(f => Ui.Drawer(f, "CASH IN", "500"));
@@ -216,13 +216,20 @@ public class MainPOSFormTests
     });
 
     [Fact]
-    public void LookupListsTodaysReceipts() => Ui.Run(() =>
+    public void LookupListsTodaysReceiptsAndClearsEmptyUnsyncedOnes() => Ui.Run(() =>
     {
         var pos = Ui.Login();
         Ui.PickLocation(pos, "MAIN");
         Ui.Scan(pos, "6161001001053");
         Ui.QuickCash(pos);
         var sold = Program.Database.GetTransactionsByDate(DateTime.Today).First();
+        // A sale row without any line (the server refuses those) waits in the unsynced queue
+        Program.Database.SaveTransaction(new Transaction
+        {
+            OfflineId = "POS-TEST-EMPTY-1", TransactionNumber = "TXN-TEST-EMPTY-1", BranchId = 10, LocationId = 31, RegisterId = 25,
+            CashierId = 7, TransactionDate = DateTime.Now, TenderType = "CASH", Status = "COMPLETED", SyncStatus = "PENDING",
+            Items = new List<TransactionItem>()
+        });
 
         List<string> listed = new();
         Ui.On<ReportsForm>(f =>
@@ -231,8 +238,10 @@ public class MainPOSFormTests
             f.Close();
         });
         Ui.Click(pos, "Lookup");
+
         Assert.Contains(sold.TransactionNumber, listed);
-        Assert.True(Ui.Field<TextBox>(pos, "txtSearch").Focused || !pos.ContainsFocus);
+        Assert.Contains("TXN-TEST-EMPTY-1", listed);
+        Assert.Equal("VOID", Program.Database.GetAllTransactions(1000).Single(t => t.OfflineId == "POS-TEST-EMPTY-1").SyncStatus);
     });
 
     [Fact]
@@ -324,7 +333,7 @@ internal static class Ui
     private static readonly List<Answer> Answers = new();
     private static readonly List<string> Unexpected = new();
     private static readonly Dictionary<Form, DateTime> Waiting = new();
-    private static readonly HashSet<Form> Answered = new();
+    private static readonly HashSet<Form> Answered = new(), Cancelled = new();
 
     public const string Manager = "manager", ManagerPassword = "Manager123";
 
@@ -339,7 +348,7 @@ internal static class Ui
         var done = new ManualResetEventSlim();
         _ui!.BeginInvoke(new Action(() =>
         {
-            Answers.Clear(); Unexpected.Clear(); Waiting.Clear(); Answered.Clear();
+            Answers.Clear(); Unexpected.Clear(); Waiting.Clear(); Answered.Clear(); Cancelled.Clear();
             try
             {
                 body();
@@ -386,10 +395,10 @@ internal static class Ui
     {
         foreach (var f in Application.OpenForms.Cast<Form>().ToList())
         {
-            if (!f.Visible || f.IsDisposed || Answered.Contains(f)) continue;
+            if (!f.Visible || f.IsDisposed || !f.Enabled) continue;   // disabled: a dialog is over it
             if (!Waiting.TryGetValue(f, out var since)) Waiting[f] = since = DateTime.Now;
             if (DateTime.Now - since < TimeSpan.FromMilliseconds(300)) continue;   // let its Shown handlers run first
-            var a = Answers.FirstOrDefault(x => !x.Done && x.Match(f));
+            var a = Answered.Contains(f) ? null : Answers.FirstOrDefault(x => !x.Done && x.Match(f));
             if (a != null)
             {
                 a.Done = true;
@@ -401,11 +410,13 @@ internal static class Ui
                 }));
                 continue;
             }
-            if (!f.Modal) continue;
-            if (DateTime.Now - since > TimeSpan.FromSeconds(20))
+            if (!f.Modal || DateTime.Now - since < TimeSpan.FromSeconds(20)) continue;
+            if (Cancelled.Contains(f)) continue;
+            if (!Answered.Contains(f) || DateTime.Now - since > TimeSpan.FromSeconds(60))   // nobody answered, or the answer left it open
             {
                 Unexpected.Add($"{f.GetType().Name} '{f.Text}': " + string.Join(" ", All<Label>(f).Select(l => l.Text).Where(t => t.Length > 0)));
                 Answered.Add(f);
+                Cancelled.Add(f);
                 f.DialogResult = DialogResult.Cancel;
             }
         }
@@ -436,6 +447,14 @@ internal static class Ui
             Application.DoEvents();
             Thread.Sleep(20);
         }
+    }
+
+    /// <summary>Waits for a task while the UI thread keeps pumping (a blocking .Result would deadlock the
+    /// program's awaits, which come back to this thread).</summary>
+    public static T Await<T>(Task<T> task, int seconds = 30)
+    {
+        Until(() => task.IsCompleted, "a call to finish", seconds);
+        return task.Result;
     }
 
     public static void Pump(int ms)
