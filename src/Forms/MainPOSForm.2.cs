@@ -75,14 +75,7 @@ namespace TelsaBex.Forms
             catch { }
 
             btnUnsynced.Enabled = true;
-            var pending = Program.Database.GetPendingCount();
-            btnUnsynced.Text = pending > 0 ? $"↺ {pending} pending" : "↺  Sync";
-            btnUnsynced.ForeColor = pending > 0
-                ? Color.FromArgb(243, 156, 18)
-                : Color.FromArgb(127, 140, 141);
-            btnUnsynced.FlatAppearance.BorderColor = pending > 0
-                ? Color.FromArgb(243, 156, 18)
-                : Color.FromArgb(60, 70, 80);
+            ReportPosVolume();
             new UnsyncedTransactionsForm().ShowDialog();
         }
 
