@@ -292,6 +292,7 @@ namespace TelsaBex.Services
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
+            pd.PrintPage += PrinterPageUnits;
             pd.PrintPage += (s, e) =>
             {
                 float yPos = e.MarginBounds.Top;
@@ -314,6 +315,7 @@ namespace TelsaBex.Services
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
+            pd.PrintPage += PrinterPageUnits;
             pd.PrintPage += (sender, e) =>
             {
                 float yPos = 10f;
@@ -355,6 +357,7 @@ namespace TelsaBex.Services
                 DefaultPageSettings = { PaperSize = new PaperSize("Receipt", 283, 1100), Margins = new Margins(10, 10, 5, 5) }
             };
 
+            pd.PrintPage += PrinterPageUnits;
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;

@@ -6,9 +6,8 @@ using TelsaBex.Models;
 namespace TelsaBex.Tests;
 
 // Each document is printed through Program.Receipt and checked as it reached the printer stand-in
-// (stubs/printer): POS80 is the raw thermal queue (ESC/POS bytes as sent), PDF the A4 page queue (PostScript).
-// Under Mono, libgdiplus's PostScript output keeps only some of a page's text (see README), so the page
-// documents are checked for reaching the page printer as a PostScript page headed by the business.
+// (stubs/printer): POS80 is the raw thermal queue (ESC/POS bytes as sent), PDF the A4 page queue (PostScript),
+// read back as the text lines ghostscript renders it to.
 [Collection("App")]
 public class ReceiptTests
 {
@@ -60,6 +59,9 @@ public class ReceiptTests
         var text = PageText(Job("PDF", () => Program.Receipt.PrintReceipt(tx, Settings("PDF"), _cashier, null)));
 
         Assert.Contains("SolroVia ERP DEMO", text);
+        Assert.Contains("TOTAL 232.00", text);
+        Assert.Contains("16% 200.00 32.00", text);
+        Assert.Contains("KRACU0100001234/4711", text);
     }
 
     [Fact]
@@ -70,6 +72,8 @@ public class ReceiptTests
         var text = PageText(Job("PDF", () => Program.Receipt.PrintA4Invoice(tx, Settings("PDF"), _cashier, null!)));
 
         Assert.Contains("Date: " + DateTime.Now.ToString("dd MMM yyyy"), text);
+        Assert.Contains("TOTAL KES 232.00", text);
+        Assert.Contains("16% 200.00 32.00", text);
     }
 
     [Fact]
@@ -121,8 +125,8 @@ public class ReceiptTests
     [Fact]
     public void QuotationAndLayaway_OnPageQueue_ArePostScriptPages()
     {
-        Assert.Contains("SolroVia ERP DEMO", PageText(Job("PDF", () => Program.Receipt.PrintQuoteReceipt(Quote(), Settings("PDF"), "Jane Wanjiru"))));
-        Assert.Contains("SolroVia ERP DEMO", PageText(Job("PDF", () => Program.Receipt.PrintLayawayReceipt(Layaway(), Settings("PDF"), "Jane Wanjiru"))));
+        Assert.Contains("TOTAL KES 232.00", PageText(Job("PDF", () => Program.Receipt.PrintQuoteReceipt(Quote(), Settings("PDF"), "Jane Wanjiru"))));
+        Assert.Contains("Balance Due: KES 132.00", PageText(Job("PDF", () => Program.Receipt.PrintLayawayReceipt(Layaway(), Settings("PDF"), "Jane Wanjiru"))));
     }
 
     [Fact]

@@ -48,6 +48,7 @@ public partial class ReceiptService
             fBizName=fBizName,fBizSub=fBizSub,fDocTitle=fDocTitle,fSection=fSection,fNorm=fNorm,fBold=fBold,fSmall=fSmall,fTotLbl=fTotLbl,fGrandTot=fGrandTot,
             brNavy=brNavy,brNavySub=brNavySub,brGold=brGold,brWhite=brWhite,brAlt=brAlt,brLabel=brLabel,brDark=brDark,brRed=brRed,
             pNavy=pNavy,pBorder=pBorder,pGold=pGold,sfL=sfL,sfR=sfR,sfC=sfC};
+        doc.PrintPage += PrinterPageUnits;
         doc.PrintPage += page.OnPrintPage;
 
         doc.Print();
@@ -86,10 +87,23 @@ public partial class ReceiptService
 
         var page = new LayawayPage{lw=lw,settings=settings,cashierName=cashierName,fBiz=fBiz,fNorm=fNorm,fBold=fBold,fSmall=fSmall,
             sfC=sfC,sfL=sfL,sfR=sfR,cBlack=cBlack,cGray=cGray,cTeal=cTeal,cRed=cRed,cGreen=cGreen,pThin=pThin,pTeal=pTeal};
+        doc.PrintPage += PrinterPageUnits;
         doc.PrintPage += page.OnPrintPage;
 
         doc.Print();
     }
 
     private List<string> _lines = new();
+
+    // Hooked before each page renderer. Under Mono, libgdiplus converts shapes from the default page unit
+    // (hundredths of an inch) to the PostScript page's points but draws text unconverted, at screen size, and
+    // leaves out text laid out in a rectangle. In points scaled to hundredths, text and shapes agree.
+    // The page keeps its Graphics from one page to the next there, so the transform is set, not added to.
+    internal static void PrinterPageUnits(object sender, PrintPageEventArgs e)
+    {
+        if (Type.GetType("Mono.Runtime") == null) return;
+        e.Graphics.PageUnit = GraphicsUnit.Point;
+        e.Graphics.ResetTransform();
+        e.Graphics.ScaleTransform(0.72f, 0.72f);
+    }
 }
