@@ -20,7 +20,7 @@ namespace TelsaBex.Services
                 PrinterSettings = { PrinterName = printer },
                 DefaultPageSettings = { PaperSize = new PaperSize("A4", 827, 1169), Margins = new Margins(40, 40, 36, 36) }
             };
-            pd.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;

@@ -292,7 +292,7 @@ namespace TelsaBex.Services
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
-            pd.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
                 float yPos = e.MarginBounds.Top;
@@ -315,7 +315,7 @@ namespace TelsaBex.Services
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
-            pd.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(pd);
             pd.PrintPage += (sender, e) =>
             {
                 float yPos = 10f;
@@ -357,7 +357,7 @@ namespace TelsaBex.Services
                 DefaultPageSettings = { PaperSize = new PaperSize("Receipt", 283, 1100), Margins = new Margins(10, 10, 5, 5) }
             };
 
-            pd.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;

@@ -495,7 +495,7 @@ namespace TelsaBex.Services
                     context = fctx, fBiz = fBiz, fSub = fSub, fTitle = fTitle, fBold = fBold, fNorm = fNorm, fSmall = fSmall, fMono = fMono, fTotal = fTotal,
                     sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmpB = qrBmpB
                 };
-                pd.PrintPage += PrinterPageUnits;
+                UsePrinterPageUnits(pd);
                 pd.PrintPage += page.OnPrintPage;
 
                 // Print directly - no preview window
@@ -536,7 +536,7 @@ namespace TelsaBex.Services
                     DefaultPageSettings = { PaperSize = new System.Drawing.Printing.PaperSize("QR", 283, 320),
                                            Margins = new System.Drawing.Printing.Margins(10, 10, 5, 5) }
                 };
-                pd.PrintPage += PrinterPageUnits;
+                UsePrinterPageUnits(pd);
                 pd.PrintPage += (s, e) =>
                 {
                     var g = e.Graphics!;

@@ -33,7 +33,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
             pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt80mm", (int)cnPaperW, 1800); // Height doesn't matter for thermal, 1800 is large enough
             pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(4, 4, 4, 4);
 
-            pd.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
                 var g = e.Graphics!;

@@ -20,7 +20,7 @@ public partial class ReceiptService
         pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt", 302, 2800);
         pd.DefaultPageSettings.Margins = new Margins(14, 14, 10, 10);
 
-        pd.PrintPage += PrinterPageUnits;
+        UsePrinterPageUnits(pd);
         pd.PrintPage += (s, e) =>
         {
             var g = e.Graphics!;

@@ -408,7 +408,7 @@ namespace TelsaBex.Forms
                     db.PrinterSettings.PrinterName = printerName;
                     var lines = sb.ToString().Split('\n');
                     int li = 0;
-                    db.PrintPage += TelsaBex.Services.ReceiptService.PrinterPageUnits;
+                    TelsaBex.Services.ReceiptService.UsePrinterPageUnits(db);
                     db.PrintPage += (s2, e2) =>
                     {
                         float y = e2.MarginBounds.Top;

@@ -48,7 +48,7 @@ public partial class ReceiptService
             fBizName=fBizName,fBizSub=fBizSub,fDocTitle=fDocTitle,fSection=fSection,fNorm=fNorm,fBold=fBold,fSmall=fSmall,fTotLbl=fTotLbl,fGrandTot=fGrandTot,
             brNavy=brNavy,brNavySub=brNavySub,brGold=brGold,brWhite=brWhite,brAlt=brAlt,brLabel=brLabel,brDark=brDark,brRed=brRed,
             pNavy=pNavy,pBorder=pBorder,pGold=pGold,sfL=sfL,sfR=sfR,sfC=sfC};
-        doc.PrintPage += PrinterPageUnits;
+        UsePrinterPageUnits(doc);
         doc.PrintPage += page.OnPrintPage;
 
         doc.Print();
@@ -87,7 +87,7 @@ public partial class ReceiptService
 
         var page = new LayawayPage{lw=lw,settings=settings,cashierName=cashierName,fBiz=fBiz,fNorm=fNorm,fBold=fBold,fSmall=fSmall,
             sfC=sfC,sfL=sfL,sfR=sfR,cBlack=cBlack,cGray=cGray,cTeal=cTeal,cRed=cRed,cGreen=cGreen,pThin=pThin,pTeal=pTeal};
-        doc.PrintPage += PrinterPageUnits;
+        UsePrinterPageUnits(doc);
         doc.PrintPage += page.OnPrintPage;
 
         doc.Print();
@@ -95,15 +95,20 @@ public partial class ReceiptService
 
     private List<string> _lines = new();
 
-    // Hooked before each page renderer. Under Mono, libgdiplus converts shapes from the default page unit
-    // (hundredths of an inch) to the PostScript page's points but draws text unconverted, at screen size, and
-    // leaves out text laid out in a rectangle. In points scaled to hundredths, text and shapes agree.
-    // The page keeps its Graphics from one page to the next there, so the transform is set, not added to.
-    internal static void PrinterPageUnits(object sender, PrintPageEventArgs e)
+    // Called before each page renderer is hooked. Under Mono, libgdiplus converts shapes from the default page
+    // unit (hundredths of an inch) to the PostScript page's points but draws text unconverted, at screen size, and
+    // leaves out text laid out in a rectangle. At 72 dpi a pixel is a point, and pixels scaled to hundredths keep
+    // text, shapes and font heights in step. The page keeps its Graphics from one page to the next there, so the
+    // transform is set, not added to.
+    internal static void UsePrinterPageUnits(PrintDocument doc)
     {
         if (Type.GetType("Mono.Runtime") == null) return;
-        e.Graphics.PageUnit = GraphicsUnit.Point;
-        e.Graphics.ResetTransform();
-        e.Graphics.ScaleTransform(0.72f, 0.72f);
+        doc.DefaultPageSettings.PrinterResolution = new PrinterResolution { Kind = PrinterResolutionKind.Custom, X = 72, Y = 72 };
+        doc.PrintPage += (s, e) =>
+        {
+            e.Graphics.PageUnit = GraphicsUnit.Pixel;
+            e.Graphics.ResetTransform();
+            e.Graphics.ScaleTransform(0.72f, 0.72f);
+        };
     }
 }

@@ -178,7 +178,7 @@ namespace TelsaBex.Services
             var doc = new PrintDocument { PrinterSettings = { PrinterName = printerName }, DocumentName = "X-Report" };
             doc.DefaultPageSettings.PaperSize = new PaperSize("Receipt", 302, 1600);
             doc.DefaultPageSettings.Margins = new Margins(12, 12, 10, 10);
-            doc.PrintPage += PrinterPageUnits;
+            UsePrinterPageUnits(doc);
             doc.PrintPage += (s, e) =>
             {
                 var g = e.Graphics;
