@@ -559,10 +559,7 @@ namespace TelsaBex.Services
         }
         private static void DrawCentered(Graphics g, string text, Font f, ref float y, float x, float w)
         {
-            var sfCenter = new StringFormat { Alignment = StringAlignment.Center };
-            var size = g.MeasureString(text, f, (int)w, sfCenter);
-            g.DrawString(text, f, Brushes.Black, new RectangleF(x, y, w, size.Height + 2), sfCenter);
-            y += size.Height + 2;
+            PA(text, f, Brushes.Black, ref x, ref y, w, g, new StringFormat { Alignment = StringAlignment.Center });
         }
         private static void DrawRule(Graphics g, Pen pen, ref float y, float x, float w)
         {
