@@ -44,12 +44,14 @@ public partial class DatabaseService
                 (offline_id, transaction_number, is_return, original_transaction_number, branch_id, location_id, register_id, cashier_id,
                  customer_id, transaction_date, subtotal, tax_total, discount_total, total_amount,
                  tender_type, amount_tendered, change_due, status, sync_status, created_offline,
-                 mpesa_receipt_number, mpesa_phone, customer_kra_pin, credit_note_no, items_json, created_at)
+                 mpesa_receipt_number, mpesa_phone, customer_kra_pin, credit_note_no, items_json, created_at,
+                 etims_status, etims_invoice_no, etims_cu_no, etims_qr_code, etims_scu_id, etims_intrl_data)
                 VALUES
                 (@OfflineId, @TransactionNumber, @IsReturn, @OriginalTransactionNumber, @BranchId, @LocationId, @RegisterId, @CashierId,
                  @CustomerId, @TransactionDate, @Subtotal, @TaxTotal, @DiscountTotal, @TotalAmount,
                  @TenderType, @AmountTendered, @ChangeDue, @Status, @SyncStatus, @CreatedOffline,
-                 @MpesaReceiptNumber, @MpesaPhone, @CustomerKraPin, @CreditNoteNo, @ItemsJson, @CreatedAt)",
+                 @MpesaReceiptNumber, @MpesaPhone, @CustomerKraPin, @CreditNoteNo, @ItemsJson, @CreatedAt,
+                 @EtimsStatus, @EtimsInvoiceNo, @EtimsCuNo, @EtimsQrCode, @EtimsScuId, @EtimsIntrlData)",
             new
             {
                 tx.OfflineId,
@@ -77,7 +79,13 @@ public partial class DatabaseService
                 CustomerKraPin = tx.CustomerKraPin ?? "",
                 CreditNoteNo = tx.CreditNoteNo ?? "",
                 ItemsJson = JsonConvert.SerializeObject(tx.Items),
-                CreatedAt = DateTime.UtcNow.ToString("O")
+                CreatedAt = DateTime.UtcNow.ToString("O"),
+                tx.EtimsStatus,
+                tx.EtimsInvoiceNo,
+                tx.EtimsCuNo,
+                tx.EtimsQrCode,
+                tx.EtimsScuId,
+                tx.EtimsIntrlData
             });
     }
 }

@@ -227,6 +227,7 @@ public class SaleTests
         Assert.StartsWith("CN-", rtn.CreditNoteNo);
         Assert.Equal(flourStock + 1, ServerStock(103, 31));       // the stand-in's eTIMS restocked it
         Assert.Contains(rtn.CreditNoteNo, paper);
+        ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
     });
 
     [Fact]
@@ -261,6 +262,7 @@ public class SaleTests
         Assert.StartsWith("CN-", rtn.CreditNoteNo);
         Assert.Contains(rtn.CreditNoteNo, done);
         Assert.Contains("350.00", paper);
+        ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
     });
 
     [Fact]
@@ -483,6 +485,21 @@ public class SaleTests
             return false;
         }, $"a print job with '{marker}' in {PrintDir}", 45);
         return found;
+    }
+
+    /// <summary>F8, the sale, "Reprint Credit Note": the stored credit note prints with its own KRA invoice and CU numbers.</summary>
+    private static void ReprintedWithItsFiscalData(MainPOSForm pos, string txNo, Transaction rtn)
+    {
+        Ui.On<ManagerPasswordForm>(f => { Ui.Field<TextBox>(f, "_txtPwd").Text = Ui.ManagerPassword; Ui.Click(f, "Authorize"); });
+        Ui.On<ReturnForm>(f => { PickSale(f, txNo); Ui.Click(f, "Reprint Credit Note"); f.Close(); });
+        Ui.On<PrinterPickerForm>(f => Ui.Click(f, "Print"));
+        Ui.OnMessage("Reprinted", "OK");
+        var paper = Printed(() => Ui.Key(pos, Keys.F8), "CREDIT NOTE");
+
+        Assert.Contains($"Invoice No.: {Program.Database.LoadSettings().EtimsScuId}/{rtn.EtimsInvoiceNo}", paper);
+        Assert.NotEmpty(rtn.EtimsCuNo);
+        Assert.Contains(rtn.EtimsCuNo, paper);
+        Assert.Equal("FISCALIZED", rtn.EtimsStatus);
     }
 
     private static void PickSale(ReturnForm f, string txNo)
