@@ -54,6 +54,7 @@ public class SyncStatusForm : Form
         _header = new Panel
         {
             Dock      = DockStyle.Top,
+            Width     = Width,   // the dialog's, so the Right-anchored buttons keep their places
             Height    = 72,
             BackColor = C_HEADER,
             Padding   = new Padding(20, 0, 16, 0)
@@ -144,6 +145,7 @@ public class SyncStatusForm : Form
         _footer = new Panel
         {
             Dock      = DockStyle.Bottom,
+            Width     = Width,   // the dialog's, so the Right-anchored buttons keep their places
             Height    = 68,
             BackColor = C_HEADER,
             Padding   = new Padding(16, 10, 16, 10)
@@ -195,6 +197,7 @@ public class SyncStatusForm : Form
         };
         _btnClose.FlatAppearance.BorderSize = 0;
         _btnClose.Click += (s, e) => Close();
+        CancelButton = _btnClose;
 
         _footer.Controls.AddRange(new Control[] { _lblSummary, _btnResync, _btnClose });
 
@@ -239,9 +242,9 @@ public class SyncStatusForm : Form
     {
         if (InvokeRequired) { Invoke(() => AddLine(message)); return; }
 
-        bool isOk    = message.StartsWith("✅") || message.StartsWith("☑");
-        bool isWarn  = message.StartsWith("⚠\uFE0F") || message.StartsWith("WARNING");
-        bool isError = message.StartsWith("❌") || message.StartsWith("✘") || message.StartsWith("FATAL");
+        bool isOk    = message.StartsWith("✅", StringComparison.Ordinal) || message.StartsWith("☑", StringComparison.Ordinal);
+        bool isWarn  = message.StartsWith("⚠\uFE0F", StringComparison.Ordinal) || message.StartsWith("WARNING", StringComparison.Ordinal);
+        bool isError = message.StartsWith("❌", StringComparison.Ordinal) || message.StartsWith("✘", StringComparison.Ordinal) || message.StartsWith("FATAL", StringComparison.Ordinal);
         bool isHdr   = message.StartsWith("===");
         bool isSub   = message.StartsWith("  ");
 

@@ -260,7 +260,6 @@ public class MainPOSFormTests
         var btn = Ui.All<Button>(pos).Single(b => b.Name == "btnUnsynced");
 
         int listedPending = -1;
-        Ui.On<SyncStatusForm>(f => { Ui.Until(() => Ui.All<Button>(f).Any(b => b.Enabled && b.Visible), "the sync to finish"); f.Close(); }, optional: true);
         Ui.On<UnsyncedTransactionsForm>(f =>
         {
             listedPending = Program.Database.GetPendingCount();
@@ -272,6 +271,15 @@ public class MainPOSFormTests
         Assert.Equal(0, listedPending);
         Assert.Equal("↺  Sync", btn.Text);
         Assert.Equal("SYNCED", Program.Database.GetAllTransactions(500).Single(t => t.OfflineId == "POS-TEST-UNSYNCED-1").SyncStatus);
+
+        // The sync dialog stays up with a summary of no failures, and its own buttons close it
+        var status = Ui.Open<SyncStatusForm>().Single();
+        Assert.Matches("^✓ [1-9]\\d* OK .* ✗ 0 errors$", Ui.Field<Label>(status, "_lblSummary").Text);
+        Assert.Equal("All data synced successfully", Ui.Field<Label>(status, "_lblSubtitle").Text);
+        var dialog = status.RectangleToScreen(status.ClientRectangle);
+        Assert.All(Ui.All<Button>(status).Where(b => b.Text is "Close" or "✕"), b => Assert.True(dialog.Contains(b.RectangleToScreen(b.ClientRectangle)), b.Text));
+        Ui.Click(status, "Close");
+        Assert.Empty(Ui.Open<SyncStatusForm>());
     });
 
     [Fact]
