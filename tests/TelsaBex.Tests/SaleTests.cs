@@ -494,6 +494,7 @@ public class SaleTests
         Ui.On<ReturnForm>(f => { PickSale(f, txNo); Ui.Click(f, "Reprint Credit Note"); f.Close(); });
         Ui.On<PrinterPickerForm>(f => Ui.Click(f, "Print"));
         Ui.OnMessage("Reprinted", "OK");
+        Ui.Pump(1100);                                            // past the first print's second, so only the reprint is read
         var paper = Printed(() => Ui.Key(pos, Keys.F8), "CREDIT NOTE");
 
         Assert.Contains($"Invoice No.: {Program.Database.LoadSettings().EtimsScuId}/{rtn.EtimsInvoiceNo}", paper);
