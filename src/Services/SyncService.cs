@@ -361,7 +361,12 @@ public class SyncService
         var dlg = new TelsaBex.Forms.SyncStatusForm();
         dlg.Show(owner);
         Application.DoEvents();
+        dlg.ResyncButton.Click += async (s, e) => { dlg.SetProgress(true); await SyncIntoDialogAsync(dlg); };
+        await SyncIntoDialogAsync(dlg);
+    }
 
+    private async Task SyncIntoDialogAsync(TelsaBex.Forms.SyncStatusForm dlg)
+    {
         dlg.SetTitle("Syncing Data", $"Connected — {DateTime.Now:HH:mm:ss}");
         dlg.AddLine($"=== RMS Plus Sync  {DateTime.Now:dd MMM yyyy HH:mm}");
 

@@ -248,14 +248,15 @@ public class MainPOSFormTests
     public void SyncButtonSyncsAndListsWhatIsStillUnsynced() => Ui.Run(() =>
     {
         // A sale made while the server could not be reached waits in the queue
-        Program.Database.SaveTransaction(new Transaction
+        void SaveUnsynced(string n) => Program.Database.SaveTransaction(new Transaction
         {
-            OfflineId = "POS-TEST-UNSYNCED-1", TransactionNumber = "TXN-TEST-UNSYNCED-1", BranchId = 10, LocationId = 31,
+            OfflineId = "POS-TEST-UNSYNCED-" + n, TransactionNumber = "TXN-TEST-UNSYNCED-" + n, BranchId = 10, LocationId = 31,
             RegisterId = 25, CashierId = 7, TransactionDate = DateTime.Now, TotalAmount = 60m, TaxTotal = 8.28m, Subtotal = 51.72m,
             TenderType = "CASH", AmountTendered = 60m, Status = "COMPLETED", SyncStatus = "PENDING", CreatedOffline = true,
             Items = new List<TransactionItem> { new() { ProductId = 105, ProductName = "Exercise Book A5 96pg", Sku = "BOOK-A5",
                 LocationId = 31, Quantity = 1, UnitPrice = 60m, TaxRate = 16, TaxAmount = 8.28m, EtimsTaxCode = "B", LineTotal = 60m } }
         });
+        SaveUnsynced("1");
         var pos = Ui.Login();
         var btn = Ui.All<Button>(pos).Single(b => b.Name == "btnUnsynced");
 
@@ -270,7 +271,8 @@ public class MainPOSFormTests
 
         Assert.Equal(0, listedPending);
         Assert.Equal("↺  Sync", btn.Text);
-        Assert.Equal("SYNCED", Program.Database.GetAllTransactions(500).Single(t => t.OfflineId == "POS-TEST-UNSYNCED-1").SyncStatus);
+        string SyncStatusOf(string n) => Program.Database.GetAllTransactions(500).Single(t => t.OfflineId == "POS-TEST-UNSYNCED-" + n).SyncStatus;
+        Assert.Equal("SYNCED", SyncStatusOf("1"));
 
         // The sync dialog stays up with a summary of no failures, and its own buttons close it
         var status = Ui.Open<SyncStatusForm>().Single();
@@ -278,6 +280,11 @@ public class MainPOSFormTests
         Assert.Equal("All data synced successfully", Ui.Field<Label>(status, "_lblSubtitle").Text);
         var dialog = status.RectangleToScreen(status.ClientRectangle);
         Assert.All(Ui.All<Button>(status).Where(b => b.Text is "Close" or "✕"), b => Assert.True(dialog.Contains(b.RectangleToScreen(b.ClientRectangle)), b.Text));
+
+        // Re-Sync runs the sync again in the same dialog, so a sale queued since the first run is pushed
+        SaveUnsynced("2");
+        Ui.Click(status, "Re-Sync");
+        Ui.Until(() => Ui.All<Label>(status).Count(l => l.Text.StartsWith("=== Complete")) == 2 && SyncStatusOf("2") == "SYNCED", "the second run");
         Ui.Click(status, "Close");
         Assert.Empty(Ui.Open<SyncStatusForm>());
     });

@@ -326,6 +326,7 @@ public class LoginForm : Form
                                 statusForm.AddLine(line.Trim());
                         }
                         statusForm.FinishSync();
+                        statusForm.ResyncButton.Click += async (s, e) => await Program.Sync.ShowSyncDialogAsync(statusForm);
                         statusForm.ShowDialog(this);
                     }
                 }
