@@ -357,6 +357,7 @@ namespace TelsaBex.Services
                 DefaultPageSettings = { PaperSize = new PaperSize("Receipt", 283, 1100), Margins = new Margins(10, 10, 5, 5) }
             };
 
+            int next = 0; // index of the first item the next page prints
             UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
@@ -366,15 +367,15 @@ namespace TelsaBex.Services
                 float y = e.MarginBounds.Top;
                 float w = e.MarginBounds.Width;
 
-                var fReg = new Font("Courier New", 8f, FontStyle.Bold);
-                var fSm = new Font("Courier New", 7.5f);
-                var fXsm = new Font("Courier New", 7f);
-                var fBig = new Font("Courier New", 9f, FontStyle.Bold);
+                using var fReg = new Font("Courier New", 8f, FontStyle.Bold);
+                using var fSm = new Font("Courier New", 7.5f);
+                using var fXsm = new Font("Courier New", 7f);
+                using var fBig = new Font("Courier New", 9f, FontStyle.Bold);
                 var brush = Brushes.Black;
-                var pen = new Pen(Color.Black, 0.5f);
-                var sfCenter = new StringFormat { Alignment = StringAlignment.Center };
-                var sfRight = new StringFormat { Alignment = StringAlignment.Far };
-                var sfLeft = new StringFormat { Alignment = StringAlignment.Near };
+                using var pen = new Pen(Color.Black, 0.5f);
+                using var sfCenter = new StringFormat { Alignment = StringAlignment.Center };
+                using var sfRight = new StringFormat { Alignment = StringAlignment.Far };
+                using var sfLeft = new StringFormat { Alignment = StringAlignment.Near };
 
                 // ── Header ──────────────────────────────────────────────
                 DrawCentered(g, settings.BusinessName ?? "RMS PLUS", fBig, ref y, x, w);
@@ -402,8 +403,10 @@ namespace TelsaBex.Services
                 g.DrawLine(pen, x, y, x + w, y);
                 y += 4;
 
-                foreach (var item in tx.Items)
+                foreach (var item in tx.Items.Skip(next))
                 {
+                    if (y + (string.IsNullOrEmpty(item.LocationName) ? 26 : 38) > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
+                    next++;
                     g.DrawString(item.ProductName ?? "", fSm, brush, x, y);
                     y += 13;
                     g.DrawString($"  {item.Quantity} x {item.UnitPrice:N2}", fSm, brush, x, y);
@@ -415,6 +418,8 @@ namespace TelsaBex.Services
                         y += 12;
                     }
                 }
+                // The totals and the SCU block with its QR below take up to 390: else they start a new page
+                if (y + 390 > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
                 g.DrawLine(pen, x, y, x + w, y);
                 y += 5;
 
@@ -519,7 +524,6 @@ namespace TelsaBex.Services
 
                 e.HasMorePages = false;
                 qrBmp?.Dispose();
-                fReg.Dispose(); fSm.Dispose(); fXsm.Dispose(); fBig.Dispose();
             };
 
             pd.Print();

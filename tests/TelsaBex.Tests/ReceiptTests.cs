@@ -35,6 +35,19 @@ public class ReceiptTests
         Items = { new() { ProductName = "Sugar 2kg", Quantity = 2m, UnitPrice = 116m, LineTotal = 232m, TaxAmount = 32m, TaxRate = 16m } }
     };
 
+    // The same sale with 80 lines of 11.60 at 16% VAT (1.60 each): more than one page holds.
+    private static Transaction ManyItemSale()
+    {
+        var tx = Sale();
+        tx.Items.Clear();
+        for (int i = 1; i <= 80; i++)
+            tx.Items.Add(new() { ProductName = $"Item {i:00}", Quantity = 1m, UnitPrice = 11.6m, LineTotal = 11.6m, TaxAmount = 1.6m, TaxRate = 16m });
+        tx.TotalAmount = tx.AmountTendered = 928m;
+        tx.TaxTotal = 128m;
+        tx.ChangeDue = 0m;
+        return tx;
+    }
+
     [Fact]
     public void SaleReceipt_OnThermalQueue_IsEscPosWithItemsTotalsVatEtimsAndQr()
     {
@@ -62,6 +75,20 @@ public class ReceiptTests
         Assert.Contains("TOTAL 232.00", text);
         Assert.Contains("16% 200.00 32.00", text);
         Assert.Contains("KRACU0100001234/4711", text);
+
+        // Many items: the receipt runs on over further pages, with every item, the totals and the SCU block
+        var many = ManyItemSale();
+        many.EtimsQrCode = "";
+        foreach (var print in new Action[] { () => Program.Receipt.PrintReceipt(many, Settings("PDF"), _cashier, null),
+                                             () => Program.Receipt.PrintReceiptGdi(many, Settings("PDF"), _cashier, null!) })
+        {
+            var job = Job("PDF", print);
+            Assert.True(Pages(job) > 1);
+            text = PageText(job);
+            Assert.Contains("Item 80", text);
+            Assert.Matches(@"TOTAL:? (KES )?928\.00", text);
+            Assert.Contains("KRACU0100001234/4711", text);
+        }
     }
 
     [Fact]
@@ -167,6 +194,8 @@ public class ReceiptTests
         }
         throw new TimeoutException("no print job reached " + queue + " in " + JobDir);
     }
+
+    private static int Pages(byte[] job) => Regex.Matches(Latin1(job), "^%%Page: ", RegexOptions.Multiline).Count;
 
     private static string Latin1(byte[] bytes) => Encoding.GetEncoding(28591).GetString(bytes);
 

@@ -13,6 +13,9 @@ public partial class ReceiptService
     // Page renderer for the graphics receipt.
     private sealed partial class FiscalReceiptPage
     {
+        // Index of the first item line the next page prints.
+        private int next;
+
         internal void OnPrintPage(object s, PrintPageEventArgs e)
         {
             hd a = default;
@@ -47,8 +50,11 @@ public partial class ReceiptService
             DrawRule(pThin, ref a);
 
             // ── Items ──────────────────────────────────────────────────────
-            foreach (TransactionItem item in context.tx.Items)
+            foreach (TransactionItem item in context.tx.Items.Skip(next))
             {
+                float itemH = fBold.GetHeight(a.g) + fNorm.GetHeight(a.g) + 3.5f + (item.DiscountAmount > 0m ? fSmall.GetHeight(a.g) + 1f : 0f);
+                if (a.y + itemH > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
+                next++;
                 string taxCode = context.service.GetItemTaxCode(item);
                 var name = item.ProductName.Length > 24 ? item.ProductName.Substring(0, 24) : item.ProductName;
                 aal(name, fBold, new SolidBrush(cBlack), sfL, xL, a.y, w * 0.75f, ref a);
@@ -66,6 +72,8 @@ public partial class ReceiptService
                     a.y += fSmall.GetHeight(a.g) + 1f;
                 }
             }
+            // The totals, VAT table, loyalty, SCU block and QR below take up to about 720: else they start a new page
+            if (a.y + 720f > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
             DrawRule(pThin, ref a);
 
             // ── Totals ─────────────────────────────────────────────────────
