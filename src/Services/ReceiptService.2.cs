@@ -15,11 +15,12 @@ namespace TelsaBex.Services
             string printer = !string.IsNullOrEmpty(settings.A4PrinterName) ? settings.A4PrinterName : new PrinterSettings().PrinterName;
             var qrBmp = BuildQrBitmap(tx.EtimsQrCode, 220);
 
-            var pd = new PrintDocument
+            using var pd = new PrintDocument
             {
                 PrinterSettings = { PrinterName = printer },
                 DefaultPageSettings = { PaperSize = new PaperSize("A4", 827, 1169), Margins = new Margins(40, 40, 36, 36) }
             };
+            int next = 0; // index of the first item the next page prints
             UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
@@ -38,25 +39,25 @@ namespace TelsaBex.Services
                 var gold = Color.FromArgb(160, 100, 0);
 
                 // --- Fonts ---
-                var fTitle  = new Font("Arial", 18, FontStyle.Bold);
-                var fHead   = new Font("Arial", 13, FontStyle.Bold);
-                var fSub    = new Font("Arial", 10, FontStyle.Bold);
-                var fN      = new Font("Arial", 9);
-                var fB      = new Font("Arial", 9, FontStyle.Bold);
-                var fSmall  = new Font("Arial", 7.5f);
-                var fSmallB = new Font("Arial", 7.5f, FontStyle.Bold);
-                var fMono   = new Font("Courier New", 8f);
+                using var fTitle  = new Font("Arial", 18, FontStyle.Bold);
+                using var fHead   = new Font("Arial", 13, FontStyle.Bold);
+                using var fSub    = new Font("Arial", 10, FontStyle.Bold);
+                using var fN      = new Font("Arial", 9);
+                using var fB      = new Font("Arial", 9, FontStyle.Bold);
+                using var fSmall  = new Font("Arial", 7.5f);
+                using var fSmallB = new Font("Arial", 7.5f, FontStyle.Bold);
+                using var fMono   = new Font("Courier New", 8f);
 
-                var bNavy   = new SolidBrush(navy);
-                var bRed    = new SolidBrush(red);
-                var bGray   = new SolidBrush(gray);
+                using var bNavy   = new SolidBrush(navy);
+                using var bRed    = new SolidBrush(red);
+                using var bGray   = new SolidBrush(gray);
                 var bBlack  = Brushes.Black;
                 var bWhite  = Brushes.White;
-                var bGreen  = new SolidBrush(grn);
-                var bGold   = new SolidBrush(gold);
-                var penN    = new Pen(navy, 1.5f);
-                var penL    = new Pen(lgray, 0.5f);
-                var penR    = new Pen(red, 3f);
+                using var bGreen  = new SolidBrush(grn);
+                using var bGold   = new SolidBrush(gold);
+                using var penN    = new Pen(navy, 1.5f);
+                using var penL    = new Pen(lgray, 0.5f);
+                using var penR    = new Pen(red, 3f);
 
                 var sfR = new StringFormat { Alignment = StringAlignment.Far };
                 var sfC = new StringFormat { Alignment = StringAlignment.Center };
@@ -175,6 +176,7 @@ namespace TelsaBex.Services
                 };
                 decimal runningVat = 0m, runningTotal = 0m;
                 bool alt = false;
+                int row = 0;
 
                 foreach (var ln in tx.Items)
                 {
@@ -186,9 +188,12 @@ namespace TelsaBex.Services
                     runningVat += ln.TaxAmount;
                     if (vatTotals.ContainsKey(key))
                         vatTotals[key] = (vatTotals[key].taxable + taxable, vatTotals[key].tax + ln.TaxAmount);
+                    if (row++ < next) continue; // summed above, drawn on an earlier page
+                    if (y + (ln.DiscountAmount > 0 ? 34 : 20) > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
+                    next++;
 
                     // Alternating row fill
-                    if (alt) g.FillRectangle(new SolidBrush(Color.FromArgb(248, 250, 252)), x, y, w, 20);
+                    if (alt) using (var bAlt = new SolidBrush(Color.FromArgb(248, 250, 252))) g.FillRectangle(bAlt, x, y, w, 20);
                     alt = !alt;
 
                     string lp = $"{gross:N2}{tc}";
@@ -204,6 +209,8 @@ namespace TelsaBex.Services
                         y += 14;
                     }
                 }
+                // The totals, VAT table, loyalty, eTIMS block and footer below take up to 500: else they start a new page
+                if (y + 500 > e.MarginBounds.Bottom) { e.HasMorePages = true; return; }
 
                 g.DrawLine(penN, x, y, x + w, y);
                 y += 6;

@@ -101,6 +101,15 @@ public class ReceiptTests
         Assert.Contains("Date: " + DateTime.Now.ToString("dd MMM yyyy"), text);
         Assert.Contains("TOTAL KES 232.00", text);
         Assert.Contains("16% 200.00 32.00", text);
+
+        // Many items: the invoice runs on over a second page, with every item, the totals and the footer
+        var job = Job("PDF", () => Program.Receipt.PrintA4Invoice(ManyItemSale(), Settings("PDF"), _cashier, null!));
+        Assert.True(Pages(job) > 1);
+        text = PageText(job);
+        Assert.Contains("Item 80", text);
+        Assert.Contains("TOTAL KES 928.00", text);
+        Assert.Contains("16% 800.00 128.00", text);
+        Assert.Contains("THANK YOU FOR YOUR BUSINESS", text);
     }
 
     [Fact]
