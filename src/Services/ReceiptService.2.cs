@@ -381,6 +381,7 @@ namespace TelsaBex.Services
                         g.DrawRectangle(penL, qx - 4, qy - 4, qs + 8, qs + 8);
                         g.DrawImage(qrBmp, qx, qy, qs, qs);
                         g.DrawString("Scan to verify", fSmall, bGray, new RectangleF(qx - 4, qy + qs + 4, qs + 8, 13), sfC);
+                        y = Math.Max(y, qy + qs + 21); // the rules and footer go below the code and its caption
                         qrBmp.Dispose();
                     }
                     g.DrawLine(penL, x, y, x + w, y);
