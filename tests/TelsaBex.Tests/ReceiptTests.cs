@@ -102,7 +102,7 @@ public class ReceiptTests
         Assert.Contains("TOTAL KES 232.00", text);
         Assert.Contains("16% 200.00 32.00", text);
 
-        // Many items: the invoice runs on over a second page, with every item, the totals and the footer
+        // Many items: the invoice runs on over further pages, with every item, the totals and the footer
         var job = Job("PDF", () => Program.Receipt.PrintA4Invoice(ManyItemSale(), Settings("PDF"), _cashier, null!));
         Assert.True(Pages(job) > 1);
         text = PageText(job);
@@ -163,6 +163,19 @@ public class ReceiptTests
     {
         Assert.Contains("TOTAL KES 232.00", PageText(Job("PDF", () => Program.Receipt.PrintQuoteReceipt(Quote(), Settings("PDF"), "Jane Wanjiru"))));
         Assert.Contains("Balance Due: KES 132.00", PageText(Job("PDF", () => Program.Receipt.PrintLayawayReceipt(Layaway(), Settings("PDF"), "Jane Wanjiru"))));
+
+        // A quotation of 80 lines runs on over further pages, with every item, the totals and the terms
+        var quote = Quote();
+        quote.Items.Clear();
+        for (int i = 1; i <= 80; i++)
+            quote.Items.Add(new() { ProductName = $"Item {i:00}", Quantity = 1m, UnitPrice = 11.6m, LineTotal = 11.6m });
+        quote.Subtotal = 800m; quote.TaxTotal = 128m; quote.TotalAmount = 928m;
+        var job = Job("PDF", () => Program.Receipt.PrintQuoteReceipt(quote, Settings("PDF"), "Jane Wanjiru"));
+        Assert.True(Pages(job) > 1);
+        var text = PageText(job);
+        Assert.Contains("Item 80", text);
+        Assert.Contains("TOTAL KES 928.00", text);
+        Assert.Contains("Prices are subject to change", text);
     }
 
     [Fact]

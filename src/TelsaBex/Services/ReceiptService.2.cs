@@ -18,6 +18,8 @@ public partial class ReceiptService
         public SolidBrush brNavy, brNavySub, brGold, brWhite, brAlt, brLabel, brDark, brRed;
         public Pen pNavy, pBorder, pGold;
         public StringFormat sfL, sfR, sfC;
+        // Index of the first item the next page prints; pages printed so far.
+        private int next, page;
 
         internal void OnPrintPage(object sender, PrintPageEventArgs e)
         {
@@ -129,10 +131,13 @@ public partial class ReceiptService
             y += tblHdrH;
 
             bool alt = false;
-            foreach (var item in quote.Items ?? new List<QuoteLineItem>())
+            float rowsBottom = pageHeight - e.PageSettings.Margins.Bottom - 22f; // top of the footer band
+            foreach (var item in (quote.Items ?? new List<QuoteLineItem>()).Skip(next))
             {
                 var size = g.MeasureString(item.ProductName, fNorm, (int)(cSku - cDesc - 6f));
                 float rowH = Math.Max(minRowH, size.Height + 6f);
+                if (y + rowH + (item.DiscountAmount > 0 ? 14f : 0f) > rowsBottom) { e.HasMorePages = true; goto Footer; }
+                next++;
                 if (alt)
                     g.FillRectangle(brAlt, left, y, width, rowH);
                 alt = !alt;
@@ -153,6 +158,8 @@ public partial class ReceiptService
                 y += rowH;
                 g.DrawLine(pBorder, left, y, left + width, y);
             }
+            // The totals, terms and signature lines below take up to 250: else they start a new page
+            if (y + 250f > rowsBottom) { e.HasMorePages = true; goto Footer; }
 
             y += 6f;
 
@@ -211,6 +218,7 @@ public partial class ReceiptService
             g.DrawString("Customer Acceptance & Date", fSmall, brLabel, sigX, sigY + 4f);
 
             // Footer band
+            Footer:
             float footerH = 22f;
             float footerY = pageHeight - e.PageSettings.Margins.Bottom - footerH;
             g.FillRectangle(brNavy, left, footerY, width, footerH);
@@ -219,7 +227,7 @@ public partial class ReceiptService
             if (!string.IsNullOrWhiteSpace(settings.BusinessKraPin))
                 footer += "  ·  KRA PIN: " + settings.BusinessKraPin;
             g.DrawString(footer.Trim(' ', '·', ' '), fSmall, brWhite, new RectangleF(left + 8f, footerY, width - 16f, footerH), sfL);
-            g.DrawString("Page 1", fSmall, brWhite, new RectangleF(left, footerY, width - 4f, footerH), sfR);
+            g.DrawString("Page " + ++page, fSmall, brWhite, new RectangleF(left, footerY, width - 4f, footerH), sfR);
 
             void HeaderCell(string t, float lx, float rEdge, StringFormat sf) =>
                 g.DrawString(t, fBold, brWhite, new RectangleF(lx + 3f, y, rEdge - lx - 6f, tblHdrH), sf);
