@@ -340,7 +340,8 @@ public partial class ReceiptService
             Row("Amount Paid:", $"KES {lw.AmountPaid:N2}", cGreen);
             Gap(2f);
             g.DrawString("Balance Due:", fBold, cBlack, new RectangleF(x, y, w * 0.5f, 22f), sfL);
-            g.DrawString($"KES {lw.Balance:N2}", new Font("Arial", 12f, FontStyle.Bold),
+            using var fBalance = new Font("Arial", 12f, FontStyle.Bold);
+            g.DrawString($"KES {lw.Balance:N2}", fBalance,
                 lw.Balance > 0 ? cRed : cGreen, new RectangleF(x, y, w, 22f), sfR);
             y += 26f;
 

@@ -51,13 +51,16 @@ public partial class ReceiptService
         UsePrinterPageUnits(doc);
         doc.PrintPage += page.OnPrintPage;
 
-        doc.Print();
-        fBizName.Dispose(); fBizSub.Dispose(); fDocTitle.Dispose(); fSection.Dispose();
-        fNorm.Dispose(); fBold.Dispose(); fSmall.Dispose(); fTotLbl.Dispose(); fGrandTot.Dispose();
-        brNavy.Dispose(); brNavySub.Dispose(); brGold.Dispose(); brWhite.Dispose();
-        brAlt.Dispose(); brLabel.Dispose(); brDark.Dispose(); brRed.Dispose();
-        pNavy.Dispose(); pBorder.Dispose(); pGold.Dispose();
-        sfL.Dispose(); sfR.Dispose(); sfC.Dispose();
+        try { doc.Print(); }
+        finally
+        {
+            fBizName.Dispose(); fBizSub.Dispose(); fDocTitle.Dispose(); fSection.Dispose();
+            fNorm.Dispose(); fBold.Dispose(); fSmall.Dispose(); fTotLbl.Dispose(); fGrandTot.Dispose();
+            brNavy.Dispose(); brNavySub.Dispose(); brGold.Dispose(); brWhite.Dispose();
+            brAlt.Dispose(); brLabel.Dispose(); brDark.Dispose(); brRed.Dispose();
+            pNavy.Dispose(); pBorder.Dispose(); pGold.Dispose();
+            sfL.Dispose(); sfR.Dispose(); sfC.Dispose();
+        }
     }
 
     private void PrintLayawayGdi(LayawayRecord lw, Models.AppSettings settings,
@@ -69,21 +72,21 @@ public partial class ReceiptService
             DefaultPageSettings = { PaperSize = new PaperSize("A4",827,1169), Margins = new Margins(40,40,36,36) }
         };
 
-        var fBiz    = new Font("Arial",13,FontStyle.Bold);
-        var fNorm   = new Font("Arial",9);
-        var fBold   = new Font("Arial",9,FontStyle.Bold);
-        var fSmall  = new Font("Arial",8);
-        var fMono   = new Font("Courier New",8.5f);
-        var sfC = new StringFormat{Alignment=StringAlignment.Center};
-        var sfL = new StringFormat{Alignment=StringAlignment.Near};
-        var sfR = new StringFormat{Alignment=StringAlignment.Far};
-        var cBlack = new SolidBrush(Color.FromArgb(15,23,42));
-        var cGray  = new SolidBrush(Color.FromArgb(100,116,139));
-        var cTeal  = new SolidBrush(Color.FromArgb(13,148,136));
-        var cRed   = new SolidBrush(Color.FromArgb(220,38,38));
-        var cGreen = new SolidBrush(Color.FromArgb(22,163,74));
-        var pThin  = new Pen(Color.FromArgb(200,200,200),0.5f);
-        var pTeal  = new Pen(Color.FromArgb(13,148,136),1.5f);
+        using var fBiz    = new Font("Arial",13,FontStyle.Bold);
+        using var fNorm   = new Font("Arial",9);
+        using var fBold   = new Font("Arial",9,FontStyle.Bold);
+        using var fSmall  = new Font("Arial",8);
+        using var fMono   = new Font("Courier New",8.5f);
+        using var sfC = new StringFormat{Alignment=StringAlignment.Center};
+        using var sfL = new StringFormat{Alignment=StringAlignment.Near};
+        using var sfR = new StringFormat{Alignment=StringAlignment.Far};
+        using var cBlack = new SolidBrush(Color.FromArgb(15,23,42));
+        using var cGray  = new SolidBrush(Color.FromArgb(100,116,139));
+        using var cTeal  = new SolidBrush(Color.FromArgb(13,148,136));
+        using var cRed   = new SolidBrush(Color.FromArgb(220,38,38));
+        using var cGreen = new SolidBrush(Color.FromArgb(22,163,74));
+        using var pThin  = new Pen(Color.FromArgb(200,200,200),0.5f);
+        using var pTeal  = new Pen(Color.FromArgb(13,148,136),1.5f);
 
         var page = new LayawayPage{lw=lw,settings=settings,cashierName=cashierName,fBiz=fBiz,fNorm=fNorm,fBold=fBold,fSmall=fSmall,
             sfC=sfC,sfL=sfL,sfR=sfR,cBlack=cBlack,cGray=cGray,cTeal=cTeal,cRed=cRed,cGreen=cGreen,pThin=pThin,pTeal=pTeal};
