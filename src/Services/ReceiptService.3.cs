@@ -296,7 +296,7 @@ namespace TelsaBex.Services
             pd.PrintPage += (s, e) =>
             {
                 float yPos = e.MarginBounds.Top;
-                var font = new System.Drawing.Font("Courier New", 8.5f);
+                using var font = new System.Drawing.Font("Courier New", 8.5f);
                 float lineH = font.GetHeight(e.Graphics);
                 while (lineIdx < lines.Length && yPos + lineH <= e.MarginBounds.Bottom)
                 {
@@ -319,7 +319,7 @@ namespace TelsaBex.Services
             pd.PrintPage += (sender, e) =>
             {
                 float yPos = 10f;
-                var font = new System.Drawing.Font("Courier New", 8f);
+                using var font = new System.Drawing.Font("Courier New", 8f);
                 var g = e.Graphics;
                 while (lineIdx < lines.Length)
                 {

@@ -50,6 +50,8 @@ public partial class ReceiptService
             DrawRule(pThin, ref a);
 
             // ── Items ──────────────────────────────────────────────────────
+            using var itemBlack = new SolidBrush(cBlack);
+            using var itemGray = new SolidBrush(cGray);
             foreach (TransactionItem item in context.tx.Items.Skip(next))
             {
                 float itemH = fBold.GetHeight(a.g) + fNorm.GetHeight(a.g) + 3.5f + (item.DiscountAmount > 0m ? fSmall.GetHeight(a.g) + 1f : 0f);
@@ -57,18 +59,18 @@ public partial class ReceiptService
                 next++;
                 string taxCode = context.service.GetItemTaxCode(item);
                 var name = item.ProductName.Length > 24 ? item.ProductName.Substring(0, 24) : item.ProductName;
-                aal(name, fBold, new SolidBrush(cBlack), sfL, xL, a.y, w * 0.75f, ref a);
-                aal(taxCode, fSmall, new SolidBrush(cGray), sfR, xL, a.y, w, ref a);
+                aal(name, fBold, itemBlack, sfL, xL, a.y, w * 0.75f, ref a);
+                aal(taxCode, fSmall, itemGray, sfR, xL, a.y, w, ref a);
                 a.y += fBold.GetHeight(a.g) + 1.5f;
 
                 string qtyLine = $"  {item.Quantity:0.##} × {item.UnitPrice:N2}";
-                aal(qtyLine, fNorm, new SolidBrush(cGray), sfL, xL, a.y, w, ref a);
-                aal(item.LineTotal.ToString("N2"), fBold, new SolidBrush(cBlack), sfR, xL, a.y, w, ref a);
+                aal(qtyLine, fNorm, itemGray, sfL, xL, a.y, w, ref a);
+                aal(item.LineTotal.ToString("N2"), fBold, itemBlack, sfR, xL, a.y, w, ref a);
                 a.y += fNorm.GetHeight(a.g) + 2f;
 
                 if (item.DiscountAmount > 0m)
                 {
-                    aal($"  Discount: -{item.DiscountAmount:N2}", fSmall, new SolidBrush(cGray), sfL, xL, a.y, w, ref a);
+                    aal($"  Discount: -{item.DiscountAmount:N2}", fSmall, itemGray, sfL, xL, a.y, w, ref a);
                     a.y += fSmall.GetHeight(a.g) + 1f;
                 }
             }

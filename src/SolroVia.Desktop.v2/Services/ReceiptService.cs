@@ -285,7 +285,10 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 }
                 void drawBlankLine(float spacing) => y += spacing;
                 void drawDivider(bool thick = false)
-                    => drawLine(thick ? new Font("Courier New", 8, FontStyle.Bold) : fSmall, new string(thick ? '=' : '-', W));
+                {
+                    using var fThick = thick ? new Font("Courier New", 8, FontStyle.Bold) : null;
+                    drawLine(fThick ?? fSmall, new string(thick ? '=' : '-', W));
+                }
                 void drawStr(Font f, string text, StringFormat? align = null, float blanks = 0, float lineSpacing = 0.0f)
                 {
                     if (blanks > 0) y += blanks;
