@@ -196,7 +196,7 @@ namespace TelsaBex.Services
                     }
 
                     // Display Receipt Signature (last 16 chars of Data= field from QR URL)
-                    if (intrlData.Length >= 16)
+                    if (tx.EtimsQrCode.Contains("Data="))
                     {
                         string sig = "";
                         if (!string.IsNullOrEmpty(tx.EtimsQrCode) && tx.EtimsQrCode.Contains("Data="))

@@ -324,7 +324,7 @@ namespace TelsaBex.Services
                                     { if (i > 0) sb.Append("-"); sb.Append(signature.Substring(i, Math.Min(4, signature.Length - i))); }
                                     AsciiLine(sb.ToString(), ref bytes);
                                 }
-                                if (signature.Length >= 16)
+                                if (tx.EtimsQrCode.Contains("Data="))
                                 {
                                     string last16sig = "";
                                     if (!string.IsNullOrEmpty(tx.EtimsQrCode) && tx.EtimsQrCode.Contains("Data="))

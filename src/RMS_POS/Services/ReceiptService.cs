@@ -205,7 +205,7 @@ public partial class ReceiptService
                         DrawLeft("Internal Data:", fSmall, null, ref a);
                         DrawLeft(grouped.ToString(), fMono, null, ref a);
                     }
-                    if (intrlData.Length >= 16)
+                    if (context.tx.EtimsQrCode.Contains("Data="))
                     {
                         string signature = "";
                         if (!string.IsNullOrEmpty(context.tx.EtimsQrCode) && context.tx.EtimsQrCode.Contains("Data="))
