@@ -40,8 +40,8 @@ public static class RawPrinterHelper
             if (!OpenPrinter(printerName.Normalize(), out hPrinter, IntPtr.Zero)) return false;
 
             var di = new DOCINFOA { pDocName = "RMS Receipt", pDataType = "RAW" };
-            if (StartDocPrinter(hPrinter, 1, di) == IntPtr.Zero) { ClosePrinter(hPrinter); return false; }
-            if (!StartPagePrinter(hPrinter)) { EndDocPrinter(hPrinter); ClosePrinter(hPrinter); return false; }
+            if (StartDocPrinter(hPrinter, 1, di) == IntPtr.Zero) { ClosePrinter(hPrinter); hPrinter = IntPtr.Zero; return false; }
+            if (!StartPagePrinter(hPrinter)) { EndDocPrinter(hPrinter); ClosePrinter(hPrinter); hPrinter = IntPtr.Zero; return false; }
 
             pUnmanagedBytes = Marshal.AllocCoTaskMem(bytes.Length);
             Marshal.Copy(bytes, 0, pUnmanagedBytes, bytes.Length);
