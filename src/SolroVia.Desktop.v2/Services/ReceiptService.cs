@@ -96,7 +96,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 if (string.IsNullOrEmpty(scuIdMain)) scuIdMain = settings.EtimsScuId ?? "";
                 if (string.IsNullOrEmpty(scuIdMain) && !string.IsNullOrEmpty(cuNo)) scuIdMain = "KRACU" + cuNo;
 
-                string acuInfo2 = !string.IsNullOrEmpty(scuIdMain) ? scuIdMain : (!string.IsNullOrEmpty(scuId) ? scuId : (!string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId : (!string.IsNullOrEmpty(cuNo) ? "KRACU" + cuNo : "")));
+                string acuInfo2 = !string.IsNullOrEmpty(originalCuNo) ? "KRACU" + originalCuNo : !string.IsNullOrEmpty(scuIdMain) ? scuIdMain : (!string.IsNullOrEmpty(scuId) ? scuId : (!string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId : (!string.IsNullOrEmpty(cuNo) ? "KRACU" + cuNo : "")));
 
                 if (!string.IsNullOrEmpty(invAddr))
                 {

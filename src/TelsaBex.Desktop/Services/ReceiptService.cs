@@ -265,7 +265,7 @@ public partial class ReceiptService
         // Prefer the caller-provided originalInvoiceNo; fall back to invoiceNo
         var resolvedOriginalInvoiceNo = !string.IsNullOrEmpty(originalInvoiceNo) ? originalInvoiceNo
                                        : invoiceNo;
-        var origScuId = string.IsNullOrEmpty(scuId) ? (settings.EtimsScuId ?? "") : scuId;
+        var origScuId = !string.IsNullOrEmpty(originalCuNo) ? "KRACU" + originalCuNo : string.IsNullOrEmpty(scuId) ? (settings.EtimsScuId ?? "") : scuId;
         if (!string.IsNullOrEmpty(resolvedOriginalInvoiceNo))
         {
             bw.Write(cmdCenter);
