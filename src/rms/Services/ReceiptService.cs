@@ -25,7 +25,7 @@ namespace TelsaBex.Services
             byte[] ESC_BoldOn  = { 0x1B, 0x45, 0x01 };
             byte[] ESC_BoldOff = { 0x1B, 0x45, 0x00 };
             byte[] ESC_BigOn  = { 0x1D, 0x21, 0x11 };
-            byte[] ESC_BigOff = { 0x1D, 0x21, 0x10 };
+            byte[] ESC_BigOff = { 0x1D, 0x21, 0x01 };
             byte[] ESC_Normal = { 0x1D, 0x21, 0x00 };
             byte[] ESC_CutterPartial = { 0x1D, 0x56, 0x41, 0x03 };
 
@@ -312,7 +312,7 @@ namespace TelsaBex.Services
             var bytes = new List<byte>();
             byte[] ESC_Init = { 0x1B, 0x40 }; byte[] ESC_Center = { 0x1B, 0x61, 0x01 }; byte[] ESC_Left = { 0x1B, 0x61, 0x00 };
             byte[] ESC_BoldOn = { 0x1B, 0x45, 0x01 }; byte[] ESC_BoldOff = { 0x1B, 0x45, 0x00 };
-            byte[] ESC_BigOn = { 0x1D, 0x21, 0x11 }; byte[] ESC_BigOff = { 0x1D, 0x21, 0x10 }; byte[] ESC_Normal = { 0x1D, 0x21, 0x00 };
+            byte[] ESC_BigOn = { 0x1D, 0x21, 0x11 }; byte[] ESC_BigOff = { 0x1D, 0x21, 0x01 }; byte[] ESC_Normal = { 0x1D, 0x21, 0x00 };
             byte[] ESC_CutterPartial = { 0x1D, 0x56, 0x41, 0x03 };
 
             string separator = new string('-', W);
