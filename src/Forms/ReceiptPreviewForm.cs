@@ -215,7 +215,7 @@ namespace TelsaBex.Forms
             string clientName = customer != null ? customer.FullName.ToUpper() : "WALKINGINCUSTOMER";
             sb.AppendLine($"CLIENT NAME : {clientName}");
             sb.AppendLine(line);
-            decimal totalTax = 0, totalB16Base = 0;
+            decimal totalTax = 0, totalB16Base = 0, totalTaxB = 0;
             foreach (var item in tx.Items)
             {
                 string tCode = item.TaxRate == 0 ? "C-0%" : item.TaxRate == 8 ? "E-8%" : "B-16%";
@@ -225,7 +225,7 @@ namespace TelsaBex.Forms
                 decimal liveLineBase = lt - liveLineTax;
 
                 totalTax += liveLineTax;
-                totalB16Base += liveLineBase;
+                if (tCode == "B-16%") { totalB16Base += liveLineBase; totalTaxB += liveLineTax; }
 
                 string name = item.ProductName?.Length > 20 ? item.ProductName.Substring(0, 20) : (item.ProductName ?? "");
                 sb.AppendLine($"{name}");
@@ -235,7 +235,7 @@ namespace TelsaBex.Forms
             sb.AppendLine(line);
             sb.AppendLine($"TOTAL        : {tx.TotalAmount:N2}");
             sb.AppendLine($"TOTAL B-16%  : {totalB16Base:N2}");
-            sb.AppendLine($"TOTAL TAX B  : {totalTax:N2}");
+            sb.AppendLine($"TOTAL TAX B  : {totalTaxB:N2}");
             sb.AppendLine($"TOTAL TAX    : {totalTax:N2}");
             sb.AppendLine(line);
             sb.AppendLine($"{(tx.TenderType ?? "CASH").ToUpper(),-15}: {tx.TotalAmount:N2}");
