@@ -76,7 +76,7 @@ namespace TelsaBex.Forms
                 try
                 {
                     // Generate the QR code from the tx.EtimsQrCode string
-                    picQr.Image = GenerateQrFromData(tx.EtimsQrCode, 160);
+                    picQr.Image = GenerateQrFromData(tx.EtimsQrCode, 160) ?? throw new InvalidOperationException("QR image not available");
                 }
                 catch
                 {
@@ -163,7 +163,8 @@ namespace TelsaBex.Forms
                 string qrPath = TelsaBex.Helpers.RawPrinterHelper.FindLatestEtimsQR(invoiceNo);
                 if (!string.IsNullOrEmpty(qrPath) && System.IO.File.Exists(qrPath))
                 {
-                    return new Bitmap(new Bitmap(qrPath), new Size(size, size));
+                    using var qrFile = new Bitmap(qrPath);
+                    return new Bitmap(qrFile, new Size(size, size));
                 }
             }
             catch { }
