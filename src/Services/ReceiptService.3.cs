@@ -58,7 +58,7 @@ namespace TelsaBex.Services
 
             Add(line);
             Add("Date:    " + tx.TransactionDate.ToString("dd/MM/yyyy  HH:mm:ss"));
-            Add("Cashier: " + cashier.FullName);
+            Add("Cashier: " + cashier?.FullName);
             Add("Receipt: " + tx.TransactionNumber);
             if (customer != null && !string.IsNullOrEmpty(customer.FullName))
                 Add("Cust:    " + customer.FullName);

@@ -200,7 +200,7 @@ namespace TelsaBex.Services
                         if (!string.IsNullOrEmpty(buyerKraPin))
                             AsciiLine("Buyer PIN: " + buyerKraPin, ref bytes);
                         AsciiLine("Date:    " + tx.TransactionDate.ToString("dd-MM-yyyy  HH:mm:ss"), ref bytes);
-                        AsciiLine("Cashier: " + cashier.FullName, ref bytes);
+                        AsciiLine("Cashier: " + cashier?.FullName, ref bytes);
                         bytes.AddRange(bold);
                         AsciiLine("Receipt: " + tx.TransactionNumber, ref bytes);
                         bytes.AddRange(unBold);

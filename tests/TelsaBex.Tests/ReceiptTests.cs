@@ -62,6 +62,10 @@ public class ReceiptTests
         Assert.Contains("ABCD-1234-EFGH-5678", text);
         int len = QrUrl.Length + 3;
         Assert.Contains("\x1D(k" + (char)(len & 0xFF) + (char)(len >> 8) + "1P0" + QrUrl + "\x1D(k\x03\x00" + "1Q0", text);
+
+        // A reprint whose cashier is not among the local users (GetUserById gives null): the text and the thermal job still come out
+        Assert.Contains("Receipt: TX-RCPT-0001", Program.Receipt.GetReceiptText(Sale(), Settings("POS80"), null!, null!));
+        Assert.Contains("Sugar 2kg", Latin1(Job("POS80", () => Program.Receipt.PrintReceipt(Sale(), Settings("POS80"), null!, null))));
     }
 
     [Fact]
