@@ -263,6 +263,22 @@ public class SaleTests
         Assert.Contains(rtn.CreditNoteNo, done);
         Assert.Contains("350.00", paper);
         ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
+
+        // A full return of the same sale afterwards credits only what is left: the milk
+        Ui.On<ManagerPasswordForm>(f => { Ui.Field<TextBox>(f, "_txtPwd").Text = Ui.ManagerPassword; Ui.Click(f, "Authorize"); });
+        Ui.On<ReturnForm>(f => { PickSale(f, sale.TransactionNumber); Ui.Click(f, "Full Return"); });
+        string confirm = "";
+        Ui.OnMessage("Confirm Full Return", "Yes", read: t => confirm = t);
+        Ui.OnMessage("Return Complete", "OK");
+        Ui.Pump(1100);                                            // past the reprint's second
+        var rest = Printed(() => Ui.Key(pos, Keys.F8), "CREDIT NOTE");
+
+        var full = Program.Database.GetAllTransactions(1000).Single(t => t.IsReturn && t.OriginalTransactionNumber == sale.TransactionNumber && t.TransactionNumber != rtn.TransactionNumber);
+        Assert.Contains("Refund: KES 65.00", confirm);
+        Assert.Equal(65m, full.TotalAmount);
+        Assert.Equal("Fresh Milk 500ml", full.Items.Single().ProductName);
+        Assert.Contains(full.CreditNoteNo, rest);
+        Assert.DoesNotContain("Cooking Oil", rest);
     });
 
     [Fact]

@@ -168,6 +168,8 @@ public class ReturnForm : Form
 
         Models.Transaction? selectedTx = null;
         var selectedReturnTxns = new System.Collections.Generic.List<Models.Transaction>();
+        var selectedItems = new System.Collections.Generic.List<Models.TransactionItem>();   // what a full return credits
+        decimal selectedRefund = 0;
         var returnedSet = Program.Database.GetAllTransactions(500)
             .Where(t => t.IsReturn && !string.IsNullOrEmpty(t.OriginalTransactionNumber))
             .Select(t => t.OriginalTransactionNumber!)
@@ -305,12 +307,15 @@ public class ReturnForm : Form
                     remainingItems.Add(new Models.TransactionItem {
                         ProductId = item.ProductId, ProductName = item.ProductName,
                         Quantity = remain, UnitPrice = item.UnitPrice,
-                        LineTotal = remain * item.UnitPrice, TaxRate = item.TaxRate, Sku = item.Sku
+                        LineTotal = remain * item.UnitPrice, TaxRate = item.TaxRate, Sku = item.Sku,
+                        EtimsTaxCode = item.EtimsTaxCode, LocationId = item.LocationId, LocationName = item.LocationName
                     });
             }
 
             bool isFullyReturned = remainingItems.Count == 0 && creditNotes.Count > 0;
             bool isPartiallyReturned = creditNotes.Count > 0 && !isFullyReturned;
+            selectedItems = isPartiallyReturned ? remainingItems : tx.Items;
+            selectedRefund = tx.TotalAmount - totalCredited;
 
 
             if (isFullyReturned) {
@@ -448,7 +453,7 @@ public class ReturnForm : Form
 
         btnFullReturn.Click += async (_, _) => {
             if (selectedTx == null) return;
-            if (MessageBox.Show($"Process FULL return?\n\nTransaction: {selectedTx.TransactionNumber}\nRefund: KES {selectedTx.TotalAmount:N2}\nItems: {selectedTx.Items.Count}",
+            if (MessageBox.Show($"Process FULL return?\n\nTransaction: {selectedTx.TransactionNumber}\nRefund: KES {selectedRefund:N2}\nItems: {selectedItems.Count}",
                 "Confirm Full Return", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             btnFullReturn.Enabled = btnPartialReturn.Enabled = false;
             btnFullReturn.Text = "Processing...";
@@ -468,7 +473,7 @@ public class ReturnForm : Form
                 btnFullReturn.Text = "Creating CN...";
                 var rtnNumberEarly = $"RTN-{DateTime.Now:yyyyMMddHHmmss}";
                 var cnTaxCodes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    var cnItems = selectedTx.Items.Select(item => {
+                    var cnItems = selectedItems.Select(item => {
                         var dbP = Program.Database.GetProductById(item.ProductId);
                         var desc = item.ProductName ?? dbP?.Name ?? dbP?.EtimsItemCode ?? item.Sku ?? "";
                         string tc = !string.IsNullOrEmpty(dbP?.EtimsTaxCode) ? dbP.EtimsTaxCode
@@ -503,7 +508,7 @@ public class ReturnForm : Form
                         }
                         catch { }
                     }
-                    PrintCreditNoteReceipt(selectedTx.TransactionNumber, cnItems, selectedTx.TotalAmount,
+                    PrintCreditNoteReceipt(selectedTx.TransactionNumber, cnItems, selectedRefund,
                         cnInvNo, cnInvoiceNo, cnCuNo, cnQr ?? "",
                         s, originalInvoiceNo, originalCuNo,
                         selectedTx.CustomerKraPin ?? "",
@@ -518,12 +523,12 @@ public class ReturnForm : Form
                         BranchId = s.BranchId, LocationId = selectedTx.LocationId,
                         RegisterId = s.RegisterId, CashierId = Program.Auth.CurrentUser.Id,
                         TransactionDate = DateTime.Now,
-                        TotalAmount = selectedTx.TotalAmount,
+                        TotalAmount = selectedRefund,
                         TenderType = "RETURN", Status = "COMPLETED", SyncStatus = "SYNCED",
                         CreatedOffline = false, EtimsStatus = "FISCALIZED",
                         EtimsInvoiceNo = cnInvoiceNo, EtimsCuNo = cnCuNo, EtimsQrCode = cnQr,
                         CreditNoteNo = cnInvNo,
-                        Items = selectedTx.Items.Select(i => new TransactionItem {
+                        Items = selectedItems.Select(i => new TransactionItem {
                             ProductId = i.ProductId, ProductName = i.ProductName, Sku = i.Sku,
                             Quantity = i.Quantity, UnitPrice = i.UnitPrice,
                             LineTotal = i.LineTotal, TaxRate = i.TaxRate,
@@ -531,7 +536,7 @@ public class ReturnForm : Form
                         }).ToList()
                     };
                     Program.Database.SaveTransaction(t);
-                    MessageBox.Show($"Full Return Complete!\n\nRefund: KES {selectedTx.TotalAmount:N2}\nKRA CN: {cnInvNo}\nInvoice: {cnInvoiceNo}\n\nReceipt printed.",
+                    MessageBox.Show($"Full Return Complete!\n\nRefund: KES {selectedRefund:N2}\nKRA CN: {cnInvNo}\nInvoice: {cnInvoiceNo}\n\nReceipt printed.",
                         "Return Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     returnedTxNos.Add(selectedTx.TransactionNumber);
                     LoadTransactions(txtSearch.Text.Trim());
