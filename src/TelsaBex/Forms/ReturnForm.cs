@@ -508,7 +508,7 @@ public class ReturnForm : Form
                         }
                         catch { }
                     }
-                    PrintCreditNoteReceipt(selectedTx.TransactionNumber, cnItems, selectedRefund,
+                    bool printed = PrintCreditNoteReceipt(selectedTx.TransactionNumber, cnItems, selectedRefund,
                         cnInvNo, cnInvoiceNo, cnCuNo, cnQr ?? "",
                         s, originalInvoiceNo, originalCuNo,
                         selectedTx.CustomerKraPin ?? "",
@@ -536,7 +536,7 @@ public class ReturnForm : Form
                         }).ToList()
                     };
                     Program.Database.SaveTransaction(t);
-                    MessageBox.Show($"Full Return Complete!\n\nRefund: KES {selectedRefund:N2}\nKRA CN: {cnInvNo}\nInvoice: {cnInvoiceNo}\n\nReceipt printed.",
+                    MessageBox.Show($"Full Return Complete!\n\nRefund: KES {selectedRefund:N2}\nKRA CN: {cnInvNo}\nInvoice: {cnInvoiceNo}\n\n{(printed ? "Receipt printed." : "Receipt NOT printed — use Reprint Credit Note.")}",
                         "Return Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     returnedTxNos.Add(selectedTx.TransactionNumber);
                     LoadTransactions(txtSearch.Text.Trim());
@@ -602,7 +602,7 @@ public class ReturnForm : Form
     }
 
 
-    private void PrintCreditNoteReceipt(string originalTxNo,
+    private bool PrintCreditNoteReceipt(string originalTxNo,
         System.Collections.Generic.List<(string Name, decimal Qty, decimal Price, string etimsCode)> items,
         decimal refundAmt, string cnNo,
         string invoiceNo, string cuNo, string qrCode,
@@ -641,10 +641,12 @@ public class ReturnForm : Form
                 invoiceNo, cuNo, cnScuId, qrCode ?? "",
                 originalInvoiceNo, originalCuNo, buyerPin,
                 tisReceiptNo, intrlData, signature);
+            return true;
         }
         catch (Exception)
         {
-            // Silent fail — CN saved to DB as backup
+            // Not printed — the CN is still saved to the DB, for Reprint Credit Note
+            return false;
         }
     }
 }
