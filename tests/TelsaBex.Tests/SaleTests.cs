@@ -151,6 +151,7 @@ public class SaleTests
             Ui.Until(() => Ui.Field<Button>(f, "btnRedeem").Enabled, "the points balance");
             Ui.Field<NumericUpDown>(f, "nudPoints").Value = 100;   // 100 points = KES 100.00
             Ui.Click(f, "Apply KES 100.00 Discount");
+            Ui.Call(f, "OnKeyDown", new KeyEventArgs(Keys.Escape));   // at once, while the server takes the points: too late to cancel
         });
 
         var tx = Pay(pos, f =>

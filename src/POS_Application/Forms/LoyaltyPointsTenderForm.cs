@@ -63,7 +63,9 @@ namespace TelsaBex.Forms
             MaximizeBox = false; MinimizeBox = false;
             BackColor = Bg; Font = new Font("Segoe UI", 9.5f);
             KeyPreview = true;
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); } };
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape && btnCancel.Enabled) { DialogResult = DialogResult.Cancel; Close(); } };
+            // While the server takes the points the dialog cannot be cancelled (Cancel is disabled then)
+            FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing && !btnCancel.Enabled && DialogResult != DialogResult.OK) e.Cancel = true; };
 
             BuildUI();
         }
@@ -331,7 +333,7 @@ namespace TelsaBex.Forms
                 return;
             }
 
-            btnRedeem.Enabled = false; btnRedeem.Text = "Processing…";
+            btnRedeem.Enabled = false; btnCancel.Enabled = false; btnRedeem.Text = "Processing…";
             try
             {
                 var (ok, err) = await Program.Api.RedeemLoyaltyPointsAsync(_customer.Id, pts, disc, $"PENDING-{DateTime.Now:yyyyMMddHHmmss}");
@@ -339,7 +341,7 @@ namespace TelsaBex.Forms
                     // Show error — do NOT proceed with tender
                     MessageBox.Show($"Redemption failed: {err}\n\nTransaction cannot be completed with points.",
                         "Redemption Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    btnRedeem.Enabled = true;
+                    btnRedeem.Enabled = true; btnCancel.Enabled = true;
                     btnRedeem.Text = $"✔  Apply KES {disc:N2} Discount";
                     return;
                 }
@@ -356,7 +358,7 @@ namespace TelsaBex.Forms
             }
             catch (Exception ex) {
                 MessageBox.Show("Error processing redemption: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                btnRedeem.Enabled = true;
+                btnRedeem.Enabled = true; btnCancel.Enabled = true;
                 btnRedeem.Text = $"✔  Apply KES {disc:N2} Discount";
             }
         }
