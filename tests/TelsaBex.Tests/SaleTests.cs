@@ -96,6 +96,7 @@ public class SaleTests
             var boxes = Ui.All<TextBox>(f).ToList();
             boxes.Single(t => t.PlaceholderText == "XXXX").Text = "4242";
             boxes.Single(t => t.PlaceholderText.Contains("authorization")).Text = "A1B2C3";
+            Assert.All(Ui.All<Button>(f), b => Assert.True(f.ClientRectangle.Contains(b.Bounds), b.Text + " lies outside the dialog"));
             Ui.Click(f, "Confirm Card Payment");
         });
 

@@ -13,7 +13,7 @@ namespace TelsaBex.Forms
         public CardDetailsForm(decimal amount)
         {
             Text = "Card Payment";
-            Size = new Size(400, 360);
+            ClientSize = new Size(400, 360);
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Color.White;
             FormBorderStyle = FormBorderStyle.FixedDialog;
