@@ -419,6 +419,34 @@ public class SaleTests
         Assert.Contains(counted.ToString("N2"), paper);
     });
 
+    [Fact]
+    public void EndOfDaySyncKeepsTheReportAndTheCloseSeesWhatIsStillPending() => Ui.Run(() =>
+    {
+        Ui.Login();
+        Program.Database.SaveTransaction(new Transaction               // a sale the server has not had yet
+        {
+            OfflineId = "POS-TEST-EOD-1", TransactionNumber = "TXN-TEST-EOD-1", BranchId = 10, LocationId = 31,
+            RegisterId = 25, CashierId = 7, TransactionDate = DateTime.Now, TotalAmount = 60m, TaxTotal = 8.28m, Subtotal = 51.72m,
+            TenderType = "CASH", AmountTendered = 60m, Status = "COMPLETED", SyncStatus = "PENDING", CreatedOffline = true,
+            Items = new List<TransactionItem> { new() { ProductId = 105, ProductName = "Exercise Book A5 96pg", Sku = "BOOK-A5",
+                LocationId = 31, Quantity = 1, UnitPrice = 60m, TaxRate = 16, TaxAmount = 8.28m, EtimsTaxCode = "B", LineTotal = 60m } }
+        });
+        using var eod = new EndOfDayForm();
+        eod.Show();
+        var info = Ui.All<Label>(eod).Single(l => l.Text.Contains("Pending Sync:"));
+        Assert.Contains("Pending Sync: 1 transaction(s)", info.Text);
+
+        Ui.OnMessage("Sync Result", "OK");
+        Ui.Click(eod, "Sync Now");
+        Ui.Until(() => Ui.All<Button>(eod).Any(b => b.Text == "🔄 Sync Now"), "the sync to finish");
+
+        Assert.Contains("Branch: SolroVia ERP DEMO HQ", info.Text);
+        Assert.Contains("Cash Balance: KES", info.Text);
+        Assert.Contains("Pending Sync: 0 transaction(s)", info.Text);
+        Ui.Click(eod, "Close Register");                         // nothing is pending now, so no warning
+        Assert.Equal(DialogResult.OK, eod.DialogResult);
+    });
+
     // ── helpers ──────────────────────────────────────────────────────────────
 
     /// <summary>Logs in and scans the items at the Shop Floor location.</summary>
