@@ -69,7 +69,7 @@ public class CreateLayawayForm : Form
 
         // ── Footer ─────────────────────────────────────────────────────────
         var foot = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Card };
-        foot.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Bdr), 0, 0, ((Panel)s!).Width, 0);
+        foot.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawLine(pen, 0, 0, ((Panel)s!).Width, 0); };
 
         btnSave.Text        = "✔  Create Layaway";
         btnSave.Dock        = DockStyle.Right;

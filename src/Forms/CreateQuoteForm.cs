@@ -58,7 +58,7 @@ public class CreateQuoteForm : Form
 
         // Footer action bar – created first so Fill panel docked later
         var foot = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = Card };
-        foot.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Bdr), 0, 0, ((Panel)s!).Width, 0);
+        foot.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawLine(pen, 0, 0, ((Panel)s!).Width, 0); };
 
         btnSave.Text        = "✔  Save Quote";
         btnSave.Dock        = DockStyle.Right;

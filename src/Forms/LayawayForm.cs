@@ -76,7 +76,7 @@ public class LayawayForm : Form
 
         // ── Toolbar ──
         var toolbar = new Panel { Dock = DockStyle.Bottom, Height = 46, BackColor = Card };
-        toolbar.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Bdr), 0, 0, ((Panel)s!).Width, 0);
+        toolbar.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawLine(pen, 0, 0, ((Panel)s!).Width, 0); };
         var btnClose = new Button
         {
             Text = "✕  Close", Dock = DockStyle.Right, Width = 110, FlatStyle = FlatStyle.Flat,
@@ -275,7 +275,7 @@ public class LayawayForm : Form
         Panel Card2(int top, int h)
         {
             var pan = new Panel { Location = new Point(0, top), Size = new Size(480, h), BackColor = Card };
-            pan.Paint += (s, e) => e.Graphics.DrawRectangle(new Pen(Bdr), 0, 0, pan.Width - 1, pan.Height - 1);
+            pan.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawRectangle(pen, 0, 0, pan.Width - 1, pan.Height - 1); };
             pnlDetail.Controls.Add(pan);
             return pan;
         }

@@ -62,7 +62,8 @@ public class SplashForm : Form
                 float total = wRMS + wPlus - 16;
                 float x = (pnlBrand.Width - total) / 2f;
                 g.DrawString("RMS", font, Brushes.White, x, 0);
-                g.DrawString("PLUS", font, new SolidBrush(Color.FromArgb(231, 76, 60)), x + wRMS - 16, 0);
+                using var brush = new SolidBrush(Color.FromArgb(231, 76, 60));
+                g.DrawString("PLUS", font, brush, x + wRMS - 16, 0);
             };
             Controls.Add(pnlBrand);
         }

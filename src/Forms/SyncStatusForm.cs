@@ -61,7 +61,8 @@ public class SyncStatusForm : Form
         };
         _header.Paint += (s, e) =>
         {
-            e.Graphics.FillRectangle(new SolidBrush(C_RED), 0, 0, _header.Width, 3);
+            using var brush = new SolidBrush(C_RED);
+            e.Graphics.FillRectangle(brush, 0, 0, _header.Width, 3);
         };
 
         var icoLbl = new Label
@@ -152,7 +153,8 @@ public class SyncStatusForm : Form
         };
         _footer.Paint += (s, e) =>
         {
-            e.Graphics.FillRectangle(new SolidBrush(C_BORDER), 0, 0, _footer.Width, 1);
+            using var brush = new SolidBrush(C_BORDER);
+            e.Graphics.FillRectangle(brush, 0, 0, _footer.Width, 1);
         };
 
         _lblSummary = new Label
@@ -271,7 +273,8 @@ public class SyncStatusForm : Form
             row.Paint += (s, e) =>
             {
                 var c = isError ? C_RED : isWarn ? C_AMBER : isOk ? C_GREEN : C_BLUE;
-                e.Graphics.FillRectangle(new SolidBrush(c), 0, 6, 3, row.Height - 12);
+                using var brush = new SolidBrush(c);
+                e.Graphics.FillRectangle(brush, 0, 6, 3, row.Height - 12);
             };
         }
 

@@ -124,7 +124,8 @@ namespace TelsaBex.Forms
             pnlResult.Location = new Point(20,y); pnlResult.Width=460; pnlResult.Height=120;
             pnlResult.BackColor=Color.White; pnlResult.Visible=false;
             pnlResult.Paint += (s,e2) => {
-                e2.Graphics.DrawRectangle(new Pen(Bdr),0,0,pnlResult.Width-1,pnlResult.Height-1);
+                using var pen = new Pen(Bdr);
+                e2.Graphics.DrawRectangle(pen,0,0,pnlResult.Width-1,pnlResult.Height-1);
             };
 
             lblCustName.Location=new Point(12,8); lblCustName.AutoSize=true;
@@ -171,7 +172,7 @@ namespace TelsaBex.Forms
 
             // ── Bottom buttons ────────────────────────────────────────────────
             var bottom = new Panel { Dock=DockStyle.Bottom, Height=52, BackColor=Color.White };
-            bottom.Paint += (s,e2) => e2.Graphics.DrawLine(new Pen(Bdr),0,0,((Panel)s)!.Width,0);
+            bottom.Paint += (s,e2) => { using var pen = new Pen(Bdr); e2.Graphics.DrawLine(pen,0,0,((Panel)s)!.Width,0); };
 
             btnCancel.Text="Cancel"; btnCancel.Dock=DockStyle.Right; btnCancel.Width=100;
             btnCancel.FlatStyle=FlatStyle.Flat; btnCancel.BackColor=Color.FromArgb(226,232,240);

@@ -81,7 +81,7 @@ namespace TelsaBex.Forms
 
             // Toolbar
             var toolbar = new Panel { Dock = DockStyle.Bottom, Height = 46, BackColor = Card };
-            toolbar.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Bdr), 0, 0, ((Panel)s!).Width, 0);
+            toolbar.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawLine(pen, 0, 0, ((Panel)s!).Width, 0); };
 
             var btnClose = new Button
             {
