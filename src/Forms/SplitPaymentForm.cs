@@ -432,7 +432,7 @@ namespace TelsaBex.Forms
 
             if (code == "MPESA" && string.IsNullOrEmpty(_tenderRefs[row]))
             {
-                var dlg = new MpesaDetailsForm(val);
+                using var dlg = new MpesaDetailsForm(val);
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
                     _tenderRefs[row] = dlg.PhoneNumber;
@@ -443,7 +443,7 @@ namespace TelsaBex.Forms
 
             if (code == "CARD" && string.IsNullOrEmpty(_tenderRefs[row]))
             {
-                var dlg = new CardDetailsForm(val);
+                using var dlg = new CardDetailsForm(val);
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
                     _tenderRefs[row] = dlg.AuthCode;
