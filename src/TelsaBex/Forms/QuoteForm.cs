@@ -563,7 +563,13 @@ namespace TelsaBex.Forms
             }).ToList() ?? new();
 
             // Mark quote as converted
-            try { Program.Database.UpdateQuoteStatus(_selected.QuoteNumber, "CONVERTED"); } catch { }
+            try { Program.Database.UpdateQuoteStatus(_selected.QuoteNumber, "CONVERTED"); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not mark the quote as converted: " + ex.Message, "Convert Quote",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             DialogResult = DialogResult.OK;
             Close();
