@@ -83,7 +83,8 @@ public class OpenRegisterForm : Form
 
     private async void OpenReg(TextBox txt)
     {
-        decimal.TryParse(txt.Text.Replace(",",""), out decimal amt);
+        if (!decimal.TryParse(txt.Text.Replace(",",""), out decimal amt))
+        { MessageBox.Show("Enter a valid opening cash amount.", "Invalid", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         int uid = Program.Auth.CurrentUser?.Id ?? 0;
         Program.Database.OpenRegister(amt, uid);
 
