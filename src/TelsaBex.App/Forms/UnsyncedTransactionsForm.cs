@@ -171,6 +171,8 @@ namespace TelsaBex.Forms
                 : $"  0 unsynced transaction(s)  |  Total: KES 0.00  |  All transactions are synced";
 
             dgv.Rows.Clear();
+            foreach (var ctrl in Controls.OfType<Panel>().Where(p => p.Name == "pnlEmpty").ToList())
+                Controls.Remove(ctrl);
 
             if (_pending.Count == 0)
             {
@@ -191,8 +193,6 @@ namespace TelsaBex.Forms
             else
             {
                 dgv.Visible = true;
-                foreach (var ctrl in Controls.OfType<Panel>().Where(p => p.Name == "pnlEmpty").ToList())
-                    Controls.Remove(ctrl);
 
                 foreach (var t in _pending)
                 {
