@@ -256,8 +256,8 @@ namespace TelsaBex.Forms
 
                 var businesses = await api.FetchBusinessesAsync();
                 if (IsDisposed) return;
-                Fill(_cboBusiness, businesses.Select(b => new Pick { Id = b.TenantId, Name = b.Name, Text = b.Name }).ToList(), _tenantId);
                 if (_tenantId == 0 && businesses.Count == 1) _tenantId = businesses[0].TenantId;
+                Fill(_cboBusiness, businesses.Select(b => new Pick { Id = b.TenantId, Name = b.Name, Text = b.Name }).ToList(), _tenantId);
                 await LoadBranchesAsync(api);
                 if (!IsDisposed) _lblServer.Text = "Connected — pick from the lists or type the ids.";
             }
