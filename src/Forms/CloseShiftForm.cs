@@ -104,7 +104,7 @@ public class CloseShiftForm : Form
             if (zForm.ShowDialog() != DialogResult.OK) return;
 
             // ── SYNC PENDING BEFORE CLOSING ─────────────────
-            _ = Program.Sync.SyncNowAsync();
+            await Program.Sync.SyncNowAsync();
             Program.Database.CloseRegister();
             // ── PUSH CLOSE TO SERVER ────────────────────────
             if (Program.Api.IsOnline)
