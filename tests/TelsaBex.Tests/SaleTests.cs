@@ -96,6 +96,7 @@ public class SaleTests
             var boxes = Ui.All<TextBox>(f).ToList();
             boxes.Single(t => t.PlaceholderText == "XXXX").Text = "4242";
             boxes.Single(t => t.PlaceholderText.Contains("authorization")).Text = "A1B2C3";
+            Assert.All(Ui.All<Button>(f), b => Assert.True(f.ClientRectangle.Contains(b.Bounds), b.Text + " lies outside the dialog"));
             Ui.Click(f, "Confirm Card Payment");
         });
 
@@ -151,6 +152,7 @@ public class SaleTests
             Ui.Until(() => Ui.Field<Button>(f, "btnRedeem").Enabled, "the points balance");
             Ui.Field<NumericUpDown>(f, "nudPoints").Value = 100;   // 100 points = KES 100.00
             Ui.Click(f, "Apply KES 100.00 Discount");
+            Ui.Call(f, "OnKeyDown", new KeyEventArgs(Keys.Escape));   // at once, while the server takes the points: too late to cancel
         });
 
         var tx = Pay(pos, f =>
@@ -263,6 +265,22 @@ public class SaleTests
         Assert.Contains(rtn.CreditNoteNo, done);
         Assert.Contains("350.00", paper);
         ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
+
+        // A full return of the same sale afterwards credits only what is left: the milk
+        Ui.On<ManagerPasswordForm>(f => { Ui.Field<TextBox>(f, "_txtPwd").Text = Ui.ManagerPassword; Ui.Click(f, "Authorize"); });
+        Ui.On<ReturnForm>(f => { PickSale(f, sale.TransactionNumber); Ui.Click(f, "Full Return"); });
+        string confirm = "";
+        Ui.OnMessage("Confirm Full Return", "Yes", read: t => confirm = t);
+        Ui.OnMessage("Return Complete", "OK");
+        Ui.Pump(1100);                                            // past the reprint's second
+        var rest = Printed(() => Ui.Key(pos, Keys.F8), "CREDIT NOTE");
+
+        var full = Program.Database.GetAllTransactions(1000).Single(t => t.IsReturn && t.OriginalTransactionNumber == sale.TransactionNumber && t.TransactionNumber != rtn.TransactionNumber);
+        Assert.Contains("Refund: KES 65.00", confirm);
+        Assert.Equal(65m, full.TotalAmount);
+        Assert.Equal("Fresh Milk 500ml", full.Items.Single().ProductName);
+        Assert.Contains(full.CreditNoteNo, rest);
+        Assert.DoesNotContain("Cooking Oil", rest);
     });
 
     [Fact]
@@ -399,6 +417,34 @@ public class SaleTests
         Ui.Await(Program.Auth.LoginAsync("cashier", "Demo123"));   // the server's view of the register
         Assert.Equal("CLOSED", Ui.Await(Program.Api.FetchRegisterAsync(25)).Status);
         Assert.Contains(counted.ToString("N2"), paper);
+    });
+
+    [Fact]
+    public void EndOfDaySyncKeepsTheReportAndTheCloseSeesWhatIsStillPending() => Ui.Run(() =>
+    {
+        Ui.Login();
+        Program.Database.SaveTransaction(new Transaction               // a sale the server has not had yet
+        {
+            OfflineId = "POS-TEST-EOD-1", TransactionNumber = "TXN-TEST-EOD-1", BranchId = 10, LocationId = 31,
+            RegisterId = 25, CashierId = 7, TransactionDate = DateTime.Now, TotalAmount = 60m, TaxTotal = 8.28m, Subtotal = 51.72m,
+            TenderType = "CASH", AmountTendered = 60m, Status = "COMPLETED", SyncStatus = "PENDING", CreatedOffline = true,
+            Items = new List<TransactionItem> { new() { ProductId = 105, ProductName = "Exercise Book A5 96pg", Sku = "BOOK-A5",
+                LocationId = 31, Quantity = 1, UnitPrice = 60m, TaxRate = 16, TaxAmount = 8.28m, EtimsTaxCode = "B", LineTotal = 60m } }
+        });
+        using var eod = new EndOfDayForm();
+        eod.Show();
+        var info = Ui.All<Label>(eod).Single(l => l.Text.Contains("Pending Sync:"));
+        Assert.Contains("Pending Sync: 1 transaction(s)", info.Text);
+
+        Ui.OnMessage("Sync Result", "OK");
+        Ui.Click(eod, "Sync Now");
+        Ui.Until(() => Ui.All<Button>(eod).Any(b => b.Text == "🔄 Sync Now"), "the sync to finish");
+
+        Assert.Contains("Branch: SolroVia ERP DEMO HQ", info.Text);
+        Assert.Contains("Cash Balance: KES", info.Text);
+        Assert.Contains("Pending Sync: 0 transaction(s)", info.Text);
+        Ui.Click(eod, "Close Register");                         // nothing is pending now, so no warning
+        Assert.Equal(DialogResult.OK, eod.DialogResult);
     });
 
     // ── helpers ──────────────────────────────────────────────────────────────

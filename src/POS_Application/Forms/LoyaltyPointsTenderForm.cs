@@ -63,7 +63,9 @@ namespace TelsaBex.Forms
             MaximizeBox = false; MinimizeBox = false;
             BackColor = Bg; Font = new Font("Segoe UI", 9.5f);
             KeyPreview = true;
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); } };
+            KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape && btnCancel.Enabled) { DialogResult = DialogResult.Cancel; Close(); } };
+            // While the server takes the points the dialog cannot be cancelled (Cancel is disabled then)
+            FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing && !btnCancel.Enabled && DialogResult != DialogResult.OK) e.Cancel = true; };
 
             BuildUI();
         }
@@ -122,7 +124,8 @@ namespace TelsaBex.Forms
             pnlResult.Location = new Point(20,y); pnlResult.Width=460; pnlResult.Height=120;
             pnlResult.BackColor=Color.White; pnlResult.Visible=false;
             pnlResult.Paint += (s,e2) => {
-                e2.Graphics.DrawRectangle(new Pen(Bdr),0,0,pnlResult.Width-1,pnlResult.Height-1);
+                using var pen = new Pen(Bdr);
+                e2.Graphics.DrawRectangle(pen,0,0,pnlResult.Width-1,pnlResult.Height-1);
             };
 
             lblCustName.Location=new Point(12,8); lblCustName.AutoSize=true;
@@ -169,7 +172,7 @@ namespace TelsaBex.Forms
 
             // ── Bottom buttons ────────────────────────────────────────────────
             var bottom = new Panel { Dock=DockStyle.Bottom, Height=52, BackColor=Color.White };
-            bottom.Paint += (s,e2) => e2.Graphics.DrawLine(new Pen(Bdr),0,0,((Panel)s)!.Width,0);
+            bottom.Paint += (s,e2) => { using var pen = new Pen(Bdr); e2.Graphics.DrawLine(pen,0,0,((Panel)s)!.Width,0); };
 
             btnCancel.Text="Cancel"; btnCancel.Dock=DockStyle.Right; btnCancel.Width=100;
             btnCancel.FlatStyle=FlatStyle.Flat; btnCancel.BackColor=Color.FromArgb(226,232,240);
@@ -331,7 +334,7 @@ namespace TelsaBex.Forms
                 return;
             }
 
-            btnRedeem.Enabled = false; btnRedeem.Text = "Processing…";
+            btnRedeem.Enabled = false; btnCancel.Enabled = false; btnRedeem.Text = "Processing…";
             try
             {
                 var (ok, err) = await Program.Api.RedeemLoyaltyPointsAsync(_customer.Id, pts, disc, $"PENDING-{DateTime.Now:yyyyMMddHHmmss}");
@@ -339,7 +342,7 @@ namespace TelsaBex.Forms
                     // Show error — do NOT proceed with tender
                     MessageBox.Show($"Redemption failed: {err}\n\nTransaction cannot be completed with points.",
                         "Redemption Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    btnRedeem.Enabled = true;
+                    btnRedeem.Enabled = true; btnCancel.Enabled = true;
                     btnRedeem.Text = $"✔  Apply KES {disc:N2} Discount";
                     return;
                 }
@@ -356,7 +359,7 @@ namespace TelsaBex.Forms
             }
             catch (Exception ex) {
                 MessageBox.Show("Error processing redemption: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                btnRedeem.Enabled = true;
+                btnRedeem.Enabled = true; btnCancel.Enabled = true;
                 btnRedeem.Text = $"✔  Apply KES {disc:N2} Discount";
             }
         }

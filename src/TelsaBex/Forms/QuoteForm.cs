@@ -81,7 +81,7 @@ namespace TelsaBex.Forms
 
             // Toolbar
             var toolbar = new Panel { Dock = DockStyle.Bottom, Height = 46, BackColor = Card };
-            toolbar.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Bdr), 0, 0, ((Panel)s!).Width, 0);
+            toolbar.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawLine(pen, 0, 0, ((Panel)s!).Width, 0); };
 
             var btnClose = new Button
             {
@@ -563,7 +563,13 @@ namespace TelsaBex.Forms
             }).ToList() ?? new();
 
             // Mark quote as converted
-            try { Program.Database.UpdateQuoteStatus(_selected.QuoteNumber, "CONVERTED"); } catch { }
+            try { Program.Database.UpdateQuoteStatus(_selected.QuoteNumber, "CONVERTED"); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not mark the quote as converted: " + ex.Message, "Convert Quote",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
 
             DialogResult = DialogResult.OK;
             Close();
