@@ -157,13 +157,25 @@ public class MainPOSFormTests
 
         Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
         var cart = Ui.Field<DataGridView>(pos, "dgvCart");
-        Ui.Call(cart, "OnCellClick", new DataGridViewCellEventArgs(5, 0));      // ✕ on the first line
+        Ui.Call(cart, "OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(0, -1, 5, 5,
+            new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));                 // a click on the description header
+        Ui.Call(cart, "OnCellClick", new DataGridViewCellEventArgs(5,
+            cart.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "Fresh Milk 500ml").Index));   // ✕ on the milk
         Ui.Pump(100);
+        Assert.Equal(new[] { "Maize Flour 2kg", "Exercise Book A5 96pg" }, Ui.Cart(pos).Select(c => c.Name));
         Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
         Ui.Select(cart, 1);
         Ui.Click(pos, "VOID");
 
         Assert.Equal("Maize Flour 2kg", Ui.Cart(pos).Single().Name);
+
+        // Escape voids the whole cart, and only with a manager's approval
+        Ui.On<ManagerAuthForm>(f => Ui.Click(f, "Cancel"));
+        Ui.Key(pos, Keys.Escape);
+        Assert.Single(Ui.Cart(pos));
+        Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
+        Ui.Key(pos, Keys.Escape);
+        Assert.Empty(Ui.Cart(pos));
     });
 
     [Fact]

@@ -491,7 +491,12 @@ namespace TelsaBex.Forms
                 case Keys.F10: new CashDrawerForm().ShowDialog(); break;
                 case Keys.F11: DoHold(); break;
                 case Keys.F12: BtnPay_Click(null, EventArgs.Empty); break;
-                case Keys.Escape: _cart.Clear(); RefreshCart(); break;
+                case Keys.Escape:
+                    // Esc in a typed search only clears the search; voiding the cart needs a manager, as VOID does
+                    if (_cart.Count == 0 || txtSearch.Text.Length > 0) break;
+                    var voidAuth = new ManagerAuthForm("void the whole cart");
+                    if (voidAuth.ShowDialog() != DialogResult.OK || !voidAuth.Authenticated) break;
+                    _cart.Clear(); RefreshCart(); break;
             }
         }
         private void FKey_Click(object? sender, EventArgs e)

@@ -191,6 +191,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             new DataGridViewButtonColumn{Name="Del",HeaderText="",Width=42,Text="✕",UseColumnTextForButtonValue=true}
         });
         dgvCart.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.None;
+        foreach(DataGridViewColumn c in dgvCart.Columns)c.SortMode=DataGridViewColumnSortMode.NotSortable; // rows stay in cart order: every handler indexes _cart by row
         dgvCart.ColumnHeadersDefaultCellStyle.BackColor=Color.FromArgb(230,235,242);
         dgvCart.ColumnHeadersDefaultCellStyle.ForeColor=Color.FromArgb(40,50,65);
         dgvCart.ColumnHeadersDefaultCellStyle.Font=new Font("Segoe UI",9,FontStyle.Bold);
