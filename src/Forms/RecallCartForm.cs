@@ -64,7 +64,7 @@ public class RecallCartForm : Form
         btnDiscard.Click+=(s,e)=>
         {
             if(_dgvHolds.SelectedRows.Count==0) return;
-            int idx=_dgvHolds.SelectedRows[0].Index;
+            int idx=_holds.FindIndex(h=>h.Id==(long)_dgvHolds.SelectedRows[0].Tag);
             if(idx<0||idx>=_holds.Count) return;
             var r=MessageBox.Show("Discard this held transaction?","Confirm",MessageBoxButtons.YesNo,MessageBoxIcon.Warning);
             if(r==DialogResult.Yes){ Program.Database.DeleteHeldCart(_holds[idx].Id); LoadHolds(); }
@@ -87,7 +87,7 @@ public class RecallCartForm : Form
         _dgvHolds.Rows.Clear();
         var lblEmpty=Controls.Find("lblEmpty",true).FirstOrDefault();
         foreach(var h in _holds)
-            _dgvHolds.Rows.Add(h.HeldAt.ToString("HH:mm"),h.Label,h.Items.ToString(),$"KES {h.Total:N2}");
+            _dgvHolds.Rows[_dgvHolds.Rows.Add(h.HeldAt.ToString("HH:mm"),h.Label,h.Items.ToString(),$"KES {h.Total:N2}")].Tag=h.Id; // a sort by header moves rows, not ids
         bool has=_holds.Count>0;
         _dgvHolds.Visible=has;
         if(lblEmpty!=null) lblEmpty.Visible=!has;
@@ -95,7 +95,7 @@ public class RecallCartForm : Form
     private void RecallSelected()
     {
         if(_dgvHolds.SelectedRows.Count==0) return;
-        int idx=_dgvHolds.SelectedRows[0].Index;
+        int idx=_holds.FindIndex(h=>h.Id==(long)_dgvHolds.SelectedRows[0].Tag);
         if(idx<0||idx>=_holds.Count) return;
         long id=_holds[idx].Id;
         string? json=Program.Database.GetHeldCartJson(id);

@@ -98,14 +98,33 @@ public class MainPOSFormTests
         Ui.Key(pos, Keys.F11);
         Assert.Empty(Ui.Cart(pos));
 
+        Ui.Scan(pos, "6161001001053");
+        Ui.On<HoldCartForm>(f => Ui.Click(f, "Hold Transaction"));
+        Ui.Key(pos, Keys.F3);
+
+        // The holds sorted by their total, as a click on its header sorts them: the rows picked are the holds acted on
+        Ui.OnMessage("Confirm", "Yes");
         Ui.On<RecallCartForm>(f =>
         {
             var grid = Ui.All<DataGridView>(f).First();
-            Ui.Select(grid, grid.Rows.Count - 1);                   // the oldest hold
+            int Row(string total)
+            {
+                grid.Sort(grid.Columns[3], System.ComponentModel.ListSortDirection.Descending);
+                return grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[3].Value == total).Index;
+            }
+            Ui.Select(grid, Row("KES 60.00"));                    // the book
+            Ui.Click(f, "Discard");
+            Ui.Select(grid, Row("KES 65.00"));                    // the milk, the oldest hold
             Ui.Click(f, "Recall to Cart");
         });
         Ui.Key(pos, Keys.F4);
         Assert.Equal("Fresh Milk 500ml", Ui.Cart(pos).Single().Name);
+
+        // A recall never drops the sale on the screen
+        Ui.OnMessage("Active Transaction", "OK");
+        Ui.Key(pos, Keys.F4);
+        Assert.Equal("Fresh Milk 500ml", Ui.Cart(pos).Single().Name);
+        Assert.Equal(210m, Program.Database.GetHeldCarts(Program.Auth.CurrentUser!.Id.ToString()).Single().total);   // the flour
     });
 
     [Fact]

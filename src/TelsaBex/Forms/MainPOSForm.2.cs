@@ -586,6 +586,12 @@ namespace TelsaBex.Forms
 
         private void DoRecall()
         {
+            if (_cart.Count > 0)
+            {
+                MessageBox.Show("Please complete or hold the current transaction before recalling another.",
+                    "Active Transaction", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             var form = new RecallCartForm(Program.Auth.CurrentUser?.Id.ToString() ?? "0");
             if (form.ShowDialog() == DialogResult.OK && form.RecalledCart != null)
             {
