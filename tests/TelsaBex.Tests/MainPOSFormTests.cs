@@ -70,16 +70,41 @@ public class MainPOSFormTests
         Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
         Ui.Key(pos, Keys.Enter, search);
 
+        // Enter straight after typing, before the type-ahead search runs: the text as typed is what is added
+        search.Text = "Fresh";
+        Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
+        search.Text = "Exercise";
+        Ui.Key(pos, Keys.Enter, search);
+
+        // Enter with several matches lists those matches; a search in the list shows the chosen location's stock
+        int listed = 0;
+        string maizeStock = "";
         Ui.On<ProductBrowserForm>(f =>
         {
             var grid = Ui.All<DataGridView>(f).First();
+            listed = grid.Rows.Count;
+            Ui.Field<TextBox>(f, "txtSearch").Text = "Maize";
+            maizeStock = (string)grid.Rows[0].Cells[3].Value;
+            Ui.Click(f, "Cancel");
+        });
+        search.Text = "il";                                    // Fresh Milk (MILK-500) and Cooking Oil (OIL-1L)
+        Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
+        Ui.Key(pos, Keys.Enter, search);
+        search.Text = "";
+        Assert.Equal(2, listed);
+        Assert.Equal(Program.Database.SearchProducts("Maize", 31).Single().StockQty.ToString("0.##"), maizeStock);
+
+        Ui.On<ProductBrowserForm>(f =>
+        {
+            var grid = Ui.All<DataGridView>(f).First();
+            grid.Sort(grid.Columns[1], System.ComponentModel.ListSortDirection.Descending);   // a click on the name header
             Ui.Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == "Cooking Oil 1L").Index);
             Ui.Click(f, "Select");
         });
         Ui.Key(pos, Keys.F2);
 
-        Assert.Equal(new[] { "Fresh Milk 500ml", "Maize Flour 2kg", "Cooking Oil 1L" }, Ui.Cart(pos).Select(c => c.Name));
-        Assert.Equal("Ksh625.00", Ui.Field<Label>(pos, "lblBlueTotal").Text);
+        Assert.Equal(new[] { "Fresh Milk 500ml", "Maize Flour 2kg", "Exercise Book A5 96pg", "Cooking Oil 1L" }, Ui.Cart(pos).Select(c => c.Name));
+        Assert.Equal("Ksh685.00", Ui.Field<Label>(pos, "lblBlueTotal").Text);
     });
 
     [Fact]

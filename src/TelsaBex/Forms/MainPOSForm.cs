@@ -206,6 +206,8 @@ namespace TelsaBex.Forms
                     return;
                 }
 
+                _searchResults = Program.Database.SearchProducts(code, _selectedLocation?.Id, _settings.BranchId);
+
                 // Try barcode exact match first
                 var exact = Program.Database.GetProductByBarcode(code);
                 if (exact != null)
@@ -320,7 +322,7 @@ namespace TelsaBex.Forms
         private void ShowProductBrowser(List<Product>? initial = null)
         {
             var s = Program.Database.LoadSettings();
-            var products = Program.Database.SearchProducts("", _selectedLocation?.Id, s.BranchId);
+            var products = initial ?? Program.Database.SearchProducts("", _selectedLocation?.Id, s.BranchId);
             var browser = new ProductBrowserForm(products, _selectedLocation?.Id, s.BranchId);
             if (browser.ShowDialog() == DialogResult.OK && browser.SelectedProduct != null)
             {

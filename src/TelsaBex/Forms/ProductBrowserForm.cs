@@ -166,7 +166,7 @@ namespace TelsaBex.Forms
 
         private void LoadProducts(string query)
         {
-            _products = Program.Database.SearchProducts(query);
+            _products = Program.Database.SearchProducts(query, _locationId, _branchId);
             LoadProductList(_products);
         }
 
@@ -178,6 +178,7 @@ namespace TelsaBex.Forms
             {
                 var stockTxt = p.StockQty > 0 ? p.StockQty.ToString("0.##") : "0";
                 var rowIdx = dgvProducts.Rows.Add(p.Sku, p.Name, p.Category, stockTxt, p.Price.ToString("N2"));
+                dgvProducts.Rows[rowIdx].Tag = p;   // a sort by header moves rows, not products
                 if (p.Price == 0)
                     dgvProducts.Rows[rowIdx].Cells[4].Style.ForeColor = Color.FromArgb(189,195,199);
 
@@ -185,17 +186,17 @@ namespace TelsaBex.Forms
                 if (p.StockQty > 5)
                 {
                     dgvProducts.Rows[rowIdx].Cells[3].Style.ForeColor = Color.FromArgb(39, 174, 96);
-                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = dgvProducts.Columns[3].DefaultCellStyle.Font;
                 }
                 else if (p.StockQty > 0)
                 {
                     dgvProducts.Rows[rowIdx].Cells[3].Style.ForeColor = Color.FromArgb(243, 156, 18);
-                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = dgvProducts.Columns[3].DefaultCellStyle.Font;
                 }
                 else
                 {
                     dgvProducts.Rows[rowIdx].Cells[3].Style.ForeColor = Color.FromArgb(231, 76, 60);
-                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+                    dgvProducts.Rows[rowIdx].Cells[3].Style.Font = dgvProducts.Columns[3].DefaultCellStyle.Font;
                 }
             }
             var inStock = products.Count(p => p.StockQty > 0);
@@ -208,7 +209,7 @@ namespace TelsaBex.Forms
         {
             if (dgvProducts.SelectedRows.Count > 0)
             {
-                int idx = dgvProducts.SelectedRows[0].Index;
+                int idx = _products.IndexOf((Product)dgvProducts.SelectedRows[0].Tag);
                 if (idx >= 0 && idx < _products.Count)
                 {
                     SelectedProduct = _products[idx];
