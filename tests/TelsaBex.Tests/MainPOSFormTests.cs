@@ -159,6 +159,7 @@ public class MainPOSFormTests
         Ui.PickLocation(pos, "MAIN");
         Ui.Scan(pos, "6161001001015");
         Ui.Scan(pos, "6161001001015");
+        Assert.Equal(144m, Ui.Cart(pos).Single().LineTotal);    // the 10% promotion follows the quantity
         Ui.Crash(pos);                                          // the program ends without closing the screen
 
         Ui.OnMessage("Restore Unsaved Transaction", "Yes");

@@ -478,7 +478,9 @@ namespace TelsaBex.Forms
                                 if (discAmt > item.DiscountAmount)
                                 {
                                     item.DiscountAmount = discAmt;
-                                    item.DiscountIsAmount = true;
+                                    // a percent promotion stays a percent, so it follows later quantity changes
+                                    item.DiscountIsAmount = promo.DiscountType != "PERCENT";
+                                    item.DiscountPercent = item.DiscountIsAmount ? 0 : promo.DiscountValue;
                                 }
                                 break; // apply first matching promo only
                             }
