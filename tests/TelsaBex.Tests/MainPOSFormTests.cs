@@ -231,7 +231,12 @@ public class MainPOSFormTests
 
         Ui.On<CustomerSearchForm>(f =>
         {
-            Ui.All<TextBox>(f).First().Text = "Wanjiku";
+            var card = Ui.Field<Panel>(f, "pnlCard").Controls.Cast<Control>().ToList();
+            Ui.All<TextBox>(f).First().Text = "an";                 // Amina Hassan and Jane Wanjiku
+            Assert.All(card, c => Assert.True(c.IsDisposed));     // the card shown before is let go
+            var grid = Ui.All<DataGridView>(f).First();
+            grid.Sort(grid.Columns[0], System.ComponentModel.ListSortDirection.Descending);   // a click on the name header
+            Ui.Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "Jane Wanjiku").Index);
             Ui.Click(f, "Select Customer");
         });
         Ui.Key(pos, Keys.F7);

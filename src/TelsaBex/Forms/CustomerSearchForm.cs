@@ -186,12 +186,12 @@ public class CustomerSearchForm : Form
 
     private void ShowCustomerCard()
     {
-        pnlCard.Controls.Clear();
-        if (dgvCustomers.SelectedRows.Count == 0 || dgvCustomers.SelectedRows[0].Index >= _results.Count) {
+        while (pnlCard.Controls.Count > 0) pnlCard.Controls[0].Dispose();   // the last card's labels and avatar
+        if (dgvCustomers.SelectedRows.Count == 0 || _results.IndexOf((Customer)dgvCustomers.SelectedRows[0].Tag) < 0) {
             pnlCard.Visible = false;
             return;
         }
-        var idx = dgvCustomers.SelectedRows[0].Index;
+        var idx = _results.IndexOf((Customer)dgvCustomers.SelectedRows[0].Tag);
         var c = _results[idx];
 
         pnlCard.Visible = true;
@@ -204,14 +204,17 @@ public class CustomerSearchForm : Form
         };
         avatar.Paint += (s, e) => {
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            e.Graphics.FillEllipse(new SolidBrush(Color.FromArgb(52, 152, 219)), 0, 0, 60, 60);
+            using var fill = new SolidBrush(Color.FromArgb(52, 152, 219));
+            using var font = new Font("Segoe UI", 18, FontStyle.Bold);
+            using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+            e.Graphics.FillEllipse(fill, 0, 0, 60, 60);
             var initials = (c.FirstName.Length > 0 ? c.FirstName[0].ToString() : "") +
                            (c.LastName.Length  > 0 ? c.LastName[0].ToString()  : "");
             e.Graphics.DrawString(initials,
-                new Font("Segoe UI", 18, FontStyle.Bold),
+                font,
                 Brushes.White,
                 new RectangleF(0, 0, 60, 60),
-                new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                format);
         };
 
         int y = 80;
@@ -253,8 +256,8 @@ public class CustomerSearchForm : Form
     private void SelectCustomer()
     {
         if (dgvCustomers.SelectedRows.Count > 0) {
-            var idx = dgvCustomers.SelectedRows[0].Index;
-            if (idx < _results.Count) {
+            var idx = _results.IndexOf((Customer)dgvCustomers.SelectedRows[0].Tag);
+            if (idx >= 0 && idx < _results.Count) {
                 SelectedCustomer = _results[idx];
                 DialogResult = DialogResult.OK;
                 Close();
@@ -270,6 +273,7 @@ public class CustomerSearchForm : Form
         foreach (var c in _results) {
             var r = dgvCustomers.Rows.Add(
                 c.FullName, c.Phone, $"KES {c.Balance:N2}", c.PaymentTerms);
+            dgvCustomers.Rows[r].Tag = c;   // a sort by header moves rows, not customers
             if (c.Balance > 0)
                 dgvCustomers.Rows[r].Cells[2].Style.ForeColor =
                     Color.FromArgb(231, 76, 60);
