@@ -368,7 +368,6 @@ namespace TelsaBex.Forms
                     dgvReceipt.Rows.Add("*** CHANGE ***", "", txn.ChangeDue.ToString("N2"), "");
 
                 // Reset to new sale
-                System.Threading.Thread.Sleep(2000);
                 _cart.Clear();
                 _selectedCustomer = null;
                 if ((Controls.Find("lblCustInfo", true).FirstOrDefault()) is Label custLabel)
@@ -383,6 +382,9 @@ namespace TelsaBex.Forms
                     var locBtn = _locationButtons.FirstOrDefault(b => IsLocationButton(b, defLocId));
                     if (locBtn != null) LocationTile_Click(locBtn, EventArgs.Empty);
                 }
+                // The echo keeps the total and change two seconds; the screen takes the next sale meanwhile
+                await System.Threading.Tasks.Task.Delay(2000);
+                if (IsDisposed) return;   // the screen was closed meanwhile (shift closed)
                 RefreshCart();
             }
             catch (Exception ex)

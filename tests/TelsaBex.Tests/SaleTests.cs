@@ -25,6 +25,9 @@ public class SaleTests
 
         var tx = Pay(pos, f => Tender(f, ("CASH", 1000m)));
 
+        // The receipt echo shows the total and the change while the screen is ready for the next sale
+        Assert.Equal(new[] { "*** TOTAL *** 560.00", "*** CHANGE *** 440.00" },
+            Ui.Field<DataGridView>(pos, "dgvReceipt").Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells[0].Value} {r.Cells[2].Value}"));
         Assert.Equal(("CASH", 560m, 1000m, 440m), (tx.TenderType, tx.TotalAmount, tx.AmountTendered, tx.ChangeDue));
         Assert.Equal(till + 560m, Program.Database.GetRegisterState().CashBalance);   // the change went back out
         Assert.Equal(stock - 1, Stock(103, 31));
