@@ -38,13 +38,16 @@ public class SaleTests
     public void QuickCash() => Ui.Run(() =>
     {
         var pos = Sale(Book, Book);                               // 120.00
-        var till = Till(pos);
+        Till(pos);
         var stock = Stock(105, 31);
+        Program.Database.CloseRegister();                         // the shift was closed meanwhile: QUICK CASH opens it first
+        Ui.Pump(500);
+        Ui.On<OpenRegisterForm>(f => { Ui.All<TextBox>(f).Single().Text = "1000.00"; Ui.Click(f, "Open Register"); });
 
         var tx = Settle(pos, () => Ui.Click(pos, "QUICK CASH"));
 
         Assert.Equal(("CASH", 120m, 0m), (tx.TenderType, tx.TotalAmount, tx.ChangeDue));
-        Assert.Equal(till + 120m, Program.Database.GetRegisterState().CashBalance);
+        Assert.Equal(1000m + 120m, Program.Database.GetRegisterState().CashBalance);
         Assert.Equal(stock - 2, Stock(105, 31));
         Completed(tx);
     });
@@ -236,20 +239,26 @@ public class SaleTests
     [Fact]
     public void PartialReturnIssuesACreditNoteAndPrintsIt() => Ui.Run(() =>
     {
-        var pos = Sale(Milk, Oil);
+        var pos = Sale(Book, Milk, Oil);
         var sale = Settle(pos, () => Ui.Click(pos, "QUICK CASH"));
 
         Ui.On<ManagerPasswordForm>(f => { Ui.Field<TextBox>(f, "_txtPwd").Text = Ui.ManagerPassword; Ui.Click(f, "Authorize"); });
         Ui.On<ReturnForm>(f => { PickSale(f, sale.TransactionNumber); Ui.Click(f, "Partial Return"); });
         Ui.OnMessage("Partial Return - Select Items", "OK");
         Ui.Key(pos, Keys.F8);
-        Assert.Equal(2, Ui.Cart(pos).Count(c => c.IsReturn));
+        Assert.Equal(3, Ui.Cart(pos).Count(c => c.IsReturn));
 
-        // Keep only the oil: the milk goes back on the shelf untouched
+        // Keep the milk (zero-rated) and the oil: the book goes back on the shelf untouched
         Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
         Ui.Call(Ui.Field<DataGridView>(pos, "dgvCart"), "OnCellClick", new DataGridViewCellEventArgs(5, 0));
         Ui.Pump(200);
-        Assert.Equal("Cooking Oil 1L", Ui.Cart(pos).Single().Name);
+        Assert.Equal(new[] { "Fresh Milk 500ml", "Cooking Oil 1L" }, Ui.Cart(pos).Select(c => c.Name));
+
+        // QUICK CASH on a return cart is the same return, never a cash sale of it
+        Ui.OnMessage("Confirm Partial Return", "No");
+        Ui.Click(pos, "QUICK CASH");
+        Ui.Pump(300);
+        Assert.Equal(2, Ui.Cart(pos).Count);
 
         Ui.OnMessage("Confirm Partial Return", "Yes");
         string done = "";
@@ -261,10 +270,16 @@ public class SaleTests
         }, "CREDIT NOTE");
 
         var rtn = Program.Database.GetAllTransactions(1000).Single(t => t.IsReturn && t.OriginalTransactionNumber == sale.TransactionNumber);
-        Assert.Equal(350m, rtn.TotalAmount);
+        Assert.Equal(415m, rtn.TotalAmount);
         Assert.StartsWith("CN-", rtn.CreditNoteNo);
         Assert.Contains(rtn.CreditNoteNo, done);
         Assert.Contains("350.00", paper);
+        // Each line by its name and its own tax: only the oil carries 16% VAT
+        Assert.Contains("Fresh Milk 500ml", paper);
+        Assert.Contains("-65.00A", paper);
+        Assert.Contains("Cooking Oil 1L", paper);
+        Assert.Contains("-350.00B", paper);
+        Assert.Matches(@"TOTAL TAX +-48\.28", paper);
         ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
     });
 

@@ -244,7 +244,8 @@ namespace TelsaBex.Forms
 
                 if (cn.success && !string.IsNullOrEmpty(cn.invoiceNo))
                 {
-                    PrintPartialCreditNoteReceipt(originalTxNo, cnItems, refundAmt, cn.creditNoteNo, cn.invoiceNo, cn.cuNo, cn.qrCode);
+                    PrintPartialCreditNoteReceipt(originalTxNo, _cart.Select(c => (c.Name, c.Quantity, c.UnitPrice, c.EffectiveTaxCode)).ToList(),
+                        refundAmt, cn.creditNoteNo, cn.invoiceNo, cn.cuNo, cn.qrCode);
                     MessageBox.Show($"Partial Return Complete!\nRefund: KES {refundAmt:N2}\n\nKRA Credit Note:\n   CN: {cn.creditNoteNo}\n   Invoice: {cn.invoiceNo}",
                         "Partial Return", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -293,15 +294,16 @@ namespace TelsaBex.Forms
                 sb.AppendLine(sep);
 
                 // Items
-                decimal totalAmt = 0, totalTaxB = 0, totalTaxRate = 0;
+                decimal totalAmt = 0, totalTaxB = 0, totalTaxRate = 0, totalTax = 0;
                 foreach (var (name, qty, price, taxCode) in items)
                 {
-                    var taxTypeCode = "B";
+                    var taxTypeCode = taxCode;
+                    var taxPct = taxCode == "B" ? 16m : taxCode == "E" ? 8m : 0m;   // A exempt, C zero-rated, D non-VAT
                     var lineTotal = qty * price;
-                    var lineTax = Math.Round(lineTotal * 16m / 116m, 2);
+                    var lineTax = Math.Round(lineTotal * taxPct / (100m + taxPct), 2);
                     var lineNet = lineTotal - lineTax;
-                    totalTaxB += lineTax;
-                    totalTaxRate += lineNet;
+                    if (taxCode == "B") { totalTaxB += lineTax; totalTaxRate += lineNet; }
+                    totalTax += lineTax;
                     totalAmt += lineTotal;
 
                     sb.AppendLine(name);
@@ -319,7 +321,7 @@ namespace TelsaBex.Forms
                 sb.AppendLine(CR("TOTAL", $"-{refundAmt:N2}"));
                 sb.AppendLine(CR("TOTAL B-16.00%", $"-{totalTaxRate:N2}"));
                 sb.AppendLine(CR("TOTAL TAX B", $"-{totalTaxB:N2}"));
-                sb.AppendLine(CR("TOTAL TAX", $"-{totalTaxB:N2}"));
+                sb.AppendLine(CR("TOTAL TAX", $"-{totalTax:N2}"));
                 sb.AppendLine(sep);
                 sb.AppendLine(CR("CASH", $"-{refundAmt:N2}"));
                 sb.AppendLine(CR("ITEMS NUMBER", items.Count.ToString()));
@@ -437,6 +439,18 @@ namespace TelsaBex.Forms
             {
                 MessageBox.Show("Please select a location.", "No Location");
                 return;
+            }
+            if (_cart.Any(c => c.IsReturn))
+            {
+                CompletePartialReturnAsync();
+                return;
+            }
+            if (!Program.Database.IsRegisterOpen())
+            {
+                using (var openForm = new OpenRegisterForm())
+                {
+                    if (openForm.ShowDialog() != DialogResult.OK) return;
+                }
             }
             decimal total = _cart.Sum(c => c.LineTotal);
 
