@@ -98,7 +98,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Color.FromArgb(52,152,219),ForeColor=Color.White,FlatStyle=FlatStyle.Flat,
             Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(0)};
         btnReceiptList.FlatAppearance.BorderSize=0;
-        btnReceiptList.Click+=(s,e)=>{var f=new Forms.ReportsForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();RouteFocus();};
+        btnReceiptList.Click+=(s,e)=>{using var f=new Forms.ReportsForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();RouteFocus();};
         searchRow.Controls.Add(txtSearch,0,0);searchRow.Controls.Add(btnReceiptList,1,0);
         searchPanel.Controls.Add(searchRow);
 
@@ -111,7 +111,8 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         var locDot=new Panel{Width=12,Height=12,BackColor=blueText,Location=new Point(12,12)};
         locDot.Paint+=(s,pe)=>
         {
-            pe.Graphics.FillEllipse(new SolidBrush(blueText),0,0,11,11);
+            using var dotBrush=new SolidBrush(blueText);
+            pe.Graphics.FillEllipse(dotBrush,0,0,11,11);
         };
         var locLbl=new Label{Text="Select Location",Font=new Font("Segoe UI",9,FontStyle.Bold),ForeColor=blueText,Location=new Point(30,10),AutoSize=true};
         var locReq=new Label{Text="REQUIRED",Font=new Font("Segoe UI",7,FontStyle.Bold),ForeColor=Color.White,BackColor=Color.FromArgb(84,110,145),Location=new Point(150,10),Size=new Size(70,18),TextAlign=ContentAlignment.MiddleCenter};
@@ -238,8 +239,9 @@ public partial class MainPOSForm : System.Windows.Forms.Form
                 { pe.Graphics.DrawRectangle(pen,0,0,p.Width-1,p.Height-1);
                   string key=active?("⇧F"+fn):("F"+fn);
                   var col=active?Color.White:Color.FromArgb(40,40,40);
-                  var ft=active?new Font("Segoe UI",8.5f,System.Drawing.FontStyle.Bold):new Font("Segoe UI",8.5f,System.Drawing.FontStyle.Regular);
-                  pe.Graphics.DrawString(key+": "+tx,ft,new SolidBrush(col),new RectangleF(4,0,p.Width-4,p.Height),new StringFormat{Alignment=StringAlignment.Near,LineAlignment=StringAlignment.Center}); }};
+                  using var ft=active?new Font("Segoe UI",8.5f,System.Drawing.FontStyle.Bold):new Font("Segoe UI",8.5f,System.Drawing.FontStyle.Regular);
+                  using var br=new SolidBrush(col);using var sf=new StringFormat{Alignment=StringAlignment.Near,LineAlignment=StringAlignment.Center};
+                  pe.Graphics.DrawString(key+": "+tx,ft,br,new RectangleF(4,0,p.Width-4,p.Height),sf); }};
             btn.MouseEnter+=(s,e)=>{var p=(Panel)s!;if(!((( int,string,bool))p.Tag!).Item3)p.BackColor=Color.FromArgb(240,244,250);p.Invalidate();};
             btn.MouseLeave+=(s,e)=>{var p=(Panel)s!;if(!(((int,string,bool))p.Tag!).Item3)p.BackColor=Color.White;p.Invalidate();};
             btn.Click+=FKey_Click;

@@ -108,6 +108,7 @@ namespace TelsaBex.Forms
             {
                 btnSyncUsers.Enabled = false;
                 btnSyncUsers.Text = "Syncing...";
+                lblError.ForeColor = Color.FromArgb(231, 76, 60);
                 try
                 {
                     var users = await Program.Api.FetchUsersAsync();
@@ -146,6 +147,7 @@ namespace TelsaBex.Forms
         {
             string username = txtUsername.Text.Trim();
             string password = txtPassword.Text;
+            lblError.ForeColor = Color.FromArgb(231, 76, 60);   // red again after a sync's green message
 
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             {
