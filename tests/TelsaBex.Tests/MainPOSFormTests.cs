@@ -70,16 +70,38 @@ public class MainPOSFormTests
         Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
         Ui.Key(pos, Keys.Enter, search);
 
+        // Enter straight after typing, before the type-ahead search runs: the text as typed is what is added
+        search.Text = "Fresh";
+        Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
+        search.Text = "Exercise";
+        Ui.Key(pos, Keys.Enter, search);
+
+        // A search in the list opened by Enter with several matches shows the chosen location's stock
+        string maizeStock = "";
         Ui.On<ProductBrowserForm>(f =>
         {
             var grid = Ui.All<DataGridView>(f).First();
+            Ui.Field<TextBox>(f, "txtSearch").Text = "Maize";
+            maizeStock = (string)grid.Rows[0].Cells[3].Value;
+            Ui.Click(f, "Cancel");
+        });
+        search.Text = "il";                                    // Fresh Milk (MILK-500) and Cooking Oil (OIL-1L)
+        Ui.Until(() => Ui.Field<ListBox?>(pos, "_searchDropdown") != null, "the search dropdown");
+        Ui.Key(pos, Keys.Enter, search);
+        search.Text = "";
+        Assert.Equal(Program.Database.SearchProducts("Maize", 31).Single().StockQty.ToString("0.##"), maizeStock);
+
+        Ui.On<ProductBrowserForm>(f =>
+        {
+            var grid = Ui.All<DataGridView>(f).First();
+            grid.Sort(grid.Columns[1], System.ComponentModel.ListSortDirection.Descending);   // a click on the name header
             Ui.Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == "Cooking Oil 1L").Index);
             Ui.Click(f, "Select");
         });
         Ui.Key(pos, Keys.F2);
 
-        Assert.Equal(new[] { "Fresh Milk 500ml", "Maize Flour 2kg", "Cooking Oil 1L" }, Ui.Cart(pos).Select(c => c.Name));
-        Assert.Equal("Ksh625.00", Ui.Field<Label>(pos, "lblBlueTotal").Text);
+        Assert.Equal(new[] { "Fresh Milk 500ml", "Maize Flour 2kg", "Exercise Book A5 96pg", "Cooking Oil 1L" }, Ui.Cart(pos).Select(c => c.Name));
+        Assert.Equal("Ksh685.00", Ui.Field<Label>(pos, "lblBlueTotal").Text);
     });
 
     [Fact]
@@ -98,14 +120,33 @@ public class MainPOSFormTests
         Ui.Key(pos, Keys.F11);
         Assert.Empty(Ui.Cart(pos));
 
+        Ui.Scan(pos, "6161001001053");
+        Ui.On<HoldCartForm>(f => Ui.Click(f, "Hold Transaction"));
+        Ui.Key(pos, Keys.F3);
+
+        // The holds sorted by their total, as a click on its header sorts them: the rows picked are the holds acted on
+        Ui.OnMessage("Confirm", "Yes");
         Ui.On<RecallCartForm>(f =>
         {
             var grid = Ui.All<DataGridView>(f).First();
-            Ui.Select(grid, grid.Rows.Count - 1);                   // the oldest hold
+            int Row(string total)
+            {
+                grid.Sort(grid.Columns[3], System.ComponentModel.ListSortDirection.Descending);
+                return grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[3].Value == total).Index;
+            }
+            Ui.Select(grid, Row("KES 60.00"));                    // the book
+            Ui.Click(f, "Discard");
+            Ui.Select(grid, Row("KES 65.00"));                    // the milk, the oldest hold
             Ui.Click(f, "Recall to Cart");
         });
         Ui.Key(pos, Keys.F4);
         Assert.Equal("Fresh Milk 500ml", Ui.Cart(pos).Single().Name);
+
+        // A recall never drops the sale on the screen
+        Ui.OnMessage("Active Transaction", "OK");
+        Ui.Key(pos, Keys.F4);
+        Assert.Equal("Fresh Milk 500ml", Ui.Cart(pos).Single().Name);
+        Assert.Equal(210m, Program.Database.GetHeldCarts(Program.Auth.CurrentUser!.Id.ToString()).Single().total);   // the flour
     });
 
     [Fact]
@@ -115,6 +156,7 @@ public class MainPOSFormTests
         Ui.PickLocation(pos, "MAIN");
         Ui.Scan(pos, "6161001001015");
         Ui.Scan(pos, "6161001001015");
+        Assert.Equal(144m, Ui.Cart(pos).Single().LineTotal);    // the 10% promotion follows the quantity
         Ui.Crash(pos);                                          // the program ends without closing the screen
 
         Ui.OnMessage("Restore Unsaved Transaction", "Yes");
@@ -157,13 +199,25 @@ public class MainPOSFormTests
 
         Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
         var cart = Ui.Field<DataGridView>(pos, "dgvCart");
-        Ui.Call(cart, "OnCellClick", new DataGridViewCellEventArgs(5, 0));      // ✕ on the first line
+        Ui.Call(cart, "OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(0, -1, 5, 5,
+            new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));                 // a click on the description header
+        Ui.Call(cart, "OnCellClick", new DataGridViewCellEventArgs(5,
+            cart.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "Fresh Milk 500ml").Index));   // ✕ on the milk
         Ui.Pump(100);
+        Assert.Equal(new[] { "Maize Flour 2kg", "Exercise Book A5 96pg" }, Ui.Cart(pos).Select(c => c.Name));
         Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
         Ui.Select(cart, 1);
         Ui.Click(pos, "VOID");
 
         Assert.Equal("Maize Flour 2kg", Ui.Cart(pos).Single().Name);
+
+        // Escape voids the whole cart, and only with a manager's approval
+        Ui.On<ManagerAuthForm>(f => Ui.Click(f, "Cancel"));
+        Ui.Key(pos, Keys.Escape);
+        Assert.Single(Ui.Cart(pos));
+        Ui.On<ManagerAuthForm>(f => Ui.Authorise(f));
+        Ui.Key(pos, Keys.Escape);
+        Assert.Empty(Ui.Cart(pos));
     });
 
     [Fact]
@@ -174,7 +228,12 @@ public class MainPOSFormTests
 
         Ui.On<CustomerSearchForm>(f =>
         {
-            Ui.All<TextBox>(f).First().Text = "Wanjiku";
+            var card = Ui.Field<Panel>(f, "pnlCard").Controls.Cast<Control>().ToList();
+            Ui.All<TextBox>(f).First().Text = "an";                 // Amina Hassan and Jane Wanjiku
+            Assert.All(card, c => Assert.True(c.IsDisposed));     // the card shown before is let go
+            var grid = Ui.All<DataGridView>(f).First();
+            grid.Sort(grid.Columns[0], System.ComponentModel.ListSortDirection.Descending);   // a click on the name header
+            Ui.Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "Jane Wanjiku").Index);
             Ui.Click(f, "Select Customer");
         });
         Ui.Key(pos, Keys.F7);

@@ -244,7 +244,8 @@ namespace TelsaBex.Forms
 
                 if (cn.success && !string.IsNullOrEmpty(cn.invoiceNo))
                 {
-                    PrintPartialCreditNoteReceipt(originalTxNo, cnItems, refundAmt, cn.creditNoteNo, cn.invoiceNo, cn.cuNo, cn.qrCode);
+                    PrintPartialCreditNoteReceipt(originalTxNo, _cart.Select(c => (c.Name, c.Quantity, c.UnitPrice, c.EffectiveTaxCode)).ToList(),
+                        refundAmt, cn.creditNoteNo, cn.invoiceNo, cn.cuNo, cn.qrCode);
                     MessageBox.Show($"Partial Return Complete!\nRefund: KES {refundAmt:N2}\n\nKRA Credit Note:\n   CN: {cn.creditNoteNo}\n   Invoice: {cn.invoiceNo}",
                         "Partial Return", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -293,15 +294,16 @@ namespace TelsaBex.Forms
                 sb.AppendLine(sep);
 
                 // Items
-                decimal totalAmt = 0, totalTaxB = 0, totalTaxRate = 0;
+                decimal totalAmt = 0, totalTaxB = 0, totalTaxRate = 0, totalTax = 0;
                 foreach (var (name, qty, price, taxCode) in items)
                 {
-                    var taxTypeCode = "B";
+                    var taxTypeCode = taxCode;
+                    var taxPct = taxCode == "B" ? 16m : taxCode == "E" ? 8m : 0m;   // A exempt, C zero-rated, D non-VAT
                     var lineTotal = qty * price;
-                    var lineTax = Math.Round(lineTotal * 16m / 116m, 2);
+                    var lineTax = Math.Round(lineTotal * taxPct / (100m + taxPct), 2);
                     var lineNet = lineTotal - lineTax;
-                    totalTaxB += lineTax;
-                    totalTaxRate += lineNet;
+                    if (taxCode == "B") { totalTaxB += lineTax; totalTaxRate += lineNet; }
+                    totalTax += lineTax;
                     totalAmt += lineTotal;
 
                     sb.AppendLine(name);
@@ -319,7 +321,7 @@ namespace TelsaBex.Forms
                 sb.AppendLine(CR("TOTAL", $"-{refundAmt:N2}"));
                 sb.AppendLine(CR("TOTAL B-16.00%", $"-{totalTaxRate:N2}"));
                 sb.AppendLine(CR("TOTAL TAX B", $"-{totalTaxB:N2}"));
-                sb.AppendLine(CR("TOTAL TAX", $"-{totalTaxB:N2}"));
+                sb.AppendLine(CR("TOTAL TAX", $"-{totalTax:N2}"));
                 sb.AppendLine(sep);
                 sb.AppendLine(CR("CASH", $"-{refundAmt:N2}"));
                 sb.AppendLine(CR("ITEMS NUMBER", items.Count.ToString()));
@@ -438,6 +440,18 @@ namespace TelsaBex.Forms
                 MessageBox.Show("Please select a location.", "No Location");
                 return;
             }
+            if (_cart.Any(c => c.IsReturn))
+            {
+                CompletePartialReturnAsync();
+                return;
+            }
+            if (!Program.Database.IsRegisterOpen())
+            {
+                using (var openForm = new OpenRegisterForm())
+                {
+                    if (openForm.ShowDialog() != DialogResult.OK) return;
+                }
+            }
             decimal total = _cart.Sum(c => c.LineTotal);
 
             var payments = new List<SplitPayment>
@@ -491,7 +505,12 @@ namespace TelsaBex.Forms
                 case Keys.F10: new CashDrawerForm().ShowDialog(); break;
                 case Keys.F11: DoHold(); break;
                 case Keys.F12: BtnPay_Click(null, EventArgs.Empty); break;
-                case Keys.Escape: _cart.Clear(); RefreshCart(); break;
+                case Keys.Escape:
+                    // Esc in a typed search only clears the search; voiding the cart needs a manager, as VOID does
+                    if (_cart.Count == 0 || txtSearch.Text.Length > 0) break;
+                    var voidAuth = new ManagerAuthForm("void the whole cart");
+                    if (voidAuth.ShowDialog() != DialogResult.OK || !voidAuth.Authenticated) break;
+                    _cart.Clear(); RefreshCart(); break;
             }
         }
         private void FKey_Click(object? sender, EventArgs e)
@@ -581,6 +600,12 @@ namespace TelsaBex.Forms
 
         private void DoRecall()
         {
+            if (_cart.Count > 0)
+            {
+                MessageBox.Show("Please complete or hold the current transaction before recalling another.",
+                    "Active Transaction", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             var form = new RecallCartForm(Program.Auth.CurrentUser?.Id.ToString() ?? "0");
             if (form.ShowDialog() == DialogResult.OK && form.RecalledCart != null)
             {
