@@ -284,7 +284,7 @@ public class SaleTests
         Assert.Matches(@"TOTAL TAX +-48\.28", paper);
         ReprintedWithItsFiscalData(pos, sale.TransactionNumber, rtn);
 
-        // A full return of the same sale afterwards credits only what is left: the milk
+        // A full return of the same sale afterwards credits only what is left: the book
         Ui.On<ManagerPasswordForm>(f => { Ui.Field<TextBox>(f, "_txtPwd").Text = Ui.ManagerPassword; Ui.Click(f, "Authorize"); });
         Ui.On<ReturnForm>(f => { PickSale(f, sale.TransactionNumber); Ui.Click(f, "Full Return"); });
         string confirm = "";
@@ -294,9 +294,9 @@ public class SaleTests
         var rest = Printed(() => Ui.Key(pos, Keys.F8), "CREDIT NOTE");
 
         var full = Program.Database.GetAllTransactions(1000).Single(t => t.IsReturn && t.OriginalTransactionNumber == sale.TransactionNumber && t.TransactionNumber != rtn.TransactionNumber);
-        Assert.Contains("Refund: KES 65.00", confirm);
-        Assert.Equal(65m, full.TotalAmount);
-        Assert.Equal("Fresh Milk 500ml", full.Items.Single().ProductName);
+        Assert.Contains("Refund: KES 60.00", confirm);
+        Assert.Equal(60m, full.TotalAmount);
+        Assert.Equal("Exercise Book A5 96pg", full.Items.Single().ProductName);
         Assert.Contains(full.CreditNoteNo, rest);
         Assert.DoesNotContain("Cooking Oil", rest);
     });
