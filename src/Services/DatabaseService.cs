@@ -89,12 +89,15 @@ namespace TelsaBex.Services
             conn.Execute("DELETE FROM users");
         }
 
-        // First start: admin/admin (plain SHA-256 hex, as AuthService.VerifyWerkzeugPassword accepts) in the demo branch
+        // First start: admin/admin (werkzeug pbkdf2:sha256 with a random salt, as the server's users are stored and AuthService.VerifyWerkzeugPassword checks) in the demo branch
         public void SeedDefaultAdmin()
         {
             if (GetUserCount() > 0) return;
-            using var sha = SHA256.Create();
-            var hash = string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes("admin")).Select(b => b.ToString("x2")));
+            var saltBytes = new byte[8];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(saltBytes);
+            var salt = string.Concat(saltBytes.Select(b => b.ToString("x2")));
+            using var pbkdf2 = new Rfc2898DeriveBytes(System.Text.Encoding.UTF8.GetBytes("admin"), System.Text.Encoding.UTF8.GetBytes(salt), 20000, HashAlgorithmName.SHA256);
+            var hash = "pbkdf2:sha256:20000$" + salt + "$" + string.Concat(pbkdf2.GetBytes(32).Select(b => b.ToString("x2")));
             UpsertUser(new User { Id = 1, Username = "admin", FirstName = "Admin", Role = "SUPER_ADMIN", BranchId = 10, PasswordHash = hash, IsActive = true });
         }
 

@@ -52,6 +52,7 @@ public class DatabaseTests
         var admin = Db.GetUserByUsername("admin");
         Assert.NotNull(admin);
         Assert.Equal("SUPER_ADMIN", admin!.Role);
+        Assert.StartsWith("pbkdf2:sha256:", admin.PasswordHash);   // salted, as the server's users are stored
 
         Program.Api.SetBaseUrl("http://127.0.0.1:1"); // server unreachable
         try
