@@ -64,7 +64,7 @@ namespace TelsaBex.Services
             decimal TotalDiscount,
             decimal TotalRefunds,
             int RefundCount,
-            (decimal StartingFloat, decimal CashBalance, DateTime? OpenedAt) RegisterState
+            (decimal ItemsSold, decimal StartingFloat, DateTime? OpenedAt) RegisterState
         ) GetShiftFullDetail()
         {
             using var cn = GetConnection();
