@@ -204,6 +204,31 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void SearchProducts_ProductsWithoutSku_AreEachListed()
+    {
+        Db.UpsertProduct(new Product { Id = 9102, Sku = "", Name = "Sukuma Wiki bunch", Price = 20 });
+        Db.UpsertProduct(new Product { Id = 9103, Sku = "", Name = "Sukuma Wiki bag", Price = 50 });
+
+        Assert.Equal(new[] { 9103, 9102 }, Db.SearchProducts("Sukuma Wiki").Select(p => p.Id));
+    }
+
+    [Fact]
+    public void GetProductByBarcode_PriceColumnsStoredEmpty_StillFindsTheProduct()
+    {
+        Db.UpsertProduct(new Product { Id = 9104, Sku = "DBT-9104", Barcode = "6160000009104", Name = "Mandazi", Price = 10 });
+        using (var conn = new SqliteConnection("Data Source=" + DbFile))
+        {
+            conn.Open();
+            using var cmd = new SqliteCommand("UPDATE products SET price = NULL, cost_price = NULL, tax_rate = NULL WHERE id = 9104", conn);
+            cmd.ExecuteNonQuery();
+        }
+
+        var found = Db.GetProductByBarcode("6160000009104");
+        Assert.Equal(("Mandazi", 0m, 0m, 16m), (found.Name, found.Price, found.CostPrice, found.TaxRate));
+        Assert.Equal(9104, Db.SearchProducts("Mandazi").Single().Id);
+    }
+
+    [Fact]
     public void QuoteRecord_RoundTripsWithItems_AndAnExpiredOpenQuoteShowsExpired()
     {
         var number = Db.GenerateQuoteNumber();

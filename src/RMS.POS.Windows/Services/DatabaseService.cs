@@ -51,7 +51,7 @@ namespace TelsaBex.Services
                     Id = (int)r.id,
                     Sku = r.sku ?? "",
                     Name = r.name ?? "",
-                    Price = (decimal)r.price,
+                    Price = r.price != null ? (decimal)r.price : 0m,
                     CostPrice = r.cost_price != null ? (decimal)r.cost_price : 0m,
                     TaxRate = r.tax_rate != null ? (decimal)r.tax_rate : 16m,
                     TaxMethod = r.tax_method ?? "inclusive",
@@ -60,7 +60,7 @@ namespace TelsaBex.Services
                     Brand = r.brand ?? "",
                     IsActive = r.is_active == 1,
                     StockQty = r.stock_qty != null ? (decimal)r.stock_qty : 0m
-                }).GroupBy(p => p.Sku).Select(g => g.First()).ToList();
+                }).GroupBy(p => (p.Sku, p.Sku == "" ? p.Id : 0)).Select(g => g.First()).ToList();
             }
         }
     }

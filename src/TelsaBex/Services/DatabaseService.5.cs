@@ -23,9 +23,9 @@ namespace TelsaBex.Services
                 Id = (int)row.id,
                 Sku = (string)(row.sku ?? ""),
                 Name = (string)(row.name ?? ""),
-                Price = (decimal)row.price,
-                CostPrice = (decimal)row.cost_price,
-                TaxRate = (decimal)row.tax_rate,
+                Price = row.price != null ? (decimal)row.price : 0m,
+                CostPrice = row.cost_price != null ? (decimal)row.cost_price : 0m,
+                TaxRate = row.tax_rate != null ? (decimal)row.tax_rate : 16m,
                 TaxMethod = (string)(row.tax_method ?? "inclusive"),
                 Barcode = (string)(row.barcode ?? "")
             };
