@@ -218,7 +218,7 @@ public class SyncService
 
             _db.SetSetting("last_sync", DateTime.Now.ToString("dd MMM yyyy HH:mm:ss"));
 
-            _ = FiscalizePendingAsync();
+            await FiscalizePendingAsync();
         }
         catch (Exception ex)
         {

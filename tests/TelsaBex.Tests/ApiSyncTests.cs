@@ -167,6 +167,11 @@ public class ApiSyncTests
             var (intrl, invoiceNo, cuNo, qr, _) = await Program.Api.GetTransactionIntrlDataAsync(tx.TransactionNumber);
             Assert.NotEqual("", intrl);
             Assert.Equal((intrl, invoiceNo, cuNo, qr), (tx.EtimsIntrlData, tx.EtimsInvoiceNo, tx.EtimsCuNo, tx.EtimsQrCode));
+
+            // A sale whose fiscalization failed is fiscalized again within Sync Now, before another sync may start.
+            Program.Database.UpdateEtimsStatus(sale.OfflineId, "FAILED", "", "", "eTIMS timeout", "", "");
+            await Program.Sync.SyncNowAsync();
+            Assert.Equal(("FISCALIZED", invoiceNo), (Stored(sale).EtimsStatus, Stored(sale).EtimsInvoiceNo));
         }
         finally { Program.Auth.Logout(); }
     }
