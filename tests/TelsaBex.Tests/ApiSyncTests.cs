@@ -241,7 +241,24 @@ public class ApiSyncTests
             var (refused, refusal) = await Program.Api.RedeemLoyaltyPointsAsync(id, 100, 100m, "PENDING-" + stamp + "b");
             Assert.False(refused);
             Assert.Contains("at least 100 points", refusal);
+            Assert.Equal(50, Program.Database.GetCustomerLoyaltyPointsLocal(id));   // the refused points stay with the customer
             Assert.Equal(50, await Program.Api.GetCustomerLoyaltyAsync(id));
+
+            // The server cannot be reached during a redemption: it fails, and nothing is deducted or queued
+            int queued = Program.Database.GetQueuedLoyaltySync().Count;
+            Program.Api.SetBaseUrl(ClosedPortUrl());
+            var (unreached, _) = await Program.Api.RedeemLoyaltyPointsAsync(id, 10, 10m, "PENDING-" + stamp + "c");
+            Program.Api.SetBaseUrl(CloudUrl);
+            Assert.False(unreached);
+            Assert.Equal((50, queued), (Program.Database.GetCustomerLoyaltyPointsLocal(id), Program.Database.GetQueuedLoyaltySync().Count));
+
+            // Points earned by a customer the server refuses (not there yet) wait in the queue for the next sync
+            var localOnly = new Customer { Id = 7101, FirstName = "Local", LastName = "Only", Phone = "01" + stamp };
+            Program.Database.UpsertCustomer(localOnly);
+            await Program.Api.AwardLoyaltyPointsAsync(localOnly.Id, 12, "TXN-L" + stamp);
+            var waiting = Assert.Single(Program.Database.GetQueuedLoyaltySync(), q => q.customer_id == localOnly.Id);
+            Assert.Equal(12, waiting.points);
+            Program.Database.DeleteQueuedLoyaltySync(waiting.id);
 
             // Quotes: saved locally and synced as CreateQuoteForm does, then listed from the server
             var settings = Program.Database.LoadSettings();

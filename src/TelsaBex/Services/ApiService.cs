@@ -327,7 +327,9 @@ namespace TelsaBex.Services
                 var content = new StringContent(
                     JsonConvert.SerializeObject(new { points = points, source_reference = "Sale " + txRef }),
                     Encoding.UTF8, "application/json");
-                await _http.PostAsync($"{_baseUrl}/customers/{customerId}/loyalty/earn", content);
+                var resp = await _http.PostAsync($"{_baseUrl}/customers/{customerId}/loyalty/earn", content);
+                if (!resp.IsSuccessStatusCode)
+                    Program.Database.QueueLoyaltySync(customerId, points, txRef);
             }
             catch
             {
@@ -353,11 +355,12 @@ namespace TelsaBex.Services
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 if (resp.IsSuccessStatusCode && json["success"]?.Value<bool>() == true)
                     return (true, "");
+                Program.Database.UpdateCustomerLoyaltyPointsLocal(customerId, pointsToRedeem);
                 return (false, json["error"]?.ToString() ?? "Redemption failed");
             }
             catch (Exception ex)
             {
-                Program.Database.QueueLoyaltySync(customerId, -pointsToRedeem, txRef);
+                Program.Database.UpdateCustomerLoyaltyPointsLocal(customerId, pointsToRedeem);
                 return (false, ex.Message);
             }
         }
