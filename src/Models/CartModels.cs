@@ -15,9 +15,9 @@ namespace TelsaBex.Models
 
         public string EffectiveTaxCode =>
             !string.IsNullOrEmpty(EtimsTaxCode) && EtimsTaxCode != "B" ? EtimsTaxCode
-            : EtimsTaxCode == "B" && TaxRate != 16m
+            : (string.IsNullOrEmpty(EtimsTaxCode) || EtimsTaxCode == "B") && TaxRate != 16m
                 ? (TaxRate == 8m ? "E" : TaxRate == 0m ? "A" : "B")
-            : EtimsTaxCode ?? "B";
+            : "B";
 
         public bool IsReturn { get; set; }
         public string TaxMethod { get; set; } = "inclusive";

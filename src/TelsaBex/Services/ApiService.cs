@@ -738,7 +738,7 @@ namespace TelsaBex.Services
                     return (false, json["detail"]?.ToString() ?? json["error"]?.ToString() ?? $"Gateway error {(int)resp.StatusCode}", "");
 
                 string status = json["status"]?.ToString() ?? "";
-                if (status != "PENDING" && status != "SUCCESS" && !resp.IsSuccessStatusCode)
+                if (status != "PENDING" && status != "SUCCESS")
                     return (false, json["detail"]?.ToString() ?? json["error"]?.ToString() ?? "STK Push failed: " + status, "");
 
                 string message = json["customer_message"]?.ToString()
