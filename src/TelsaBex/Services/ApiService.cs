@@ -327,7 +327,9 @@ namespace TelsaBex.Services
                 var content = new StringContent(
                     JsonConvert.SerializeObject(new { points = points, source_reference = "Sale " + txRef }),
                     Encoding.UTF8, "application/json");
-                await _http.PostAsync($"{_baseUrl}/customers/{customerId}/loyalty/earn", content);
+                var resp = await _http.PostAsync($"{_baseUrl}/customers/{customerId}/loyalty/earn", content);
+                if (!resp.IsSuccessStatusCode)
+                    Program.Database.QueueLoyaltySync(customerId, points, txRef);
             }
             catch
             {
@@ -353,11 +355,12 @@ namespace TelsaBex.Services
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 if (resp.IsSuccessStatusCode && json["success"]?.Value<bool>() == true)
                     return (true, "");
+                Program.Database.UpdateCustomerLoyaltyPointsLocal(customerId, pointsToRedeem);
                 return (false, json["error"]?.ToString() ?? "Redemption failed");
             }
             catch (Exception ex)
             {
-                Program.Database.QueueLoyaltySync(customerId, -pointsToRedeem, txRef);
+                Program.Database.UpdateCustomerLoyaltyPointsLocal(customerId, pointsToRedeem);
                 return (false, ex.Message);
             }
         }
@@ -735,7 +738,7 @@ namespace TelsaBex.Services
                     return (false, json["detail"]?.ToString() ?? json["error"]?.ToString() ?? $"Gateway error {(int)resp.StatusCode}", "");
 
                 string status = json["status"]?.ToString() ?? "";
-                if (status != "PENDING" && status != "SUCCESS" && !resp.IsSuccessStatusCode)
+                if (status != "PENDING" && status != "SUCCESS")
                     return (false, json["detail"]?.ToString() ?? json["error"]?.ToString() ?? "STK Push failed: " + status, "");
 
                 string message = json["customer_message"]?.ToString()
