@@ -499,14 +499,14 @@ namespace TelsaBex.Services
                 pd.PrintPage += page.OnPrintPage;
 
                 // Print directly - no preview window; a failure reaches the caller once the fonts and pens are released
-                Exception? printError = null;
                 try { pd.Print(); }
-                catch (Exception pex) { Debug.WriteLine($"[Print] GDI print failed: {pex.Message}"); printError = pex; }
-
-                fBiz.Dispose(); fSub.Dispose(); fTitle.Dispose(); fBold.Dispose();
-                fNorm.Dispose(); fSmall.Dispose(); fMono.Dispose(); fTotal.Dispose();
-                pThin.Dispose(); pThick.Dispose();
-                if (printError != null) throw printError;
+                catch (Exception pex) { Debug.WriteLine($"[Print] GDI print failed: {pex.Message}"); throw; }
+                finally
+                {
+                    fBiz.Dispose(); fSub.Dispose(); fTitle.Dispose(); fBold.Dispose();
+                    fNorm.Dispose(); fSmall.Dispose(); fMono.Dispose(); fTotal.Dispose();
+                    pThin.Dispose(); pThick.Dispose();
+                }
             }
         }
 
