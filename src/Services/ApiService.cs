@@ -128,7 +128,7 @@ namespace TelsaBex.Services
         {
             var request = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/pos/api/desktop-products");
             if (!string.IsNullOrEmpty(_token))
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
 
             var response = await _http.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
@@ -868,7 +868,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/pos/api/open-register");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 await _http.SendAsync(request, cts.Token);
             }
@@ -883,7 +883,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/pos/api/close-register");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 await _http.SendAsync(request, cts.Token);
             }
@@ -920,7 +920,7 @@ namespace TelsaBex.Services
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/pos/api/transaction-intrl/" + txNumber);
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 var resp = await _http.SendAsync(request);
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 return (json["intrl_data"]?.ToString() ?? "",
@@ -948,7 +948,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/etims/pos/fiscalize");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
 
                 var resp = await _http.SendAsync(request);
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
@@ -1156,7 +1156,7 @@ namespace TelsaBex.Services
         {
             try
             {
-                var resp = await _http.GetAsync(_baseUrl + "/layaway/pos/get?number=" + System.Uri.EscapeDataString(layawayNumber));
+                var resp = await _http.GetAsync(_baseUrl + "/layaway/pos/get?number=" + Uri.EscapeDataString(layawayNumber));
                 if (!resp.IsSuccessStatusCode) return null;
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 var arr  = new JArray { json["layaway"] };
@@ -1234,7 +1234,7 @@ namespace TelsaBex.Services
         }
 
         // ===== QUOTES =====
-        public async Task<(bool Success, int QuoteId, string Error)> SyncQuoteAsync(TelsaBex.Models.QuoteRecord q)
+        public async Task<(bool Success, int QuoteId, string Error)> SyncQuoteAsync(QuoteRecord q)
         {
             try
             {
@@ -1268,7 +1268,7 @@ namespace TelsaBex.Services
                             line_total      = i.LineTotal
                         })
                     }),
-                    System.Text.Encoding.UTF8, "application/json");
+                    Encoding.UTF8, "application/json");
 
                 var resp = await _http.PostAsync(_baseUrl + "/quotes/pos/create", content);
                 if (resp.IsSuccessStatusCode)
@@ -1285,19 +1285,19 @@ namespace TelsaBex.Services
             }
         }
 
-        public async Task<List<TelsaBex.Models.QuoteRecord>> GetQuotesFromServerAsync(string? search = null)
+        public async Task<List<QuoteRecord>> GetQuotesFromServerAsync(string? search = null)
         {
             try
             {
                 var url = _baseUrl + "/quotes/pos/list";
                 if (!string.IsNullOrEmpty(search))
-                    url += "?search=" + System.Uri.EscapeDataString(search);
+                    url += "?search=" + Uri.EscapeDataString(search);
                 var resp = await _http.GetAsync(url);
-                if (!resp.IsSuccessStatusCode) return new List<TelsaBex.Models.QuoteRecord>();
+                if (!resp.IsSuccessStatusCode) return new List<QuoteRecord>();
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 var arr = json["quotes"] as JArray;
-                if (arr == null) return new List<TelsaBex.Models.QuoteRecord>();
-                return arr.Select(j => new TelsaBex.Models.QuoteRecord
+                if (arr == null) return new List<QuoteRecord>();
+                return arr.Select(j => new QuoteRecord
                 {
                     QuoteNumber   = j["quote_number"]?.ToString() ?? "",
                     CustomerName  = j["customer_name"]?.ToString() ?? "",
@@ -1306,7 +1306,7 @@ namespace TelsaBex.Services
                     Status        = j["status"]?.ToString() ?? "OPEN",
                     CreatedAt     = DateTime.TryParse(j["created_at"]?.ToString(), out var ca) ? ca : DateTime.Now,
                     ValidUntil    = DateTime.TryParse(j["valid_until"]?.ToString(), out var vu) ? vu : DateTime.Now.AddDays(7),
-                    Items         = (j["items"] as JArray ?? new JArray()).Select(i => new TelsaBex.Models.QuoteLineItem
+                    Items         = (j["items"] as JArray ?? new JArray()).Select(i => new QuoteLineItem
                     {
                         ProductId  = i["product_id"]?.Value<int>() ?? 0,
                         ProductName = i["product_name"]?.ToString() ?? "",
@@ -1317,7 +1317,7 @@ namespace TelsaBex.Services
                     }).ToList()
                 }).ToList();
             }
-            catch { return new List<TelsaBex.Models.QuoteRecord>(); }
+            catch { return new List<QuoteRecord>(); }
         }
 
         /// <summary>
@@ -1362,7 +1362,7 @@ namespace TelsaBex.Services
                                 if (contentType != null)
                                     retry.Content.Headers.ContentType = contentType;
                             }
-                            retry.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
+                            retry.Headers.Authorization = new AuthenticationHeaderValue(
                                 "Bearer", _owner._token);
 
                             response.Dispose();
