@@ -187,8 +187,8 @@ namespace TelsaBex.Services
                 if (body.TrimStart().StartsWith("{"))
                 {
                     var obj = JObject.Parse(body);
-                    var arr2 = obj["locations"] as JArray ?? new JArray();
-                    return ParseLocations(arr2);
+                    var arr = obj["locations"] as JArray ?? new JArray();
+                    return ParseLocations(arr);
                 }
                 return ParseLocations(JArray.Parse(body));
             }
@@ -505,7 +505,7 @@ namespace TelsaBex.Services
             }
         }
 
-        public async Task<(bool queued, bool fiscalized, string invoiceNo, string cuNo, string qrCode)> GetTransactionFiscalStatus(string transactionNumber)
+        public async Task<(bool found, bool fiscalized, string invoiceNo, string cuNo, string qrCode)> GetTransactionFiscalStatus(string transactionNumber)
         {
             try
             {
@@ -568,7 +568,7 @@ namespace TelsaBex.Services
                 string kra     = json["business_kra_pin"]?.ToString() ?? "";
                 string footer  = json["receipt_footer"]?.ToString() ?? "";
                 string mpesaKey = json["mpesa_store_key"]?.ToString() ?? "";
-                string mpesaPayKey = json["mpesa_shortcode"]?.ToString() ?? "";
+                string mpesaShortcode = json["mpesa_shortcode"]?.ToString() ?? "";
                 string mpesaSecret = json["mpesa_shared_secret"]?.ToString() ?? "";
 
                 if (!string.IsNullOrEmpty(name))    settings.BusinessName     = name;
@@ -576,7 +576,7 @@ namespace TelsaBex.Services
                 if (!string.IsNullOrEmpty(kra))     settings.BusinessKraPin   = kra;
                 if (!string.IsNullOrEmpty(footer))  settings.ReceiptFooter    = footer;
                 if (!string.IsNullOrEmpty(mpesaKey))  settings.MpesaStoreKey     = mpesaKey;
-                if (!string.IsNullOrEmpty(mpesaPayKey)) settings.MpesaShortcode = mpesaPayKey;
+                if (!string.IsNullOrEmpty(mpesaShortcode)) settings.MpesaShortcode = mpesaShortcode;
                 if (!string.IsNullOrEmpty(mpesaSecret))  settings.MpesaSharedSecret  = mpesaSecret;
 
                 settings.BatchTrackingEnabled = json["batch_tracking_enabled"]?.Value<bool>() ?? false;
@@ -939,7 +939,7 @@ namespace TelsaBex.Services
         /// Called for fiscal-required customers. If eTIMS succeeds, backend saves fiscal data.
         /// If eTIMS fails, returned error so desktop can retry.
         /// </summary>
-        public async Task<(bool Success, string InvoiceNo, string CuNo, string QrCode, string Error)>
+        public async Task<(bool Success, string InvoiceNo, string CuNo, string QrCode, string IntrlData)>
             FiscalizeTransactionAsync(string transactionNumber, string offlineId)
         {
             try
@@ -1037,16 +1037,16 @@ namespace TelsaBex.Services
                             await Task.Delay(1000);
                             try
                             {
-                                var polResp = await _http.GetAsync(_baseUrl + "/pos/api/transaction-etims/" + txNo);
-                                if (polResp.IsSuccessStatusCode)
+                                var pollResp = await _http.GetAsync(_baseUrl + "/pos/api/transaction-etims/" + txNo);
+                                if (pollResp.IsSuccessStatusCode)
                                 {
-                                    var polBody = JObject.Parse(await polResp.Content.ReadAsStringAsync());
-                                    if (polBody["etims_status"]?.ToString() == "FISCALIZED")
+                                    var pollBody = JObject.Parse(await pollResp.Content.ReadAsStringAsync());
+                                    if (pollBody["etims_status"]?.ToString() == "FISCALIZED")
                                     {
-                                        inv = polBody["etims_invoice_no"]?.ToString() ?? "";
-                                        cu  = polBody["etims_cu_no"]?.ToString() ?? "";
-                                        qr  = polBody["etims_qr_code"]?.ToString() ?? "";
-                                        scuId = polBody["etims_scu_id"]?.ToString() ?? "";
+                                        inv = pollBody["etims_invoice_no"]?.ToString() ?? "";
+                                        cu  = pollBody["etims_cu_no"]?.ToString() ?? "";
+                                        qr  = pollBody["etims_qr_code"]?.ToString() ?? "";
+                                        scuId = pollBody["etims_scu_id"]?.ToString() ?? "";
                                         break;
                                     }
                                 }
