@@ -88,14 +88,14 @@ public class SyncService
 
             foreach (var tx in pending)
             {
-                var (success, cloudId, invoiceNo, cuNo, qrCode, scuId, intrlData) =
+                var (success, syncRef, invoiceNo, cuNo, qrCode, scuId, intrlData) =
                     await _api.SyncTransactionAsync(tx);
 
                 if (success)
                 {
-                    _db.MarkTransactionSynced(tx.OfflineId, cloudId);
+                    _db.MarkTransactionSynced(tx.OfflineId, syncRef);
                     syncedCount++;
-                    progress?.Report($"  ✅ Synced: {cloudId}");
+                    progress?.Report($"  ✅ Synced: {syncRef}");
 
                     if (!string.IsNullOrEmpty(invoiceNo))
                     {
@@ -107,9 +107,9 @@ public class SyncService
                 }
                 else
                 {
-                    _db.MarkTransactionFailed(tx.OfflineId, cloudId);
+                    _db.MarkTransactionFailed(tx.OfflineId, syncRef);
                     failedCount++;
-                    progress?.Report($"  ❌ Failed: {cloudId}");
+                    progress?.Report($"  ❌ Failed: {syncRef}");
                 }
             }
 
@@ -191,11 +191,11 @@ public class SyncService
             var pending = _db.GetPendingTransactions();
             foreach (var tx in pending)
             {
-                var (success, cloudId, invoiceNo, cuNo, qrCode, scuId, intrlData) = await _api.SyncTransactionAsync(tx);
+                var (success, syncRef, invoiceNo, cuNo, qrCode, scuId, intrlData) = await _api.SyncTransactionAsync(tx);
 
                 if (success)
                 {
-                    _db.MarkTransactionSynced(tx.OfflineId, cloudId);
+                    _db.MarkTransactionSynced(tx.OfflineId, syncRef);
                     result.Synced++;
 
                     if (!string.IsNullOrEmpty(invoiceNo))
@@ -206,7 +206,7 @@ public class SyncService
                 }
                 else
                 {
-                    _db.MarkTransactionFailed(tx.OfflineId, cloudId);
+                    _db.MarkTransactionFailed(tx.OfflineId, syncRef);
                     result.Failed++;
                 }
             }
@@ -244,7 +244,7 @@ public class SyncService
             progress?.Report("Fetching register info...");
             await _api.SyncQueuedLoyaltyAsync();
             var settings = _db.LoadSettings();
-            var (balance, regName, lastSeen, _, _) = await _api.FetchRegisterAsync(settings.RegisterId);
+            var (balance, regName, regNumber, _, _) = await _api.FetchRegisterAsync(settings.RegisterId);
             _db.SyncRegisterBalance(balance, regName);
             if (!string.IsNullOrEmpty(regName)) { settings.RegisterName = regName; _db.SaveSettings(settings); }
             progress?.Report($"✅ Register: {regName} — KES {balance:N2}");
