@@ -43,12 +43,12 @@ public partial class DatabaseService
         conn.Execute("""
             INSERT INTO held_carts (cashier_id, label, cart_json, item_count, total, held_at)
             VALUES (@cashierId, @label, @cartJson, @itemCount, @total, @heldAt)
-        """, new { cashierId, label, cartJson, itemCount, total = (double)total, heldAt = System.DateTime.Now.ToString("o") });
+        """, new { cashierId, label, cartJson, itemCount, total = (double)total, heldAt = DateTime.Now.ToString("o") });
         return conn.ExecuteScalar<long>("SELECT last_insert_rowid()");
     }
 
     /// <summary>Get all held carts for a cashier, newest first.</summary>
-    public System.Collections.Generic.List<(long id, string label, int itemCount, decimal total, System.DateTime heldAt)> GetHeldCarts(string cashierId)
+    public List<(long id, string label, int itemCount, decimal total, DateTime heldAt)> GetHeldCarts(string cashierId)
     {
         using var conn = GetConnection();
         var rows = conn.Query("""
@@ -57,10 +57,10 @@ public partial class DatabaseService
             ORDER BY id DESC
         """, new { cashierId });
 
-        var list = new System.Collections.Generic.List<(long, string, int, decimal, System.DateTime)>();
+        var list = new List<(long, string, int, decimal, DateTime)>();
         foreach (var r in rows)
         {
-            System.DateTime.TryParse((string)r.held_at, out System.DateTime ht);
+            DateTime.TryParse((string)r.held_at, out DateTime ht);
             list.Add(((long)r.id, (string)r.label ?? "", (int)(long)r.item_count, (decimal)(double)(r.total ?? 0d), ht));
         }
         return list;

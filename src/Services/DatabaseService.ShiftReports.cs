@@ -31,7 +31,7 @@ namespace TelsaBex.Services
                   AND (is_return IS NULL OR is_return = 0)",
                 new { since = shiftSince }).ToList();
 
-            var breakdown = new Dictionary<string, decimal>(System.StringComparer.OrdinalIgnoreCase);
+            var breakdown = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             // Seed with ALL known tender types = ZERO so they always appear in Z-report
             foreach (var t in AllTenderTypes) breakdown[t] = 0m;
 
@@ -103,7 +103,7 @@ namespace TelsaBex.Services
             int refundCount = refunds.Count;
 
             decimal totalQty = 0;
-            var breakdown = new Dictionary<string, decimal>(System.StringComparer.OrdinalIgnoreCase);
+            var breakdown = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             foreach (var t in AllTenderTypes) breakdown[t] = 0m;
 
             foreach (var r in sales)
@@ -127,7 +127,7 @@ namespace TelsaBex.Services
             {
                 try
                 {
-                    var items = Newtonsoft.Json.JsonConvert.DeserializeObject<List<dynamic>>(
+                    var items = JsonConvert.DeserializeObject<List<dynamic>>(
                         (string)(row.items_json ?? "[]")) ?? new List<dynamic>();
                     foreach (var item in items)
                     {

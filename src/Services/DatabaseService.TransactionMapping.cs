@@ -10,7 +10,7 @@ namespace TelsaBex.Services
 {
     public partial class DatabaseService
     {
-        private List<Transaction> MapTransactions(System.Collections.Generic.IEnumerable<dynamic> rows)
+        private List<Transaction> MapTransactions(IEnumerable<dynamic> rows)
         {
             return rows.Select(r => new Transaction
             {
@@ -46,7 +46,7 @@ namespace TelsaBex.Services
                 EtimsScuId = r.etims_scu_id ?? "",
                 EtimsQrCode = r.etims_qr_code ?? "",
                 EtimsIntrlData = r.etims_intrl_data ?? "",
-                Items = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.List<TransactionItem>>(r.items_json ?? "[]") ?? new System.Collections.Generic.List<TransactionItem>()
+                Items = Newtonsoft.Json.JsonConvert.DeserializeObject<List<TransactionItem>>(r.items_json ?? "[]") ?? new List<TransactionItem>()
             }).ToList();
         }
     }
