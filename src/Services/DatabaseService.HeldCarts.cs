@@ -60,8 +60,8 @@ public partial class DatabaseService
         var list = new List<(long, string, int, decimal, DateTime)>();
         foreach (var r in rows)
         {
-            DateTime.TryParse((string)r.held_at, out DateTime ht);
-            list.Add(((long)r.id, (string)r.label ?? "", (int)(long)r.item_count, (decimal)(double)(r.total ?? 0d), ht));
+            DateTime.TryParse((string)r.held_at, out DateTime heldAt);
+            list.Add(((long)r.id, (string)r.label ?? "", (int)(long)r.item_count, (decimal)(double)(r.total ?? 0d), heldAt));
         }
         return list;
     }

@@ -29,8 +29,8 @@ public partial class DatabaseService
         BranchName      = r.branch_name ?? "",
         CloudId         = r.cloud_id == null ? 0 : (int)r.cloud_id,
         SyncStatus      = r.sync_status ?? "PENDING",
-        CreatedAt       = DateTime.TryParse((string?)r.created_at, out var cq) ? cq : default,
-        ValidUntil      = DateTime.TryParse((string?)r.valid_until, out var vu2) ? vu2 : default,
+        CreatedAt       = DateTime.TryParse((string?)r.created_at, out var createdAt) ? createdAt : default,
+        ValidUntil      = DateTime.TryParse((string?)r.valid_until, out var validUntil) ? validUntil : default,
         Items           = JsonConvert.DeserializeObject<List<QuoteLineItem>>((string?)r.items_json ?? "[]") ?? new()
     };
 }

@@ -15,10 +15,10 @@ namespace TelsaBex.Services
         public string GenerateQuoteNumber()
         {
             using var conn = GetConnection();
-            string today = $"QT-{DateTime.Now:yyyyMMdd}-";
+            string prefix = $"QT-{DateTime.Now:yyyyMMdd}-";
             string? last = conn.ExecuteScalar<string>(
                 "SELECT quote_number FROM quotes WHERE quote_number LIKE @p ORDER BY id DESC LIMIT 1",
-                new { p = today + "%" });
+                new { p = prefix + "%" });
             int seq = 1;
             if (last != null)
             {
@@ -26,7 +26,7 @@ namespace TelsaBex.Services
                 if (parts.Length >= 3 && int.TryParse(parts[parts.Length - 1], out int n))
                     seq = n + 1;
             }
-            return $"{today}{seq:D4}";
+            return $"{prefix}{seq:D4}";
         }
 
         public long SaveQuote(QuoteRecord q)

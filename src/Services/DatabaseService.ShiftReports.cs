@@ -40,9 +40,9 @@ namespace TelsaBex.Services
             foreach (var r in rows)
             {
                 decimal amt = (decimal)(r.total_amount ?? 0);
-                string tt   = ((string)(r.tender_type ?? "CASH")).ToUpper();
-                if (!breakdown.ContainsKey(tt)) breakdown[tt] = 0m;
-                breakdown[tt] += amt;
+                string tender = ((string)(r.tender_type ?? "CASH")).ToUpper();
+                if (!breakdown.ContainsKey(tender)) breakdown[tender] = 0m;
+                breakdown[tender] += amt;
                 totalSales    += amt;
             }
 
@@ -111,9 +111,9 @@ namespace TelsaBex.Services
                 decimal amt  = (decimal)(r.total_amount    ?? 0);
                 decimal tax  = (decimal)(r.tax_total       ?? 0);
                 decimal disc = (decimal)(r.discount_total  ?? 0);
-                string tt    = ((string)(r.tender_type ?? "CASH")).ToUpper();
-                if (!breakdown.ContainsKey(tt)) breakdown[tt] = 0m;
-                breakdown[tt] += amt;
+                string tender = ((string)(r.tender_type ?? "CASH")).ToUpper();
+                if (!breakdown.ContainsKey(tender)) breakdown[tender] = 0m;
+                breakdown[tender] += amt;
                 totalSales    += amt;
                 totalTax      += tax;
                 totalDiscount += disc;
@@ -148,8 +148,8 @@ namespace TelsaBex.Services
                 // Starting float comes from the stored opening float setting
                 decimal.TryParse(cn.ExecuteScalar<string>(
                     "SELECT value FROM app_settings WHERE key = 'opening_float'") ?? "", out startingFloat);
-                if (DateTime.TryParse((string)(reg.opened_at ?? ""), out DateTime oa))
-                    openedAt = oa;
+                if (DateTime.TryParse((string)(reg.opened_at ?? ""), out DateTime opened))
+                    openedAt = opened;
             }
 
             return (breakdown, txCount, totalSales, totalTax, totalDiscount, totalRefunds, refundCount,

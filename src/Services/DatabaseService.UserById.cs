@@ -16,7 +16,7 @@ namespace TelsaBex.Services
                 var row = conn.QueryFirstOrDefault("SELECT * FROM users WHERE id = @id", new { id = id });
                 if (row == null) return null;
 
-                var u = new User
+                return new User
                 {
                     Id = (int)row.id,
                     Username = (string?)row.username ?? "",
@@ -24,7 +24,6 @@ namespace TelsaBex.Services
                     LastName = (string?)row.last_name ?? "",
                     Role = (string?)row.role ?? ""
                 };
-                return u;
             }
             catch { return null; }
         }
