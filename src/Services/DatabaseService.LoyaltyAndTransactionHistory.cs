@@ -73,7 +73,7 @@ namespace TelsaBex.Services
                          new { c = customerId, p = points, t = txRef });
         }
 
-        public List<(int customer_id, int points, string tx_ref, int id)> GetQueuedLoyaltySync()
+        public List<(int customerId, int points, string txRef, int id)> GetQueuedLoyaltySync()
         {
             using var conn = GetConnection();
             var rows = conn.Query("SELECT id, customer_id, points, tx_ref FROM loyalty_sync_queue ORDER BY id");

@@ -256,7 +256,7 @@ public class ApiSyncTests
             var localOnly = new Customer { Id = 7101, FirstName = "Local", LastName = "Only", Phone = "01" + stamp };
             Program.Database.UpsertCustomer(localOnly);
             await Program.Api.AwardLoyaltyPointsAsync(localOnly.Id, 12, "TXN-L" + stamp);
-            var waiting = Assert.Single(Program.Database.GetQueuedLoyaltySync(), q => q.customer_id == localOnly.Id);
+            var waiting = Assert.Single(Program.Database.GetQueuedLoyaltySync(), q => q.customerId == localOnly.Id);
             Assert.Equal(12, waiting.points);
             Program.Database.DeleteQueuedLoyaltySync(waiting.id);
 
