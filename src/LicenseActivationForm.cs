@@ -9,8 +9,8 @@ namespace TelsaBex
     {
         private TextBox txtKey;
         private Button btnActivate;
-        private System.Windows.Forms.Label lblStatus;
-        private System.Windows.Forms.Label lblMachineId;
+        private Label lblStatus;
+        private Label lblMachineId;
 
         public LicenseActivationForm(LicenseInfo currentLicense)
         {
@@ -33,7 +33,7 @@ namespace TelsaBex
                 Height = 90,
                 BackColor = Color.FromArgb(44, 62, 80)
             };
-            header.Controls.Add(new System.Windows.Forms.Label
+            header.Controls.Add(new Label
             {
                 Text = "SolroVia ERP",
                 Font = new Font("Segoe UI", 18, FontStyle.Bold),
@@ -41,7 +41,7 @@ namespace TelsaBex
                 Location = new Point(20, 14),
                 AutoSize = true
             });
-            header.Controls.Add(new System.Windows.Forms.Label
+            header.Controls.Add(new Label
             {
                 Text = "by E-Syvaza Technology LTD",
                 Font = new Font("Segoe UI", 9),
@@ -77,7 +77,7 @@ namespace TelsaBex
                 BackColor = bannerColor,
                 Padding = new Padding(18, 10, 18, 10)
             };
-            banner.Controls.Add(new System.Windows.Forms.Label
+            banner.Controls.Add(new Label
             {
                 Text = statusMsg,
                 Font = new Font("Segoe UI", 9, FontStyle.Bold),
@@ -104,7 +104,7 @@ namespace TelsaBex
                 Dock = DockStyle.Top,
                 Padding = new Padding(12, 8, 12, 8)
             };
-            machineBox.Controls.Add(new System.Windows.Forms.Label
+            machineBox.Controls.Add(new Label
             {
                 Text = "Your Machine ID (share this when requesting a license):",
                 Font = new Font("Segoe UI", 8),
@@ -112,7 +112,7 @@ namespace TelsaBex
                 Location = new Point(12, 6),
                 AutoSize = true
             });
-            lblMachineId = new System.Windows.Forms.Label
+            lblMachineId = new Label
             {
                 Text = machineId,
                 Font = new Font("Courier New", 11, FontStyle.Bold),
@@ -141,7 +141,7 @@ namespace TelsaBex
             machineBox.Controls.Add(btnCopyId);
 
             // Key entry
-            var lblKeyLabel = new System.Windows.Forms.Label
+            var lblKeyLabel = new Label
             {
                 Text = "Enter License Key:",
                 Font = new Font("Segoe UI", 10, FontStyle.Bold),
@@ -160,7 +160,7 @@ namespace TelsaBex
                 CharacterCasing = CharacterCasing.Upper
             };
 
-            lblStatus = new System.Windows.Forms.Label
+            lblStatus = new Label
             {
                 Text = "",
                 Font = new Font("Segoe UI", 9),
@@ -201,7 +201,7 @@ namespace TelsaBex
             btnTrial.Click += BtnTrial_Click;
 
             // Contact section
-            var lblContactLabel = new System.Windows.Forms.Label
+            var lblContactLabel = new Label
             {
                 Text = "─── OR contact us to get a license key ───",
                 Font = new Font("Segoe UI", 8),
@@ -218,7 +218,7 @@ namespace TelsaBex
                 Height = 110,
                 Padding = new Padding(16, 12, 16, 12)
             };
-            var lblWa = new System.Windows.Forms.Label
+            var lblWa = new Label
             {
                 Text = "📞  WhatsApp / Call:  +1 555 010 0199",
                 Font = new Font("Segoe UI", 9, FontStyle.Bold),
@@ -226,7 +226,7 @@ namespace TelsaBex
                 Location = new Point(16, 12),
                 AutoSize = true
             };
-            var lblEmail1 = new System.Windows.Forms.Label
+            var lblEmail1 = new Label
             {
                 Text = "✉   support@vendor.example",
                 Font = new Font("Segoe UI", 9),
@@ -234,7 +234,7 @@ namespace TelsaBex
                 Location = new Point(16, 36),
                 AutoSize = true
             };
-            var lblEmail2 = new System.Windows.Forms.Label
+            var lblEmail2 = new Label
             {
                 Text = "✉   sales@vendor.example",
                 Font = new Font("Segoe UI", 9),
@@ -290,10 +290,10 @@ namespace TelsaBex
             content.Controls.Add(btnTrial);
             content.Controls.Add(lblStatus);
             content.Controls.Add(btnActivate);
-            content.Controls.Add(new System.Windows.Forms.Label { Height = 8, Dock = DockStyle.Top }); // spacer
+            content.Controls.Add(new Label { Height = 8, Dock = DockStyle.Top }); // spacer
             content.Controls.Add(txtKey);
             content.Controls.Add(lblKeyLabel);
-            content.Controls.Add(new System.Windows.Forms.Label { Height = 14, Dock = DockStyle.Top }); // spacer
+            content.Controls.Add(new Label { Height = 14, Dock = DockStyle.Top }); // spacer
             content.Controls.Add(machineBox);
 
             Controls.Add(content);
