@@ -1,7 +1,7 @@
 // STAND-IN, not the real services. It stands in for the two remote services TelsaBex POS talks to:
 //   • the SolroVia cloud ERP at the setting cloud_url, with the eTIMS calls (KRA's fiscal service) it makes for the POS;
 //   • the M-Pesa payments gateway (ApiService.MpesaGatewayUrl; run the POS with TELSABEX_MPESA_URL set to this same server).
-// It serves exactly the calls in src/TelsaBex/Services/ApiService.cs and does their work on in-memory state loaded at start
+// It serves exactly the calls in src/Services/ApiService.cs and does their work on in-memory state loaded at start
 // from seed.json (beside the built dll, or --seed <path>); nothing is saved. The gateway never pays by itself: a payment
 // stays PENDING until POST /stub/mpesa/{checkoutRequestId or pos_receipt_no}/confirm {"status":"PAID|FAILED|CANCELLED",
 // "receipt":"optional 10 chars"} answers for the customer's phone. Knobs: --urls (default http://127.0.0.1:5000),
