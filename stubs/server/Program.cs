@@ -30,7 +30,7 @@ var gate = new SemaphoreSlim(1);
 app.Logger.LogInformation("Stand-in ERP + eTIMS + M-Pesa gateway: seed {Seed}, token TTL {Ttl}s", seedPath, ttl.TotalSeconds);
 
 static IResult Fail(int status, string error) => Results.Json(new { Success = false, Error = error, Message = error }, statusCode: status);
-static Session S(HttpContext c) => (Session)c.Items["session"]!;
+static Session SessionOf(HttpContext c) => (Session)c.Items["session"]!;
 
 // ── Pipeline: JSON for every error, one request at a time, bearer token unless the route allows anonymous ──
 app.UseExceptionHandler(e => e.Run(c =>
@@ -104,15 +104,15 @@ app.MapPost("/api/register/validate-unlock", (UnlockIn b) =>
 // ── Register ──
 app.MapGet("/pos/api/desktop-register", ([FromQuery(Name = "register_id")] int? registerId, HttpContext c) =>
 {
-    var id = registerId ?? S(c).RegisterId;
-    var r = id == null ? db.Registers.Where(x => x.BranchId == S(c).BranchId).MinBy(x => x.Id) : db.Registers.Find(x => x.Id == id);
+    var id = registerId ?? SessionOf(c).RegisterId;
+    var r = id == null ? db.Registers.Where(x => x.BranchId == SessionOf(c).BranchId).MinBy(x => x.Id) : db.Registers.Find(x => x.Id == id);
     return r == null ? Fail(404, $"Register {id} not found") : Results.Json(db.RegisterView(r));
 });
 app.MapPost("/pos/api/open-register", (OpenIn b, HttpContext c) =>
 {
     if (db.Registers.Find(x => x.Id == b.RegisterId) is not { } r) return Fail(404, $"Register {b.RegisterId} not found");
     if (r.Status != "OPEN" || r.OpeningCash != b.OpeningCash)   // the same open sent twice changes nothing
-        (r.Status, r.OpeningCash, r.OpenedAt, r.OpenedBy, r.ClosedAt) = ("OPEN", b.OpeningCash, DateTime.UtcNow, b.UserId ?? S(c).UserId, null);
+        (r.Status, r.OpeningCash, r.OpenedAt, r.OpenedBy, r.ClosedAt) = ("OPEN", b.OpeningCash, DateTime.UtcNow, b.UserId ?? SessionOf(c).UserId, null);
     return Results.Json(new { Success = true, Register = db.RegisterView(r) });
 });
 app.MapPost("/pos/api/close-register", (CloseIn b) =>
@@ -126,13 +126,13 @@ app.MapPost("/pos/api/close-register", (CloseIn b) =>
 app.MapGet("/pos/api/users", () => db.Users);
 app.MapGet("/pos/api/desktop-settings", () => db.Settings);
 app.MapGet("/pos/api/desktop-products", (HttpContext c) =>
-    db.Products.Select(p => p with { QuantityOnHand = db.OnHand(p.Id, S(c).BranchId) }));
+    db.Products.Select(p => p with { QuantityOnHand = db.OnHand(p.Id, SessionOf(c).BranchId) }));
 app.MapGet("/pos/api/locations-for-desktop", ([FromQuery(Name = "branch_id")] int? branchId, HttpContext c) =>
-    db.Locations.Where(l => l.BranchId == (branchId ?? S(c).BranchId)));
+    db.Locations.Where(l => l.BranchId == (branchId ?? SessionOf(c).BranchId)));
 app.MapGet("/pos/api/desktop-inventory", (HttpContext c) =>
     from i in db.Inventory
     join l in db.Locations on i.LocationId equals l.Id
-    where l.BranchId == S(c).BranchId
+    where l.BranchId == SessionOf(c).BranchId
     select new { i.ProductId, i.LocationId, l.BranchId, i.QuantityOnHand });
 app.MapGet("/pos/api/batches", ([FromQuery(Name = "product_id")] int productId, [FromQuery(Name = "location_id")] int? locationId) =>
     db.Batches.Where(b => b.ProductId == productId && (locationId is null or 0 || b.LocationId == locationId) && b.QuantityRemaining > 0)
@@ -196,7 +196,7 @@ app.MapPost("/api/sync/desktop-push", (Sale sale, HttpContext c) =>
     if (string.IsNullOrWhiteSpace(sale.OfflineId)) return Fail(400, "offline_id is required");
     if (db.Sales.Find(x => x.OfflineId == sale.OfflineId) is { } known) return Results.Json(db.EtimsView(known));   // idempotent
     if (sale.Items is not { Count: > 0 }) return Fail(400, "A sale needs at least one item");
-    if (!db.Branches.Any(b => b.Id == sale.BranchId)) sale.BranchId = S(c).BranchId;
+    if (!db.Branches.Any(b => b.Id == sale.BranchId)) sale.BranchId = SessionOf(c).BranchId;
     if (sale.TransactionDate == default) sale.TransactionDate = DateTimeOffset.Now;
     sale.TransactionNumber = $"TXN-{sale.RegisterId}-{db.Sales.Count + 1:D6}";
     sale.ReceivedAt = DateTime.UtcNow;
@@ -268,7 +268,7 @@ app.MapPost("/etims/pos/credit-note", (CreditNoteIn b, HttpContext c) =>
         Fiscal = db.Sign(orig.BranchId, b.ReturnTxNumber, -total, DateTimeOffset.Now), CreatedAt = DateTime.UtcNow
     };
     db.CreditNotes.Add(cn);
-    if (cn.PaymentMode == "01") db.Cash.Add(new CashMove(S(c).RegisterId ?? orig.RegisterId, -total, cn.CreatedAt, cn.CreditNoteNo));   // cash refund
+    if (cn.PaymentMode == "01") db.Cash.Add(new CashMove(SessionOf(c).RegisterId ?? orig.RegisterId, -total, cn.CreatedAt, cn.CreditNoteNo));   // cash refund
     return Results.Json(db.CreditNoteView(cn));
 });
 
@@ -279,7 +279,7 @@ app.MapPost("/quotes/pos/create", (Quote q, HttpContext c) =>
     var old = db.Quotes.FindIndex(x => x.QuoteNumber == q.QuoteNumber);   // upsert by quote_number
     q.Id = old >= 0 ? db.Quotes[old].Id : db.Quotes.Count + 1;
     q.Status = string.IsNullOrWhiteSpace(q.Status) ? "OPEN" : q.Status;
-    (q.SyncedBy, q.SyncedAt) = (S(c).UserId, DateTime.UtcNow);
+    (q.SyncedBy, q.SyncedAt) = (SessionOf(c).UserId, DateTime.UtcNow);
     if (old >= 0) db.Quotes[old] = q; else db.Quotes.Add(q);
     return Results.Json(new { Success = true, QuoteId = q.Id, q.QuoteNumber });
 });
@@ -306,9 +306,9 @@ app.MapPost("/layaway/pos/create", (Layaway l, HttpContext c) =>
     }
     if (l.TotalAmount <= 0) l.TotalAmount = l.Items.Sum(i => i.LineTotal);
     if (l.DepositAmount < 0 || l.DepositAmount > l.TotalAmount) return Fail(400, $"deposit_amount must be between 0 and {l.TotalAmount}");
-    (l.Id, l.Status, l.BranchId, l.CreatedAt, l.Payments) = (db.Layaways.Count + 1, "ACTIVE", S(c).BranchId, DateTime.UtcNow, []);
+    (l.Id, l.Status, l.BranchId, l.CreatedAt, l.Payments) = (db.Layaways.Count + 1, "ACTIVE", SessionOf(c).BranchId, DateTime.UtcNow, []);
     l.LayawayNumber = $"LAY-{l.Id:D6}";
-    if (l.DepositAmount > 0) db.Pay(l, l.DepositAmount, l.TenderType, l.Reference ?? "DEPOSIT", S(c).RegisterId);
+    if (l.DepositAmount > 0) db.Pay(l, l.DepositAmount, l.TenderType, l.Reference ?? "DEPOSIT", SessionOf(c).RegisterId);
     db.Layaways.Add(l);
     return Results.Json(new { Success = true, l.LayawayNumber, Layaway = l });
 });
@@ -324,7 +324,7 @@ app.MapPost("/layaway/pos/{id:int}/payment", (int id, LayawayPayIn b, HttpContex
     if (db.Layaways.Find(x => x.Id == id) is not { } l) return Fail(404, $"Layaway {id} not found");
     if (l.Status != "ACTIVE") return Fail(409, $"Layaway {l.LayawayNumber} is {l.Status}");
     if (b.Amount <= 0 || b.Amount > l.Balance) return Fail(400, $"amount must be between 0 and the balance of KES {l.Balance}");
-    db.Pay(l, b.Amount, b.TenderType, b.Reference, S(c).RegisterId);
+    db.Pay(l, b.Amount, b.TenderType, b.Reference, SessionOf(c).RegisterId);
     return Results.Json(new { Success = true, Layaway = l });
 });
 app.MapPost("/layaway/pos/{id:int}/collect", (int id) =>
