@@ -218,7 +218,7 @@ namespace TelsaBex
                 Height = 110,
                 Padding = new Padding(16, 12, 16, 12)
             };
-            var lblWa = new Label
+            var lblWhatsApp = new Label
             {
                 Text = "📞  WhatsApp / Call:  +1 555 010 0199",
                 Font = new Font("Segoe UI", 9, FontStyle.Bold),
@@ -264,7 +264,7 @@ namespace TelsaBex
                     UseShellExecute = true
                 });
             };
-            contactBox.Controls.Add(lblWa);
+            contactBox.Controls.Add(lblWhatsApp);
             contactBox.Controls.Add(lblEmail1);
             contactBox.Controls.Add(lblEmail2);
             contactBox.Controls.Add(btnWhatsApp);
