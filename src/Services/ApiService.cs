@@ -128,7 +128,7 @@ namespace TelsaBex.Services
         {
             var request = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/pos/api/desktop-products");
             if (!string.IsNullOrEmpty(_token))
-                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
 
             var response = await _http.SendAsync(request);
             var body = await response.Content.ReadAsStringAsync();
@@ -187,8 +187,8 @@ namespace TelsaBex.Services
                 if (body.TrimStart().StartsWith("{"))
                 {
                     var obj = JObject.Parse(body);
-                    var arr2 = obj["locations"] as JArray ?? new JArray();
-                    return ParseLocations(arr2);
+                    var arr = obj["locations"] as JArray ?? new JArray();
+                    return ParseLocations(arr);
                 }
                 return ParseLocations(JArray.Parse(body));
             }
@@ -505,7 +505,7 @@ namespace TelsaBex.Services
             }
         }
 
-        public async Task<(bool queued, bool fiscalized, string invoiceNo, string cuNo, string qrCode)> GetTransactionFiscalStatus(string transactionNumber)
+        public async Task<(bool found, bool fiscalized, string invoiceNo, string cuNo, string qrCode)> GetTransactionFiscalStatus(string transactionNumber)
         {
             try
             {
@@ -568,7 +568,7 @@ namespace TelsaBex.Services
                 string kra     = json["business_kra_pin"]?.ToString() ?? "";
                 string footer  = json["receipt_footer"]?.ToString() ?? "";
                 string mpesaKey = json["mpesa_store_key"]?.ToString() ?? "";
-                string mpesaPayKey = json["mpesa_shortcode"]?.ToString() ?? "";
+                string mpesaShortcode = json["mpesa_shortcode"]?.ToString() ?? "";
                 string mpesaSecret = json["mpesa_shared_secret"]?.ToString() ?? "";
 
                 if (!string.IsNullOrEmpty(name))    settings.BusinessName     = name;
@@ -576,7 +576,7 @@ namespace TelsaBex.Services
                 if (!string.IsNullOrEmpty(kra))     settings.BusinessKraPin   = kra;
                 if (!string.IsNullOrEmpty(footer))  settings.ReceiptFooter    = footer;
                 if (!string.IsNullOrEmpty(mpesaKey))  settings.MpesaStoreKey     = mpesaKey;
-                if (!string.IsNullOrEmpty(mpesaPayKey)) settings.MpesaShortcode = mpesaPayKey;
+                if (!string.IsNullOrEmpty(mpesaShortcode)) settings.MpesaShortcode = mpesaShortcode;
                 if (!string.IsNullOrEmpty(mpesaSecret))  settings.MpesaSharedSecret  = mpesaSecret;
 
                 settings.BatchTrackingEnabled = json["batch_tracking_enabled"]?.Value<bool>() ?? false;
@@ -868,7 +868,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/pos/api/open-register");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 await _http.SendAsync(request, cts.Token);
             }
@@ -883,7 +883,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/pos/api/close-register");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
                 await _http.SendAsync(request, cts.Token);
             }
@@ -920,7 +920,7 @@ namespace TelsaBex.Services
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, _baseUrl + "/pos/api/transaction-intrl/" + txNumber);
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
                 var resp = await _http.SendAsync(request);
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 return (json["intrl_data"]?.ToString() ?? "",
@@ -939,7 +939,7 @@ namespace TelsaBex.Services
         /// Called for fiscal-required customers. If eTIMS succeeds, backend saves fiscal data.
         /// If eTIMS fails, returned error so desktop can retry.
         /// </summary>
-        public async Task<(bool Success, string InvoiceNo, string CuNo, string QrCode, string Error)>
+        public async Task<(bool Success, string InvoiceNo, string CuNo, string QrCode, string IntrlData)>
             FiscalizeTransactionAsync(string transactionNumber, string offlineId)
         {
             try
@@ -948,7 +948,7 @@ namespace TelsaBex.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/etims/pos/fiscalize");
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 if (!string.IsNullOrEmpty(_token))
-                    request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
 
                 var resp = await _http.SendAsync(request);
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
@@ -1037,16 +1037,16 @@ namespace TelsaBex.Services
                             await Task.Delay(1000);
                             try
                             {
-                                var polResp = await _http.GetAsync(_baseUrl + "/pos/api/transaction-etims/" + txNo);
-                                if (polResp.IsSuccessStatusCode)
+                                var pollResp = await _http.GetAsync(_baseUrl + "/pos/api/transaction-etims/" + txNo);
+                                if (pollResp.IsSuccessStatusCode)
                                 {
-                                    var polBody = JObject.Parse(await polResp.Content.ReadAsStringAsync());
-                                    if (polBody["etims_status"]?.ToString() == "FISCALIZED")
+                                    var pollBody = JObject.Parse(await pollResp.Content.ReadAsStringAsync());
+                                    if (pollBody["etims_status"]?.ToString() == "FISCALIZED")
                                     {
-                                        inv = polBody["etims_invoice_no"]?.ToString() ?? "";
-                                        cu  = polBody["etims_cu_no"]?.ToString() ?? "";
-                                        qr  = polBody["etims_qr_code"]?.ToString() ?? "";
-                                        scuId = polBody["etims_scu_id"]?.ToString() ?? "";
+                                        inv = pollBody["etims_invoice_no"]?.ToString() ?? "";
+                                        cu  = pollBody["etims_cu_no"]?.ToString() ?? "";
+                                        qr  = pollBody["etims_qr_code"]?.ToString() ?? "";
+                                        scuId = pollBody["etims_scu_id"]?.ToString() ?? "";
                                         break;
                                     }
                                 }
@@ -1156,7 +1156,7 @@ namespace TelsaBex.Services
         {
             try
             {
-                var resp = await _http.GetAsync(_baseUrl + "/layaway/pos/get?number=" + System.Uri.EscapeDataString(layawayNumber));
+                var resp = await _http.GetAsync(_baseUrl + "/layaway/pos/get?number=" + Uri.EscapeDataString(layawayNumber));
                 if (!resp.IsSuccessStatusCode) return null;
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 var arr  = new JArray { json["layaway"] };
@@ -1234,7 +1234,7 @@ namespace TelsaBex.Services
         }
 
         // ===== QUOTES =====
-        public async Task<(bool Success, int QuoteId, string Error)> SyncQuoteAsync(TelsaBex.Models.QuoteRecord q)
+        public async Task<(bool Success, int QuoteId, string Error)> SyncQuoteAsync(QuoteRecord q)
         {
             try
             {
@@ -1268,7 +1268,7 @@ namespace TelsaBex.Services
                             line_total      = i.LineTotal
                         })
                     }),
-                    System.Text.Encoding.UTF8, "application/json");
+                    Encoding.UTF8, "application/json");
 
                 var resp = await _http.PostAsync(_baseUrl + "/quotes/pos/create", content);
                 if (resp.IsSuccessStatusCode)
@@ -1285,19 +1285,19 @@ namespace TelsaBex.Services
             }
         }
 
-        public async Task<List<TelsaBex.Models.QuoteRecord>> GetQuotesFromServerAsync(string? search = null)
+        public async Task<List<QuoteRecord>> GetQuotesFromServerAsync(string? search = null)
         {
             try
             {
                 var url = _baseUrl + "/quotes/pos/list";
                 if (!string.IsNullOrEmpty(search))
-                    url += "?search=" + System.Uri.EscapeDataString(search);
+                    url += "?search=" + Uri.EscapeDataString(search);
                 var resp = await _http.GetAsync(url);
-                if (!resp.IsSuccessStatusCode) return new List<TelsaBex.Models.QuoteRecord>();
+                if (!resp.IsSuccessStatusCode) return new List<QuoteRecord>();
                 var json = JObject.Parse(await resp.Content.ReadAsStringAsync());
                 var arr = json["quotes"] as JArray;
-                if (arr == null) return new List<TelsaBex.Models.QuoteRecord>();
-                return arr.Select(j => new TelsaBex.Models.QuoteRecord
+                if (arr == null) return new List<QuoteRecord>();
+                return arr.Select(j => new QuoteRecord
                 {
                     QuoteNumber   = j["quote_number"]?.ToString() ?? "",
                     CustomerName  = j["customer_name"]?.ToString() ?? "",
@@ -1306,7 +1306,7 @@ namespace TelsaBex.Services
                     Status        = j["status"]?.ToString() ?? "OPEN",
                     CreatedAt     = DateTime.TryParse(j["created_at"]?.ToString(), out var ca) ? ca : DateTime.Now,
                     ValidUntil    = DateTime.TryParse(j["valid_until"]?.ToString(), out var vu) ? vu : DateTime.Now.AddDays(7),
-                    Items         = (j["items"] as JArray ?? new JArray()).Select(i => new TelsaBex.Models.QuoteLineItem
+                    Items         = (j["items"] as JArray ?? new JArray()).Select(i => new QuoteLineItem
                     {
                         ProductId  = i["product_id"]?.Value<int>() ?? 0,
                         ProductName = i["product_name"]?.ToString() ?? "",
@@ -1317,7 +1317,7 @@ namespace TelsaBex.Services
                     }).ToList()
                 }).ToList();
             }
-            catch { return new List<TelsaBex.Models.QuoteRecord>(); }
+            catch { return new List<QuoteRecord>(); }
         }
 
         /// <summary>
@@ -1362,7 +1362,7 @@ namespace TelsaBex.Services
                                 if (contentType != null)
                                     retry.Content.Headers.ContentType = contentType;
                             }
-                            retry.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
+                            retry.Headers.Authorization = new AuthenticationHeaderValue(
                                 "Bearer", _owner._token);
 
                             response.Dispose();

@@ -31,7 +31,7 @@ namespace TelsaBex.Services
                   AND (is_return IS NULL OR is_return = 0)",
                 new { since = shiftSince }).ToList();
 
-            var breakdown = new Dictionary<string, decimal>(System.StringComparer.OrdinalIgnoreCase);
+            var breakdown = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             // Seed with ALL known tender types = ZERO so they always appear in Z-report
             foreach (var t in AllTenderTypes) breakdown[t] = 0m;
 
@@ -40,9 +40,9 @@ namespace TelsaBex.Services
             foreach (var r in rows)
             {
                 decimal amt = (decimal)(r.total_amount ?? 0);
-                string tt   = ((string)(r.tender_type ?? "CASH")).ToUpper();
-                if (!breakdown.ContainsKey(tt)) breakdown[tt] = 0m;
-                breakdown[tt] += amt;
+                string tender = ((string)(r.tender_type ?? "CASH")).ToUpper();
+                if (!breakdown.ContainsKey(tender)) breakdown[tender] = 0m;
+                breakdown[tender] += amt;
                 totalSales    += amt;
             }
 
@@ -103,7 +103,7 @@ namespace TelsaBex.Services
             int refundCount = refunds.Count;
 
             decimal totalQty = 0;
-            var breakdown = new Dictionary<string, decimal>(System.StringComparer.OrdinalIgnoreCase);
+            var breakdown = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
             foreach (var t in AllTenderTypes) breakdown[t] = 0m;
 
             foreach (var r in sales)
@@ -111,9 +111,9 @@ namespace TelsaBex.Services
                 decimal amt  = (decimal)(r.total_amount    ?? 0);
                 decimal tax  = (decimal)(r.tax_total       ?? 0);
                 decimal disc = (decimal)(r.discount_total  ?? 0);
-                string tt    = ((string)(r.tender_type ?? "CASH")).ToUpper();
-                if (!breakdown.ContainsKey(tt)) breakdown[tt] = 0m;
-                breakdown[tt] += amt;
+                string tender = ((string)(r.tender_type ?? "CASH")).ToUpper();
+                if (!breakdown.ContainsKey(tender)) breakdown[tender] = 0m;
+                breakdown[tender] += amt;
                 totalSales    += amt;
                 totalTax      += tax;
                 totalDiscount += disc;
@@ -127,7 +127,7 @@ namespace TelsaBex.Services
             {
                 try
                 {
-                    var items = Newtonsoft.Json.JsonConvert.DeserializeObject<List<dynamic>>(
+                    var items = JsonConvert.DeserializeObject<List<dynamic>>(
                         (string)(row.items_json ?? "[]")) ?? new List<dynamic>();
                     foreach (var item in items)
                     {
@@ -148,8 +148,8 @@ namespace TelsaBex.Services
                 // Starting float comes from the stored opening float setting
                 decimal.TryParse(cn.ExecuteScalar<string>(
                     "SELECT value FROM app_settings WHERE key = 'opening_float'") ?? "", out startingFloat);
-                if (DateTime.TryParse((string)(reg.opened_at ?? ""), out DateTime oa))
-                    openedAt = oa;
+                if (DateTime.TryParse((string)(reg.opened_at ?? ""), out DateTime opened))
+                    openedAt = opened;
             }
 
             return (breakdown, txCount, totalSales, totalTax, totalDiscount, totalRefunds, refundCount,
