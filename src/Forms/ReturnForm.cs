@@ -14,7 +14,7 @@ public class ReturnForm : Form
 
     public ReturnForm()
     {
-        TelsaBex.Helpers.ScreenScale.SetFormSize(this, 900, 700);
+        Helpers.ScreenScale.SetFormSize(this, 900, 700);
         Text = "Process Return / Refund";
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = Color.FromArgb(245, 247, 250);
@@ -166,9 +166,9 @@ public class ReturnForm : Form
         Controls.Add(hdr);
 
 
-        Models.Transaction? selectedTx = null;
-        var selectedReturnTxns = new System.Collections.Generic.List<Models.Transaction>();
-        var selectedItems = new System.Collections.Generic.List<Models.TransactionItem>();   // what a full return credits
+        Transaction? selectedTx = null;
+        var selectedReturnTxns = new List<Transaction>();
+        var selectedItems = new List<TransactionItem>();   // what a full return credits
         decimal selectedRefund = 0;
         var returnedSet = Program.Database.GetAllTransactions(500)
             .Where(t => t.IsReturn && !string.IsNullOrEmpty(t.OriginalTransactionNumber))
@@ -290,7 +290,7 @@ public class ReturnForm : Form
 
 
             decimal totalCredited = 0;
-            var creditedQtys = new System.Collections.Generic.Dictionary<int, decimal>();
+            var creditedQtys = new Dictionary<int, decimal>();
             foreach (var cn in creditNotes)
                 foreach (var ci in cn.Items) {
                     totalCredited += ci.LineTotal;
@@ -299,12 +299,12 @@ public class ReturnForm : Form
                 }
 
 
-            var remainingItems = new System.Collections.Generic.List<Models.TransactionItem>();
+            var remainingItems = new List<TransactionItem>();
             foreach (var item in tx.Items) {
                 decimal credited = creditedQtys.ContainsKey(item.ProductId) ? creditedQtys[item.ProductId] : 0;
                 decimal remain = item.Quantity - credited;
                 if (remain > 0)
-                    remainingItems.Add(new Models.TransactionItem {
+                    remainingItems.Add(new TransactionItem {
                         ProductId = item.ProductId, ProductName = item.ProductName,
                         Quantity = remain, UnitPrice = item.UnitPrice,
                         LineTotal = remain * item.UnitPrice, TaxRate = item.TaxRate, Sku = item.Sku,
@@ -365,7 +365,7 @@ public class ReturnForm : Form
             var user = Program.Database.GetUserById(selectedTx.CashierId);
 
             // Step 1: pick printer
-            var pPicker = new TelsaBex.Forms.PrinterPickerForm("Select Printer — Reprint Receipt");
+            var pPicker = new PrinterPickerForm("Select Printer — Reprint Receipt");
             if (pPicker.ShowDialog() != DialogResult.OK) return;
             settings.PrinterName  = pPicker.SelectedPrinter;
             settings.A4PrinterName = pPicker.SelectedPrinter;
@@ -384,50 +384,50 @@ public class ReturnForm : Form
             if (selectedTx == null || selectedReturnTxns.Count == 0) return;
 
             // Step 1: pick which credit note
-            Models.Transaction? cn;
+            Transaction? cn;
             if (selectedReturnTxns.Count == 1) {
                 cn = selectedReturnTxns[0];
             } else {
-                using var pickCN = new System.Windows.Forms.Form {
+                using var pickCN = new Form {
                     Text = "Select Credit Note to Reprint",
-                    Size = new System.Drawing.Size(440, 320),
-                    StartPosition = System.Windows.Forms.FormStartPosition.CenterParent,
-                    FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
+                    Size = new Size(440, 320),
+                    StartPosition = FormStartPosition.CenterParent,
+                    FormBorderStyle = FormBorderStyle.FixedDialog,
                     MaximizeBox = false, MinimizeBox = false
                 };
-                var lst = new System.Windows.Forms.ListBox {
-                    Dock = System.Windows.Forms.DockStyle.Fill,
-                    Font = new System.Drawing.Font("Segoe UI", 9),
+                var lst = new ListBox {
+                    Dock = DockStyle.Fill,
+                    Font = new Font("Segoe UI", 9),
                     IntegralHeight = false
                 };
                 foreach (var c in selectedReturnTxns)
                     lst.Items.Add($"{c.TransactionNumber}   {c.TransactionDate:dd MMM yyyy HH:mm}   KES {c.TotalAmount:N2}   CN:{c.CreditNoteNo}");
                 if (lst.Items.Count > 0) lst.SelectedIndex = 0;
-                var btnOk = new System.Windows.Forms.Button {
-                    Text = "Reprint Selected", Dock = System.Windows.Forms.DockStyle.Bottom,
-                    Height = 42, BackColor = System.Drawing.Color.FromArgb(52,58,64),
-                    ForeColor = System.Drawing.Color.White,
-                    FlatStyle = System.Windows.Forms.FlatStyle.Flat,
-                    DialogResult = System.Windows.Forms.DialogResult.OK
+                var btnOk = new Button {
+                    Text = "Reprint Selected", Dock = DockStyle.Bottom,
+                    Height = 42, BackColor = Color.FromArgb(52,58,64),
+                    ForeColor = Color.White,
+                    FlatStyle = FlatStyle.Flat,
+                    DialogResult = DialogResult.OK
                 };
                 btnOk.FlatAppearance.BorderSize = 0;
                 pickCN.Controls.Add(lst);
                 pickCN.Controls.Add(btnOk);
                 pickCN.AcceptButton = btnOk;
-                cn = pickCN.ShowDialog() == System.Windows.Forms.DialogResult.OK
+                cn = pickCN.ShowDialog() == DialogResult.OK
                      && lst.SelectedIndex >= 0
                      ? selectedReturnTxns[lst.SelectedIndex] : null;
             }
             if (cn == null) return;
 
             // Step 2: pick printer
-            var pPicker = new TelsaBex.Forms.PrinterPickerForm("Select Printer — Reprint Credit Note");
+            var pPicker = new PrinterPickerForm("Select Printer — Reprint Credit Note");
             if (pPicker.ShowDialog() != DialogResult.OK) return;
             var settings = Program.Database.LoadSettings();
             settings.PrinterName = pPicker.SelectedPrinter;
             PrintStoredCreditNoteReceipt(cn, selectedTx.TransactionNumber, settings);
-            System.Windows.Forms.MessageBox.Show("Credit note receipt sent to printer.", "Reprinted",
-                System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            MessageBox.Show("Credit note receipt sent to printer.", "Reprinted",
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
 
 
@@ -468,7 +468,7 @@ public class ReturnForm : Form
                         if (!string.IsNullOrEmpty(sInv))
                             Program.Database.UpdateEtimsStatus(selectedTx.OfflineId, "FISCALIZED", sInv, sCu, sQr, "", "");
                     }
-                    await System.Threading.Tasks.Task.Delay(500);
+                    await Task.Delay(500);
                 }
                 btnFullReturn.Text = "Creating CN...";
                 var rtnNumberEarly = $"RTN-{DateTime.Now:yyyyMMddHHmmss}";
@@ -480,7 +480,7 @@ public class ReturnForm : Form
                                   : !string.IsNullOrEmpty(item.EtimsTaxCode) ? item.EtimsTaxCode
                                   : "B";
                         cnTaxCodes[desc] = tc;
-                        try { System.IO.File.AppendAllText(@"C:\Temp\cn_debug.txt", $"{DateTime.Now:HH:mm:ss} CN TAX: desc={desc} prod_tc={dbP?.EtimsTaxCode} item_tc={item.EtimsTaxCode} final={tc}\n"); } catch {}
+                        try { File.AppendAllText(@"C:\Temp\cn_debug.txt", $"{DateTime.Now:HH:mm:ss} CN TAX: desc={desc} prod_tc={dbP?.EtimsTaxCode} item_tc={item.EtimsTaxCode} final={tc}\n"); } catch {}
                         return (desc, item.Quantity, item.UnitPrice, "06");
                     }).ToList();
                 var cnReason = selectedTx.TenderType?.ToUpper() == "MPESA" ? "06" :
@@ -564,7 +564,7 @@ public class ReturnForm : Form
     }
 
 
-    private void PrintStoredCreditNoteReceipt(Models.Transaction returnTx, string originalTxNo, AppSettings? settings = null)
+    private void PrintStoredCreditNoteReceipt(Transaction returnTx, string originalTxNo, AppSettings? settings = null)
     {
         try
         {
@@ -603,14 +603,14 @@ public class ReturnForm : Form
 
 
     private bool PrintCreditNoteReceipt(string originalTxNo,
-        System.Collections.Generic.List<(string Name, decimal Qty, decimal Price, string etimsCode)> items,
+        List<(string Name, decimal Qty, decimal Price, string etimsCode)> items,
         decimal refundAmt, string cnNo,
         string invoiceNo, string cuNo, string qrCode,
-        TelsaBex.Models.AppSettings? settings = null,
+        AppSettings? settings = null,
         string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "",
         int tisReceiptNo = 0, string scuId = "",
         string intrlData = "", string signature = "",
-        System.Collections.Generic.Dictionary<string, string>? taxCodes = null)
+        Dictionary<string, string>? taxCodes = null)
     {
         try
         {
