@@ -170,11 +170,10 @@ public class ReturnForm : Form
         var selectedReturnTxns = new List<Transaction>();
         var selectedItems = new List<TransactionItem>();   // what a full return credits
         decimal selectedRefund = 0;
-        var returnedSet = Program.Database.GetAllTransactions(500)
+        var returnedTxNos = Program.Database.GetAllTransactions(500)
             .Where(t => t.IsReturn && !string.IsNullOrEmpty(t.OriginalTransactionNumber))
             .Select(t => t.OriginalTransactionNumber!)
             .ToHashSet();
-        var returnedTxNos = returnedSet;
 
         void LoadTransactions(string filter = "")
         {
