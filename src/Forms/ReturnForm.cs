@@ -60,9 +60,9 @@ public class ReturnForm : Form
         dgvTx.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Date & Time", Name = "colDate", FillWeight = 25 });
         dgvTx.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "KRA", Name = "colEtims", FillWeight = 10 });
         dgvTx.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Status", Name = "colCN", FillWeight = 8 });
-        var hs = dgvTx.ColumnHeadersDefaultCellStyle;
-        hs.BackColor = Color.FromArgb(52, 58, 64); hs.ForeColor = Color.White;
-        hs.Font = new Font("Segoe UI", 9, FontStyle.Bold); hs.Padding = new Padding(5, 0, 0, 0);
+        var headerStyle = dgvTx.ColumnHeadersDefaultCellStyle;
+        headerStyle.BackColor = Color.FromArgb(52, 58, 64); headerStyle.ForeColor = Color.White;
+        headerStyle.Font = new Font("Segoe UI", 9, FontStyle.Bold); headerStyle.Padding = new Padding(5, 0, 0, 0);
         dgvTx.EnableHeadersVisualStyles = false; dgvTx.ColumnHeadersHeight = 36;
         dgvTx.RowTemplate.Height = 34;
         dgvTx.AlternatingRowsDefaultCellStyle.BackColor = Color.FromArgb(250, 251, 252);
@@ -488,9 +488,9 @@ public class ReturnForm : Form
                     await Program.Api.CreateCreditNoteAsync(
                         selectedTx.TransactionNumber, rtnNumberEarly, cnItems, cnReason);
                 if (cnOk && !string.IsNullOrEmpty(cnInvoiceNo)) {
-                    var s = Program.Database.LoadSettings();
+                    var settings = Program.Database.LoadSettings();
                     var effectiveScuId = string.IsNullOrEmpty(selectedTx.EtimsScuId)
-                        ? (string.IsNullOrEmpty(cnScuId) ? s?.EtimsScuId ?? "" : cnScuId)
+                        ? (string.IsNullOrEmpty(cnScuId) ? settings?.EtimsScuId ?? "" : cnScuId)
                         : selectedTx.EtimsScuId;
                     var originalInvoiceNo = !string.IsNullOrEmpty(selectedTx.EtimsInvoiceNo) ? selectedTx.EtimsInvoiceNo : "";
                     var originalCuNo = !string.IsNullOrEmpty(selectedTx.EtimsCuNo) ? selectedTx.EtimsCuNo : "";
@@ -509,7 +509,7 @@ public class ReturnForm : Form
                     }
                     bool printed = PrintCreditNoteReceipt(selectedTx.TransactionNumber, cnItems, selectedRefund,
                         cnInvNo, cnInvoiceNo, cnCuNo, cnQr ?? "",
-                        s, originalInvoiceNo, originalCuNo,
+                        settings, originalInvoiceNo, originalCuNo,
                         selectedTx.CustomerKraPin ?? "",
                         tisReceiptNo, effectiveScuId,
                         cnIntrlData, cnSignature, cnTaxCodes);
@@ -519,8 +519,8 @@ public class ReturnForm : Form
                         TransactionNumber = rtnNumberEarly,
                         IsReturn = true,
                         OriginalTransactionNumber = selectedTx.TransactionNumber,
-                        BranchId = s.BranchId, LocationId = selectedTx.LocationId,
-                        RegisterId = s.RegisterId, CashierId = Program.Auth.CurrentUser.Id,
+                        BranchId = settings.BranchId, LocationId = selectedTx.LocationId,
+                        RegisterId = settings.RegisterId, CashierId = Program.Auth.CurrentUser.Id,
                         TransactionDate = DateTime.Now,
                         TotalAmount = selectedRefund,
                         TenderType = "RETURN", Status = "COMPLETED", SyncStatus = "SYNCED",
