@@ -14,7 +14,7 @@ public class EndOfDayForm : Form
         string Report() => $"Date: {DateTime.Now:dd MMM yyyy}\n" +
                    $"Branch: {settings.BranchName}\n" +
                    $"Cashier: {Program.Auth.CurrentUser?.FullName}\n\n" +
-                   $"Cash Balance: KES {reg.Item1:N2}\n" +
+                   $"Cash Balance: KES {reg.CashBalance:N2}\n" +
                    $"Pending Sync: {pending} transaction(s)\n\n" +
                    (pending > 0 ? "⚠ There are unsynchronised transactions.\nConnect to internet and sync before closing." : "✅ All transactions synced.");
         var info = new Label
