@@ -16,9 +16,9 @@ public class ZReportCountingForm : Form
     {
         _preCashCount = preCashCount;
         Text = "Z-Report — Close Shift";
-        Size = new System.Drawing.Size(480, 600);
+        Size = new Size(480, 600);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = System.Drawing.Color.White;
+        BackColor = Color.White;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
 
@@ -28,37 +28,37 @@ public class ZReportCountingForm : Form
 
         // ── Title Bar ─────────────────────────────────────────────────────
         var titleBar = new Panel { Dock = DockStyle.Top, Height = 70,
-            BackColor = System.Drawing.Color.FromArgb(44, 62, 80) };
+            BackColor = Color.FromArgb(44, 62, 80) };
         titleBar.Controls.Add(new Label {
             Text = "📋  Z-Report — Close Shift",
-            Font = new System.Drawing.Font("Segoe UI", 13f, System.Drawing.FontStyle.Bold),
-            ForeColor = System.Drawing.Color.White,
-            Location = new System.Drawing.Point(18, 10), AutoSize = true });
+            Font = new Font("Segoe UI", 13f, FontStyle.Bold),
+            ForeColor = Color.White,
+            Location = new Point(18, 10), AutoSize = true });
         titleBar.Controls.Add(new Label {
             Text = $"{settings.BranchName}  |  {settings.RegisterName}  |  {DateTime.Now:dd MMM yyyy HH:mm}",
-            Font = new System.Drawing.Font("Segoe UI", 8f),
-            ForeColor = System.Drawing.Color.FromArgb(149, 165, 166),
-            Location = new System.Drawing.Point(18, 42), AutoSize = true });
+            Font = new Font("Segoe UI", 8f),
+            ForeColor = Color.FromArgb(149, 165, 166),
+            Location = new Point(18, 42), AutoSize = true });
 
         // ── Shift Summary ─────────────────────────────────────────────────
         var summaryBar = new Panel { Dock = DockStyle.Top, Height = 40,
-            BackColor = System.Drawing.Color.FromArgb(248, 249, 250),
+            BackColor = Color.FromArgb(248, 249, 250),
             Padding = new Padding(18, 8, 18, 8) };
         summaryBar.Controls.Add(new Label {
             Text = $"{txCount} transactions this shift   |   Cashier: {cashierName}",
-            Font = new System.Drawing.Font("Segoe UI", 9f),
-            ForeColor = System.Drawing.Color.FromArgb(52, 73, 94),
-            Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft });
+            Font = new Font("Segoe UI", 9f),
+            ForeColor = Color.FromArgb(52, 73, 94),
+            Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
 
         // ── Instruction ───────────────────────────────────────────────────
         var instBar = new Panel { Dock = DockStyle.Top, Height = 36,
-            BackColor = System.Drawing.Color.FromArgb(232, 244, 253),
+            BackColor = Color.FromArgb(232, 244, 253),
             Padding = new Padding(18, 8, 18, 8) };
         instBar.Controls.Add(new Label {
             Text = "Count your cash drawer and enter the closing amount for each tender:",
-            Font = new System.Drawing.Font("Segoe UI", 8f, System.Drawing.FontStyle.Bold),
-            ForeColor = System.Drawing.Color.FromArgb(31, 97, 141),
-            Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft });
+            Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+            ForeColor = Color.FromArgb(31, 97, 141),
+            Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft });
 
         // ── Tender rows — show all from system + all standard ones ────────
         var allTenders = new List<string> { "CASH", "MPESA", "CREDIT", "CARD", "SPLIT", "CHEQUE", "VOUCHER" };
@@ -71,45 +71,45 @@ public class ZReportCountingForm : Form
         int rowY = 12, lx = 18, fx = 240, inputW = 190, rowH = 52;
 
         var pnlTenders = new Panel { Dock = DockStyle.Top, AutoSize = false,
-            BackColor = System.Drawing.Color.White, Padding = new Padding(0) };
+            BackColor = Color.White, Padding = new Padding(0) };
 
         // Column headers
         pnlTenders.Controls.Add(new Label { Text = "TENDER TYPE",
-            Font = new System.Drawing.Font("Segoe UI", 8f, System.Drawing.FontStyle.Bold),
-            ForeColor = System.Drawing.Color.FromArgb(127, 140, 141),
-            Location = new System.Drawing.Point(lx, rowY), AutoSize = true });
+            Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+            ForeColor = Color.FromArgb(127, 140, 141),
+            Location = new Point(lx, rowY), AutoSize = true });
         pnlTenders.Controls.Add(new Label { Text = "CLOSING AMOUNT (KES)",
-            Font = new System.Drawing.Font("Segoe UI", 8f, System.Drawing.FontStyle.Bold),
-            ForeColor = System.Drawing.Color.FromArgb(127, 140, 141),
-            Location = new System.Drawing.Point(fx, rowY), AutoSize = true });
+            Font = new Font("Segoe UI", 8f, FontStyle.Bold),
+            ForeColor = Color.FromArgb(127, 140, 141),
+            Location = new Point(fx, rowY), AutoSize = true });
         rowY += 22;
 
-        pnlTenders.Controls.Add(new Panel { BackColor = System.Drawing.Color.FromArgb(220, 220, 220),
-            Location = new System.Drawing.Point(lx, rowY), Size = new System.Drawing.Size(415, 1) });
+        pnlTenders.Controls.Add(new Panel { BackColor = Color.FromArgb(220, 220, 220),
+            Location = new Point(lx, rowY), Size = new Size(415, 1) });
         rowY += 10;
 
         foreach (var tender in allTenders)
         {
             var lbl = new Label {
                 Text = tender,
-                Font = new System.Drawing.Font("Segoe UI", 11f, System.Drawing.FontStyle.Bold),
-                ForeColor = System.Drawing.Color.FromArgb(44, 62, 80),
-                Location = new System.Drawing.Point(lx, rowY + 10), AutoSize = true };
+                Font = new Font("Segoe UI", 11f, FontStyle.Bold),
+                ForeColor = Color.FromArgb(44, 62, 80),
+                Location = new Point(lx, rowY + 10), AutoSize = true };
 
             string initialVal = tender.Equals("CASH", StringComparison.OrdinalIgnoreCase)
                 ? _preCashCount.ToString("N2") : "0.00";
 
             var txt = new TextBox {
-                Location = new System.Drawing.Point(fx, rowY + 4),
-                Size = new System.Drawing.Size(inputW, 36),
-                Font = new System.Drawing.Font("Segoe UI", 13f, System.Drawing.FontStyle.Bold),
+                Location = new Point(fx, rowY + 4),
+                Size = new Size(inputW, 36),
+                Font = new Font("Segoe UI", 13f, FontStyle.Bold),
                 Text = initialVal,
                 TextAlign = HorizontalAlignment.Right,
                 BorderStyle = BorderStyle.FixedSingle,
-                BackColor = System.Drawing.Color.White
+                BackColor = Color.White
             };
-            txt.GotFocus  += (s, e) => { txt.SelectAll(); txt.BackColor = System.Drawing.Color.FromArgb(235, 245, 255); };
-            txt.LostFocus += (s, e) => txt.BackColor = System.Drawing.Color.White;
+            txt.GotFocus  += (s, e) => { txt.SelectAll(); txt.BackColor = Color.FromArgb(235, 245, 255); };
+            txt.LostFocus += (s, e) => txt.BackColor = Color.White;
 
             pnlTenders.Controls.Add(lbl);
             pnlTenders.Controls.Add(txt);
@@ -120,13 +120,13 @@ public class ZReportCountingForm : Form
 
         // ── Declared total row ────────────────────────────────────────────
         var declaredTotalBar = new Panel { Dock = DockStyle.Top, Height = 42,
-            BackColor = System.Drawing.Color.FromArgb(44, 62, 80),
+            BackColor = Color.FromArgb(44, 62, 80),
             Padding = new Padding(18, 8, 18, 8) };
         var lblTotal = new Label {
             Dock = DockStyle.Fill,
-            Font = new System.Drawing.Font("Segoe UI", 10f, System.Drawing.FontStyle.Bold),
-            ForeColor = System.Drawing.Color.White,
-            TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            Font = new Font("Segoe UI", 10f, FontStyle.Bold),
+            ForeColor = Color.White,
+            TextAlign = ContentAlignment.MiddleLeft,
             Text = "Declared Total: KES 0.00"
         };
         declaredTotalBar.Controls.Add(lblTotal);
@@ -146,9 +146,9 @@ public class ZReportCountingForm : Form
         var btnCancel = new Button {
             Text = "Cancel — Keep Register Open",
             Dock = DockStyle.Bottom, Height = 36,
-            Font = new System.Drawing.Font("Segoe UI", 9f),
-            BackColor = System.Drawing.Color.FromArgb(236, 240, 241),
-            ForeColor = System.Drawing.Color.FromArgb(52, 73, 94),
+            Font = new Font("Segoe UI", 9f),
+            BackColor = Color.FromArgb(236, 240, 241),
+            ForeColor = Color.FromArgb(52, 73, 94),
             FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
         };
         btnCancel.FlatAppearance.BorderSize = 0;
@@ -157,9 +157,9 @@ public class ZReportCountingForm : Form
         var btnConfirm = new Button {
             Text = "🖨  Print Z-Report & Close Shift",
             Dock = DockStyle.Bottom, Height = 52,
-            Font = new System.Drawing.Font("Segoe UI", 12f, System.Drawing.FontStyle.Bold),
-            BackColor = System.Drawing.Color.FromArgb(192, 57, 43),
-            ForeColor = System.Drawing.Color.White,
+            Font = new Font("Segoe UI", 12f, FontStyle.Bold),
+            BackColor = Color.FromArgb(192, 57, 43),
+            ForeColor = Color.White,
             FlatStyle = FlatStyle.Flat, Cursor = Cursors.Hand
         };
         btnConfirm.FlatAppearance.BorderSize = 0;
@@ -216,7 +216,7 @@ public class ZReportCountingForm : Form
         };
 
         // ── Scroll wrapper ────────────────────────────────────────────────
-        var scrollPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = System.Drawing.Color.White };
+        var scrollPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White };
         scrollPanel.Controls.Add(pnlTenders);
 
         Controls.Add(btnCancel);
