@@ -27,7 +27,7 @@ public class PrinterPickerForm : Form
 
         var pnl = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = navy };
         pnl.Controls.Add(new Label { Text = "🖨  " + title, Dock = DockStyle.Fill,
-            Font = new System.Drawing.Font("Segoe UI", 12f, FontStyle.Bold),
+            Font = new Font("Segoe UI", 12f, FontStyle.Bold),
             ForeColor = Color.White, TextAlign = ContentAlignment.MiddleLeft,
             Padding = new Padding(14, 0, 0, 0) });
 
@@ -39,13 +39,13 @@ public class PrinterPickerForm : Form
         tbl.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
 
         var btnPrint = new Button { Text = "🖨  Print", Dock = DockStyle.Fill,
-            Font = new System.Drawing.Font("Segoe UI", 10f, FontStyle.Bold),
+            Font = new Font("Segoe UI", 10f, FontStyle.Bold),
             FlatStyle = FlatStyle.Flat, BackColor = navy,
             ForeColor = Color.White, Cursor = Cursors.Hand, Margin = new Padding(0,0,6,0) };
         btnPrint.FlatAppearance.BorderSize = 0;
 
         var btnCancel = new Button { Text = "Cancel", Dock = DockStyle.Fill,
-            Font = new System.Drawing.Font("Segoe UI", 10f),
+            Font = new Font("Segoe UI", 10f),
             FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(189,195,199),
             ForeColor = Color.White, Cursor = Cursors.Hand, Margin = new Padding(6,0,0,0) };
         btnCancel.FlatAppearance.BorderSize = 0;
@@ -58,7 +58,7 @@ public class PrinterPickerForm : Form
         var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 10, 16, 6) };
 
         _list = new ListBox { Dock = DockStyle.Fill,
-            Font = new System.Drawing.Font("Segoe UI", 10f),
+            Font = new Font("Segoe UI", 10f),
             BorderStyle = BorderStyle.FixedSingle,
             ItemHeight = 28,
             IntegralHeight = false };
@@ -67,7 +67,7 @@ public class PrinterPickerForm : Form
             _list.Items.Add(printer);
 
         // Select the system default printer automatically
-        var defaultPrinter = new System.Drawing.Printing.PrinterSettings().PrinterName;
+        var defaultPrinter = new PrinterSettings().PrinterName;
         if (!string.IsNullOrEmpty(defaultPrinter))
             for (int i = 0; i < _list.Items.Count; i++)
                 if (_list.Items[i].ToString() == defaultPrinter) { _list.SelectedIndex = i; break; }
