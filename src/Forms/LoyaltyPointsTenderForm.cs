@@ -203,7 +203,7 @@ namespace TelsaBex.Forms
             try
             {
                 // Try online first
-                var matches = new System.Collections.Generic.List<Customer>();
+                var matches = new List<Customer>();
                 if (Program.Api.IsOnline)
                 {
                     try { matches = await Program.Api.SearchCustomersAsync(q); } catch {}

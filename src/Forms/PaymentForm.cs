@@ -103,7 +103,7 @@ namespace TelsaBex.Forms
                     // Poll for completion
                     for (int i = 0; i < 12; i++) // poll for 1 min
                     {
-                        await System.Threading.Tasks.Task.Delay(5000);
+                        await Task.Delay(5000);
                         var (done, receipt) = await Program.Api.CheckMpesaStatusAsync(checkoutId);
                         if (done) {
                             MpesaReceiptNumber = receipt;
