@@ -82,10 +82,9 @@ namespace TelsaBex.Forms
             for (int i = 0; i < 5; i++) tlpQ.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20));
             foreach (var amt in new decimal[] { 500, 1000, 2000, 5000, 10000 })
             {
-                decimal captAmt = amt;
                 var qbtn = new Button { Text = $"{amt:N0}", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9F), FlatStyle = FlatStyle.Flat, BackColor = Color.White, ForeColor = Color.FromArgb(52, 73, 94), Margin = new Padding(2), Cursor = Cursors.Hand };
                 qbtn.FlatAppearance.BorderColor = Color.FromArgb(200, 200, 200);
-                qbtn.Click += (s, e) => { txtAmt.Text = captAmt.ToString("N2"); txtAmt.Focus(); };
+                qbtn.Click += (s, e) => { txtAmt.Text = amt.ToString("N2"); txtAmt.Focus(); };
                 tlpQ.Controls.Add(qbtn);
             }
             quickPanel.Controls.Add(tlpQ);

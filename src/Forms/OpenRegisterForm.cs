@@ -54,10 +54,9 @@ public class OpenRegisterForm : Form
         int qx = 0;
         foreach (decimal amt in new[]{0m,1000m,2000m,5000m,10000m})
         {
-            decimal capturedAmt = amt;
             var q = new Button { Text=amt==0?"0":amt.ToString("N0"), Location=new Point(qx,0), Size=new Size(65,32),
                 FlatStyle=FlatStyle.Flat, Font=new Font("Segoe UI",8), BackColor=Color.FromArgb(236,240,241), Cursor=Cursors.Hand, FlatAppearance = { BorderSize = 1 } };
-            q.Click += (_, _) => { txtOpening.Text = capturedAmt.ToString("N2"); };
+            q.Click += (_, _) => { txtOpening.Text = amt.ToString("N2"); };
             pnlQuick.Controls.Add(q);
             qx += 69;
         }

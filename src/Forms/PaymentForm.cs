@@ -51,8 +51,7 @@ namespace TelsaBex.Forms
             foreach (var d in denoms.Distinct().Take(4)) {
                 var btn = new Button { Text=d.ToString("N0"), Location=new Point(xx,130), Size=new Size(80,32), FlatStyle=FlatStyle.Flat, BackColor=Color.FromArgb(236,240,241), Font=new Font("Segoe UI",9) };
                 btn.FlatAppearance.BorderSize = 0;
-                var capturedAmt = d;
-                btn.Click += (s, e) => { txtAmount.Text = capturedAmt.ToString("N2"); };
+                btn.Click += (s, e) => { txtAmount.Text = d.ToString("N2"); };
                 tabCash.Controls.Add(btn);
                 xx += 88;
             }
