@@ -274,11 +274,10 @@ namespace TelsaBex.Forms
                     : $"Max discount: KES {Math.Floor(Math.Min(_currentPoints, maxRedeemPts) * _redemptionRate):N2}")
                 : $"Need {_minRedeem:N0} pts minimum balance to redeem";
 
-            int defaultPts = maxRedeemableNow;
             nudPoints.Increment = 1m;
             nudPoints.Minimum    = 0m;
             nudPoints.Maximum    = maxRedeemableNow;
-            nudPoints.Value      = defaultPts;
+            nudPoints.Value      = maxRedeemableNow;
             UpdateDiscountDisplay();
         }
 

@@ -404,8 +404,7 @@ namespace TelsaBex.Forms
                 UpdateRefBadge(row, $"⭐ {dlg.PointsRedeemed} pts");
 
                 // Recalc: loyalty discount reduces total due
-                decimal adjustedTotal   = _transactionTotal - dlg.DiscountKes;
-                _totalAmount            = adjustedTotal;
+                _totalAmount            = _transactionTotal - dlg.DiscountKes;
                 lblTotalDue.Text        = $"KES {_totalAmount:N2}  (-{dlg.DiscountKes:N2} pts)";
                 RecalcTotals();
 
