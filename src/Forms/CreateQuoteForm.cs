@@ -328,7 +328,7 @@ public class CreateQuoteForm : Form
                 var prod = row.Cells["cP"].Tag as Product;
                 items.Add(new QuoteLineItem
                 {
-                    ProductId       = (int?)(row.Tag ?? 0) ?? 0,
+                    ProductId       = (int)(row.Tag ?? 0),
                     ProductName     = name,
                     Sku             = row.Cells["cSku"].Value?.ToString() ?? "",
                     Quantity        = qty,

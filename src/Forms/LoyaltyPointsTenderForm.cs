@@ -244,7 +244,7 @@ namespace TelsaBex.Forms
                 ? $"🔄 This transaction will earn: +{_potentialPoints} points"
                 : "This transaction earns 0 points";
 
-            decimal maxDiscCurrent = Math.Floor((decimal)_currentPoints * _redemptionRate);
+            decimal maxDiscCurrent = Math.Floor(_currentPoints * _redemptionRate);
             lblMaxDisc.Text = $"Max discount (current only): KES {maxDiscCurrent:N2}";
 
             chkInclude.Visible = _potentialPoints > 0;
