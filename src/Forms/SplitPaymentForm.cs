@@ -325,7 +325,7 @@ namespace TelsaBex.Forms
 
         private void TxtAmt_KeyDown(object? sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Return)
+            if (e.KeyCode == Keys.Return)
             {
                 e.SuppressKeyPress = true;
                 if (btnOK.Enabled) { if (CollectTenderDetails()) ConfirmPayment(); }
