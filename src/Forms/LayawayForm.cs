@@ -184,7 +184,7 @@ public class LayawayForm : Form
         y += 36;
 
         // ── Customer and amounts ──
-        var cCard = Card2(y, 96); y += 104;
+        var cCard = AddCard(y, 96); y += 104;
         lblCust.Location = new Point(12, 8);
         lblCust.AutoSize = true;
         lblCust.Font = new Font("Segoe UI", 10, FontStyle.Bold);
@@ -202,7 +202,7 @@ public class LayawayForm : Form
         cCard.Controls.AddRange([lblCust, lblPhone, lblDue, lblAmounts]);
 
         // ── Items ──
-        SHdr("RESERVED ITEMS", y); y += 20;
+        AddSectionHeader("RESERVED ITEMS", y); y += 20;
         dgvItems.Location = new Point(0, y);
         dgvItems.Size = new Size(480, 120);
         StyleGrid(dgvItems);
@@ -217,7 +217,7 @@ public class LayawayForm : Form
         y += 128;
 
         // ── Payments ──
-        SHdr("PAYMENTS", y); y += 20;
+        AddSectionHeader("PAYMENTS", y); y += 20;
         dgvPays.Location = new Point(0, y);
         dgvPays.Size = new Size(480, 110);
         StyleGrid(dgvPays);
@@ -230,8 +230,8 @@ public class LayawayForm : Form
         y += 118;
 
         // ── Actions ──
-        SHdr("TAKE A PAYMENT", y); y += 20;
-        var aCard = Card2(y, 104);
+        AddSectionHeader("TAKE A PAYMENT", y); y += 20;
+        var aCard = AddCard(y, 104);
         aCard.Controls.Add(new Label { Text = "Amount (KES)", AutoSize = true, Font = new Font("Segoe UI", 8f), ForeColor = Slate, Location = new Point(12, 8) });
         txtAmount.Location = new Point(12, 26);
         txtAmount.Width = 120;
@@ -272,14 +272,14 @@ public class LayawayForm : Form
 
         p.Controls.AddRange([pnlDetail, lblNone]);
 
-        Panel Card2(int top, int h)
+        Panel AddCard(int top, int h)
         {
             var pan = new Panel { Location = new Point(0, top), Size = new Size(480, h), BackColor = Card };
             pan.Paint += (s, e) => { using var pen = new Pen(Bdr); e.Graphics.DrawRectangle(pen, 0, 0, pan.Width - 1, pan.Height - 1); };
             pnlDetail.Controls.Add(pan);
             return pan;
         }
-        void SHdr(string txt, int top) => pnlDetail.Controls.Add(new Label
+        void AddSectionHeader(string txt, int top) => pnlDetail.Controls.Add(new Label
         {
             Text = txt, AutoSize = true, Location = new Point(0, top),
             Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = Slate

@@ -285,7 +285,7 @@ namespace TelsaBex.Forms
             y += 36;
 
             // ── Customer info card ──
-            var cCard = Card2(y, 86); y += 94;
+            var cCard = AddCard(y, 86); y += 94;
             lblCust.Location = new Point(12, 10);
             lblCust.AutoSize = true;
             lblCust.Font = new Font("Segoe UI", 10, FontStyle.Bold);
@@ -305,7 +305,7 @@ namespace TelsaBex.Forms
             cCard.Controls.AddRange([lblCust, lblPhone, lblValid, lblTotal]);
 
             // ── Items table ──
-            SHdr("QUOTED ITEMS", y); y += 20;
+            AddSectionHeader("QUOTED ITEMS", y); y += 20;
             dgvItems.Location = new Point(0, y);
             dgvItems.Width = 480;
             dgvItems.Height = 150;
@@ -334,7 +334,7 @@ namespace TelsaBex.Forms
             y += 158;
 
             // ── Notes ──
-            SHdr("NOTES", y); y += 20;
+            AddSectionHeader("NOTES", y); y += 20;
             lblNotes.Location = new Point(0, y);
             lblNotes.AutoSize = false;
             lblNotes.Width = 480;
@@ -345,8 +345,8 @@ namespace TelsaBex.Forms
             y += 48;
 
             // ── Actions ──
-            SHdr("ACTIONS", y); y += 20;
-            var aCard = Card2(y, 56); y += 64;
+            AddSectionHeader("ACTIONS", y); y += 20;
+            var aCard = AddCard(y, 56); y += 64;
 
             btnPrint.Text = "🖨  Print / Reprint";
             btnPrint.Location = new Point(12, 12);
@@ -377,13 +377,13 @@ namespace TelsaBex.Forms
             p.Controls.AddRange([pnlDetail, lblNone]);
 
             // Local helpers
-            Panel Card2(int top, int r)
+            Panel AddCard(int top, int height)
             {
                 var pan = new Panel
                 {
                     Location = new Point(0, top),
                     Width = 480,
-                    Height = r,
+                    Height = height,
                     BackColor = Card
                 };
                 pan.Paint += (s, e) => e.Graphics.DrawRectangle(new Pen(Bdr),
@@ -391,7 +391,7 @@ namespace TelsaBex.Forms
                 pnlDetail.Controls.Add(pan);
                 return pan;
             }
-            void SHdr(string txt, int top)
+            void AddSectionHeader(string txt, int top)
             {
                 var l = new Label
                 {
