@@ -110,8 +110,8 @@ public class CloseShiftForm : Form
             if (Program.Api.IsOnline)
             {
                 try {
-                    var s3 = Program.Database.LoadSettings();
-                    await Program.Api.SyncRegisterCloseAsync(s3.RegisterId);
+                    var latestSettings = Program.Database.LoadSettings();
+                    await Program.Api.SyncRegisterCloseAsync(latestSettings.RegisterId);
                 } catch { /* ignore */ }
             }
             MessageBox.Show(

@@ -90,8 +90,8 @@ public class OpenRegisterForm : Form
         if (Program.Api.IsOnline)
         {
             try {
-                var s2 = Program.Database.LoadSettings();
-                await Program.Api.SyncRegisterOpenAsync(s2.RegisterId, amt, uid);
+                var settings = Program.Database.LoadSettings();
+                await Program.Api.SyncRegisterOpenAsync(settings.RegisterId, amt, uid);
             } catch (Exception) { /* sync failed — continue anyway */ }
         }
 

@@ -381,14 +381,14 @@ namespace TelsaBex.Forms
         {
             if (LoyaltyPointsRedeemed > 0) return; // already done
 
-            var s = Program.Database.LoadSettings();
-            if (!s.LoyaltyEnabled) return;
+            var settings = Program.Database.LoadSettings();
+            if (!settings.LoyaltyEnabled) return;
 
             using var dlg = new LoyaltyPointsTenderForm(
                 _transactionTotal,
-                s.LoyaltyKesPerPoint,
-                s.LoyaltyRedemptionRate,
-                s.LoyaltyMinRedeemPoints);
+                settings.LoyaltyKesPerPoint,
+                settings.LoyaltyRedemptionRate,
+                settings.LoyaltyMinRedeemPoints);
 
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
