@@ -7,7 +7,7 @@ namespace TelsaBex.Forms
     public class ReportsForm : Form
     {
         private DateTimePicker dtPicker;
-        private Label lblCash, lblMpesa, lblCredit, lblTotal2;
+        private Label lblCash, lblMpesa, lblCredit, lblTotal;
         private DataGridView dgv;
 
         /// <summary>True when the list holds unsynced sales without any line.</summary>
@@ -45,11 +45,11 @@ namespace TelsaBex.Forms
             var tlp = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1 };
             for (int i = 0; i < 4; i++) tlp.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
 
-            lblCash   = new Label(); lblMpesa = new Label(); lblCredit = new Label(); lblTotal2 = new Label();
+            lblCash   = new Label(); lblMpesa = new Label(); lblCredit = new Label(); lblTotal = new Label();
             tlp.Controls.Add(MakeSummaryCard("💵 Cash",   "KES 0.00", out lblCash,   Color.FromArgb(39,174,96)),  0, 0);
             tlp.Controls.Add(MakeSummaryCard("📱 M-Pesa", "KES 0.00", out lblMpesa,  Color.FromArgb(52,152,219)), 1, 0);
             tlp.Controls.Add(MakeSummaryCard("📋 Credit", "KES 0.00", out lblCredit, Color.FromArgb(231,76,60)),  2, 0);
-            tlp.Controls.Add(MakeSummaryCard("📊 Total",  "KES 0.00", out lblTotal2, Color.FromArgb(44,62,80)),  3, 0);
+            tlp.Controls.Add(MakeSummaryCard("📊 Total",  "KES 0.00", out lblTotal, Color.FromArgb(44,62,80)),  3, 0);
             summaryPanel.Controls.Add(tlp);
 
             // Transactions grid
@@ -108,7 +108,7 @@ namespace TelsaBex.Forms
             lblCash.Text  = $"KES {cash:N2}";
             lblMpesa.Text = $"KES {mpesa:N2}";
             lblCredit.Text= $"KES {credit:N2}";
-            lblTotal2.Text= $"KES {total:N2}\n({count} txns)";
+            lblTotal.Text= $"KES {total:N2}\n({count} txns)";
 
             ReconcileNeeded = txns.Any(t => t.SyncStatus != "SYNCED" && t.Items.Count == 0);
 
