@@ -294,18 +294,18 @@ public class CreateQuoteForm : Form
 
     private void RecalcTotals()
     {
-        decimal g = 0;
+        decimal total = 0;
         foreach (DataGridViewRow r in dgvLines.Rows)
         {
             if (r.IsNewRow) continue;
             decimal.TryParse(r.Cells["cQ"].Value?.ToString(), out decimal q); if (q <= 0) q = 1;
             decimal.TryParse(r.Cells["cU"].Value?.ToString(), out decimal u);
             decimal.TryParse(r.Cells["cD"].Value?.ToString(), out decimal d);
-            decimal t = q * u - d;
-            r.Cells["cL"].Value = t.ToString("F2");
-            g  += t;
+            decimal lineTotal = q * u - d;
+            r.Cells["cL"].Value = lineTotal.ToString("F2");
+            total  += lineTotal;
         }
-        lblTotal.Text = $"Quote Total: {g:N2}";
+        lblTotal.Text = $"Quote Total: {total:N2}";
     }
 
     // ── Save ──────────────────────────────────────────────────────────────
