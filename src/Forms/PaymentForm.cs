@@ -47,13 +47,13 @@ namespace TelsaBex.Forms
             lblChange = new Label { Text="Change: KES 0.00", Font=new Font("Segoe UI",12,FontStyle.Bold),
                 ForeColor=Color.FromArgb(39,174,96), Location=new Point(15,90), AutoSize=true };
             decimal[] denoms = { _totalAmount, Math.Ceiling(_totalAmount/100)*100, 500, 1000, 2000 };
-            int xx = 15;
+            int x = 15;
             foreach (var d in denoms.Distinct().Take(4)) {
-                var btn = new Button { Text=d.ToString("N0"), Location=new Point(xx,130), Size=new Size(80,32), FlatStyle=FlatStyle.Flat, BackColor=Color.FromArgb(236,240,241), Font=new Font("Segoe UI",9) };
+                var btn = new Button { Text=d.ToString("N0"), Location=new Point(x,130), Size=new Size(80,32), FlatStyle=FlatStyle.Flat, BackColor=Color.FromArgb(236,240,241), Font=new Font("Segoe UI",9) };
                 btn.FlatAppearance.BorderSize = 0;
                 btn.Click += (s, e) => { txtAmount.Text = d.ToString("N2"); };
                 tabCash.Controls.Add(btn);
-                xx += 88;
+                x += 88;
             }
             tabCash.Controls.AddRange(new Control[]{ lblAmt, txtAmount, lblChange });
 
