@@ -93,7 +93,7 @@ namespace TelsaBex.Forms
             int y = 14;
 
             // Step 1: Customer search
-            void Sec(string t, Color c, bool bold = false) {
+            void AddSectionLabel(string t, Color c, bool bold = false) {
                 body.Controls.Add(new Label {
                     Text = t, AutoSize = true,
                     Location = new Point(20, y),
@@ -102,7 +102,7 @@ namespace TelsaBex.Forms
                     ForeColor = c
                 });
             }
-            Sec("Step 1: Enter customer phone or loyalty card number", Slate);
+            AddSectionLabel("Step 1: Enter customer phone or loyalty card number", Slate);
             y += 20;
 
             var searchRow = new Panel { Location = new Point(20,y), Width=460, Height=36, BackColor=Bg };
@@ -150,7 +150,7 @@ namespace TelsaBex.Forms
             y += 128;
 
             // Points input (shown after customer found)
-            var pnl2 = new Panel { Location=new Point(20,y), Width=460, Height=110, BackColor=Bg, Visible=false, Name="pnlPts" };
+            var pnlPts = new Panel { Location=new Point(20,y), Width=460, Height=110, BackColor=Bg, Visible=false, Name="pnlPts" };
 
             var lblPtsLabel = new Label { Text="Step 2: How many points to redeem?", Location=new Point(0,0), AutoSize=true, Font=new Font("Segoe UI",8.5f,FontStyle.Bold), ForeColor=Slate };
 
@@ -166,8 +166,8 @@ namespace TelsaBex.Forms
             lblAfter.Location=new Point(0,68); lblAfter.AutoSize=false; lblAfter.Width=460;
             lblAfter.Font=new Font("Segoe UI",8.5f); lblAfter.ForeColor=Slate;
 
-            pnl2.Controls.AddRange(new Control[] { lblPtsLabel, nudPoints, lblDiscVal, lblAfter });
-            body.Controls.Add(pnl2);
+            pnlPts.Controls.AddRange(new Control[] { lblPtsLabel, nudPoints, lblDiscVal, lblAfter });
+            body.Controls.Add(pnlPts);
             y += 108;
 
             // ── Bottom buttons ────────────────────────────────────────────────
