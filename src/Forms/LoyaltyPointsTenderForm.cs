@@ -83,7 +83,7 @@ namespace TelsaBex.Forms
             top.Controls.Add(new Label {
                 Text = $"Transaction Total: KES {_txTotal:N2}",
                 Font = new Font("Segoe UI", 9),
-                ForeColor = Color.FromArgb(254,243,199),
+                ForeColor = GoldL,
                 Location = new Point(18,42), AutoSize = true
             });
 
