@@ -477,10 +477,10 @@ namespace TelsaBex.Forms
             _selected = qt;
             lblNone.Visible = false;
             pnlDetail.Visible = true;
-            PopDetail(qt);
+            PopulateDetail(qt);
         }
 
-        private void PopDetail(QuoteRecord qt)
+        private void PopulateDetail(QuoteRecord qt)
         {
             lblQNum.Text = qt.QuoteNumber;
             lblCust.Text = string.IsNullOrEmpty(qt.CustomerName) ? "Walk-in Customer" : qt.CustomerName;
