@@ -325,7 +325,7 @@ namespace TelsaBex.Forms
 
         private void TxtAmt_KeyDown(object? sender, KeyEventArgs e)
         {
-            if (e.KeyCode == Keys.Return || e.KeyCode == Keys.Return)
+            if (e.KeyCode == Keys.Return)
             {
                 e.SuppressKeyPress = true;
                 if (btnOK.Enabled) { if (CollectTenderDetails()) ConfirmPayment(); }
@@ -381,14 +381,14 @@ namespace TelsaBex.Forms
         {
             if (LoyaltyPointsRedeemed > 0) return; // already done
 
-            var s = Program.Database.LoadSettings();
-            if (!s.LoyaltyEnabled) return;
+            var settings = Program.Database.LoadSettings();
+            if (!settings.LoyaltyEnabled) return;
 
             using var dlg = new LoyaltyPointsTenderForm(
                 _transactionTotal,
-                s.LoyaltyKesPerPoint,
-                s.LoyaltyRedemptionRate,
-                s.LoyaltyMinRedeemPoints);
+                settings.LoyaltyKesPerPoint,
+                settings.LoyaltyRedemptionRate,
+                settings.LoyaltyMinRedeemPoints);
 
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
@@ -404,8 +404,7 @@ namespace TelsaBex.Forms
                 UpdateRefBadge(row, $"⭐ {dlg.PointsRedeemed} pts");
 
                 // Recalc: loyalty discount reduces total due
-                decimal adjustedTotal   = _transactionTotal - dlg.DiscountKes;
-                _totalAmount            = adjustedTotal;
+                _totalAmount            = _transactionTotal - dlg.DiscountKes;
                 lblTotalDue.Text        = $"KES {_totalAmount:N2}  (-{dlg.DiscountKes:N2} pts)";
                 RecalcTotals();
 
