@@ -320,29 +320,5 @@ public partial class ReceiptService
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct gl { public List<byte> bytes; public byte[] ESC_BOLD_ON, ESC_BOLD_OFF; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gn { public float y; public Graphics g; public Brush br; public float x, w; public StringFormat sfL; public Pen pen; public StringFormat sfR; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gq { public float y; public Graphics g; public Brush br; public float x, w; public StringFormat sfL; public Pen pen; public Font fNorm; public StringFormat sfR; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gr { public List<byte> bytes; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gt { public float y; public Graphics g; public float w; public StringFormat sfL; public Brush br; public float x; public Pen pen; public StringFormat sfR; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gu { public List<byte> bytes; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gv { public List<byte> bytes; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gx { public Graphics g; public float y, tblHdrH, totBoxX, totBoxW, totRowH; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gz { public Graphics g; public float w, x, y; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct hb { public List<byte> bytes; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct gk { public Graphics g; public float w; public StringFormat sfCenter; public Brush brush; public float x, y; public Pen pen; }
-    [StructLayout(LayoutKind.Auto)]
     private struct hd { public Graphics g; public float y; }
-    [StructLayout(LayoutKind.Auto)]
-    private struct hg { public Graphics g; public float w; public StringFormat sfC; public float x; public float y; public SolidBrush bGray; public float tLbl; public float tVal; public StringFormat sfR; }
 }
