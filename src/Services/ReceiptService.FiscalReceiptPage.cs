@@ -116,7 +116,7 @@ public partial class ReceiptService
             var byCode = context.tx.Items
                 .GroupBy<TransactionItem, string>(context.taxLabelSelector)
                 .ToDictionary(gg => gg.Key,
-                    gg => (gg.Sum(i => i.LineTotal - i.TaxAmount), gg.Sum(i => i.TaxAmount)));
+                    gg => (Taxable: gg.Sum(i => i.LineTotal - i.TaxAmount), Vat: gg.Sum(i => i.TaxAmount)));
 
             bool shade = false;
             foreach (string code in new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" })
@@ -125,8 +125,8 @@ public partial class ReceiptService
                 decimal vat = 0m;
                 if (byCode.ContainsKey(code))
                 {
-                    taxable = byCode[code].Item1;
-                    vat = byCode[code].Item2;
+                    taxable = byCode[code].Taxable;
+                    vat = byCode[code].Vat;
                 }
                 if (shade)
                     cursor.g.FillRectangle(new SolidBrush(Color.FromArgb(245, 245, 245)), tblX, cursor.y, tblW, rowH);
