@@ -70,7 +70,7 @@ namespace TelsaBex.Services
                 y += 6;
                 y += 12;
 
-                PA(settings.BusinessName ?? "RMS PLUS", fTitle, bNavy, ref x, ref y, w, g, sfC);
+                DrawParagraph(settings.BusinessName ?? "RMS PLUS", fTitle, bNavy, ref x, ref y, w, g, sfC);
                 // Split by keyword boundaries if the address has no line breaks
                 string[] addrLines = new string[0];
                 if (!string.IsNullOrEmpty(settings.BusinessAddress))
@@ -105,14 +105,14 @@ namespace TelsaBex.Services
                         addrLines = parts;
                     }
                     foreach (var line in addrLines)
-                        if (!string.IsNullOrWhiteSpace(line)) PA(line.Trim(), fN, bGray, ref x, ref y, w, g, sfC);
+                        if (!string.IsNullOrWhiteSpace(line)) DrawParagraph(line.Trim(), fN, bGray, ref x, ref y, w, g, sfC);
                 }
                 if (!string.IsNullOrEmpty(settings.BusinessKraPin))
                 {
                     y += 2;
-                    PA("PIN: " + settings.BusinessKraPin, fB, bNavy, ref x, ref y, w, g, sfC);
+                    DrawParagraph("PIN: " + settings.BusinessKraPin, fB, bNavy, ref x, ref y, w, g, sfC);
                 }
-                PA("TAX INVOICE", fHead, bRed, ref x, ref y, w, g, sfC);
+                DrawParagraph("TAX INVOICE", fHead, bRed, ref x, ref y, w, g, sfC);
 
                 var scuId = !string.IsNullOrEmpty(tx.EtimsScuId) ? tx.EtimsScuId
                           : !string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId
@@ -228,11 +228,11 @@ namespace TelsaBex.Services
                 decimal discAmt = tx.DiscountTotal;
 
                 // Discount line (above subtotal) when a discount was applied
-                if (discAmt > 0) ATR("Discount:", $"-{discAmt:N2}", fN, bRed, ref x, ref y, w, g, tL, tV, sfR);
+                if (discAmt > 0) DrawTotalsRow("Discount:", $"-{discAmt:N2}", fN, bRed, ref x, ref y, w, g, tL, tV, sfR);
 
                 // Sub Total = Total - VAT (so it reconciles with VAT and Grand Total)
-                ATR("Sub Total:", $"{subTotal:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
-                ATR("VAT:", $"{totalVat:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
+                DrawTotalsRow("Sub Total:", $"{subTotal:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
+                DrawTotalsRow("VAT:", $"{totalVat:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
 
                 // Total bar
                 g.FillRectangle(bNavy, x - 2, y - 2, w + 4, 20);
@@ -403,7 +403,7 @@ namespace TelsaBex.Services
         }
 
         // Centred paragraph across the width; advances y
-        private static void PA(string t, Font f, Brush br, ref float x, ref float y, float w, Graphics g, StringFormat sf)
+        private static void DrawParagraph(string t, Font f, Brush br, ref float x, ref float y, float w, Graphics g, StringFormat sf)
         {
             var sz = g.MeasureString(t, f, (int)w, sf);
             g.DrawString(t, f, br, new RectangleF(x, y, w, sz.Height + 2), sf);
@@ -411,7 +411,7 @@ namespace TelsaBex.Services
         }
 
         // Totals row: label at tL, value right-aligned at tV; advances y
-        private static void ATR(string lbl, string val, Font f, Brush br, ref float x, ref float y, float w, Graphics g, float tL, float tV, StringFormat sfR)
+        private static void DrawTotalsRow(string lbl, string val, Font f, Brush br, ref float x, ref float y, float w, Graphics g, float tL, float tV, StringFormat sfR)
         {
             g.DrawString(lbl, f, br, tL, y);
             g.DrawString(val, f, br, new RectangleF(tL, y, tV - tL - 2, 15), sfR);

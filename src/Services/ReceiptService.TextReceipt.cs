@@ -563,7 +563,7 @@ namespace TelsaBex.Services
         }
         private static void DrawCentered(Graphics g, string text, Font f, ref float y, float x, float w)
         {
-            PA(text, f, Brushes.Black, ref x, ref y, w, g, new StringFormat { Alignment = StringAlignment.Center });
+            DrawParagraph(text, f, Brushes.Black, ref x, ref y, w, g, new StringFormat { Alignment = StringAlignment.Center });
         }
         private static void DrawRule(Graphics g, Pen pen, ref float y, float x, float w)
         {
