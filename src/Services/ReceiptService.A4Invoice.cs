@@ -88,14 +88,14 @@ namespace TelsaBex.Services
                         {
                             // Fallback: wrap to the printable width
                             var words = rawAddr.Split(' ');
-                            var chunk = new System.Text.StringBuilder();
+                            var chunk = new StringBuilder();
                             var wrapped = new List<string>();
                             foreach (var word in words)
                             {
                                 if (string.IsNullOrEmpty(word)) continue;
                                 var test = chunk.Length > 0 ? chunk + " " + word : word;
-                                var sa = g.MeasureString(test, fN);
-                                if (sa.Width > w - 20 && chunk.Length > 0) { wrapped.Add(chunk.ToString().Trim()); chunk.Clear(); }
+                                var size = g.MeasureString(test, fN);
+                                if (size.Width > w - 20 && chunk.Length > 0) { wrapped.Add(chunk.ToString().Trim()); chunk.Clear(); }
                                 if (chunk.Length > 0) chunk.Append(' ');
                                 chunk.Append(word);
                             }
@@ -222,9 +222,9 @@ namespace TelsaBex.Services
                 float tV = x + w;
 
                 // VAT is taken from the items to keep the totals consistent
-                decimal ttl = tx.TotalAmount;              // grand total (includes tax)
+                decimal grandTotal = tx.TotalAmount;              // grand total (includes tax)
                 decimal totalVat = runningVat;
-                decimal subTotal = ttl - totalVat;
+                decimal subTotal = grandTotal - totalVat;
                 decimal discAmt = tx.DiscountTotal;
 
                 // Discount line (above subtotal) when a discount was applied
@@ -237,8 +237,7 @@ namespace TelsaBex.Services
                 // Total bar
                 g.FillRectangle(bNavy, x - 2, y - 2, w + 4, 20);
                 g.DrawString("TOTAL", fSub, bWhite, tL, y);
-                string cs = "KES";
-                g.DrawString($"{cs} {ttl:N2}", fSub, bWhite, new RectangleF(tL, y, tV - tL - 4, 16), sfR);
+                g.DrawString($"KES {grandTotal:N2}", fSub, bWhite, new RectangleF(tL, y, tV - tL - 4, 16), sfR);
                 y += 22;
 
                 // Tendered + Change
@@ -268,14 +267,14 @@ namespace TelsaBex.Services
                 g.DrawString("VAT", fSmallB, bWhite, new RectangleF(x, y, w - 4, 12), sfR);
                 y += 18;
 
-                string[] keys = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
-                string[] vods = new[] { "EX", "16%", "0%", "Non-VAT", "8%" };
-                for (int ki = 0; ki < keys.Length; ki++)
+                string[] labels = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
+                string[] vatKeys = new[] { "EX", "16%", "0%", "Non-VAT", "8%" };
+                for (int ki = 0; ki < labels.Length; ki++)
                 {
-                    var (tbl, tvl) = vatTotals.ContainsKey(vods[ki]) ? vatTotals[vods[ki]] : (0m, 0m);
-                    g.DrawString(keys[ki], fSmall, bBlack, x + 4, y);
-                    g.DrawString($"{tbl:N2}", fSmall, bBlack, x + 80, y);
-                    g.DrawString($"{tvl:N2}", fSmall, bBlack, new RectangleF(x, y, w - 4, 13), sfR);
+                    var (taxableAmt, vatAmt) = vatTotals.ContainsKey(vatKeys[ki]) ? vatTotals[vatKeys[ki]] : (0m, 0m);
+                    g.DrawString(labels[ki], fSmall, bBlack, x + 4, y);
+                    g.DrawString($"{taxableAmt:N2}", fSmall, bBlack, x + 80, y);
+                    g.DrawString($"{vatAmt:N2}", fSmall, bBlack, new RectangleF(x, y, w - 4, 13), sfR);
                     y += 13;
                 }
                 g.DrawLine(penL, x, y, x + w, y);
@@ -341,15 +340,15 @@ namespace TelsaBex.Services
                     if (!string.IsNullOrEmpty(tx.EtimsQrCode))
                     {
                         // Format Internal Data in groups of four: XXXX-XXXX-...
-                        string _iid = (tx.EtimsIntrlData ?? "");
-                        _iid = _iid.Replace("-", "");
-                        StringBuilder _iidf = new StringBuilder();
-                        if (_iid.Length > 8) {
-                            for (int _ii = 0; _ii < _iid.Length; _ii += 4) {
-                                if (_ii > 0) _iidf.Append("-");
-                                _iidf.Append(_iid.Substring(_ii, Math.Min(4, _iid.Length - _ii)));
+                        string intrlData = (tx.EtimsIntrlData ?? "");
+                        intrlData = intrlData.Replace("-", "");
+                        StringBuilder intrlGrouped = new StringBuilder();
+                        if (intrlData.Length > 8) {
+                            for (int i = 0; i < intrlData.Length; i += 4) {
+                                if (i > 0) intrlGrouped.Append("-");
+                                intrlGrouped.Append(intrlData.Substring(i, Math.Min(4, intrlData.Length - i)));
                             }
-                            g.DrawString("Internal Data: " + _iidf.ToString(), fSmall, bGray, x, y);
+                            g.DrawString("Internal Data: " + intrlGrouped.ToString(), fSmall, bGray, x, y);
                             y += 13;
                         }
                         // Format Receipt Signature: extract Data= from QR URL then format
@@ -363,12 +362,12 @@ namespace TelsaBex.Services
                         }
                         if (!string.IsNullOrEmpty(rcptSig))
                         {
-                            StringBuilder _rcf = new StringBuilder();
-                            for (int _ri = 0; _ri < rcptSig.Length; _ri += 4) {
-                                if (_ri > 0) _rcf.Append("-");
-                                _rcf.Append(rcptSig.Substring(_ri, Math.Min(4, rcptSig.Length - _ri)));
+                            StringBuilder sigGrouped = new StringBuilder();
+                            for (int i = 0; i < rcptSig.Length; i += 4) {
+                                if (i > 0) sigGrouped.Append("-");
+                                sigGrouped.Append(rcptSig.Substring(i, Math.Min(4, rcptSig.Length - i)));
                             }
-                            g.DrawString("Receipt Signature: " + _rcf.ToString(), fSmall, bGray, x, y);
+                            g.DrawString("Receipt Signature: " + sigGrouped.ToString(), fSmall, bGray, x, y);
                             y += 13;
                         }
                     }
