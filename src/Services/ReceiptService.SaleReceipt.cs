@@ -67,7 +67,7 @@ namespace TelsaBex.Services
         private Bitmap? BuildOfflineQrBitmap(string businessName, string businessPin,
             string receiptNo, string txDate, decimal taxTotal, string buyerPin, int size = 200)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine($"Business: {businessName}");
             sb.AppendLine($"PIN: {businessPin}");
             sb.AppendLine($"Receipt: {receiptNo}");
@@ -436,12 +436,12 @@ namespace TelsaBex.Services
 
             if (!sent)
             {
-                System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
+                PrintDocument pd = new PrintDocument();
                 pd.PrinterSettings.PrinterName = printerName;
 
                 float pw = 302f; // 80mm = 302pt
-                pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt80mm", (int)pw, 2200);
-                pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(4, 4, 4, 4);
+                pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt80mm", (int)pw, 2200);
+                pd.DefaultPageSettings.Margins = new Margins(4, 4, 4, 4);
 
                 Bitmap? qrBmpB = null;
                 if (!string.IsNullOrEmpty(tx.EtimsQrCode))
@@ -529,14 +529,14 @@ namespace TelsaBex.Services
                 string pn = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
                     ? settings.PrinterName : GetThermalPrinterName();
                 if (string.IsNullOrEmpty(pn))
-                    pn = new System.Drawing.Printing.PrinterSettings().PrinterName;
+                    pn = new PrinterSettings().PrinterName;
 
-                var bmp = new System.Drawing.Bitmap(qrPath);
-                var pd = new System.Drawing.Printing.PrintDocument()
+                var bmp = new Bitmap(qrPath);
+                var pd = new PrintDocument()
                 {
                     PrinterSettings = { PrinterName = pn },
-                    DefaultPageSettings = { PaperSize = new System.Drawing.Printing.PaperSize("QR", 283, 320),
-                                           Margins = new System.Drawing.Printing.Margins(10, 10, 5, 5) }
+                    DefaultPageSettings = { PaperSize = new PaperSize("QR", 283, 320),
+                                           Margins = new Margins(10, 10, 5, 5) }
                 };
                 UsePrinterPageUnits(pd);
                 pd.PrintPage += (s, e) =>
@@ -546,7 +546,7 @@ namespace TelsaBex.Services
                     float qx = 10 + (pw - sz) / 2f;
                     g.DrawImage(bmp, qx, 10, sz, sz);
                     g.DrawString("Scan to verify at etims.kra.go.ke", new Font("Arial", 7f), Brushes.Black,
-                        new RectangleF(10, 215, pw, 20), new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center });
+                        new RectangleF(10, 215, pw, 20), new StringFormat { Alignment = StringAlignment.Center });
                     e.HasMorePages = false;
                     bmp.Dispose();
                 };
