@@ -170,17 +170,17 @@ namespace TelsaBex.Services
                                                              .Split('\n'))
                             {
                                 var words = rawLine.Trim().Split(' ');
-                                var sb2 = new StringBuilder();
+                                var current = new StringBuilder();
                                 foreach (var word in words)
                                 {
                                     if (string.IsNullOrEmpty(word)) continue;
-                                    string candidate = sb2.Length > 0 ? sb2 + " " + word : word;
-                                    if (candidate.Length > W && sb2.Length > 0)
-                                    { AsciiLine(sb2.ToString().Trim(), ref bytes); sb2.Clear(); }
-                                    if (sb2.Length > 0) sb2.Append(' ');
-                                    sb2.Append(word);
+                                    string candidate = current.Length > 0 ? current + " " + word : word;
+                                    if (candidate.Length > W && current.Length > 0)
+                                    { AsciiLine(current.ToString().Trim(), ref bytes); current.Clear(); }
+                                    if (current.Length > 0) current.Append(' ');
+                                    current.Append(word);
                                 }
-                                if (sb2.Length > 0) AsciiLine(sb2.ToString().Trim(), ref bytes);
+                                if (current.Length > 0) AsciiLine(current.ToString().Trim(), ref bytes);
                             }
                         }
                         if (!string.IsNullOrEmpty(settings.BusinessKraPin))
@@ -221,9 +221,9 @@ namespace TelsaBex.Services
                             string qtyStr = item.Quantity.ToString("0.##") + "x";
                             string priceStr = item.UnitPrice.ToString("N2");
                             string amtStr = item.LineTotal.ToString("N2") + taxCode;
-                            string left2 = qtyStr + "  " + priceStr;
-                            int midPad = Math.Max(1, W - left2.Length - amtStr.Length);
-                            AsciiLine(left2 + new string(' ', midPad) + amtStr, ref bytes);
+                            string qtyPrice = qtyStr + "  " + priceStr;
+                            int midPad = Math.Max(1, W - qtyPrice.Length - amtStr.Length);
+                            AsciiLine(qtyPrice + new string(' ', midPad) + amtStr, ref bytes);
                             if (item.DiscountAmount > 0)
                                 AsciiLine("  Discount: (" + item.DiscountAmount.ToString("N2") + ")", ref bytes);
                         }
@@ -257,16 +257,16 @@ namespace TelsaBex.Services
                                 g => new { Taxable = g.Sum(i => i.LineTotal - i.TaxAmount),
                                            Tax = g.Sum(i => i.TaxAmount) });
                         bytes.AddRange(bold);
-                        int c1 = 9, c3 = 9, mid2 = W - c1 - c3;
-                        AsciiLine("Rate".PadRight(c1) + "Taxable Amt".PadRight(mid2) + "VAT".PadLeft(c3), ref bytes);
+                        int rateW = 9, vatW = 9, taxableW = W - rateW - vatW;
+                        AsciiLine("Rate".PadRight(rateW) + "Taxable Amt".PadRight(taxableW) + "VAT".PadLeft(vatW), ref bytes);
                         bytes.AddRange(unBold);
                         AsciiLine(sep, ref bytes);
                         foreach (string tc in new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" })
                         {
                             if (taxGroups.TryGetValue(tc, out var tg))
-                                AsciiLine(tc.PadRight(c1) + tg.Taxable.ToString("N2").PadRight(mid2) + tg.Tax.ToString("N2").PadLeft(c3), ref bytes);
+                                AsciiLine(tc.PadRight(rateW) + tg.Taxable.ToString("N2").PadRight(taxableW) + tg.Tax.ToString("N2").PadLeft(vatW), ref bytes);
                             else
-                                AsciiLine(tc.PadRight(c1) + "0.00".PadRight(mid2) + "0.00".PadLeft(c3), ref bytes);
+                                AsciiLine(tc.PadRight(rateW) + "0.00".PadRight(taxableW) + "0.00".PadLeft(vatW), ref bytes);
                         }
                         AsciiLine(sep, ref bytes);
 
@@ -336,11 +336,11 @@ namespace TelsaBex.Services
                                     }
                                     if (!string.IsNullOrEmpty(last16sig))
                                     {
-                                        var rs2 = new StringBuilder();
+                                        var sigGrouped = new StringBuilder();
                                         for (int i = 0; i < last16sig.Length; i += 4)
-                                        { if (i > 0) rs2.Append("-"); rs2.Append(last16sig.Substring(i, Math.Min(4, last16sig.Length - i))); }
+                                        { if (i > 0) sigGrouped.Append("-"); sigGrouped.Append(last16sig.Substring(i, Math.Min(4, last16sig.Length - i))); }
                                         AsciiLine("Receipt Signature:", ref bytes);
-                                        AsciiLine(rs2.ToString(), ref bytes);
+                                        AsciiLine(sigGrouped.ToString(), ref bytes);
                                     }
                                 }
                                 // ── End Internal Data & Receipt Signature ─────────────────────────────
@@ -381,20 +381,20 @@ namespace TelsaBex.Services
                                         byte xL = (byte)(bytesPerRow & 0xFF), xH = (byte)((bytesPerRow >> 8) & 0xFF);
                                         byte yL = (byte)(bh & 0xFF), yH = (byte)((bh >> 8) & 0xFF);
                                         bytes.AddRange(new byte[] { 0x1D, 0x76, 0x30, 0x00, xL, xH, yL, yH });
-                                        for (int y2 = 0; y2 < bh; y2++)
+                                        for (int py = 0; py < bh; py++)
                                             for (int xb = 0; xb < bytesPerRow; xb++)
                                             {
-                                                byte b2 = 0;
+                                                byte packed = 0;
                                                 for (int bit = 0; bit < 8; bit++)
                                                 {
                                                     int px = xb * 8 + bit;
                                                     if (px < bw)
                                                     {
-                                                        var pixel = offlineQr.GetPixel(px, y2);
-                                                        if (pixel.GetBrightness() < 0.5f) b2 |= (byte)(0x80 >> bit);
+                                                        var pixel = offlineQr.GetPixel(px, py);
+                                                        if (pixel.GetBrightness() < 0.5f) packed |= (byte)(0x80 >> bit);
                                                     }
                                                 }
-                                                bytes.Add(b2);
+                                                bytes.Add(packed);
                                             }
                                         bytes.AddRange(left);
                                         bytes.Add(0x0A);
