@@ -31,7 +31,7 @@ namespace TelsaBex.Services
                     string trimmed = addrLine.Trim();
                     if (string.IsNullOrEmpty(trimmed)) continue;
                     string[] words = trimmed.Split(' ');
-                    var sb = new System.Text.StringBuilder();
+                    var sb = new StringBuilder();
                     foreach (string word in words)
                     {
                         if (string.IsNullOrEmpty(word)) continue;
@@ -111,9 +111,7 @@ namespace TelsaBex.Services
                 Add("M-Pesa: " + tx.MpesaReceiptNumber);
 
             // ── Items Number ──────────────────────────────────────────────
-            string itemsLabel = "ITEMS NUMBER";
-            int itemsCount = tx.Items.Count;
-            Add(ColRight(itemsLabel, itemsCount.ToString()));
+            Add(ColRight("ITEMS NUMBER", tx.Items.Count.ToString()));
             Add(line);
 
             // ── Tax Summary (per code) ────────────────────────────────────
@@ -186,7 +184,7 @@ namespace TelsaBex.Services
                     if (intrlData.Length > 8)
                     {
                         Add("Internal Data:");
-                        var sb = new System.Text.StringBuilder();
+                        var sb = new StringBuilder();
                         for (int i = 0; i < Math.Min(intrlData.Length, 32); i += 4)
                         {
                             if (i > 0) sb.Append("-");
@@ -207,14 +205,14 @@ namespace TelsaBex.Services
                         }
                         if (!string.IsNullOrEmpty(sig))
                         {
-                            var sb2 = new System.Text.StringBuilder();
+                            var sigGrouped = new StringBuilder();
                             for (int i = 0; i < sig.Length; i += 4)
                             {
-                                if (i > 0) sb2.Append("-");
-                                sb2.Append(sig.Substring(i, Math.Min(4, sig.Length - i)));
+                                if (i > 0) sigGrouped.Append("-");
+                                sigGrouped.Append(sig.Substring(i, Math.Min(4, sig.Length - i)));
                             }
                             Add("Receipt Signature:");
-                            Add(sb2.ToString());
+                            Add(sigGrouped.ToString());
                         }
                     }
                 }
@@ -266,7 +264,7 @@ namespace TelsaBex.Services
                     ? settings.PrinterName
                     : GetThermalPrinterName();
                 if (string.IsNullOrEmpty(printerName))
-                    printerName = new System.Drawing.Printing.PrinterSettings().PrinterName;
+                    printerName = new PrinterSettings().PrinterName;
 
                 return RawPrinterHelper.SendStringToPrinter(printerName, text);
             }
@@ -278,7 +276,7 @@ namespace TelsaBex.Services
             try
             {
                 string printerName = GetThermalPrinterName();
-                if (string.IsNullOrEmpty(printerName)) printerName = new System.Drawing.Printing.PrinterSettings().PrinterName;
+                if (string.IsNullOrEmpty(printerName)) printerName = new PrinterSettings().PrinterName;
                 return RawPrinterHelper.SendStringToPrinter(printerName, text);
             }
             catch { return false; }
@@ -287,20 +285,20 @@ namespace TelsaBex.Services
         // Windows/GDI print on a specific named printer
         private void PrintViaWindowsOnPrinter(string text, string printerName)
         {
-            var pd = new System.Drawing.Printing.PrintDocument();
+            var pd = new PrintDocument();
             pd.PrinterSettings.PrinterName = printerName;
-            pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
+            pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
             UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
             {
                 float yPos = e.MarginBounds.Top;
-                using var font = new System.Drawing.Font("Courier New", 8.5f);
+                using var font = new Font("Courier New", 8.5f);
                 float lineH = font.GetHeight(e.Graphics);
                 while (lineIdx < lines.Length && yPos + lineH <= e.MarginBounds.Bottom)
                 {
-                    e.Graphics.DrawString(lines[lineIdx++], font, System.Drawing.Brushes.Black,
+                    e.Graphics.DrawString(lines[lineIdx++], font, Brushes.Black,
                         e.MarginBounds.Left, yPos);
                     yPos += lineH;
                 }
@@ -311,15 +309,15 @@ namespace TelsaBex.Services
         }
         private void PrintViaWindows(string text)
         {
-            var pd = new System.Drawing.Printing.PrintDocument();
-            pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt", 302, 1000);
+            var pd = new PrintDocument();
+            pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt", 302, 1000);
             string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             int lineIdx = 0;
             UsePrinterPageUnits(pd);
             pd.PrintPage += (sender, e) =>
             {
                 float yPos = 10f;
-                using var font = new System.Drawing.Font("Courier New", 8f);
+                using var font = new Font("Courier New", 8f);
                 var g = e.Graphics;
                 while (lineIdx < lines.Length)
                 {
@@ -330,8 +328,8 @@ namespace TelsaBex.Services
                 }
                 e.HasMorePages = false;
             };
-            var dlg = new System.Windows.Forms.PrintDialog { Document = pd, UseEXDialog = true };
-            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            var dlg = new PrintDialog { Document = pd, UseEXDialog = true };
+            if (dlg.ShowDialog() == DialogResult.OK)
                 pd.Print();
         }
 
@@ -478,13 +476,13 @@ namespace TelsaBex.Services
                         if (iData.Length > 8)
                         {
                             g.DrawString("Internal Data:", fXsm, brush, x, y); y += 12;
-                            var sbI = new System.Text.StringBuilder();
-                            for (int i2 = 0; i2 < iData.Length; i2 += 4)
+                            var intrlGrouped = new StringBuilder();
+                            for (int i = 0; i < iData.Length; i += 4)
                             {
-                                if (i2 > 0) sbI.Append("-");
-                                sbI.Append(iData.Substring(i2, Math.Min(4, iData.Length - i2)));
+                                if (i > 0) intrlGrouped.Append("-");
+                                intrlGrouped.Append(iData.Substring(i, Math.Min(4, iData.Length - i)));
                             }
-                            g.DrawString(sbI.ToString(), fXsm, brush, x, y); y += 12;
+                            g.DrawString(intrlGrouped.ToString(), fXsm, brush, x, y); y += 12;
                         }
 
                         // Receipt Signature (last 16 chars of Data= param from QR URL)
@@ -497,14 +495,14 @@ namespace TelsaBex.Services
                         }
                         if (!string.IsNullOrEmpty(sig))
                         {
-                            var sbS2 = new System.Text.StringBuilder();
-                            for (int i2 = 0; i2 < sig.Length; i2 += 4)
+                            var sigGrouped = new StringBuilder();
+                            for (int i = 0; i < sig.Length; i += 4)
                             {
-                                if (i2 > 0) sbS2.Append("-");
-                                sbS2.Append(sig.Substring(i2, Math.Min(4, sig.Length - i2)));
+                                if (i > 0) sigGrouped.Append("-");
+                                sigGrouped.Append(sig.Substring(i, Math.Min(4, sig.Length - i)));
                             }
                             g.DrawString("Receipt Signature:", fXsm, brush, x, y); y += 12;
-                            g.DrawString(sbS2.ToString(), fXsm, brush, x, y); y += 14;
+                            g.DrawString(sigGrouped.ToString(), fXsm, brush, x, y); y += 14;
                         }
                     }
 
