@@ -17,7 +17,7 @@ namespace TelsaBex.Services
         /// Print Credit Note via GDI+ engine
         /// </summary>
         private void PrintCreditNoteGdi(
-            Models.AppSettings settings, string printerName,
+            AppSettings settings, string printerName,
             string originalTxNo, string cnNo, string cashierName, string customerName,
             List<(string Name, decimal Qty, decimal UnitPrice, decimal Total, string TaxClass)> items,
             decimal refundAmt, string invoiceNo, string cuNo, string scuId, string qrCode = "",
@@ -30,8 +30,8 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
             // Page is 302 units wide (about 80mm) so content fits thermal paper
             float cnPaperW = 302f;
 
-            pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt80mm", (int)cnPaperW, 1800); // Height doesn't matter for thermal, 1800 is large enough
-            pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(4, 4, 4, 4);
+            pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt80mm", (int)cnPaperW, 1800); // Height doesn't matter for thermal, 1800 is large enough
+            pd.DefaultPageSettings.Margins = new Margins(4, 4, 4, 4);
 
             UsePrinterPageUnits(pd);
             pd.PrintPage += (s, e) =>
@@ -41,9 +41,9 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
 
                 float x = 8f;           // Left X position
-                float printW = cnPaperW - 8f; // Right X edge
+                float rightX = cnPaperW - 8f; // Right X edge
                 float y = 10f;
-                float w = printW - x;   // body width
+                float w = rightX - x;   // body width
                 var br = Brushes.Black;
                 var pen = new Pen(Color.Black, 0.5f);
 
@@ -72,7 +72,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 drawDivider();
 
                 // ── INVOICE INFO (Matching Main Receipt Layout) ──
-                string invAddr = !string.IsNullOrEmpty(originalInvoiceNo) ? originalInvoiceNo : invoiceNo;
+                string resolvedOriginalInvoiceNo = !string.IsNullOrEmpty(originalInvoiceNo) ? originalInvoiceNo : invoiceNo;
                 string scuIdMain = scuId;
                 if (string.IsNullOrEmpty(scuIdMain) && !string.IsNullOrEmpty(qrCode))
                 {
@@ -96,12 +96,12 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 if (string.IsNullOrEmpty(scuIdMain)) scuIdMain = settings.EtimsScuId ?? "";
                 if (string.IsNullOrEmpty(scuIdMain) && !string.IsNullOrEmpty(cuNo)) scuIdMain = "KRACU" + cuNo;
 
-                string acuInfo2 = !string.IsNullOrEmpty(originalCuNo) ? "KRACU" + originalCuNo : !string.IsNullOrEmpty(scuIdMain) ? scuIdMain : (!string.IsNullOrEmpty(scuId) ? scuId : (!string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId : (!string.IsNullOrEmpty(cuNo) ? "KRACU" + cuNo : "")));
+                string originalCuId = !string.IsNullOrEmpty(originalCuNo) ? "KRACU" + originalCuNo : !string.IsNullOrEmpty(scuIdMain) ? scuIdMain : (!string.IsNullOrEmpty(scuId) ? scuId : (!string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId : (!string.IsNullOrEmpty(cuNo) ? "KRACU" + cuNo : "")));
 
-                if (!string.IsNullOrEmpty(invAddr))
+                if (!string.IsNullOrEmpty(resolvedOriginalInvoiceNo))
                 {
                     drawLine(fTotalsBold, "ORIGINAL CU INVOICE NO:", sfC, 0);
-                    drawLine(fItemBold, $"{acuInfo2}/{invAddr}", sfC, 0, lineSpacing: 1);
+                    drawLine(fItemBold, $"{originalCuId}/{resolvedOriginalInvoiceNo}", sfC, 0, lineSpacing: 1);
                     drawDivider();
                 }
 
@@ -141,9 +141,9 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                     g.DrawString(nm, fNormal, br, new RectangleF(x, y, colName, 13), sfL);
                     g.DrawString($"{item.UnitPrice:N2}", fNormal, br, new RectangleF(x + colName, y, colPrice, 13), sfR);
                     g.DrawString($"{item.Qty:0.##}", fNormal, br, new RectangleF(x + colName + colPrice, y, colQty, 13), sfR);
-                    string tclass1 = string.IsNullOrEmpty(item.TaxClass) ? "B" : item.TaxClass;
-                    try { System.IO.File.AppendAllText(@"C:\Temp\cn_debug.txt", $"{DateTime.Now:HH:mm:ss} CN GDI: name={item.Name} taxCode='{item.TaxClass}' _itc={tclass1}\n"); } catch { }
-                    g.DrawString($"-{item.Total:N2} {tclass1}", fNormal, br, new RectangleF(x + colName + colPrice + colQty, y, colTotal, 13), sfR);
+                    string taxClass = string.IsNullOrEmpty(item.TaxClass) ? "B" : item.TaxClass;
+                    try { File.AppendAllText(@"C:\Temp\cn_debug.txt", $"{DateTime.Now:HH:mm:ss} CN GDI: name={item.Name} taxCode='{item.TaxClass}' _itc={taxClass}\n"); } catch { }
+                    g.DrawString($"-{item.Total:N2} {taxClass}", fNormal, br, new RectangleF(x + colName + colPrice + colQty, y, colTotal, 13), sfR);
                     y += fNormal.GetHeight(g) + 3f;
                 }
                 drawDivider(true); // Thick bold double line
@@ -151,29 +151,29 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
 
 
                 // ── COMPLETE KRA TAX BREAKDOWN ──
-                decimal cnAx = 0, cnBy = 0, cnEz = 0, cnBt = 0, cnEt = 0;
+                decimal totalA = 0, totalB = 0, totalE = 0, taxB = 0, taxE = 0;
                 foreach (var item in items)
                 {
                     string tc = string.IsNullOrEmpty(item.TaxClass) ? "B" : item.TaxClass;
                     switch (tc)
                     {
                         case "A": case "C": case "D":
-                            cnAx += item.Total; break;
+                            totalA += item.Total; break;
                         case "E":
-                            cnEz += item.Total;
-                            cnEt += item.Total * 8m / 108m; break;
+                            totalE += item.Total;
+                            taxE += item.Total * 8m / 108m; break;
                         default: // B
-                            cnBy += item.Total;
-                            cnBt += item.Total * 16m / 116m; break;
+                            totalB += item.Total;
+                            taxB += item.Total * 16m / 116m; break;
                     }
                 }
-                decimal cnTax = cnBt + cnEt;
+                decimal cnTax = taxB + taxE;
                 drawTwoCol(fTotalsBold, "TOTAL:", "-KES " + refundAmt.ToString("N2"));
-                if (cnAx > 0) drawTwoCol(fNormal, "TOTAL A-EX:", "-KES " + cnAx.ToString("N2"));
-                if (cnBy > 0) drawTwoCol(fNormal, "TOTAL B-16%:", "-KES " + cnBy.ToString("N2"));
-                if (cnEz > 0) drawTwoCol(fNormal, "TOTAL E-8%:", "-KES " + cnEz.ToString("N2"));
-                if (cnBt > 0) drawTwoCol(fNormal, "TOTAL TAX B:", "-KES " + cnBt.ToString("N2"));
-                if (cnEt > 0) drawTwoCol(fNormal, "TOTAL TAX E:", "-KES " + cnEt.ToString("N2"));
+                if (totalA > 0) drawTwoCol(fNormal, "TOTAL A-EX:", "-KES " + totalA.ToString("N2"));
+                if (totalB > 0) drawTwoCol(fNormal, "TOTAL B-16%:", "-KES " + totalB.ToString("N2"));
+                if (totalE > 0) drawTwoCol(fNormal, "TOTAL E-8%:", "-KES " + totalE.ToString("N2"));
+                if (taxB > 0) drawTwoCol(fNormal, "TOTAL TAX B:", "-KES " + taxB.ToString("N2"));
+                if (taxE > 0) drawTwoCol(fNormal, "TOTAL TAX E:", "-KES " + taxE.ToString("N2"));
                 drawTwoCol(fTotalsBold, "TOTAL TAX:", "-KES " + cnTax.ToString("N2"));
                 drawDivider();
                 drawBlankLine(2f); // Blank line separation
@@ -306,8 +306,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
         /// </summary>
         private string GetThermalPrinterName()
         {
-            var installedPrinters = System.Drawing.Printing.PrinterSettings.InstalledPrinters;
-            foreach (string printer in installedPrinters)
+            foreach (string printer in PrinterSettings.InstalledPrinters)
             {
                 var lower = printer.ToLower();
                 if (lower.Contains("thermal") || lower.Contains("receipt") ||
@@ -326,7 +325,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                 }
             }
             // Fallback to default printer
-            return new System.Drawing.Printing.PrinterSettings().PrinterName;
+            return new PrinterSettings().PrinterName;
         }
         // ───────────────────────────────────────────
         // LAYAWAY RECEIPT PRINTER
@@ -335,10 +334,10 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
         {
             string printer = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
                 ? settings.PrinterName : GetThermalPrinterName();
-            if (string.IsNullOrEmpty(printer)) printer = new System.Drawing.Printing.PrinterSettings().PrinterName;
+            if (string.IsNullOrEmpty(printer)) printer = new PrinterSettings().PrinterName;
 
             bool printerFound = false;
-            foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
+            foreach (string p in PrinterSettings.InstalledPrinters)
                 if (string.Equals(p, printer, StringComparison.OrdinalIgnoreCase)) { printerFound = true; break; }
             if (!printerFound) throw new Exception("Printer '" + printer + "' not found.");
 
@@ -375,7 +374,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                     foreach (var rawLine in lines)
                     {
                         var words = rawLine.Trim().Split(' ');
-                        var current = new System.Text.StringBuilder();
+                        var current = new StringBuilder();
                         foreach (var word in words)
                         {
                             if (string.IsNullOrEmpty(word)) continue;
@@ -458,21 +457,21 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
         {
             string printer = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
                 ? settings.PrinterName : GetThermalPrinterName();
-            if (string.IsNullOrEmpty(printer)) printer = new System.Drawing.Printing.PrinterSettings().PrinterName;
+            if (string.IsNullOrEmpty(printer)) printer = new PrinterSettings().PrinterName;
 
             bool printerFound = false;
-            foreach (string p in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
+            foreach (string p in PrinterSettings.InstalledPrinters)
                 if (string.Equals(p, printer, StringComparison.OrdinalIgnoreCase)) { printerFound = true; break; }
             if (!printerFound) throw new Exception("Printer '" + printer + "' not found.");
 
-            string pnl2 = printer.ToLowerInvariant();
-            bool isNonThermal2 = pnl2.Contains("pdf") || pnl2.Contains("xps") || pnl2.Contains("onenote")
-                || pnl2.Contains("fax") || pnl2.Contains("microsoft") || pnl2.Contains("adobe")
-                || pnl2.Contains("nitro") || pnl2.Contains("bullzip") || pnl2.Contains("cutepdf")
-                || pnl2.Contains("laser") || pnl2.Contains("hp") || pnl2.Contains("canon")
-                || pnl2.Contains("epson lx") || pnl2.Contains("brother hl");
+            string pnl = printer.ToLowerInvariant();
+            bool isNonThermal = pnl.Contains("pdf") || pnl.Contains("xps") || pnl.Contains("onenote")
+                || pnl.Contains("fax") || pnl.Contains("microsoft") || pnl.Contains("adobe")
+                || pnl.Contains("nitro") || pnl.Contains("bullzip") || pnl.Contains("cutepdf")
+                || pnl.Contains("laser") || pnl.Contains("hp") || pnl.Contains("canon")
+                || pnl.Contains("epson lx") || pnl.Contains("brother hl");
 
-            if (isNonThermal2) { PrintQuoteGdi(quote, settings, cashierName, printer); return; }
+            if (isNonThermal) { PrintQuoteGdi(quote, settings, cashierName, printer); return; }
 
             try
             {
@@ -498,7 +497,7 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                     foreach (var rawLine in lines)
                     {
                         var words = rawLine.Trim().Split(' ');
-                        var current = new System.Text.StringBuilder();
+                        var current = new StringBuilder();
                         foreach (var word in words)
                         {
                             if (string.IsNullOrEmpty(word)) continue;
