@@ -40,23 +40,23 @@ public partial class ReceiptService
             var sfR = new StringFormat { Alignment = StringAlignment.Far };
 
             // ── Header ──
-            Cc(fontTitle, settings.BusinessName ?? "RMS PLUS", sfC, 0, 1);
-            if (!string.IsNullOrEmpty(settings.BusinessAddress)) Cc(fontNorm, settings.BusinessAddress, sfC, 0, 0);
-            if (!string.IsNullOrEmpty(settings.BusinessKraPin)) Cc(fontNorm, "PIN: " + settings.BusinessKraPin, sfC, 0, 0);
+            DrawText(fontTitle, settings.BusinessName ?? "RMS PLUS", sfC, 0, 1);
+            if (!string.IsNullOrEmpty(settings.BusinessAddress)) DrawText(fontNorm, settings.BusinessAddress, sfC, 0, 0);
+            if (!string.IsNullOrEmpty(settings.BusinessKraPin)) DrawText(fontNorm, "PIN: " + settings.BusinessKraPin, sfC, 0, 0);
             Ln();
-            Cc(fontHead, "Z - REPORT", sfC, 2, 1);
-            Cc(fontNorm, "END OF SHIFT  -  CLOSING REPORT", sfC, 0, 1);
+            DrawText(fontHead, "Z - REPORT", sfC, 2, 1);
+            DrawText(fontNorm, "END OF SHIFT  -  CLOSING REPORT", sfC, 0, 1);
             Ln();
-            Cc(fontHead, "Z No: " + zNumber.ToString("D4"), sfC, 2, 2);
+            DrawText(fontHead, "Z No: " + zNumber.ToString("D4"), sfC, 2, 2);
             Dbl();
             Blank(2);
-            Cc(fontNorm, "Branch   : " + settings.BranchName, null, 0, 0);
-            Cc(fontNorm, "Register : " + settings.RegisterName, null, 0, 0);
-            Cc(fontNorm, "Cashier  : " + cashierName, null, 0, 0);
-            Cc(fontNorm, "Shift Open : " + shiftStart.ToString("dd/MM/yyyy  HH:mm:ss"), null, 0, 0);
-            Cc(fontNorm, "Shift Close: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm:ss"), null, 0, 0);
+            DrawText(fontNorm, "Branch   : " + settings.BranchName, null, 0, 0);
+            DrawText(fontNorm, "Register : " + settings.RegisterName, null, 0, 0);
+            DrawText(fontNorm, "Cashier  : " + cashierName, null, 0, 0);
+            DrawText(fontNorm, "Shift Open : " + shiftStart.ToString("dd/MM/yyyy  HH:mm:ss"), null, 0, 0);
+            DrawText(fontNorm, "Shift Close: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm:ss"), null, 0, 0);
             var dur = shiftEnd - shiftStart;
-            Cc(fontNorm, "Duration : " + (dur.TotalHours >= 1 ? $"{(int)dur.TotalHours}h {dur.Minutes:D2}m" : $"{dur.Minutes}m {dur.Seconds:D2}s"), null, 0, 0);
+            DrawText(fontNorm, "Duration : " + (dur.TotalHours >= 1 ? $"{(int)dur.TotalHours}h {dur.Minutes:D2}m" : $"{dur.Minutes}m {dur.Seconds:D2}s"), null, 0, 0);
             Ln();
             Blank(3);
 
@@ -111,7 +111,7 @@ public partial class ReceiptService
 
             // ── Tax Collected (VAT breakdown) ──
             Blank(6);
-            Cc(fontSub, "Tax Collected:", null, 0, 1);
+            DrawText(fontSub, "Tax Collected:", null, 0, 1);
             var taxExempt = detail?.TaxExempt ?? 0m;
             var vat16 = detail?.VatAmount ?? taxAmt;
             Row("Tax E", "Ksh" + taxExempt.ToString("N2"), fontNorm);
@@ -141,7 +141,7 @@ public partial class ReceiptService
             if (detail?.DepartmentSales != null && detail.DepartmentSales.Count > 0)
             {
                 Blank(2);
-                Cc(fontSub, "Department Sales:", null, 0, 1);
+                DrawText(fontSub, "Department Sales:", null, 0, 1);
                 var deptTot = detail.DepartmentSales.Values.Sum();
                 foreach (var kv in detail.DepartmentSales.OrderByDescending(k => k.Value))
                 {
@@ -159,17 +159,17 @@ public partial class ReceiptService
             // ── Staff block ──
             Dbl();
             Blank(4);
-            Cc(fontSmall, "Cashier Signature: ______________________", null, 2, 0);
+            DrawText(fontSmall, "Cashier Signature: ______________________", null, 2, 0);
             Blank(2);
-            Cc(fontSmall, "Manager Signature: ______________________", null, 0, 0);
+            DrawText(fontSmall, "Manager Signature: ______________________", null, 0, 0);
             Blank(2);
-            Cc(fontSmall, "Date/Time: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm"), null, 0, 0);
+            DrawText(fontSmall, "Date/Time: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm"), null, 0, 0);
             Ln();
             Blank(2);
 
-            Cc(fontBiz, "** SHIFT CLOSED **", sfC, 2, 0);
-            Cc(fontNorm, "Z-" + zNumber.ToString("D4") + "  |  " + settings.RegisterName, sfC, 0, 0);
-            Cc(fontNorm, "Printed: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm:ss"), sfC, 0, 0);
+            DrawText(fontBiz, "** SHIFT CLOSED **", sfC, 2, 0);
+            DrawText(fontNorm, "Z-" + zNumber.ToString("D4") + "  |  " + settings.RegisterName, sfC, 0, 0);
+            DrawText(fontNorm, "Printed: " + shiftEnd.ToString("dd/MM/yyyy  HH:mm:ss"), sfC, 0, 0);
             Ln();
             Blank(2);
 
@@ -183,11 +183,11 @@ public partial class ReceiptService
             pen.Dispose();
 
             // ── Local helpers ──
-            void Cc(Font f, string txt, StringFormat? sf, int ab, int al)
+            void DrawText(Font f, string txt, StringFormat? sf, int padBefore, int padAfter)
             {
-                float pa = fontNorm.GetHeight(g) + 8 + ab + al;
-                g.DrawString(txt, f, br, new RectangleF(x, y + ab * 2, w, pa + al * 3), sf);
-                y += pa;
+                float lineH = fontNorm.GetHeight(g) + 8 + padBefore + padAfter;
+                g.DrawString(txt, f, br, new RectangleF(x, y + padBefore * 2, w, lineH + padAfter * 3), sf);
+                y += lineH;
             }
             void Ln() { using var p = new Pen(Color.Black, 0.5f); g.DrawLine(p, x, y, x + w, y); y += 1; }
             void Dbl() { using var p = new Pen(Color.Black, 1f); g.DrawLine(p, x, y, x + w, y); y += 1; g.DrawLine(pen, x, y + 1, x + w, y + 1); y += 3; }
@@ -238,7 +238,7 @@ public partial class ReceiptService
         bw.Write(cmdInit);
         bw.Write(cmdCenter);
         bw.Write(cmdDoubleAll);
-        PC(settings.BusinessName ?? "RMS PLUS");
+        WriteCentered(settings.BusinessName ?? "RMS PLUS");
         bw.Write(cmdNormalSize);
 
         if (!string.IsNullOrEmpty(settings.BusinessAddress))
@@ -250,16 +250,16 @@ public partial class ReceiptService
                 {
                     if (string.IsNullOrEmpty(wd)) continue;
                     var tk = lnB.Length > 0 ? lnB + " " + wd : wd;
-                    if (tk.Length > W && lnB.Length > 0) { PL(lnB.ToString().Trim()); lnB.Clear(); }
+                    if (tk.Length > W && lnB.Length > 0) { WriteLine(lnB.ToString().Trim()); lnB.Clear(); }
                     if (lnB.Length > 0) lnB.Append(' ');
                     lnB.Append(wd);
                 }
-                if (lnB.Length > 0) PL(lnB.ToString().Trim());
+                if (lnB.Length > 0) WriteLine(lnB.ToString().Trim());
             }
 
-        if (!string.IsNullOrEmpty(settings.BusinessKraPin)) PC("PIN: " + settings.BusinessKraPin);
+        if (!string.IsNullOrEmpty(settings.BusinessKraPin)) WriteCentered("PIN: " + settings.BusinessKraPin);
         bw.Write(cmdLeft);
-        PL(line1);
+        WriteLine(line1);
 
         // Original CU Invoice — only on credit notes, not original sales receipts
         // Prefer the caller-provided originalInvoiceNo; fall back to invoiceNo
@@ -270,17 +270,17 @@ public partial class ReceiptService
         {
             bw.Write(cmdCenter);
             bw.Write(cmdBoldOn);
-            PC("ORIGINAL CU INVOICE NO:");
-            PC(origScuId + "/" + resolvedOriginalInvoiceNo);
+            WriteCentered("ORIGINAL CU INVOICE NO:");
+            WriteCentered(origScuId + "/" + resolvedOriginalInvoiceNo);
             bw.Write(cmdBoldOff);
             bw.Write(cmdLeft);
-            PL(line1);
+            WriteLine(line1);
         }
 
         bw.Write(cmdCenter);
         bw.Write(cmdDoubleHeight);
         bw.Write(cmdBoldOn);
-        PC("CREDIT NOTE");
+        WriteCentered("CREDIT NOTE");
         bw.Write(cmdNormalSize);
         bw.Write(cmdBoldOff);
 
@@ -288,23 +288,23 @@ public partial class ReceiptService
         if (!string.IsNullOrEmpty(invoiceNo))
         {
             Blank();
-            PC("CREDIT NOTE IS APPROVED ONLY");
-            PC("FOR ORIGINAL SALES RECEIPT");
+            WriteCentered("CREDIT NOTE IS APPROVED ONLY");
+            WriteCentered("FOR ORIGINAL SALES RECEIPT");
             bw.Write(cmdLeft);
         }
 
-        PL(line1);
-        if (!string.IsNullOrEmpty(buyerPin)) PL("Buyer PIN: " + buyerPin);
-        PL("Date     : " + DateTime.Now.ToString("dd/MM/yyyy  HH:mm:ss"));
-        PR("CN Number:", cnNo);
-        PR("Orig. TX:", originalTxNo);
-        if (!string.IsNullOrEmpty(customerName)) PR("Customer:", customerName);
-        PL(line1);
+        WriteLine(line1);
+        if (!string.IsNullOrEmpty(buyerPin)) WriteLine("Buyer PIN: " + buyerPin);
+        WriteLine("Date     : " + DateTime.Now.ToString("dd/MM/yyyy  HH:mm:ss"));
+        WriteRow("CN Number:", cnNo);
+        WriteRow("Orig. TX:", originalTxNo);
+        if (!string.IsNullOrEmpty(customerName)) WriteRow("Customer:", customerName);
+        WriteLine(line1);
 
         bw.Write(cmdBoldOn);
-        PL("ITEMS RETURNED");
+        WriteLine("ITEMS RETURNED");
         bw.Write(cmdBoldOff);
-        PL(line1);
+        WriteLine(line1);
 
         // Items with group column (A-E)
         decimal totA = 0, totB = 0, totE = 0, taxB = 0, taxE = 0;
@@ -312,13 +312,13 @@ public partial class ReceiptService
         {
             var disp = name.Length > W ? name.Substring(0, W) : name;
             bw.Write(cmdBoldOn);
-            PL(disp);
+            WriteLine(disp);
             bw.Write(cmdBoldOff);
             var grp = !string.IsNullOrEmpty(taxGroup) ? taxGroup : "B";
             var left = "  " + qty.ToString("0.##") + "x  " + price.ToString("N2");
             var right = "-" + total.ToString("N2") + " " + grp;
             var gap = Math.Max(1, W - left.Length - right.Length);
-            PL(left + new string(' ', gap) + right);
+            WriteLine(left + new string(' ', gap) + right);
 
             switch (grp) {
                 case "A": case "C": case "D": totA += total; break;
@@ -327,28 +327,28 @@ public partial class ReceiptService
             }
         }
 
-        PL(line2);
-        PR("TOTAL:", "-KES " + refundAmt.ToString("N2"));
+        WriteLine(line2);
+        WriteRow("TOTAL:", "-KES " + refundAmt.ToString("N2"));
 
-        if (totA > 0) PR("TOTAL A-EX:", "-KES " + totA.ToString("N2"));
-        if (totB > 0) PR("TOTAL B-16%:", "-KES " + totB.ToString("N2"));
-        if (totE > 0) PR("TOTAL E-8%:", "-KES " + totE.ToString("N2"));
+        if (totA > 0) WriteRow("TOTAL A-EX:", "-KES " + totA.ToString("N2"));
+        if (totB > 0) WriteRow("TOTAL B-16%:", "-KES " + totB.ToString("N2"));
+        if (totE > 0) WriteRow("TOTAL E-8%:", "-KES " + totE.ToString("N2"));
         var vat = taxB + taxE;
-        if (taxB > 0) PR("TOTAL TAX B:", "-KES " + taxB.ToString("N2"));
-        if (taxE > 0) PR("TOTAL TAX E:", "-KES " + taxE.ToString("N2"));
-        PR("TOTAL TAX:", "-KES " + vat.ToString("N2"));
-        PL(line1);
+        if (taxB > 0) WriteRow("TOTAL TAX B:", "-KES " + taxB.ToString("N2"));
+        if (taxE > 0) WriteRow("TOTAL TAX E:", "-KES " + taxE.ToString("N2"));
+        WriteRow("TOTAL TAX:", "-KES " + vat.ToString("N2"));
+        WriteLine(line1);
 
-        PR("PAYMENT:", items.Count > 0 ? "CREDIT NOTE" : "REFUND");
-        PR("ITEMS NUMBER:", items.Count.ToString());
+        WriteRow("PAYMENT:", items.Count > 0 ? "CREDIT NOTE" : "REFUND");
+        WriteRow("ITEMS NUMBER:", items.Count.ToString());
 
         // ETIMS SCU info block
         if (!string.IsNullOrEmpty(invoiceNo))
         {
-            PL(line1);
+            WriteLine(line1);
             bw.Write(cmdCenter);
             bw.Write(cmdBoldOn);
-            PC("SCU INFORMATION");
+            WriteCentered("SCU INFORMATION");
             bw.Write(cmdBoldOff);
             bw.Write(cmdLeft);
 
@@ -375,18 +375,18 @@ public partial class ReceiptService
             }
             var invDt = DateTime.Now.ToString("dd/MM/yyyy");
             var invTm = DateTime.Now.ToString("HH:mm:ss");
-            PL("Date: " + invDt + "    Time: " + invTm);
-            PL("CU ID: " + origScu);
-            PL("Invoice No.: " + origScu + "/" + invoiceNo);
-            PL("Internal Data:");
+            WriteLine("Date: " + invDt + "    Time: " + invTm);
+            WriteLine("CU ID: " + origScu);
+            WriteLine("Invoice No.: " + origScu + "/" + invoiceNo);
+            WriteLine("Internal Data:");
             var formattedInr = rawInr;
             if (rawInr.Length > 4) { var irB = new System.Text.StringBuilder(); for (var ii = 0; ii < rawInr.Length; ii += 4) { if (ii > 0) irB.Append("-"); irB.Append(rawInr.Substring(ii, Math.Min(4, rawInr.Length - ii))); } formattedInr = irB.ToString(); }
-            PL(string.IsNullOrEmpty(formattedInr) ? origScu + "/" + invoiceNo : formattedInr);
-            PL("Receipt Signature:");
-            PL(formattedSig);
+            WriteLine(string.IsNullOrEmpty(formattedInr) ? origScu + "/" + invoiceNo : formattedInr);
+            WriteLine("Receipt Signature:");
+            WriteLine(formattedSig);
 
             // QR Code
-            PL(line1);
+            WriteLine(line1);
             if (!string.IsNullOrEmpty(qrCode))
             {
                 var qrBytes = Encoding.UTF8.GetBytes(qrCode);
@@ -404,12 +404,12 @@ public partial class ReceiptService
             // Thank you footer
             bw.Write(cmdCenter);
             bw.Write(cmdBoldOn);
-            PC("THANK YOU");
+            WriteCentered("THANK YOU");
             bw.Write(cmdBoldOff);
             bw.Write(cmdLeft);
         }
 
-        PL(line1);
+        WriteLine(line1);
         Blank();
         Blank();
         Blank();
@@ -417,9 +417,9 @@ public partial class ReceiptService
 
         TelsaBex.Helpers.RawPrinterHelper.SendBytesToPrinter(printerName, ms.ToArray());
 
-        void PC(string txt) { bw.Write(cmdCenter); bw.Write(Encoding.ASCII.GetBytes(txt)); bw.Write((byte)0x0A); bw.Write(cmdLeft); }
-        void PL(string l) { bw.Write(Encoding.ASCII.GetBytes(l)); bw.Write((byte)0x0A); }
-        void PR(string l, string r) { var gap = Math.Max(1, W - l.Length - r.Length); bw.Write(Encoding.ASCII.GetBytes(l)); bw.Write(Encoding.ASCII.GetBytes(new string(' ', gap))); bw.Write(Encoding.ASCII.GetBytes(r)); bw.Write((byte)0x0A); }
+        void WriteCentered(string txt) { bw.Write(cmdCenter); bw.Write(Encoding.ASCII.GetBytes(txt)); bw.Write((byte)0x0A); bw.Write(cmdLeft); }
+        void WriteLine(string l) { bw.Write(Encoding.ASCII.GetBytes(l)); bw.Write((byte)0x0A); }
+        void WriteRow(string l, string r) { var gap = Math.Max(1, W - l.Length - r.Length); bw.Write(Encoding.ASCII.GetBytes(l)); bw.Write(Encoding.ASCII.GetBytes(new string(' ', gap))); bw.Write(Encoding.ASCII.GetBytes(r)); bw.Write((byte)0x0A); }
         void Blank() { bw.Write((byte)0x0A); }
     }
 }
