@@ -125,9 +125,9 @@ public partial class ReceiptService
                 var ob = tKey.Equals("CASH", StringComparison.OrdinalIgnoreCase) ? openingTotal : 0m;
                 var expected = systemTenders.ContainsKey(tKey) ? systemTenders[tKey] : 0m;
                 var actual = declaredTenders.ContainsKey(tKey) ? declaredTenders[tKey] : 0m;
-                var short2 = actual - (ob + expected);
+                var variance = actual - (ob + expected);
                 var count = detail?.TenderCounts?.ContainsKey(tKey) == true ? detail.TenderCounts[tKey] : 0;
-                var shortTxt = short2 == 0 ? "Ksh0.00" : short2 < 0 ? $"(Ksh{Math.Abs(short2):N2})" : $"Ksh{short2:N2}";
+                var shortTxt = variance == 0 ? "Ksh0.00" : variance < 0 ? $"(Ksh{Math.Abs(variance):N2})" : $"Ksh{variance:N2}";
 
                 RowG(tKey, "(open)", "Ksh" + ob.ToString("N2"), fontNorm);
                 RowG(tKey, "(shift)", "Ksh" + expected.ToString("N2"), fontNorm);
@@ -245,12 +245,12 @@ public partial class ReceiptService
             foreach (var aLine in settings.BusinessAddress.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'))
             {
                 var wds = aLine.Trim().Split(' ');
-                var lnB = new System.Text.StringBuilder();
+                var lnB = new StringBuilder();
                 foreach (var wd in wds)
                 {
                     if (string.IsNullOrEmpty(wd)) continue;
-                    var tk = lnB.Length > 0 ? lnB + " " + wd : wd;
-                    if (tk.Length > W && lnB.Length > 0) { WriteLine(lnB.ToString().Trim()); lnB.Clear(); }
+                    var candidate = lnB.Length > 0 ? lnB + " " + wd : wd;
+                    if (candidate.Length > W && lnB.Length > 0) { WriteLine(lnB.ToString().Trim()); lnB.Clear(); }
                     if (lnB.Length > 0) lnB.Append(' ');
                     lnB.Append(wd);
                 }
@@ -322,8 +322,8 @@ public partial class ReceiptService
 
             switch (grp) {
                 case "A": case "C": case "D": totA += total; break;
-                case "E": totE += total; var vE = total * 8m / 108m; taxE += vE; break;
-                default: totB += total; var vB = total * 16m / 116m; taxB += vB; break;
+                case "E": totE += total; taxE += total * 8m / 108m; break;
+                default: totB += total; taxB += total * 16m / 116m; break;
             }
         }
 
@@ -369,18 +369,16 @@ public partial class ReceiptService
             var formattedSig = "";
             if (!string.IsNullOrEmpty(rawSig))
             {
-                var sigB = new System.Text.StringBuilder();
+                var sigB = new StringBuilder();
                 for (var si = 0; si < rawSig.Length; si += 4) { if (si > 0) sigB.Append("-"); sigB.Append(rawSig.Substring(si, Math.Min(4, rawSig.Length - si))); }
                 formattedSig = sigB.ToString();
             }
-            var invDt = DateTime.Now.ToString("dd/MM/yyyy");
-            var invTm = DateTime.Now.ToString("HH:mm:ss");
-            WriteLine("Date: " + invDt + "    Time: " + invTm);
+            WriteLine("Date: " + DateTime.Now.ToString("dd/MM/yyyy") + "    Time: " + DateTime.Now.ToString("HH:mm:ss"));
             WriteLine("CU ID: " + origScu);
             WriteLine("Invoice No.: " + origScu + "/" + invoiceNo);
             WriteLine("Internal Data:");
             var formattedInr = rawInr;
-            if (rawInr.Length > 4) { var irB = new System.Text.StringBuilder(); for (var ii = 0; ii < rawInr.Length; ii += 4) { if (ii > 0) irB.Append("-"); irB.Append(rawInr.Substring(ii, Math.Min(4, rawInr.Length - ii))); } formattedInr = irB.ToString(); }
+            if (rawInr.Length > 4) { var irB = new StringBuilder(); for (var ii = 0; ii < rawInr.Length; ii += 4) { if (ii > 0) irB.Append("-"); irB.Append(rawInr.Substring(ii, Math.Min(4, rawInr.Length - ii))); } formattedInr = irB.ToString(); }
             WriteLine(string.IsNullOrEmpty(formattedInr) ? origScu + "/" + invoiceNo : formattedInr);
             WriteLine("Receipt Signature:");
             WriteLine(formattedSig);
@@ -390,8 +388,8 @@ public partial class ReceiptService
             if (!string.IsNullOrEmpty(qrCode))
             {
                 var qrBytes = Encoding.UTF8.GetBytes(qrCode);
-                var pL2 = qrBytes.Length + 3;
-                byte qpL = (byte)(pL2 % 256), qpH = (byte)((pL2 / 256) % 256);
+                var qrLen = qrBytes.Length + 3;
+                byte qpL = (byte)(qrLen % 256), qpH = (byte)((qrLen / 256) % 256);
                 bw.Write(new byte[] { 0x1D, (byte)'(', (byte)'k', 0x04, 0x00, (byte)'1', (byte)'A', 50, 0 });
                 bw.Write(new byte[] { 0x1D, (byte)'(', (byte)'k', 0x03, 0x00, (byte)'1', (byte)'C', 4 });
                 bw.Write(new byte[] { 0x1D, (byte)'(', (byte)'k', 0x03, 0x00, (byte)'1', (byte)'E', 49 });
@@ -415,7 +413,7 @@ public partial class ReceiptService
         Blank();
         bw.Write(cmdCut);
 
-        TelsaBex.Helpers.RawPrinterHelper.SendBytesToPrinter(printerName, ms.ToArray());
+        RawPrinterHelper.SendBytesToPrinter(printerName, ms.ToArray());
 
         void WriteCentered(string txt) { bw.Write(cmdCenter); bw.Write(Encoding.ASCII.GetBytes(txt)); bw.Write((byte)0x0A); bw.Write(cmdLeft); }
         void WriteLine(string l) { bw.Write(Encoding.ASCII.GetBytes(l)); bw.Write((byte)0x0A); }
