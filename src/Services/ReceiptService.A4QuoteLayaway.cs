@@ -8,7 +8,7 @@ namespace TelsaBex.Services;
 
 public partial class ReceiptService
 {
-    private void PrintQuoteGdi(QuoteRecord quote, Models.AppSettings settings,
+    private void PrintQuoteGdi(QuoteRecord quote, AppSettings settings,
         string cashierName, string printerName)
     {
         var fBizName   = new Font("Arial",20,FontStyle.Bold);
@@ -63,7 +63,7 @@ public partial class ReceiptService
         }
     }
 
-    private void PrintLayawayGdi(LayawayRecord lw, Models.AppSettings settings,
+    private void PrintLayawayGdi(LayawayRecord lw, AppSettings settings,
         string cashierName, string printerName)
     {
         var doc = new PrintDocument
