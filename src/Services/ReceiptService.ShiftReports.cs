@@ -195,7 +195,7 @@ namespace TelsaBex.Services
                 var sfL = new StringFormat { Alignment = StringAlignment.Near };
                 var sfR = new StringFormat { Alignment = StringAlignment.Far  };
 
-                void G(Font f, string line, StringFormat sf = null, float bfBefore = 0, float bfAfter = 0)
+                void DrawText(Font f, string line, StringFormat sf = null, float bfBefore = 0, float bfAfter = 0)
                 {
                     float lineH = f.GetHeight(g);
                     if (bfBefore > 0) y += bfBefore * lineH;
@@ -216,51 +216,51 @@ namespace TelsaBex.Services
                 void Blk(float h = 1) => y += h;
 
                 // ── Header ────────────────────────────────────────────
-                G(headFont,   settings.BusinessName ?? "RMS PLUS", sfC, 0, 1);
+                DrawText(headFont,   settings.BusinessName ?? "RMS PLUS", sfC, 0, 1);
                 if (!string.IsNullOrEmpty(settings.BusinessAddress))
-                    G(smallFont, settings.BusinessAddress, sfC);
+                    DrawText(smallFont, settings.BusinessAddress, sfC);
                 if (!string.IsNullOrEmpty(settings.BusinessKraPin))
-                    G(smallFont, "PIN: " + settings.BusinessKraPin, sfC);
+                    DrawText(smallFont, "PIN: " + settings.BusinessKraPin, sfC);
                 Sep();
-                G(bigFont,   "X - REPORT", sfC, 2, 1);
-                G(smallFont, "INTERIM REPORT  -  REGISTER STAYS OPEN", sfC, 0, 2);
+                DrawText(bigFont,   "X - REPORT", sfC, 2, 1);
+                DrawText(smallFont, "INTERIM REPORT  -  REGISTER STAYS OPEN", sfC, 0, 2);
                 Sep();
-                G(smallFont, "Branch   : " + settings.BranchName);
-                G(smallFont, "Register : " + settings.RegisterName);
-                G(smallFont, "Cashier  : " + cashierName);
-                G(smallFont, "Printed  : " + DateTime.Now.ToString("dd MMM yyyy   HH:mm:ss"));
+                DrawText(smallFont, "Branch   : " + settings.BranchName);
+                DrawText(smallFont, "Register : " + settings.RegisterName);
+                DrawText(smallFont, "Cashier  : " + cashierName);
+                DrawText(smallFont, "Printed  : " + DateTime.Now.ToString("dd MMM yyyy   HH:mm:ss"));
                 if (shiftOpenedAt.HasValue)
-                    G(smallFont, "Shift Opened: " + shiftOpenedAt.Value.ToString("dd MMM yyyy  HH:mm:ss"));
+                    DrawText(smallFont, "Shift Opened: " + shiftOpenedAt.Value.ToString("dd MMM yyyy  HH:mm:ss"));
                 Sep(true);
 
                 // ── Opening float ─────────────────────────────────────
-                Blk(2f); G(sectionFont, "OPENING FLOAT", null, 2);
+                Blk(2f); DrawText(sectionFont, "OPENING FLOAT", null, 2);
                 Sep();
-                void Half(Font f2, string l, string r, float bfAfter = 0)
+                void Half(Font f, string l, string r, float bfAfter = 0)
                 {
                     float mid = x + w / 2f;
-                    g.DrawString(l, f2, br, new RectangleF(x, y, w / 2f - 4, 60), sfL);
-                    g.DrawString(r, f2, br, new RectangleF(mid, y, w / 2f - 4, 60), sfR);
-                    float lineH = f2.GetHeight(g);
+                    g.DrawString(l, f, br, new RectangleF(x, y, w / 2f - 4, 60), sfL);
+                    g.DrawString(r, f, br, new RectangleF(mid, y, w / 2f - 4, 60), sfR);
+                    float lineH = f.GetHeight(g);
                     y += lineH + bfAfter * lineH;
                 }
                 Half(normalFont, "Cash Float:", "KES " + openingFloat.ToString("N2"));
 
                 // ── Sales summary ─────────────────────────────────────
-                Blk(4f); G(sectionFont, "SALES SUMMARY", null, 2);
+                Blk(4f); DrawText(sectionFont, "SALES SUMMARY", null, 2);
                 Sep();
                 Half(smallFont, "No. of Transactions:", txCount.ToString());
                 Half(smallFont, "Items Sold:",          itemsSold.ToString("0.##"));
                 Half(smallFont, "Avg Ticket Value:",    "KES " + (txCount > 0 ? totalSales / txCount : 0m).ToString("N2"));
 
                 // ── Tender breakdown ──────────────────────────────────
-                Blk(4f); G(sectionFont, "PAYMENT METHODS", null, 2);
+                Blk(4f); DrawText(sectionFont, "PAYMENT METHODS", null, 2);
                 Sep();
                 foreach (var tender in tenders.Where(k => k.Value > 0).OrderBy(k => k.Key))
                     Half(smallFont, tender.Key + ":", "KES " + tender.Value.ToString("N2"));
 
                 // ── Financial summary ─────────────────────────────────
-                Blk(4f); G(sectionFont, "FINANCIAL SUMMARY", null, 2);
+                Blk(4f); DrawText(sectionFont, "FINANCIAL SUMMARY", null, 2);
                 Sep();
                 Half(smallFont, "Gross Sales:",  "KES " + totalSales.ToString("N2"));
                 if (totalDiscount > 0)
@@ -278,12 +278,12 @@ namespace TelsaBex.Services
 
                 // ── Total sales ───────────────────────────────────────
                 Blk(2f);
-                G(bigFont, "TOTAL SALES", sfC, 3, 2);
-                G(bigFont, "KES " + totalSales.ToString("N2"), sfC, 0, 3);
+                DrawText(bigFont, "TOTAL SALES", sfC, 3, 2);
+                DrawText(bigFont, "KES " + totalSales.ToString("N2"), sfC, 0, 3);
                 Sep(true);
 
                 // ── Cash position ─────────────────────────────────────
-                Blk(2f); G(sectionFont, "CASH POSITION", null, 2);
+                Blk(2f); DrawText(sectionFont, "CASH POSITION", null, 2);
                 Sep();
                 decimal cashSales = tenders.ContainsKey("CASH") ? tenders["CASH"] : 0m;
                 Half(smallFont, "Opening Float:", "KES " + openingFloat.ToString("N2"));
@@ -293,8 +293,8 @@ namespace TelsaBex.Services
                 Sep();
                 Blk(4f);
 
-                G(normalFont, "*** NOT A CLOSING REPORT ***", sfC);
-                G(smallFont, "Counters are NOT reset by X-Report", sfC);
+                DrawText(normalFont, "*** NOT A CLOSING REPORT ***", sfC);
+                DrawText(smallFont, "Counters are NOT reset by X-Report", sfC);
                 Sep();
                 Blk(2f);
 
@@ -348,18 +348,18 @@ namespace TelsaBex.Services
                 {
                     var trimA = aLine.Trim();
                     var words = trimA.Split(' ');
-                    var lineBuf = new System.Text.StringBuilder();
-                    foreach (var w2 in words)
+                    var lineBuf = new StringBuilder();
+                    foreach (var word in words)
                     {
-                        if (string.IsNullOrEmpty(w2)) continue;
-                        var trial = lineBuf.Length == 0 ? w2 : (lineBuf.ToString() + " " + w2);
+                        if (string.IsNullOrEmpty(word)) continue;
+                        var trial = lineBuf.Length == 0 ? word : (lineBuf.ToString() + " " + word);
                         if (trial.Length > W && lineBuf.Length > 0)
                         {
                             AppendLeft(lineBuf.ToString().Trim());
                             lineBuf.Clear();
                         }
                         if (lineBuf.Length > 0) lineBuf.Append(' ');
-                        lineBuf.Append(w2);
+                        lineBuf.Append(word);
                     }
                     if (lineBuf.Length > 0)
                         AppendLeft(lineBuf.ToString().Trim());
