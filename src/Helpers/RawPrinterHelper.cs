@@ -86,7 +86,7 @@ public static class RawPrinterHelper
         {
             if (!File.Exists(qrFilePath)) return false;
 
-            using var bitmap = new System.Drawing.Bitmap(qrFilePath);
+            using var bitmap = new Bitmap(qrFilePath);
             int imgW = bitmap.Width;
             int imgH = bitmap.Height;
 
@@ -152,7 +152,7 @@ public static class RawPrinterHelper
     {
         try
         {
-            var dataBytes = System.Text.Encoding.UTF8.GetBytes(data);
+            var dataBytes = Encoding.UTF8.GetBytes(data);
             int dataLen   = dataBytes.Length + 3;
             byte pL       = (byte)(dataLen & 0xFF);
             byte pH       = (byte)((dataLen >> 8) & 0xFF);
@@ -183,7 +183,7 @@ public static class RawPrinterHelper
         bool textOk = SendStringToPrinter(printerName, text); // prints text + cut
         if (!string.IsNullOrEmpty(qrData))
         {
-            System.Threading.Thread.Sleep(300); // give printer time to cut
+            Thread.Sleep(300); // give printer time to cut
             string? qrFile = FindLatestEtimsQR();
             if (qrFile != null)
             {
