@@ -150,7 +150,7 @@ namespace TelsaBex.Forms
                 using var client = new System.Net.Http.HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(5);
                 byte[] bytes = client.GetByteArrayAsync(url).GetAwaiter().GetResult();
-                using var ms = new System.IO.MemoryStream(bytes);
+                using var ms = new MemoryStream(bytes);
                 return new Bitmap(ms);
             }
             catch (Exception) { return null; }
@@ -161,7 +161,7 @@ namespace TelsaBex.Forms
             try
             {
                 string qrPath = TelsaBex.Helpers.RawPrinterHelper.FindLatestEtimsQR(invoiceNo);
-                if (!string.IsNullOrEmpty(qrPath) && System.IO.File.Exists(qrPath))
+                if (!string.IsNullOrEmpty(qrPath) && File.Exists(qrPath))
                 {
                     using var qrFile = new Bitmap(qrPath);
                     return new Bitmap(qrFile, new Size(size, size));
@@ -176,7 +176,7 @@ namespace TelsaBex.Forms
                 using var client = new System.Net.Http.HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(5);
                 byte[] bytes = client.GetByteArrayAsync(url).GetAwaiter().GetResult();
-                using var ms = new System.IO.MemoryStream(bytes);
+                using var ms = new MemoryStream(bytes);
                 return new Bitmap(ms);
             }
             catch (Exception) { return null; }
