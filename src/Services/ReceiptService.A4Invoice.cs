@@ -127,19 +127,19 @@ namespace TelsaBex.Services
 
                 // Info block with light bg
                 float infoY = y;
-                float hX2 = x + w / 2f;
+                float midX = x + w / 2f;
                 g.FillRectangle(new SolidBrush(lbg), x - 2, infoY - 4, w + 4, 48);
 
                 g.DrawString("Date:", fSmallB, bGray, x + 4, infoY);
                 g.DrawString(tx.TransactionDate.ToString("dd MMM yyyy  HH:mm:ss"), fN, bBlack, x + 52, infoY);
-                g.DrawString("Receipt:", fSmallB, bGray, hX2, infoY);
-                g.DrawString(tx.TransactionNumber, fB, bNavy, hX2 + 56, infoY);
+                g.DrawString("Receipt:", fSmallB, bGray, midX, infoY);
+                g.DrawString(tx.TransactionNumber, fB, bNavy, midX + 56, infoY);
                 infoY += 16;
 
                 g.DrawString("Cashier:", fSmallB, bGray, x + 4, infoY);
                 g.DrawString(cashier?.FullName ?? cashier?.Username ?? "", fN, bBlack, x + 52, infoY);
-                g.DrawString("Payment:", fSmallB, bGray, hX2, infoY);
-                g.DrawString(tx.TenderType ?? "", fB, bBlack, hX2 + 56, infoY);
+                g.DrawString("Payment:", fSmallB, bGray, midX, infoY);
+                g.DrawString(tx.TenderType ?? "", fB, bBlack, midX + 56, infoY);
                 infoY += 16;
 
                 if (customer != null && !string.IsNullOrEmpty(customer.FirstName))

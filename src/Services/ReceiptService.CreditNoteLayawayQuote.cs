@@ -220,13 +220,13 @@ string originalInvoiceNo = "", string originalCuNo = "", string buyerPin = "", i
                     string sigFormatted = "";
                     if (!string.IsNullOrEmpty(sign16))
                     {
-                        var sb2 = new StringBuilder();
+                        var sigGrouped = new StringBuilder();
                         for (int i = 0; i < sign16.Length; i += 4)
                         {
-                            if (i > 0) sb2.Append("-");
-                            sb2.Append(sign16.Substring(i, Math.Min(4, sign16.Length - i)));
+                            if (i > 0) sigGrouped.Append("-");
+                            sigGrouped.Append(sign16.Substring(i, Math.Min(4, sign16.Length - i)));
                         }
-                        sigFormatted = sb2.ToString();
+                        sigFormatted = sigGrouped.ToString();
                     }
                     drawLine(fNormal, "Internal Data:");
                     drawLine(fSmall, string.IsNullOrEmpty(intrlDataFormatted) ? $"{acuInfo}/{invoiceNo}" : intrlDataFormatted);

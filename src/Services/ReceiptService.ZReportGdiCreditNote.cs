@@ -194,9 +194,9 @@ public partial class ReceiptService
             void Blank(int h) { y += fontNorm.GetHeight(g) / 2 + h; }
 
             // Left label, right value
-            void Row(string l, string r, Font f) { using var p2 = new Pen(Color.Black, 0.5f); g.DrawLine(p2, x, y, x + w, y); y += 2; float rh = f.GetHeight(g) + 4; g.DrawString(l, f, br, new RectangleF(x, y, w * 0.55f, rh), sfL); g.DrawString(r, f, br, new RectangleF(x, y, w, rh), sfR); y += rh; }
+            void Row(string l, string r, Font f) { using var p = new Pen(Color.Black, 0.5f); g.DrawLine(p, x, y, x + w, y); y += 2; float rh = f.GetHeight(g) + 4; g.DrawString(l, f, br, new RectangleF(x, y, w * 0.55f, rh), sfL); g.DrawString(r, f, br, new RectangleF(x, y, w, rh), sfR); y += rh; }
             // Group-aligned: label / sub-label / right-aligned value
-            void RowG(string l, string g1, string r, Font f) { using var p2 = new Pen(Color.Black, 0.5f); g.DrawLine(p2, x, y, x + w, y); y += 2; float rh = f.GetHeight(g) + 4; float colW = w * 0.38f; g.DrawString(l, f, br, new RectangleF(x, y, colW, rh), sfL); g.DrawString(g1, f, br, new RectangleF(x + colW, y, colW * 0.7f, rh), sfL); g.DrawString(r, f, br, new RectangleF(x, y, w, rh), sfR); y += rh; }
+            void RowG(string l, string subLabel, string r, Font f) { using var p = new Pen(Color.Black, 0.5f); g.DrawLine(p, x, y, x + w, y); y += 2; float rh = f.GetHeight(g) + 4; float colW = w * 0.38f; g.DrawString(l, f, br, new RectangleF(x, y, colW, rh), sfL); g.DrawString(subLabel, f, br, new RectangleF(x + colW, y, colW * 0.7f, rh), sfL); g.DrawString(r, f, br, new RectangleF(x, y, w, rh), sfR); y += rh; }
         };
 
         pd.Print();
@@ -232,8 +232,8 @@ public partial class ReceiptService
         byte[] cmdDoubleHeight = { 0x1D, 0x21, 0x10 };
         byte[] cmdNormalSize = { 0x1D, 0x21, 0x00 };
         byte[] cmdCut = { 0x1D, 0x56, 0x41, 0x03 };
-        var line1 = new string('-', W);
-        var line2 = new string('=', W);
+        var separator = new string('-', W);
+        var doubleLine = new string('=', W);
 
         bw.Write(cmdInit);
         bw.Write(cmdCenter);
@@ -259,7 +259,7 @@ public partial class ReceiptService
 
         if (!string.IsNullOrEmpty(settings.BusinessKraPin)) WriteCentered("PIN: " + settings.BusinessKraPin);
         bw.Write(cmdLeft);
-        WriteLine(line1);
+        WriteLine(separator);
 
         // Original CU Invoice — only on credit notes, not original sales receipts
         // Prefer the caller-provided originalInvoiceNo; fall back to invoiceNo
@@ -274,7 +274,7 @@ public partial class ReceiptService
             WriteCentered(origScuId + "/" + resolvedOriginalInvoiceNo);
             bw.Write(cmdBoldOff);
             bw.Write(cmdLeft);
-            WriteLine(line1);
+            WriteLine(separator);
         }
 
         bw.Write(cmdCenter);
@@ -293,18 +293,18 @@ public partial class ReceiptService
             bw.Write(cmdLeft);
         }
 
-        WriteLine(line1);
+        WriteLine(separator);
         if (!string.IsNullOrEmpty(buyerPin)) WriteLine("Buyer PIN: " + buyerPin);
         WriteLine("Date     : " + DateTime.Now.ToString("dd/MM/yyyy  HH:mm:ss"));
         WriteRow("CN Number:", cnNo);
         WriteRow("Orig. TX:", originalTxNo);
         if (!string.IsNullOrEmpty(customerName)) WriteRow("Customer:", customerName);
-        WriteLine(line1);
+        WriteLine(separator);
 
         bw.Write(cmdBoldOn);
         WriteLine("ITEMS RETURNED");
         bw.Write(cmdBoldOff);
-        WriteLine(line1);
+        WriteLine(separator);
 
         // Items with group column (A-E)
         decimal totA = 0, totB = 0, totE = 0, taxB = 0, taxE = 0;
@@ -327,7 +327,7 @@ public partial class ReceiptService
             }
         }
 
-        WriteLine(line2);
+        WriteLine(doubleLine);
         WriteRow("TOTAL:", "-KES " + refundAmt.ToString("N2"));
 
         if (totA > 0) WriteRow("TOTAL A-EX:", "-KES " + totA.ToString("N2"));
@@ -337,7 +337,7 @@ public partial class ReceiptService
         if (taxB > 0) WriteRow("TOTAL TAX B:", "-KES " + taxB.ToString("N2"));
         if (taxE > 0) WriteRow("TOTAL TAX E:", "-KES " + taxE.ToString("N2"));
         WriteRow("TOTAL TAX:", "-KES " + vat.ToString("N2"));
-        WriteLine(line1);
+        WriteLine(separator);
 
         WriteRow("PAYMENT:", items.Count > 0 ? "CREDIT NOTE" : "REFUND");
         WriteRow("ITEMS NUMBER:", items.Count.ToString());
@@ -345,7 +345,7 @@ public partial class ReceiptService
         // ETIMS SCU info block
         if (!string.IsNullOrEmpty(invoiceNo))
         {
-            WriteLine(line1);
+            WriteLine(separator);
             bw.Write(cmdCenter);
             bw.Write(cmdBoldOn);
             WriteCentered("SCU INFORMATION");
@@ -384,7 +384,7 @@ public partial class ReceiptService
             WriteLine(formattedSig);
 
             // QR Code
-            WriteLine(line1);
+            WriteLine(separator);
             if (!string.IsNullOrEmpty(qrCode))
             {
                 var qrBytes = Encoding.UTF8.GetBytes(qrCode);
@@ -407,7 +407,7 @@ public partial class ReceiptService
             bw.Write(cmdLeft);
         }
 
-        WriteLine(line1);
+        WriteLine(separator);
         Blank();
         Blank();
         Blank();
