@@ -196,11 +196,11 @@ namespace TelsaBex.Services
                     if (alt) using (var bAlt = new SolidBrush(Color.FromArgb(248, 250, 252))) g.FillRectangle(bAlt, x, y, w, 20);
                     alt = !alt;
 
-                    string lp = $"{gross:N2}{tc}";
+                    string amount = $"{gross:N2}{tc}";
                     g.DrawString(ln.ProductName ?? "", fN, bBlack, cDesc, y + 3);
                     g.DrawString(ln.Quantity.ToString("0.##"), fN, bBlack, cQty, y + 3);
                     g.DrawString($"{ln.UnitPrice:N2}", fN, bBlack, cPrice, y + 3);
-                    g.DrawString(lp, fN, bBlack, new RectangleF(x, y + 3, w - 4, 14), sfR);
+                    g.DrawString(amount, fN, bBlack, new RectangleF(x, y + 3, w - 4, 14), sfR);
                     y += 20;
 
                     if (ln.DiscountAmount > 0)

@@ -230,7 +230,7 @@ public partial class ReceiptService
                 DrawRule(pThin, ref cursor);
                 Gap(2f, ref cursor);
 
-                if (qrBmpB != null)
+                if (qrBmp != null)
                 {
                     Gap(6f, ref cursor);
                     if (!string.IsNullOrEmpty(context.tx.EtimsQrCode))
@@ -241,26 +241,26 @@ public partial class ReceiptService
                     float qrSize = Math.Min(w - 20f, 180f);
                     float qrX = xL + (w - qrSize) / 2f;
                     cursor.g.DrawRectangle(pThin, qrX - 2f, cursor.y - 2f, qrSize + 4f, qrSize + 4f);
-                    cursor.g.DrawImage(qrBmpB, qrX, cursor.y, qrSize, qrSize);
+                    cursor.g.DrawImage(qrBmp, qrX, cursor.y, qrSize, qrSize);
                     cursor.y += qrSize + 8f;
-                    qrBmpB.Dispose();
-                    qrBmpB = null;
+                    qrBmp.Dispose();
+                    qrBmp = null;
                 }
             }
             else
             {
                 Gap(4f, ref cursor);
-                if (qrBmpB != null)
+                if (qrBmp != null)
                 {
                     DrawCentered("Scan for offline tax receipt", fSmall, new SolidBrush(Color.FromArgb(180, 90, 0)), ref cursor);
                     Gap(4f, ref cursor);
                     float qrSize = Math.Min(w - 20f, 180f);
                     float qrX = xL + (w - qrSize) / 2f;
                     cursor.g.DrawRectangle(pThin, qrX - 2f, cursor.y - 2f, qrSize + 4f, qrSize + 4f);
-                    cursor.g.DrawImage(qrBmpB, qrX, cursor.y, qrSize, qrSize);
+                    cursor.g.DrawImage(qrBmp, qrX, cursor.y, qrSize, qrSize);
                     cursor.y += qrSize + 8f;
-                    qrBmpB.Dispose();
-                    qrBmpB = null;
+                    qrBmp.Dispose();
+                    qrBmp = null;
                 }
                 Gap(2f, ref cursor);
                 DrawCentered("eTIMS: Pending Fiscalization", fSmall, new SolidBrush(Color.FromArgb(180, 60, 0)), ref cursor);

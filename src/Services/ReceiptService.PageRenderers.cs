@@ -459,7 +459,7 @@ public partial class ReceiptService
         public Pen pThin;
         public Font fTotal;
         public Font fMono;
-        public Bitmap? qrBmpB;
+        public Bitmap? qrBmp;
         public FiscalReceiptContext context;
     }
 }

@@ -443,30 +443,30 @@ namespace TelsaBex.Services
                 pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt80mm", (int)pw, 2200);
                 pd.DefaultPageSettings.Margins = new Margins(4, 4, 4, 4);
 
-                Bitmap? qrBmpB = null;
+                Bitmap? qrBmp = null;
                 if (!string.IsNullOrEmpty(tx.EtimsQrCode))
                 {
-                    qrBmpB = BuildQrBitmap(tx.EtimsQrCode, 180);
+                    qrBmp = BuildQrBitmap(tx.EtimsQrCode, 180);
                 }
                 else
                 {
                     try
                     {
-                        string buyerPinB = customer?.KraPin ?? tx.CustomerKraPin ?? "";
+                        string buyerPin = customer?.KraPin ?? tx.CustomerKraPin ?? "";
                         string pName = settings.BusinessName?.Trim() ?? settings.ReceiptHeader?.Trim() ?? "Business";
-                        qrBmpB = BuildOfflineQrBitmap(
+                        qrBmp = BuildOfflineQrBitmap(
                             pName,
                             settings.BusinessKraPin ?? "",
                             tx.TransactionNumber,
                             tx.TransactionDate.ToString("dd MMM yyyy HH:mm:ss"),
                             tx.TaxTotal,
-                            buyerPinB,
+                            buyerPin,
                             180);
                     }
                     catch (Exception ex)
                     {
                         Debug.WriteLine($"[eTIMS] GDI offline QR error: {ex.Message}");
-                        qrBmpB = DrawOfflinePlaceholder("OFFLINE MODE\nTax captured - will sync to KRA\n" + tx.TransactionNumber, 180);
+                        qrBmp = DrawOfflinePlaceholder("OFFLINE MODE\nTax captured - will sync to KRA\n" + tx.TransactionNumber, 180);
                     }
                 }
 
@@ -493,7 +493,7 @@ namespace TelsaBex.Services
                 var page = new FiscalReceiptPage
                 {
                     context = fctx, fBiz = fBiz, fSub = fSub, fTitle = fTitle, fBold = fBold, fNorm = fNorm, fSmall = fSmall, fMono = fMono, fTotal = fTotal,
-                    sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmpB = qrBmpB
+                    sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmp = qrBmp
                 };
                 UsePrinterPageUnits(pd);
                 pd.PrintPage += page.OnPrintPage;
@@ -526,15 +526,15 @@ namespace TelsaBex.Services
         {
             try
             {
-                string pn = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
+                string printerName = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
                     ? settings.PrinterName : GetThermalPrinterName();
-                if (string.IsNullOrEmpty(pn))
-                    pn = new PrinterSettings().PrinterName;
+                if (string.IsNullOrEmpty(printerName))
+                    printerName = new PrinterSettings().PrinterName;
 
                 var bmp = new Bitmap(qrPath);
                 var pd = new PrintDocument()
                 {
-                    PrinterSettings = { PrinterName = pn },
+                    PrinterSettings = { PrinterName = printerName },
                     DefaultPageSettings = { PaperSize = new PaperSize("QR", 283, 320),
                                            Margins = new Margins(10, 10, 5, 5) }
                 };
