@@ -70,7 +70,7 @@ namespace TelsaBex.Services
                 y += 6;
                 y += 12;
 
-                PA(settings.BusinessName ?? "RMS PLUS", fTitle, bNavy, ref x, ref y, w, g, sfC);
+                DrawParagraph(settings.BusinessName ?? "RMS PLUS", fTitle, bNavy, ref x, ref y, w, g, sfC);
                 // Split by keyword boundaries if the address has no line breaks
                 string[] addrLines = new string[0];
                 if (!string.IsNullOrEmpty(settings.BusinessAddress))
@@ -88,14 +88,14 @@ namespace TelsaBex.Services
                         {
                             // Fallback: wrap to the printable width
                             var words = rawAddr.Split(' ');
-                            var chunk = new System.Text.StringBuilder();
+                            var chunk = new StringBuilder();
                             var wrapped = new List<string>();
                             foreach (var word in words)
                             {
                                 if (string.IsNullOrEmpty(word)) continue;
                                 var test = chunk.Length > 0 ? chunk + " " + word : word;
-                                var sa = g.MeasureString(test, fN);
-                                if (sa.Width > w - 20 && chunk.Length > 0) { wrapped.Add(chunk.ToString().Trim()); chunk.Clear(); }
+                                var size = g.MeasureString(test, fN);
+                                if (size.Width > w - 20 && chunk.Length > 0) { wrapped.Add(chunk.ToString().Trim()); chunk.Clear(); }
                                 if (chunk.Length > 0) chunk.Append(' ');
                                 chunk.Append(word);
                             }
@@ -105,14 +105,14 @@ namespace TelsaBex.Services
                         addrLines = parts;
                     }
                     foreach (var line in addrLines)
-                        if (!string.IsNullOrWhiteSpace(line)) PA(line.Trim(), fN, bGray, ref x, ref y, w, g, sfC);
+                        if (!string.IsNullOrWhiteSpace(line)) DrawParagraph(line.Trim(), fN, bGray, ref x, ref y, w, g, sfC);
                 }
                 if (!string.IsNullOrEmpty(settings.BusinessKraPin))
                 {
                     y += 2;
-                    PA("PIN: " + settings.BusinessKraPin, fB, bNavy, ref x, ref y, w, g, sfC);
+                    DrawParagraph("PIN: " + settings.BusinessKraPin, fB, bNavy, ref x, ref y, w, g, sfC);
                 }
-                PA("TAX INVOICE", fHead, bRed, ref x, ref y, w, g, sfC);
+                DrawParagraph("TAX INVOICE", fHead, bRed, ref x, ref y, w, g, sfC);
 
                 var scuId = !string.IsNullOrEmpty(tx.EtimsScuId) ? tx.EtimsScuId
                           : !string.IsNullOrEmpty(settings.EtimsScuId) ? settings.EtimsScuId
@@ -127,19 +127,19 @@ namespace TelsaBex.Services
 
                 // Info block with light bg
                 float infoY = y;
-                float hX2 = x + w / 2f;
+                float midX = x + w / 2f;
                 g.FillRectangle(new SolidBrush(lbg), x - 2, infoY - 4, w + 4, 48);
 
                 g.DrawString("Date:", fSmallB, bGray, x + 4, infoY);
                 g.DrawString(tx.TransactionDate.ToString("dd MMM yyyy  HH:mm:ss"), fN, bBlack, x + 52, infoY);
-                g.DrawString("Receipt:", fSmallB, bGray, hX2, infoY);
-                g.DrawString(tx.TransactionNumber, fB, bNavy, hX2 + 56, infoY);
+                g.DrawString("Receipt:", fSmallB, bGray, midX, infoY);
+                g.DrawString(tx.TransactionNumber, fB, bNavy, midX + 56, infoY);
                 infoY += 16;
 
                 g.DrawString("Cashier:", fSmallB, bGray, x + 4, infoY);
                 g.DrawString(cashier?.FullName ?? cashier?.Username ?? "", fN, bBlack, x + 52, infoY);
-                g.DrawString("Payment:", fSmallB, bGray, hX2, infoY);
-                g.DrawString(tx.TenderType ?? "", fB, bBlack, hX2 + 56, infoY);
+                g.DrawString("Payment:", fSmallB, bGray, midX, infoY);
+                g.DrawString(tx.TenderType ?? "", fB, bBlack, midX + 56, infoY);
                 infoY += 16;
 
                 if (customer != null && !string.IsNullOrEmpty(customer.FirstName))
@@ -196,11 +196,11 @@ namespace TelsaBex.Services
                     if (alt) using (var bAlt = new SolidBrush(Color.FromArgb(248, 250, 252))) g.FillRectangle(bAlt, x, y, w, 20);
                     alt = !alt;
 
-                    string lp = $"{gross:N2}{tc}";
+                    string amount = $"{gross:N2}{tc}";
                     g.DrawString(ln.ProductName ?? "", fN, bBlack, cDesc, y + 3);
                     g.DrawString(ln.Quantity.ToString("0.##"), fN, bBlack, cQty, y + 3);
                     g.DrawString($"{ln.UnitPrice:N2}", fN, bBlack, cPrice, y + 3);
-                    g.DrawString(lp, fN, bBlack, new RectangleF(x, y + 3, w - 4, 14), sfR);
+                    g.DrawString(amount, fN, bBlack, new RectangleF(x, y + 3, w - 4, 14), sfR);
                     y += 20;
 
                     if (ln.DiscountAmount > 0)
@@ -222,23 +222,22 @@ namespace TelsaBex.Services
                 float tV = x + w;
 
                 // VAT is taken from the items to keep the totals consistent
-                decimal ttl = tx.TotalAmount;              // grand total (includes tax)
+                decimal grandTotal = tx.TotalAmount;              // grand total (includes tax)
                 decimal totalVat = runningVat;
-                decimal subTotal = ttl - totalVat;
+                decimal subTotal = grandTotal - totalVat;
                 decimal discAmt = tx.DiscountTotal;
 
                 // Discount line (above subtotal) when a discount was applied
-                if (discAmt > 0) ATR("Discount:", $"-{discAmt:N2}", fN, bRed, ref x, ref y, w, g, tL, tV, sfR);
+                if (discAmt > 0) DrawTotalsRow("Discount:", $"-{discAmt:N2}", fN, bRed, ref x, ref y, w, g, tL, tV, sfR);
 
                 // Sub Total = Total - VAT (so it reconciles with VAT and Grand Total)
-                ATR("Sub Total:", $"{subTotal:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
-                ATR("VAT:", $"{totalVat:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
+                DrawTotalsRow("Sub Total:", $"{subTotal:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
+                DrawTotalsRow("VAT:", $"{totalVat:N2}", fN, bBlack, ref x, ref y, w, g, tL, tV, sfR);
 
                 // Total bar
                 g.FillRectangle(bNavy, x - 2, y - 2, w + 4, 20);
                 g.DrawString("TOTAL", fSub, bWhite, tL, y);
-                string cs = "KES";
-                g.DrawString($"{cs} {ttl:N2}", fSub, bWhite, new RectangleF(tL, y, tV - tL - 4, 16), sfR);
+                g.DrawString($"KES {grandTotal:N2}", fSub, bWhite, new RectangleF(tL, y, tV - tL - 4, 16), sfR);
                 y += 22;
 
                 // Tendered + Change
@@ -268,14 +267,14 @@ namespace TelsaBex.Services
                 g.DrawString("VAT", fSmallB, bWhite, new RectangleF(x, y, w - 4, 12), sfR);
                 y += 18;
 
-                string[] keys = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
-                string[] vods = new[] { "EX", "16%", "0%", "Non-VAT", "8%" };
-                for (int ki = 0; ki < keys.Length; ki++)
+                string[] labels = new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" };
+                string[] vatKeys = new[] { "EX", "16%", "0%", "Non-VAT", "8%" };
+                for (int ki = 0; ki < labels.Length; ki++)
                 {
-                    var (tbl, tvl) = vatTotals.ContainsKey(vods[ki]) ? vatTotals[vods[ki]] : (0m, 0m);
-                    g.DrawString(keys[ki], fSmall, bBlack, x + 4, y);
-                    g.DrawString($"{tbl:N2}", fSmall, bBlack, x + 80, y);
-                    g.DrawString($"{tvl:N2}", fSmall, bBlack, new RectangleF(x, y, w - 4, 13), sfR);
+                    var (taxableAmt, vatAmt) = vatTotals.ContainsKey(vatKeys[ki]) ? vatTotals[vatKeys[ki]] : (0m, 0m);
+                    g.DrawString(labels[ki], fSmall, bBlack, x + 4, y);
+                    g.DrawString($"{taxableAmt:N2}", fSmall, bBlack, x + 80, y);
+                    g.DrawString($"{vatAmt:N2}", fSmall, bBlack, new RectangleF(x, y, w - 4, 13), sfR);
                     y += 13;
                 }
                 g.DrawLine(penL, x, y, x + w, y);
@@ -341,15 +340,15 @@ namespace TelsaBex.Services
                     if (!string.IsNullOrEmpty(tx.EtimsQrCode))
                     {
                         // Format Internal Data in groups of four: XXXX-XXXX-...
-                        string _iid = (tx.EtimsIntrlData ?? "");
-                        _iid = _iid.Replace("-", "");
-                        StringBuilder _iidf = new StringBuilder();
-                        if (_iid.Length > 8) {
-                            for (int _ii = 0; _ii < _iid.Length; _ii += 4) {
-                                if (_ii > 0) _iidf.Append("-");
-                                _iidf.Append(_iid.Substring(_ii, Math.Min(4, _iid.Length - _ii)));
+                        string intrlData = (tx.EtimsIntrlData ?? "");
+                        intrlData = intrlData.Replace("-", "");
+                        StringBuilder intrlGrouped = new StringBuilder();
+                        if (intrlData.Length > 8) {
+                            for (int i = 0; i < intrlData.Length; i += 4) {
+                                if (i > 0) intrlGrouped.Append("-");
+                                intrlGrouped.Append(intrlData.Substring(i, Math.Min(4, intrlData.Length - i)));
                             }
-                            g.DrawString("Internal Data: " + _iidf.ToString(), fSmall, bGray, x, y);
+                            g.DrawString("Internal Data: " + intrlGrouped.ToString(), fSmall, bGray, x, y);
                             y += 13;
                         }
                         // Format Receipt Signature: extract Data= from QR URL then format
@@ -363,12 +362,12 @@ namespace TelsaBex.Services
                         }
                         if (!string.IsNullOrEmpty(rcptSig))
                         {
-                            StringBuilder _rcf = new StringBuilder();
-                            for (int _ri = 0; _ri < rcptSig.Length; _ri += 4) {
-                                if (_ri > 0) _rcf.Append("-");
-                                _rcf.Append(rcptSig.Substring(_ri, Math.Min(4, rcptSig.Length - _ri)));
+                            StringBuilder sigGrouped = new StringBuilder();
+                            for (int i = 0; i < rcptSig.Length; i += 4) {
+                                if (i > 0) sigGrouped.Append("-");
+                                sigGrouped.Append(rcptSig.Substring(i, Math.Min(4, rcptSig.Length - i)));
                             }
-                            g.DrawString("Receipt Signature: " + _rcf.ToString(), fSmall, bGray, x, y);
+                            g.DrawString("Receipt Signature: " + sigGrouped.ToString(), fSmall, bGray, x, y);
                             y += 13;
                         }
                     }
@@ -403,7 +402,7 @@ namespace TelsaBex.Services
         }
 
         // Centred paragraph across the width; advances y
-        private static void PA(string t, Font f, Brush br, ref float x, ref float y, float w, Graphics g, StringFormat sf)
+        private static void DrawParagraph(string t, Font f, Brush br, ref float x, ref float y, float w, Graphics g, StringFormat sf)
         {
             var sz = g.MeasureString(t, f, (int)w, sf);
             g.DrawString(t, f, br, new RectangleF(x, y, w, sz.Height + 2), sf);
@@ -411,7 +410,7 @@ namespace TelsaBex.Services
         }
 
         // Totals row: label at tL, value right-aligned at tV; advances y
-        private static void ATR(string lbl, string val, Font f, Brush br, ref float x, ref float y, float w, Graphics g, float tL, float tV, StringFormat sfR)
+        private static void DrawTotalsRow(string lbl, string val, Font f, Brush br, ref float x, ref float y, float w, Graphics g, float tL, float tV, StringFormat sfR)
         {
             g.DrawString(lbl, f, br, tL, y);
             g.DrawString(val, f, br, new RectangleF(tL, y, tV - tL - 2, 15), sfR);

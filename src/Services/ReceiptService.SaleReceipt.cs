@@ -67,7 +67,7 @@ namespace TelsaBex.Services
         private Bitmap? BuildOfflineQrBitmap(string businessName, string businessPin,
             string receiptNo, string txDate, decimal taxTotal, string buyerPin, int size = 200)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine($"Business: {businessName}");
             sb.AppendLine($"PIN: {businessPin}");
             sb.AppendLine($"Receipt: {receiptNo}");
@@ -170,17 +170,17 @@ namespace TelsaBex.Services
                                                              .Split('\n'))
                             {
                                 var words = rawLine.Trim().Split(' ');
-                                var sb2 = new StringBuilder();
+                                var current = new StringBuilder();
                                 foreach (var word in words)
                                 {
                                     if (string.IsNullOrEmpty(word)) continue;
-                                    string candidate = sb2.Length > 0 ? sb2 + " " + word : word;
-                                    if (candidate.Length > W && sb2.Length > 0)
-                                    { AsciiLine(sb2.ToString().Trim(), ref bytes); sb2.Clear(); }
-                                    if (sb2.Length > 0) sb2.Append(' ');
-                                    sb2.Append(word);
+                                    string candidate = current.Length > 0 ? current + " " + word : word;
+                                    if (candidate.Length > W && current.Length > 0)
+                                    { AsciiLine(current.ToString().Trim(), ref bytes); current.Clear(); }
+                                    if (current.Length > 0) current.Append(' ');
+                                    current.Append(word);
                                 }
-                                if (sb2.Length > 0) AsciiLine(sb2.ToString().Trim(), ref bytes);
+                                if (current.Length > 0) AsciiLine(current.ToString().Trim(), ref bytes);
                             }
                         }
                         if (!string.IsNullOrEmpty(settings.BusinessKraPin))
@@ -221,9 +221,9 @@ namespace TelsaBex.Services
                             string qtyStr = item.Quantity.ToString("0.##") + "x";
                             string priceStr = item.UnitPrice.ToString("N2");
                             string amtStr = item.LineTotal.ToString("N2") + taxCode;
-                            string left2 = qtyStr + "  " + priceStr;
-                            int midPad = Math.Max(1, W - left2.Length - amtStr.Length);
-                            AsciiLine(left2 + new string(' ', midPad) + amtStr, ref bytes);
+                            string qtyPrice = qtyStr + "  " + priceStr;
+                            int midPad = Math.Max(1, W - qtyPrice.Length - amtStr.Length);
+                            AsciiLine(qtyPrice + new string(' ', midPad) + amtStr, ref bytes);
                             if (item.DiscountAmount > 0)
                                 AsciiLine("  Discount: (" + item.DiscountAmount.ToString("N2") + ")", ref bytes);
                         }
@@ -257,16 +257,16 @@ namespace TelsaBex.Services
                                 g => new { Taxable = g.Sum(i => i.LineTotal - i.TaxAmount),
                                            Tax = g.Sum(i => i.TaxAmount) });
                         bytes.AddRange(bold);
-                        int c1 = 9, c3 = 9, mid2 = W - c1 - c3;
-                        AsciiLine("Rate".PadRight(c1) + "Taxable Amt".PadRight(mid2) + "VAT".PadLeft(c3), ref bytes);
+                        int rateW = 9, vatW = 9, taxableW = W - rateW - vatW;
+                        AsciiLine("Rate".PadRight(rateW) + "Taxable Amt".PadRight(taxableW) + "VAT".PadLeft(vatW), ref bytes);
                         bytes.AddRange(unBold);
                         AsciiLine(sep, ref bytes);
                         foreach (string tc in new[] { "A-EX", "16%", "0%", "Non-VAT", "8%" })
                         {
                             if (taxGroups.TryGetValue(tc, out var tg))
-                                AsciiLine(tc.PadRight(c1) + tg.Taxable.ToString("N2").PadRight(mid2) + tg.Tax.ToString("N2").PadLeft(c3), ref bytes);
+                                AsciiLine(tc.PadRight(rateW) + tg.Taxable.ToString("N2").PadRight(taxableW) + tg.Tax.ToString("N2").PadLeft(vatW), ref bytes);
                             else
-                                AsciiLine(tc.PadRight(c1) + "0.00".PadRight(mid2) + "0.00".PadLeft(c3), ref bytes);
+                                AsciiLine(tc.PadRight(rateW) + "0.00".PadRight(taxableW) + "0.00".PadLeft(vatW), ref bytes);
                         }
                         AsciiLine(sep, ref bytes);
 
@@ -336,11 +336,11 @@ namespace TelsaBex.Services
                                     }
                                     if (!string.IsNullOrEmpty(last16sig))
                                     {
-                                        var rs2 = new StringBuilder();
+                                        var sigGrouped = new StringBuilder();
                                         for (int i = 0; i < last16sig.Length; i += 4)
-                                        { if (i > 0) rs2.Append("-"); rs2.Append(last16sig.Substring(i, Math.Min(4, last16sig.Length - i))); }
+                                        { if (i > 0) sigGrouped.Append("-"); sigGrouped.Append(last16sig.Substring(i, Math.Min(4, last16sig.Length - i))); }
                                         AsciiLine("Receipt Signature:", ref bytes);
-                                        AsciiLine(rs2.ToString(), ref bytes);
+                                        AsciiLine(sigGrouped.ToString(), ref bytes);
                                     }
                                 }
                                 // ── End Internal Data & Receipt Signature ─────────────────────────────
@@ -381,20 +381,20 @@ namespace TelsaBex.Services
                                         byte xL = (byte)(bytesPerRow & 0xFF), xH = (byte)((bytesPerRow >> 8) & 0xFF);
                                         byte yL = (byte)(bh & 0xFF), yH = (byte)((bh >> 8) & 0xFF);
                                         bytes.AddRange(new byte[] { 0x1D, 0x76, 0x30, 0x00, xL, xH, yL, yH });
-                                        for (int y2 = 0; y2 < bh; y2++)
+                                        for (int py = 0; py < bh; py++)
                                             for (int xb = 0; xb < bytesPerRow; xb++)
                                             {
-                                                byte b2 = 0;
+                                                byte packed = 0;
                                                 for (int bit = 0; bit < 8; bit++)
                                                 {
                                                     int px = xb * 8 + bit;
                                                     if (px < bw)
                                                     {
-                                                        var pixel = offlineQr.GetPixel(px, y2);
-                                                        if (pixel.GetBrightness() < 0.5f) b2 |= (byte)(0x80 >> bit);
+                                                        var pixel = offlineQr.GetPixel(px, py);
+                                                        if (pixel.GetBrightness() < 0.5f) packed |= (byte)(0x80 >> bit);
                                                     }
                                                 }
-                                                bytes.Add(b2);
+                                                bytes.Add(packed);
                                             }
                                         bytes.AddRange(left);
                                         bytes.Add(0x0A);
@@ -436,37 +436,37 @@ namespace TelsaBex.Services
 
             if (!sent)
             {
-                System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
+                PrintDocument pd = new PrintDocument();
                 pd.PrinterSettings.PrinterName = printerName;
 
                 float pw = 302f; // 80mm = 302pt
-                pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("Receipt80mm", (int)pw, 2200);
-                pd.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(4, 4, 4, 4);
+                pd.DefaultPageSettings.PaperSize = new PaperSize("Receipt80mm", (int)pw, 2200);
+                pd.DefaultPageSettings.Margins = new Margins(4, 4, 4, 4);
 
-                Bitmap? qrBmpB = null;
+                Bitmap? qrBmp = null;
                 if (!string.IsNullOrEmpty(tx.EtimsQrCode))
                 {
-                    qrBmpB = BuildQrBitmap(tx.EtimsQrCode, 180);
+                    qrBmp = BuildQrBitmap(tx.EtimsQrCode, 180);
                 }
                 else
                 {
                     try
                     {
-                        string buyerPinB = customer?.KraPin ?? tx.CustomerKraPin ?? "";
+                        string buyerPin = customer?.KraPin ?? tx.CustomerKraPin ?? "";
                         string pName = settings.BusinessName?.Trim() ?? settings.ReceiptHeader?.Trim() ?? "Business";
-                        qrBmpB = BuildOfflineQrBitmap(
+                        qrBmp = BuildOfflineQrBitmap(
                             pName,
                             settings.BusinessKraPin ?? "",
                             tx.TransactionNumber,
                             tx.TransactionDate.ToString("dd MMM yyyy HH:mm:ss"),
                             tx.TaxTotal,
-                            buyerPinB,
+                            buyerPin,
                             180);
                     }
                     catch (Exception ex)
                     {
                         Debug.WriteLine($"[eTIMS] GDI offline QR error: {ex.Message}");
-                        qrBmpB = DrawOfflinePlaceholder("OFFLINE MODE\nTax captured - will sync to KRA\n" + tx.TransactionNumber, 180);
+                        qrBmp = DrawOfflinePlaceholder("OFFLINE MODE\nTax captured - will sync to KRA\n" + tx.TransactionNumber, 180);
                     }
                 }
 
@@ -493,7 +493,7 @@ namespace TelsaBex.Services
                 var page = new FiscalReceiptPage
                 {
                     context = fctx, fBiz = fBiz, fSub = fSub, fTitle = fTitle, fBold = fBold, fNorm = fNorm, fSmall = fSmall, fMono = fMono, fTotal = fTotal,
-                    sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmpB = qrBmpB
+                    sfC = sfC, sfR = sfR, sfL = sfL, xL = xLeft, xR = xRight, w = cW, cBlack = cBlack, cGray = cGray, pThin = pThin, pThick = pThick, qrBmp = qrBmp
                 };
                 UsePrinterPageUnits(pd);
                 pd.PrintPage += page.OnPrintPage;
@@ -526,17 +526,17 @@ namespace TelsaBex.Services
         {
             try
             {
-                string pn = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
+                string printerName = !string.IsNullOrEmpty(settings.PrinterName) && settings.PrinterName != "POS-80"
                     ? settings.PrinterName : GetThermalPrinterName();
-                if (string.IsNullOrEmpty(pn))
-                    pn = new System.Drawing.Printing.PrinterSettings().PrinterName;
+                if (string.IsNullOrEmpty(printerName))
+                    printerName = new PrinterSettings().PrinterName;
 
-                var bmp = new System.Drawing.Bitmap(qrPath);
-                var pd = new System.Drawing.Printing.PrintDocument()
+                var bmp = new Bitmap(qrPath);
+                var pd = new PrintDocument()
                 {
-                    PrinterSettings = { PrinterName = pn },
-                    DefaultPageSettings = { PaperSize = new System.Drawing.Printing.PaperSize("QR", 283, 320),
-                                           Margins = new System.Drawing.Printing.Margins(10, 10, 5, 5) }
+                    PrinterSettings = { PrinterName = printerName },
+                    DefaultPageSettings = { PaperSize = new PaperSize("QR", 283, 320),
+                                           Margins = new Margins(10, 10, 5, 5) }
                 };
                 UsePrinterPageUnits(pd);
                 pd.PrintPage += (s, e) =>
@@ -546,7 +546,7 @@ namespace TelsaBex.Services
                     float qx = 10 + (pw - sz) / 2f;
                     g.DrawImage(bmp, qx, 10, sz, sz);
                     g.DrawString("Scan to verify at etims.kra.go.ke", new Font("Arial", 7f), Brushes.Black,
-                        new RectangleF(10, 215, pw, 20), new System.Drawing.StringFormat { Alignment = System.Drawing.StringAlignment.Center });
+                        new RectangleF(10, 215, pw, 20), new StringFormat { Alignment = StringAlignment.Center });
                     e.HasMorePages = false;
                     bmp.Dispose();
                 };
