@@ -128,13 +128,13 @@ namespace TelsaBex.Forms
             if (!Program.Api.IsOnline) return;
             try
             {
-                var (bal, status, regName, resolvedKey, openedAt) =
+                var (bal, regName, regNumber, regStatus, openedAt) =
                     await Program.Api.FetchRegisterAsync(_settings.RegisterId);
 
-                Program.Database.SyncRegisterBalance(bal, status);
+                Program.Database.SyncRegisterBalance(bal, regName);
 
-                lblRegInfo.Text = (!string.IsNullOrEmpty(regName) && regName != "REG001") ? regName : status;
-                _settings.RegisterName = status;
+                lblRegInfo.Text = (!string.IsNullOrEmpty(regNumber) && regNumber != "REG001") ? regNumber : regName;
+                _settings.RegisterName = regName;
                 Program.Database.SaveSettings(_settings);
 
                 // Update register opened time display
