@@ -175,7 +175,7 @@ namespace TelsaBex.Forms
                             {
                                 Program.Database.MarkTransactionSynced(origTx.OfflineId, syncTxNo);
                             }
-                            await System.Threading.Tasks.Task.Delay(500);
+                            await Task.Delay(500);
                         }
                     }
                 }
@@ -201,13 +201,13 @@ namespace TelsaBex.Forms
                             originalTxNo = syncTxNo;
                             _returnOriginalTxNumber = syncTxNo;
                         }
-                        await System.Threading.Tasks.Task.Delay(500);
+                        await Task.Delay(500);
                     }
                 }
 
                 var cn = await Program.Api.CreateCreditNoteAsync(originalTxNo, returnTxNo, cnItems);
 
-                var return_tx = new Models.Transaction
+                var return_tx = new Transaction
                 {
                     OfflineId = $"RTN-{DateTime.Now:yyyyMMddHHmmssfff}-{_settings.RegisterId}",
                     TransactionNumber = returnTxNo,
@@ -401,7 +401,7 @@ namespace TelsaBex.Forms
                 }
 
                 // Try RAW text output first — no driver, no PNG, no PostScript issues
-                bool rawOk = TelsaBex.Helpers.RawPrinterHelper.SendStringToPrinter(printerName, sb.ToString());
+                bool rawOk = RawPrinterHelper.SendStringToPrinter(printerName, sb.ToString());
 
                 if (!rawOk)
                 {
@@ -410,7 +410,7 @@ namespace TelsaBex.Forms
                     db.PrinterSettings.PrinterName = printerName;
                     var lines = sb.ToString().Split('\n');
                     int li = 0;
-                    TelsaBex.Services.ReceiptService.UsePrinterPageUnits(db);
+                    ReceiptService.UsePrinterPageUnits(db);
                     db.PrintPage += (s2, e2) =>
                     {
                         float y = e2.MarginBounds.Top;

@@ -123,7 +123,7 @@ namespace TelsaBex.Forms
             f.ShowDialog();
         }
 
-        private async System.Threading.Tasks.Task UpdateRegisterBalance()
+        private async Task UpdateRegisterBalance()
         {
             if (!Program.Api.IsOnline) return;
             try
@@ -145,7 +145,7 @@ namespace TelsaBex.Forms
             catch { }
         }
 
-        private async System.Threading.Tasks.Task UpdateOnlineStatus()
+        private async Task UpdateOnlineStatus()
         {
             bool online = await Program.Api.CheckOnlineAsync();
             lblStatusOnline.Text = online ? "● Online" : "● Offline";

@@ -175,7 +175,7 @@ namespace TelsaBex.Forms
                                     {
                                         // Customer entered a phone/name — search and confirm
                                         string cardQ = walkInDlg.LoyaltyCardEntered.Trim();
-                                        List<Models.Customer> custResults = new();
+                                        List<Customer> custResults = new();
 
                                         // Search server first then local fallback
                                         if (Program.Api.IsOnline)
@@ -310,7 +310,7 @@ namespace TelsaBex.Forms
                 if (!string.IsNullOrEmpty(customerKraPin))
                 {
                     if (printCustomer == null)
-                        printCustomer = new Models.Customer { KraPin = customerKraPin };
+                        printCustomer = new Customer { KraPin = customerKraPin };
                     else
                         printCustomer.KraPin = customerKraPin;
                 }
@@ -383,7 +383,7 @@ namespace TelsaBex.Forms
                     if (locBtn != null) LocationTile_Click(locBtn, EventArgs.Empty);
                 }
                 // The echo keeps the total and change two seconds; the screen takes the next sale meanwhile
-                await System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 if (IsDisposed) return;   // the screen was closed meanwhile (shift closed)
                 RefreshCart();
             }

@@ -539,11 +539,11 @@ namespace TelsaBex.Forms
             {
                 if (_cart.Count > 0)
                 {
-                    var json = Newtonsoft.Json.JsonConvert.SerializeObject(_cart);
+                    var json = JsonConvert.SerializeObject(_cart);
                     Program.Database.SetSetting("crash_recovery_cart", json);
                     Program.Database.SetSetting("crash_recovery_customer",
                         _selectedCustomer != null
-                            ? Newtonsoft.Json.JsonConvert.SerializeObject(_selectedCustomer)
+                            ? JsonConvert.SerializeObject(_selectedCustomer)
                             : "");
                 }
                 else

@@ -11,12 +11,12 @@ using Dapper;
 
 namespace TelsaBex.Forms
 {
-    public partial class MainPOSForm : System.Windows.Forms.Form
+    public partial class MainPOSForm : Form
     {
         private AppSettings _settings;
         private Location _selectedLocation;
         private Customer? _selectedCustomer = null; // null = Walk-in
-        private System.Windows.Forms.ListBox _searchDropdown = null!;
+        private ListBox _searchDropdown = null!;
         private System.Windows.Forms.Timer _searchTimer = null!;
         private string? _returnOriginalTxNumber = null;
         private System.Windows.Forms.Timer _toastTimer = null!;
@@ -57,7 +57,7 @@ namespace TelsaBex.Forms
             _settings = Program.Database.LoadSettings();
             InitializeComponent();
             WindowState = FormWindowState.Maximized;
-            MinimumSize = new System.Drawing.Size(1024, 600);
+            MinimumSize = new Size(1024, 600);
             ScreenScale.Initialize(this);
             FormClosing += MainPOSForm_FormClosing;
             Shown += async (s, e) => await RestoreUnsavedSaleAsync();
