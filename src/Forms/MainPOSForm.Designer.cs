@@ -98,7 +98,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             Font=new Font("Segoe UI",10,FontStyle.Bold),BackColor=Color.FromArgb(52,152,219),ForeColor=Color.White,FlatStyle=FlatStyle.Flat,
             Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(0)};
         btnReceiptList.FlatAppearance.BorderSize=0;
-        btnReceiptList.Click+=(s,e)=>{using var f=new Forms.ReportsForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();RouteFocus();};
+        btnReceiptList.Click+=(s,e)=>{using var f=new Forms.ReportsForm();f.ShowDialog();if(f.ReconcileNeeded&&_currentTxnId==null)AutoReconcileEmptyTxns();FocusSearch();};
         searchRow.Controls.Add(txtSearch,0,0);searchRow.Controls.Add(btnReceiptList,1,0);
         searchPanel.Controls.Add(searchRow);
 
@@ -253,8 +253,8 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         KeyDown+=(s,e)=>
         {
             bool changed=false;
-            if(e.KeyCode==Keys.F10&&e.Shift){shiftActive=true;changed=true;  ReportShiftState();}
-            if((e.KeyCode==Keys.F11||e.KeyCode==Keys.F12)&&e.Shift){shiftActive=true;changed=true;  ReportShiftState();}
+            if(e.KeyCode==Keys.F10&&e.Shift){shiftActive=true;changed=true;  ShowShiftLabels();}
+            if((e.KeyCode==Keys.F11||e.KeyCode==Keys.F12)&&e.Shift){shiftActive=true;changed=true;  ShowShiftLabels();}
             if((e.KeyCode==Keys.F11||e.KeyCode==Keys.F12)&&!e.Shift){shiftActive=false;changed=true;}
             if(changed)foreach(var (p,fn)  in fkPanels)
             {
@@ -282,7 +282,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         var userStLbl=new Label{Text="👤 "+Program.Auth.CurrentUser?.Username,Font=new Font("Segoe UI",8),ForeColor=Color.FromArgb(127,140,141),Dock=System.Windows.Forms.DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter};
         var btnUnsynced=new Button{Name="btnUnsynced",Text="↺  Sync",Font=new Font("Segoe UI",8,FontStyle.Bold),ForeColor=Color.FromArgb(243,156,18),BackColor=Color.FromArgb(40,50,60),FlatStyle=FlatStyle.Flat,Dock=System.Windows.Forms.DockStyle.Fill,Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(2,3,2,3)};
         btnUnsynced.FlatAppearance.BorderColor=Color.FromArgb(243,156,18);btnUnsynced.FlatAppearance.BorderSize=1;
-        btnUnsynced.Click+=async delegate{ try{await SyncAndShowUnsyncedAsync(btnUnsynced);ReportPosVolume();}catch{} };
+        btnUnsynced.Click+=async delegate{ try{await SyncAndShowUnsyncedAsync(btnUnsynced);RefreshUnsyncedButton();}catch{} };
         var btnConfig=new Button{Text="⚙",Font=new Font("Segoe UI",11),ForeColor=Color.FromArgb(127,140,141),BackColor=Color.Transparent,FlatStyle=FlatStyle.Flat,Dock=System.Windows.Forms.DockStyle.Fill,Cursor=Cursors.Hand,Margin=new System.Windows.Forms.Padding(2,2,2,2)};
         btnConfig.FlatAppearance.BorderSize=0;
         btnConfig.Click+=OnSettingsClick;
@@ -305,6 +305,6 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         Controls.Add(menuBar);
 
         tmrClock=new System.Windows.Forms.Timer{Interval=1000}; tmrClock.Tick+=(s,e)=>lblStatusTime.Text=DateTime.Now.ToString("dd-MMM-yy  HH:mm:ss"); tmrClock.Start();
-        tmrStatus=new System.Windows.Forms.Timer{Interval=20000};tmrStatus.Tick+=(s,e)=>{_=UpdateOnlineStatus();RefreshCustBar();}; tmrStatus.Tick+=(s,e)=> ReportPosVolume(); tmrStatus.Start();
+        tmrStatus=new System.Windows.Forms.Timer{Interval=20000};tmrStatus.Tick+=(s,e)=>{_=UpdateOnlineStatus();RefreshCustBar();}; tmrStatus.Tick+=(s,e)=> RefreshUnsyncedButton(); tmrStatus.Start();
     }
 }

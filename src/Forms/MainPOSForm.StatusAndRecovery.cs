@@ -42,7 +42,7 @@ namespace TelsaBex.Forms
             }
         }
 
-        private void ReportShiftState() => ApplyShiftState(true);
+        private void ShowShiftLabels() => ApplyShiftState(true);
 
         // ══════════════════════════════════════════════════════════════
         // STATUS BAR
@@ -75,11 +75,11 @@ namespace TelsaBex.Forms
             catch { }
 
             btnUnsynced.Enabled = true;
-            ReportPosVolume();
+            RefreshUnsyncedButton();
             new UnsyncedTransactionsForm().ShowDialog();
         }
 
-        private void ReportPosVolume()
+        private void RefreshUnsyncedButton()
         {
             if (Controls.Find("btnUnsynced", true).FirstOrDefault() is not Button btnUnsynced) return;
             var pending = Program.Database.GetPendingCount();
@@ -103,7 +103,7 @@ namespace TelsaBex.Forms
                 : Color.FromArgb(127, 140, 141);
         }
 
-        private void RouteFocus() => txtSearch.Focus();
+        private void FocusSearch() => txtSearch.Focus();
 
         // Sales saved without any line can never be pushed: take them out of the pending queue
         private void AutoReconcileEmptyTxns()
@@ -115,7 +115,7 @@ namespace TelsaBex.Forms
                 Program.Database.SaveTransaction(t);
             }
             RefreshCart();
-            ReportPosVolume();
+            RefreshUnsyncedButton();
         }
 
         private void OnSettingsClick(object? sender, EventArgs e)
