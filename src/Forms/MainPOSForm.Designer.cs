@@ -260,7 +260,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             {
                 bool active=(fn>=10&&shiftActive);
                 p.BackColor=active?Color.FromArgb(13,148,136):Color.White;
-                string label=active && shiftFkeyDefs.TryGetValue(fn,out var sd) ? sd : fkeyDefs.First(d=>d.Item3==fn).Item2;
+                string label=active && shiftFkeyDefs.TryGetValue(fn,out var sd) ? sd : fkeyDefs.First(d=>d.Number==fn).Label;
                 p.Tag=(fn,label,active);
                 p.Invalidate();
             }

@@ -274,7 +274,7 @@ namespace TelsaBex.Forms
                 if (cashIn > 0)
                 {
                     var addTill = Program.Database.GetRegisterState();
-                    Program.Database.UpdateRegisterBalance(addTill.Item1 + cashIn);
+                    Program.Database.UpdateRegisterBalance(addTill.CashBalance + cashIn);
                 }
 
                 // Sync to cloud

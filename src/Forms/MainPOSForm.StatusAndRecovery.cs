@@ -37,7 +37,7 @@ namespace TelsaBex.Forms
             {
                 bool active = shifted && shiftFkeyDefs.ContainsKey(fn);
                 p.BackColor = active ? Color.FromArgb(13, 148, 136) : Color.White;
-                p.Tag = (fn, active ? shiftFkeyDefs[fn] : fkeyDefs.First(d => d.Item3 == fn).Item2, active);
+                p.Tag = (fn, active ? shiftFkeyDefs[fn] : fkeyDefs.First(d => d.Number == fn).Label, active);
                 p.Invalidate();
             }
         }
@@ -203,16 +203,16 @@ namespace TelsaBex.Forms
 
                 // ── Abandoned held cart ──────────────────────────────────────
                 var abandoned = Program.Database.GetHeldCarts(userId.ToString())
-                    .Where(h => h.Item2.StartsWith("ABANDONED"))
+                    .Where(h => h.label.StartsWith("ABANDONED"))
                     .ToList();
                 if (!abandoned.Any())
                     return;
 
                 var held = abandoned[0];
-                var heldId    = held.Item1;
-                var itemCount = held.Item3;
-                var heldTotal = held.Item4;
-                var heldAt    = held.Item5;
+                var heldId    = held.id;
+                var itemCount = held.itemCount;
+                var heldTotal = held.total;
+                var heldAt    = held.heldAt;
                 var restore = MessageBox.Show(
                     $"An incomplete sale was found from {heldAt:dd MMM HH:mm}.\n" +
                     $"Items: {itemCount}   Total: KES {heldTotal:N2}\n\n" +

@@ -25,7 +25,7 @@ namespace TelsaBex.Forms
         private List<CartItem> _cart = new();
         private List<Button>   _locationButtons = new();
         private List<(Panel,int)> fkPanels = new();
-        private (string,string,int)[] fkeyDefs = new (string,string,int)[0];
+        private (string Key,string Label,int Number)[] fkeyDefs = new (string,string,int)[0];
         private Dictionary<int,string> shiftFkeyDefs = new();
         private string? _currentTxnId => _cart.Count > 0 ? "cart" : null; // a sale is in progress
 
