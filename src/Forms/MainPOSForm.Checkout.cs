@@ -267,8 +267,8 @@ namespace TelsaBex.Forms
         private void PrintPartialCreditNoteReceipt(string originalTxNo, List<(string, decimal, decimal, string)> items,
             decimal refundAmt, string cnNo, string invoiceNo, string cuNo, string qrCode)
         {
-            string Ctr(string s) => s.Length < 42 ? new string(' ', (42 - s.Length) / 2) + s : s;
-            string CR(string fg, string gg) { var sp = 42 - fg.Length - gg.Length; return fg + (sp > 0 ? new string(' ', sp) : " ") + gg; }
+            string Center(string s) => s.Length < 42 ? new string(' ', (42 - s.Length) / 2) + s : s;
+            string ColRight(string left, string right) { var pad = 42 - left.Length - right.Length; return left + (pad > 0 ? new string(' ', pad) : " ") + right; }
 
             try
             {
@@ -276,21 +276,21 @@ namespace TelsaBex.Forms
                 var sep = new string('-', 42);
 
                 // Header
-                sb.AppendLine(Ctr(_settings.BusinessName ?? "RMS PLUS"));
-                sb.AppendLine(Ctr(_settings.BusinessAddress ?? ""));
+                sb.AppendLine(Center(_settings.BusinessName ?? "RMS PLUS"));
+                sb.AppendLine(Center(_settings.BusinessAddress ?? ""));
                 if (!string.IsNullOrEmpty(_settings.BusinessKraPin))
-                    sb.AppendLine(Ctr("PIN: " + _settings.BusinessKraPin));
+                    sb.AppendLine(Center("PIN: " + _settings.BusinessKraPin));
                 sb.AppendLine(sep);
 
                 // CREDIT NOTE Header
-                sb.AppendLine(Ctr("CREDIT NOTE"));
-                sb.AppendLine(CR("ORIGINAL CU INVOICE NO.#:", invoiceNo));
+                sb.AppendLine(Center("CREDIT NOTE"));
+                sb.AppendLine(ColRight("ORIGINAL CU INVOICE NO.#:", invoiceNo));
                 sb.AppendLine(sep);
-                sb.AppendLine(Ctr("CREDIT NOTE IS APPROVED ONLY"));
-                sb.AppendLine(Ctr("FOR ORIGINAL SALES RECEIPT"));
+                sb.AppendLine(Center("CREDIT NOTE IS APPROVED ONLY"));
+                sb.AppendLine(Center("FOR ORIGINAL SALES RECEIPT"));
                 sb.AppendLine(sep);
 
-                sb.AppendLine(CR("Buyer PIN:", "A000000000Z"));
+                sb.AppendLine(ColRight("Buyer PIN:", "A000000000Z"));
                 sb.AppendLine(sep);
 
                 // Items
@@ -310,27 +310,27 @@ namespace TelsaBex.Forms
                     var qtyLbl = $"{qty:0.##}x";
                     var prcLbl = $"{price:N2}";
                     var amtLbl = $"-{lineTotal:N2}{taxTypeCode}";
-                    sb.AppendLine(CR($"{qtyLbl}  {prcLbl}", amtLbl));
+                    sb.AppendLine(ColRight($"{qtyLbl}  {prcLbl}", amtLbl));
                     if (!string.IsNullOrEmpty(taxCode))
-                        sb.AppendLine(CR($"  Return: {taxCode}", ""));
+                        sb.AppendLine(ColRight($"  Return: {taxCode}", ""));
                 }
 
                 sb.AppendLine(sep);
 
                 // Totals
-                sb.AppendLine(CR("TOTAL", $"-{refundAmt:N2}"));
-                sb.AppendLine(CR("TOTAL B-16.00%", $"-{totalTaxRate:N2}"));
-                sb.AppendLine(CR("TOTAL TAX B", $"-{totalTaxB:N2}"));
-                sb.AppendLine(CR("TOTAL TAX", $"-{totalTax:N2}"));
+                sb.AppendLine(ColRight("TOTAL", $"-{refundAmt:N2}"));
+                sb.AppendLine(ColRight("TOTAL B-16.00%", $"-{totalTaxRate:N2}"));
+                sb.AppendLine(ColRight("TOTAL TAX B", $"-{totalTaxB:N2}"));
+                sb.AppendLine(ColRight("TOTAL TAX", $"-{totalTax:N2}"));
                 sb.AppendLine(sep);
-                sb.AppendLine(CR("CASH", $"-{refundAmt:N2}"));
-                sb.AppendLine(CR("ITEMS NUMBER", items.Count.ToString()));
+                sb.AppendLine(ColRight("CASH", $"-{refundAmt:N2}"));
+                sb.AppendLine(ColRight("ITEMS NUMBER", items.Count.ToString()));
                 sb.AppendLine(sep);
 
                 // SCU information
-                sb.AppendLine(Ctr("SCU INFORMATION"));
+                sb.AppendLine(Center("SCU INFORMATION"));
                 sb.AppendLine("");
-                sb.AppendLine(CR($"Date: {DateTime.Now:dd/MM/yyyy}", $"Time: {DateTime.Now:HH:mm:ss}"));
+                sb.AppendLine(ColRight($"Date: {DateTime.Now:dd/MM/yyyy}", $"Time: {DateTime.Now:HH:mm:ss}"));
                 sb.AppendLine($"CU ID: KRACU{cuNo}");
                 sb.AppendLine($"Invoice No.: KRACU{cuNo}/{invoiceNo} NC");
 
@@ -373,12 +373,12 @@ namespace TelsaBex.Forms
                 sb.AppendLine(sep);
 
                 // TIS information
-                sb.AppendLine(Ctr("TIS INFORMATION"));
+                sb.AppendLine(Center("TIS INFORMATION"));
                 sb.AppendLine("");
-                sb.AppendLine(CR("RECEIPT NUMBER:", cnNo));
-                sb.AppendLine(CR($"DATE: {DateTime.Now:dd/MM/yyyy}", $"TIME: {DateTime.Now:HH:mm:ss}"));
+                sb.AppendLine(ColRight("RECEIPT NUMBER:", cnNo));
+                sb.AppendLine(ColRight($"DATE: {DateTime.Now:dd/MM/yyyy}", $"TIME: {DateTime.Now:HH:mm:ss}"));
                 sb.AppendLine(sep);
-                sb.AppendLine(Ctr("THANK YOU"));
+                sb.AppendLine(Center("THANK YOU"));
 
                 // Cut
                 sb.AppendLine("");
@@ -406,24 +406,24 @@ namespace TelsaBex.Forms
                 if (!rawOk)
                 {
                     // Fallback: GDI+ Courier New
-                    var db = new PrintDocument();
-                    db.PrinterSettings.PrinterName = printerName;
+                    var doc = new PrintDocument();
+                    doc.PrinterSettings.PrinterName = printerName;
                     var lines = sb.ToString().Split('\n');
-                    int li = 0;
-                    ReceiptService.UsePrinterPageUnits(db);
-                    db.PrintPage += (s2, e2) =>
+                    int lineIdx = 0;
+                    ReceiptService.UsePrinterPageUnits(doc);
+                    doc.PrintPage += (s2, e2) =>
                     {
                         float y = e2.MarginBounds.Top;
                         using var printFont = new Font("Courier New", 8);
                         float lineH = printFont.GetHeight(e2.Graphics) + 1;
-                        while (li < lines.Length)
+                        while (lineIdx < lines.Length)
                         {
                             if (y + lineH > e2.PageBounds.Height - 10) { e2.HasMorePages = true; return; }
-                            e2.Graphics.DrawString(lines[li++], printFont, Brushes.Black, e2.MarginBounds.Left, y);
+                            e2.Graphics.DrawString(lines[lineIdx++], printFont, Brushes.Black, e2.MarginBounds.Left, y);
                             y += lineH;
                         }
                     };
-                    try { db.Print(); } catch { }
+                    try { doc.Print(); } catch { }
                 }
             }
             catch (Exception)
