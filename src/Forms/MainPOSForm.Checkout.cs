@@ -207,7 +207,7 @@ namespace TelsaBex.Forms
 
                 var cn = await Program.Api.CreateCreditNoteAsync(originalTxNo, returnTxNo, cnItems);
 
-                var return_tx = new Transaction
+                var returnTx = new Transaction
                 {
                     OfflineId = $"RTN-{DateTime.Now:yyyyMMddHHmmssfff}-{_settings.RegisterId}",
                     TransactionNumber = returnTxNo,
@@ -240,7 +240,7 @@ namespace TelsaBex.Forms
                         LineTotal = c.LineTotal
                     }).ToList()
                 };
-                Program.Database.SaveTransaction(return_tx);
+                Program.Database.SaveTransaction(returnTx);
 
                 if (cn.success && !string.IsNullOrEmpty(cn.invoiceNo))
                 {
@@ -294,22 +294,21 @@ namespace TelsaBex.Forms
                 sb.AppendLine(sep);
 
                 // Items
-                decimal totalAmt = 0, totalTaxB = 0, totalTaxRate = 0, totalTax = 0;
+                decimal totalAmt = 0, totalTaxB = 0, totalNetB = 0, totalTax = 0;
                 foreach (var (name, qty, price, taxCode) in items)
                 {
-                    var taxTypeCode = taxCode;
                     var taxPct = taxCode == "B" ? 16m : taxCode == "E" ? 8m : 0m;   // A exempt, C zero-rated, D non-VAT
                     var lineTotal = qty * price;
                     var lineTax = Math.Round(lineTotal * taxPct / (100m + taxPct), 2);
                     var lineNet = lineTotal - lineTax;
-                    if (taxCode == "B") { totalTaxB += lineTax; totalTaxRate += lineNet; }
+                    if (taxCode == "B") { totalTaxB += lineTax; totalNetB += lineNet; }
                     totalTax += lineTax;
                     totalAmt += lineTotal;
 
                     sb.AppendLine(name);
                     var qtyLbl = $"{qty:0.##}x";
                     var prcLbl = $"{price:N2}";
-                    var amtLbl = $"-{lineTotal:N2}{taxTypeCode}";
+                    var amtLbl = $"-{lineTotal:N2}{taxCode}";
                     sb.AppendLine(ColRight($"{qtyLbl}  {prcLbl}", amtLbl));
                     if (!string.IsNullOrEmpty(taxCode))
                         sb.AppendLine(ColRight($"  Return: {taxCode}", ""));
@@ -319,7 +318,7 @@ namespace TelsaBex.Forms
 
                 // Totals
                 sb.AppendLine(ColRight("TOTAL", $"-{refundAmt:N2}"));
-                sb.AppendLine(ColRight("TOTAL B-16.00%", $"-{totalTaxRate:N2}"));
+                sb.AppendLine(ColRight("TOTAL B-16.00%", $"-{totalNetB:N2}"));
                 sb.AppendLine(ColRight("TOTAL TAX B", $"-{totalTaxB:N2}"));
                 sb.AppendLine(ColRight("TOTAL TAX", $"-{totalTax:N2}"));
                 sb.AppendLine(sep);
