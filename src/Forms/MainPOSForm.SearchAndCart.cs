@@ -93,10 +93,10 @@ namespace TelsaBex.Forms
                 ctxMenu.Items.Add(miClear);
                 btn.ContextMenuStrip = ctxMenu;
 
-                btn.Paint += (_, pe) =>
+                btn.Paint += (sender, pe) =>
                 {
-                    var b   = (Button)_;
-                    var loc_= (Location)b.Tag;
+                    var b   = (Button)sender;
+                    var tileLoc = (Location)b.Tag;
                     var g = pe.Graphics;
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                     bool active = b.BackColor == Color.FromArgb(31,60,94);
@@ -107,13 +107,13 @@ namespace TelsaBex.Forms
                     // Store icon dot
                     g.FillEllipse(new SolidBrush(dot), 7, 10, 8, 8);
                     // Location name
-                    string displayName = loc_.LocationName.Length > 14
-                        ? loc_.LocationName.Substring(0, 14) + "…" : loc_.LocationName;
+                    string displayName = tileLoc.LocationName.Length > 14
+                        ? tileLoc.LocationName.Substring(0, 14) + "…" : tileLoc.LocationName;
                     g.DrawString(displayName, new Font("Segoe UI", 8F, FontStyle.Bold), new SolidBrush(bg),
                         new RectangleF(20, 6, b.Width - 24, 22),
                         new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center });
                     // Location code
-                    g.DrawString(loc_.LocationCode, new Font("Segoe UI", 7F), new SolidBrush(sub),
+                    g.DrawString(tileLoc.LocationCode, new Font("Segoe UI", 7F), new SolidBrush(sub),
                         new RectangleF(20, 30, b.Width - 24, 18),
                         new StringFormat { Alignment = StringAlignment.Near });
                 };
@@ -137,12 +137,12 @@ namespace TelsaBex.Forms
                 if (defaultBtn != null)
                 {
                     _selectedLocation = (Location)defaultBtn.Tag;
-                    var pnl2 = this.Controls.Find("pnlLocSel", true).FirstOrDefault() as Panel;
-                    var lbl2 = this.Controls.Find("lblLocSel", true).FirstOrDefault() as Label;
-                    if (pnl2 != null && lbl2 != null)
+                    var pnlSel = this.Controls.Find("pnlLocSel", true).FirstOrDefault() as Panel;
+                    var lblSel = this.Controls.Find("lblLocSel", true).FirstOrDefault() as Label;
+                    if (pnlSel != null && lblSel != null)
                     {
-                        lbl2.Text   = $"✅  {_selectedLocation.LocationName} (Default)";
-                        pnl2.Visible = true;
+                        lblSel.Text   = $"✅  {_selectedLocation.LocationName} (Default)";
+                        pnlSel.Visible = true;
                     }
                 }
             }
@@ -321,9 +321,9 @@ namespace TelsaBex.Forms
 
         private void ShowProductBrowser(List<Product>? initial = null)
         {
-            var s = Program.Database.LoadSettings();
-            var products = initial ?? Program.Database.SearchProducts("", _selectedLocation?.Id, s.BranchId);
-            var browser = new ProductBrowserForm(products, _selectedLocation?.Id, s.BranchId);
+            var settings = Program.Database.LoadSettings();
+            var products = initial ?? Program.Database.SearchProducts("", _selectedLocation?.Id, settings.BranchId);
+            var browser = new ProductBrowserForm(products, _selectedLocation?.Id, settings.BranchId);
             if (browser.ShowDialog() == DialogResult.OK && browser.SelectedProduct != null)
             {
                 AddToCart(browser.SelectedProduct);
@@ -492,8 +492,8 @@ namespace TelsaBex.Forms
 
             // Ensure all panels visible
             dgvCart.Visible = true;
-            var pnlE = this.Controls.Find("pnlEmpty", true).FirstOrDefault();
-            if (pnlE != null) pnlE.Visible = false;
+            var pnlEmpty = this.Controls.Find("pnlEmpty", true).FirstOrDefault();
+            if (pnlEmpty != null) pnlEmpty.Visible = false;
 
             dgvCart.Rows.Clear();
             foreach (var item in _cart)
