@@ -32,10 +32,7 @@ namespace TelsaBex.Forms
                 string mpesaRef = payments
                     .FirstOrDefault(p => p.TenderType == "MPESA")?.Reference;
 
-                string mpesaPhone = null;
-
                 // Build transaction
-                decimal sub    = _cart.Sum(i => i.LineTotal);
                 var txn = new Transaction
                 {
                     OfflineId       = $"POS-{DateTime.Now:yyyyMMddHHmmssfff}-{_settings.RegisterId}",
@@ -51,7 +48,7 @@ namespace TelsaBex.Forms
                     Subtotal        = _cart.Sum(c => c.LineTotal - c.TaxAmount),
                     TaxTotal        = _cart.Sum(c => c.TaxAmount),
                     DiscountTotal   = _cart.Sum(c => c.DiscountAmount) + loyaltyDiscApplied,
-                    TotalAmount     = sub,
+                    TotalAmount     = _cart.Sum(i => i.LineTotal),
                     LoyaltyPointsRedeemed = loyaltyPtsRedeemed,
                     LoyaltyDiscountApplied = loyaltyDiscApplied,
                     TenderType      = tenderType,
@@ -61,7 +58,7 @@ namespace TelsaBex.Forms
                     SyncStatus      = "PENDING",
                     CreatedOffline  = !Program.Api.IsOnline,
                     MpesaReceiptNumber = mpesaRef,
-                    MpesaPhone         = mpesaPhone,
+                    MpesaPhone         = null,
                     Items = _cart.Select(c => new TransactionItem
                     {
                         ProductId      = c.ProductId,

@@ -45,8 +45,7 @@ namespace TelsaBex.Forms
         {
             pnlLocations.Controls.Clear();
             _locationButtons.Clear();
-            var branch = _settings.BranchId;
-            var locs = Program.Database.GetLocations(branch);
+            var locs = Program.Database.GetLocations(_settings.BranchId);
 
             // Get default location
             var (defaultLocId, defaultLocName) = Program.Database.GetDefaultLocation();
