@@ -23,16 +23,16 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         menuTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,340));
         menuTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,130));
         menuTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,190));
-        var menuLeft=Mp("Sales",ContentAlignment.MiddleCenter,true);
-        var menuAdmin=Mp("Admin",ContentAlignment.MiddleCenter,true);
+        var menuLeft=MenuCell("Sales",ContentAlignment.MiddleCenter,true);
+        var menuAdmin=MenuCell("Admin",ContentAlignment.MiddleCenter,true);
         menuAdmin.Click+=(s,e)=>ShowAdminMenu();
         foreach (Control ctl in menuAdmin.Controls) ctl.Click+=(s,e)=>ShowAdminMenu();
         var locInfo=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=barGray,Margin=new System.Windows.Forms.Padding(0)};
 
-        lblDiscInfo=(Label)Mp("Discount: 0.00%",ContentAlignment.MiddleLeft,false).Controls[0];
+        lblDiscInfo=(Label)MenuCell("Discount: 0.00%",ContentAlignment.MiddleLeft,false).Controls[0];
 
-        var statusLabel=Mp("1  1  1",ContentAlignment.MiddleRight,false);
-        lblStatusTime=(Label)Mp(DateTime.Now.ToString("dd-MMM-yy  HH:mm:ss"),ContentAlignment.MiddleRight,false).Controls[0];
+        var statusLabel=MenuCell("1  1  1",ContentAlignment.MiddleRight,false);
+        lblStatusTime=(Label)MenuCell(DateTime.Now.ToString("dd-MMM-yy  HH:mm:ss"),ContentAlignment.MiddleRight,false).Controls[0];
 
         menuTable.Controls.Add(menuLeft,0,0);menuTable.Controls.Add(menuAdmin,1,0);
         menuTable.Controls.Add(locInfo,2,0);menuTable.Controls.Add(lblDiscInfo.Parent!,3,0);
@@ -40,20 +40,20 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         menuBar.Controls.Add(menuTable);
 
         // Receipts column header
-        int wQ=150,wP=170,wE=190;
-        var rH=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=24,BackColor=Color.Black};
-        var rhr=new TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,ColumnCount=4,RowCount=1,Margin=new System.Windows.Forms.Padding(0)};
-        rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wQ));
-        rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wP));rhr.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,wE));
-        Label RcpH(string t,ContentAlignment a)=>new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=Color.White,Font=new Font("Segoe UI",11,System.Drawing.FontStyle.Bold),TextAlign=a,Padding=new System.Windows.Forms.Padding(10,0,12,0)};
-        Control Mp(string t,ContentAlignment a,bool bold)
+        int qtyWidth=150,priceWidth=170,extWidth=190;
+        var receiptHeader=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=24,BackColor=Color.Black};
+        var receiptHeaderRow=new TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,ColumnCount=4,RowCount=1,Margin=new System.Windows.Forms.Padding(0)};
+        receiptHeaderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));receiptHeaderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,qtyWidth));
+        receiptHeaderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,priceWidth));receiptHeaderRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,extWidth));
+        Label ReceiptHeaderLabel(string t,ContentAlignment a)=>new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=Color.White,Font=new Font("Segoe UI",11,System.Drawing.FontStyle.Bold),TextAlign=a,Padding=new System.Windows.Forms.Padding(10,0,12,0)};
+        Control MenuCell(string t,ContentAlignment a,bool bold)
         {
             var p=new Panel{Dock=System.Windows.Forms.DockStyle.Fill,BackColor=barGray,Margin=new System.Windows.Forms.Padding(0),Padding=new System.Windows.Forms.Padding(1)};
             p.Paint+=(s,pe)=>{using var pen=new Pen(barBorder);pe.Graphics.DrawRectangle(pen,0,0,p.Width-1,25);};
             p.Controls.Add(new Label{Text=t,Dock=System.Windows.Forms.DockStyle.Top,Height=24,TextAlign=a,ForeColor=Color.FromArgb(40,40,40),Font=new Font("Segoe UI",9,bold?FontStyle.Bold:FontStyle.Regular),Padding=new System.Windows.Forms.Padding(6,0,6,0)});
             return p;
         }
-        Control Sc(string cap,out Label v)
+        Control SummaryCell(string cap,out Label v)
         {
             var p=new Panel{Height=82,Dock=System.Windows.Forms.DockStyle.Fill,BackColor=blueTotal,Margin=new System.Windows.Forms.Padding(2)};
             v=new Label{Text="Ksh0.00",Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=blueText,Font=new Font("Segoe UI",22,FontStyle.Bold),TextAlign=ContentAlignment.MiddleRight,Padding=new System.Windows.Forms.Padding(0,0,12,0)};
@@ -61,14 +61,14 @@ public partial class MainPOSForm : System.Windows.Forms.Form
             p.Controls.Add(new Label{Text=cap,Dock=System.Windows.Forms.DockStyle.Top,Height=24,ForeColor=blueText,Font=new Font("Segoe UI",10,FontStyle.Bold),TextAlign=ContentAlignment.MiddleLeft,Padding=new System.Windows.Forms.Padding(10,0,0,0)});
             return p;
         }
-        rhr.Controls.Add(RcpH("Description",ContentAlignment.MiddleLeft),0,0);
-        rhr.Controls.Add(RcpH("Quantity",ContentAlignment.MiddleRight),1,0);
-        rhr.Controls.Add(RcpH("Price",ContentAlignment.MiddleRight),2,0);
-        rhr.Controls.Add(RcpH("Extended",ContentAlignment.MiddleRight),3,0);
-        rH.Controls.Add(rhr);
+        receiptHeaderRow.Controls.Add(ReceiptHeaderLabel("Description",ContentAlignment.MiddleLeft),0,0);
+        receiptHeaderRow.Controls.Add(ReceiptHeaderLabel("Quantity",ContentAlignment.MiddleRight),1,0);
+        receiptHeaderRow.Controls.Add(ReceiptHeaderLabel("Price",ContentAlignment.MiddleRight),2,0);
+        receiptHeaderRow.Controls.Add(ReceiptHeaderLabel("Extended",ContentAlignment.MiddleRight),3,0);
+        receiptHeader.Controls.Add(receiptHeaderRow);
 
         // Receipt body
-        var rBody=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=150,BackColor=Color.Black};
+        var receiptBody=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=150,BackColor=Color.Black};
         dgvReceipt=new DataGridView{Dock=System.Windows.Forms.DockStyle.Fill,BackgroundColor=Color.Black,BorderStyle=BorderStyle.None,RowHeadersVisible=false,ColumnHeadersVisible=false,
             AllowUserToAddRows=false,AllowUserToResizeRows=false,AllowUserToResizeColumns=false,ReadOnly=true,
             SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,ScrollBars=ScrollBars.Vertical,GridColor=Color.Black,
@@ -81,11 +81,11 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         dgvReceipt.RowTemplate.Height=26;
         dgvReceipt.Columns.AddRange(new DataGridViewColumn[]{
             new DataGridViewTextBoxColumn{Name="rDesc",AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill,FillWeight=100,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleLeft,Padding=new System.Windows.Forms.Padding(10,0,0,0)}},
-            new DataGridViewTextBoxColumn{Name="rQty",Width=wQ,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight}},
-            new DataGridViewTextBoxColumn{Name="rPrice",Width=wP,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight}},
-            new DataGridViewTextBoxColumn{Name="rExt",Width=wE,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight,Padding=new System.Windows.Forms.Padding(0,0,12,0)}}
+            new DataGridViewTextBoxColumn{Name="rQty",Width=qtyWidth,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight}},
+            new DataGridViewTextBoxColumn{Name="rPrice",Width=priceWidth,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight}},
+            new DataGridViewTextBoxColumn{Name="rExt",Width=extWidth,DefaultCellStyle=new DataGridViewCellStyle{Alignment=DataGridViewContentAlignment.MiddleRight,Padding=new System.Windows.Forms.Padding(0,0,12,0)}}
         });
-        rBody.Controls.Add(dgvReceipt);
+        receiptBody.Controls.Add(dgvReceipt);
 
         // Search area
         var searchPanel=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=54,BackColor=Color.White};
@@ -127,7 +127,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         pnlTotals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,55));
         pnlTotals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,45));
         pnlTotals.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-        void CRow(int row,string cap,ref Label v,Color c)
+        void TotalsRow(int row,string cap,ref Label v,Color c)
         {
             pnlTotals.Controls.Add(new Label{Text=cap,Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=c,Font=new Font("Segoe UI",9),TextAlign=ContentAlignment.MiddleLeft},0,row);
             v=new Label{Text="KES 0.00",Dock=System.Windows.Forms.DockStyle.Fill,ForeColor=c,Font=new Font("Segoe UI",9,FontStyle.Bold),TextAlign=ContentAlignment.MiddleRight};
@@ -135,7 +135,7 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         }
 
         lblSubtotalVal=new Label();lblVatVal=new Label();
-        CRow(0,"Discount:",ref lblDiscountVal,Color.FromArgb(84,110,145));
+        TotalsRow(0,"Discount:",ref lblDiscountVal,Color.FromArgb(84,110,145));
 
         // Divider above totals
         var divider=new Panel{Dock=System.Windows.Forms.DockStyle.Top,Height=1,BackColor=Color.FromArgb(220,228,236)};
@@ -209,12 +209,12 @@ public partial class MainPOSForm : System.Windows.Forms.Form
 
         // Summary row (Sub Total / VAT / Total)
         var summaryBar=new Panel{Dock=System.Windows.Forms.DockStyle.Bottom,Height=90,BackColor=Color.White};
-        var sRow=new TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,ColumnCount=3,RowCount=1,Margin=new System.Windows.Forms.Padding(0),Padding=new System.Windows.Forms.Padding(2,2,2,2)};
-        sRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.34f));sRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.33f));sRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.33f));
-        var pSub=Sc("Sub Total",out lblBlueSub);var pVat=Sc("VAT",out lblBlueVat);
-        var pTotal=Sc("Total",out lblBlueTotal);lblTotalVal=lblBlueTotal;
-        sRow.Controls.Add(pSub,0,0);sRow.Controls.Add(pVat,1,0);sRow.Controls.Add(pTotal,2,0);
-        summaryBar.Controls.Add(sRow);
+        var summaryRow=new TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,ColumnCount=3,RowCount=1,Margin=new System.Windows.Forms.Padding(0),Padding=new System.Windows.Forms.Padding(2,2,2,2)};
+        summaryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.34f));summaryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.33f));summaryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,33.33f));
+        var pSub=SummaryCell("Sub Total",out lblBlueSub);var pVat=SummaryCell("VAT",out lblBlueVat);
+        var pTotal=SummaryCell("Total",out lblBlueTotal);lblTotalVal=lblBlueTotal;
+        summaryRow.Controls.Add(pSub,0,0);summaryRow.Controls.Add(pVat,1,0);summaryRow.Controls.Add(pTotal,2,0);
+        summaryBar.Controls.Add(summaryRow);
 
         // F-key keypad
         var fkeyPanel=new Panel{Dock=System.Windows.Forms.DockStyle.Bottom,Height=120,BackColor=Color.FromArgb(248,249,250)};
@@ -299,8 +299,8 @@ public partial class MainPOSForm : System.Windows.Forms.Form
         Controls.Add(summaryBar);
         Controls.Add(fkeyPanel);
         Controls.Add(searchPanel);
-        Controls.Add(rBody);
-        Controls.Add(rH);
+        Controls.Add(receiptBody);
+        Controls.Add(receiptHeader);
         Controls.Add(statusBar);
         Controls.Add(menuBar);
 
