@@ -117,13 +117,13 @@ public class QuickAddCustomerForm : Form
         tblFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         tblFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
 
-        txtFirst  = F("First Name",  "First name",     0, 0, required: true);
-        txtLast   = F("Last Name",   "Last name",      1, 0, required: true);
-        txtPhone  = F("Phone Number","e.g. 0712345678",0, 1);
-        txtEmail  = F("Email",       "email@example.com",1, 1);
-        txtKraPin = F("KRA PIN",     "e.g. A006199486L",0, 2);
-        txtLoyal  = F("Loyalty Card #","Card number",  1, 2);
-        txtCredit = F("Credit Limit (KES)","0.00",     0, 3);
+        txtFirst  = AddField("First Name",  "First name",     0, 0, required: true);
+        txtLast   = AddField("Last Name",   "Last name",      1, 0, required: true);
+        txtPhone  = AddField("Phone Number","e.g. 0712345678",0, 1);
+        txtEmail  = AddField("Email",       "email@example.com",1, 1);
+        txtKraPin = AddField("KRA PIN",     "e.g. A006199486L",0, 2);
+        txtLoyal  = AddField("Loyalty Card #","Card number",  1, 2);
+        txtCredit = AddField("Credit Limit (KES)","0.00",     0, 3);
 
         var cellTerms = new Panel { Dock = DockStyle.Fill, MinimumSize = new Size(0, 64) };
         var lblTerms  = new Label
@@ -166,7 +166,7 @@ public class QuickAddCustomerForm : Form
         Shown += (s, e) => txtFirst.Focus();
     }
 
-    TextBox F(string labelText, string placeholder, int col, int row,
+    TextBox AddField(string labelText, string placeholder, int col, int row,
                bool required = false, int colSpan = 1)
     {
         var lbl = new Label
