@@ -22,8 +22,8 @@ public static class ScreenScale
     {
         if (_initialized) return;
         var screen = Screen.FromControl(form);
-        float rawX = (float)screen.Bounds.Width  / REF_W;
-        float rawY = (float)screen.Bounds.Height / REF_H;
+        float rawX = screen.Bounds.Width  / REF_W;
+        float rawY = screen.Bounds.Height / REF_H;
         _scaleX    = Math.Max(0.6f, Math.Min(2.0f, rawX));
         _scaleY    = Math.Max(0.6f, Math.Min(2.0f, rawY));
         _initialized = true;
