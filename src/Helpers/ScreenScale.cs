@@ -32,27 +32,27 @@ public static class ScreenScale
     // Scale an integer value (use for control sizes).
     // Uses the SMALLER factor to guarantee all UI elements fit on screen.
     // Applied to: label widths, heights, button sizes, panel dimensions.
-    public static int S(int value)
+    public static int Scaled(int value)
         => (int)(value * Math.Min(_scaleX, _scaleY));
 
     // Scale horizontally only (width, x position)
-    public static int W(int value)
+    public static int ScaledX(int value)
         => (int)(value * _scaleX);
 
     // Scale vertically only (height, y position)
-    public static int H(int value)
+    public static int ScaledY(int value)
         => (int)(value * _scaleY);
 
     // Scale a Size
-    public static Size Sz(int w, int h)
-        => new Size(W(w), H(h));
+    public static Size ScaledSize(int w, int h)
+        => new Size(ScaledX(w), ScaledY(h));
 
     // Scale a Point
-    public static Point Pt(int x, int y)
-        => new Point(W(x), H(y));
+    public static Point ScaledPoint(int x, int y)
+        => new Point(ScaledX(x), ScaledY(y));
 
     // Scale a font size (uses minimum scale so fonts don't overflow)
-    public static float F(float size)
+    public static float ScaledFont(float size)
         => size * Math.Min(_scaleX, _scaleY);
 
     // Resize the form to its scaled design size, capped at the screen working area, and center it
