@@ -53,7 +53,7 @@ public class LoyaltyPointsForm : Form
         hdr.Controls.Add(new Label
         {
             Text      = "⭐",
-            Font      = new System.Drawing.Font("Segoe UI Emoji", 20f),
+            Font      = new Font("Segoe UI Emoji", 20f),
             ForeColor = Color.White,
             Dock      = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleCenter
@@ -62,7 +62,7 @@ public class LoyaltyPointsForm : Form
         hdr.Controls.Add(new Label
         {
             Text      = "Loyalty Points",
-            Font      = new System.Drawing.Font("Segoe UI", 13f, FontStyle.Bold),
+            Font      = new Font("Segoe UI", 13f, FontStyle.Bold),
             ForeColor = Color.White,
             Dock      = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft,
@@ -86,7 +86,7 @@ public class LoyaltyPointsForm : Form
         {
             Text      = "✗  Skip",
             Dock      = DockStyle.Fill,
-            Font      = new System.Drawing.Font("Segoe UI", 10f, FontStyle.Bold),
+            Font      = new Font("Segoe UI", 10f, FontStyle.Bold),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(200, 200, 200),
             ForeColor = Color.FromArgb(60, 60, 60),
@@ -99,7 +99,7 @@ public class LoyaltyPointsForm : Form
         {
             Text      = "✔  Award Points",
             Dock      = DockStyle.Fill,
-            Font      = new System.Drawing.Font("Segoe UI", 10f, FontStyle.Bold),
+            Font      = new Font("Segoe UI", 10f, FontStyle.Bold),
             FlatStyle = FlatStyle.Flat,
             BackColor = green,
             ForeColor = Color.White,
@@ -130,7 +130,7 @@ public class LoyaltyPointsForm : Form
             {
                 Text      = $"Customer: {customerName}",
                 Dock      = DockStyle.Fill,
-                Font      = new System.Drawing.Font("Segoe UI", 10f, FontStyle.Bold),
+                Font      = new Font("Segoe UI", 10f, FontStyle.Bold),
                 ForeColor = gold,
                 TextAlign = ContentAlignment.MiddleCenter
             });
@@ -155,7 +155,7 @@ public class LoyaltyPointsForm : Form
                 {
                     Text      = label,
                     Dock      = DockStyle.Fill,
-                    Font      = new System.Drawing.Font("Segoe UI", bold ? 10f : 9.5f, bold ? FontStyle.Bold : FontStyle.Regular),
+                    Font      = new Font("Segoe UI", bold ? 10f : 9.5f, bold ? FontStyle.Bold : FontStyle.Regular),
                     ForeColor = Color.FromArgb(80, 60, 0),
                     TextAlign = ContentAlignment.MiddleLeft
                 };
@@ -163,7 +163,7 @@ public class LoyaltyPointsForm : Form
                 {
                     Text      = value,
                     Dock      = DockStyle.Fill,
-                    Font      = new System.Drawing.Font("Segoe UI", bold ? 11f : 9.5f, bold ? FontStyle.Bold : FontStyle.Regular),
+                    Font      = new Font("Segoe UI", bold ? 11f : 9.5f, bold ? FontStyle.Bold : FontStyle.Regular),
                     ForeColor = bold ? green : Color.FromArgb(80, 60, 0),
                     TextAlign = ContentAlignment.MiddleRight
                 };
@@ -179,7 +179,7 @@ public class LoyaltyPointsForm : Form
             {
                 Dock      = DockStyle.Top,
                 Height    = 34,
-                Font      = new System.Drawing.Font("Segoe UI", 9.5f),
+                Font      = new Font("Segoe UI", 9.5f),
                 ForeColor = Color.FromArgb(80, 80, 80),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Text      = "Award loyalty points to this customer?"
@@ -198,7 +198,7 @@ public class LoyaltyPointsForm : Form
             {
                 Dock      = DockStyle.Top,
                 Height    = 40,
-                Font      = new System.Drawing.Font("Segoe UI", 9.5f),
+                Font      = new Font("Segoe UI", 9.5f),
                 ForeColor = Color.FromArgb(60, 60, 60),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Text      = $"This sale earns {pointsToEarn:N0} loyalty point{(pointsToEarn != 1 ? "s" : "")}  (KES {kesPerPoint:0}/pt).\n" +
@@ -207,11 +207,11 @@ public class LoyaltyPointsForm : Form
 
             var cardPanel = new Panel { Dock = DockStyle.Top, Height = 70, BackColor = goldBg, Padding = new Padding(16, 10, 16, 10) };
             var lblCard   = new Label { Text = "Loyalty Card / Phone Number:", Dock = DockStyle.Top, Height = 22,
-                Font = new System.Drawing.Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = gold };
+                Font = new Font("Segoe UI", 9f, FontStyle.Bold), ForeColor = gold };
             var txtCard   = new TextBox
             {
                 Dock        = DockStyle.Top,
-                Font        = new System.Drawing.Font("Segoe UI", 14f, FontStyle.Bold),
+                Font        = new Font("Segoe UI", 14f, FontStyle.Bold),
                 BorderStyle = BorderStyle.FixedSingle,
                 TextAlign   = HorizontalAlignment.Center
             };
