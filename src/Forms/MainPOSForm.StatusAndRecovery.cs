@@ -37,12 +37,12 @@ namespace TelsaBex.Forms
             {
                 bool active = shifted && shiftFkeyDefs.ContainsKey(fn);
                 p.BackColor = active ? Color.FromArgb(13, 148, 136) : Color.White;
-                p.Tag = (fn, active ? shiftFkeyDefs[fn] : fkeyDefs.First(d => d.Item3 == fn).Item2, active);
+                p.Tag = (fn, active ? shiftFkeyDefs[fn] : fkeyDefs.First(d => d.Number == fn).Label, active);
                 p.Invalidate();
             }
         }
 
-        private void ReportShiftState() => ApplyShiftState(true);
+        private void ShowShiftLabels() => ApplyShiftState(true);
 
         // ══════════════════════════════════════════════════════════════
         // STATUS BAR
@@ -75,11 +75,11 @@ namespace TelsaBex.Forms
             catch { }
 
             btnUnsynced.Enabled = true;
-            ReportPosVolume();
+            RefreshUnsyncedButton();
             new UnsyncedTransactionsForm().ShowDialog();
         }
 
-        private void ReportPosVolume()
+        private void RefreshUnsyncedButton()
         {
             if (Controls.Find("btnUnsynced", true).FirstOrDefault() is not Button btnUnsynced) return;
             var pending = Program.Database.GetPendingCount();
@@ -103,7 +103,7 @@ namespace TelsaBex.Forms
                 : Color.FromArgb(127, 140, 141);
         }
 
-        private void RouteFocus() => txtSearch.Focus();
+        private void FocusSearch() => txtSearch.Focus();
 
         // Sales saved without any line can never be pushed: take them out of the pending queue
         private void AutoReconcileEmptyTxns()
@@ -115,7 +115,7 @@ namespace TelsaBex.Forms
                 Program.Database.SaveTransaction(t);
             }
             RefreshCart();
-            ReportPosVolume();
+            RefreshUnsyncedButton();
         }
 
         private void OnSettingsClick(object? sender, EventArgs e)
@@ -203,16 +203,16 @@ namespace TelsaBex.Forms
 
                 // ── Abandoned held cart ──────────────────────────────────────
                 var abandoned = Program.Database.GetHeldCarts(userId.ToString())
-                    .Where(h => h.Item2.StartsWith("ABANDONED"))
+                    .Where(h => h.label.StartsWith("ABANDONED"))
                     .ToList();
                 if (!abandoned.Any())
                     return;
 
                 var held = abandoned[0];
-                var heldId    = held.Item1;
-                var itemCount = held.Item3;
-                var heldTotal = held.Item4;
-                var heldAt    = held.Item5;
+                var heldId    = held.id;
+                var itemCount = held.itemCount;
+                var heldTotal = held.total;
+                var heldAt    = held.heldAt;
                 var restore = MessageBox.Show(
                     $"An incomplete sale was found from {heldAt:dd MMM HH:mm}.\n" +
                     $"Items: {itemCount}   Total: KES {heldTotal:N2}\n\n" +

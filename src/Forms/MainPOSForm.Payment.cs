@@ -32,10 +32,7 @@ namespace TelsaBex.Forms
                 string mpesaRef = payments
                     .FirstOrDefault(p => p.TenderType == "MPESA")?.Reference;
 
-                string mpesaPhone = null;
-
                 // Build transaction
-                decimal sub    = _cart.Sum(i => i.LineTotal);
                 var txn = new Transaction
                 {
                     OfflineId       = $"POS-{DateTime.Now:yyyyMMddHHmmssfff}-{_settings.RegisterId}",
@@ -51,7 +48,7 @@ namespace TelsaBex.Forms
                     Subtotal        = _cart.Sum(c => c.LineTotal - c.TaxAmount),
                     TaxTotal        = _cart.Sum(c => c.TaxAmount),
                     DiscountTotal   = _cart.Sum(c => c.DiscountAmount) + loyaltyDiscApplied,
-                    TotalAmount     = sub,
+                    TotalAmount     = _cart.Sum(i => i.LineTotal),
                     LoyaltyPointsRedeemed = loyaltyPtsRedeemed,
                     LoyaltyDiscountApplied = loyaltyDiscApplied,
                     TenderType      = tenderType,
@@ -61,7 +58,7 @@ namespace TelsaBex.Forms
                     SyncStatus      = "PENDING",
                     CreatedOffline  = !Program.Api.IsOnline,
                     MpesaReceiptNumber = mpesaRef,
-                    MpesaPhone         = mpesaPhone,
+                    MpesaPhone         = null,
                     Items = _cart.Select(c => new TransactionItem
                     {
                         ProductId      = c.ProductId,
@@ -175,7 +172,7 @@ namespace TelsaBex.Forms
                                     {
                                         // Customer entered a phone/name — search and confirm
                                         string cardQ = walkInDlg.LoyaltyCardEntered.Trim();
-                                        List<Models.Customer> custResults = new();
+                                        List<Customer> custResults = new();
 
                                         // Search server first then local fallback
                                         if (Program.Api.IsOnline)
@@ -274,7 +271,7 @@ namespace TelsaBex.Forms
                 if (cashIn > 0)
                 {
                     var addTill = Program.Database.GetRegisterState();
-                    Program.Database.UpdateRegisterBalance(addTill.Item1 + cashIn);
+                    Program.Database.UpdateRegisterBalance(addTill.CashBalance + cashIn);
                 }
 
                 // Sync to cloud
@@ -310,7 +307,7 @@ namespace TelsaBex.Forms
                 if (!string.IsNullOrEmpty(customerKraPin))
                 {
                     if (printCustomer == null)
-                        printCustomer = new Models.Customer { KraPin = customerKraPin };
+                        printCustomer = new Customer { KraPin = customerKraPin };
                     else
                         printCustomer.KraPin = customerKraPin;
                 }
@@ -383,7 +380,7 @@ namespace TelsaBex.Forms
                     if (locBtn != null) LocationTile_Click(locBtn, EventArgs.Empty);
                 }
                 // The echo keeps the total and change two seconds; the screen takes the next sale meanwhile
-                await System.Threading.Tasks.Task.Delay(2000);
+                await Task.Delay(2000);
                 if (IsDisposed) return;   // the screen was closed meanwhile (shift closed)
                 RefreshCart();
             }
